@@ -1,0 +1,4 @@
+using ExeServer.Properties;
+
+namespace ExeServer
+{ }

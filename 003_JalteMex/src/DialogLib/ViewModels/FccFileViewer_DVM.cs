@@ -1,0 +1,42 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using System.Collections.ObjectModel;
+
+using System.Collections.Generic;
+
+namespace JalteMex.DialogLib.ViewModels
+{
+	public partial class FccFileViewer_DVM : ObservableObject
+	{
+		public ObservableCollection<ArbCtrlStep> Arbs
+		{
+			get; set;
+		} = [];
+
+		[ObservableProperty]
+		private ArbCtrlStep selectedItem;
+
+		/// <summary>
+		/// An empty list is ignored. The index is not range-checked, so it must be below
+		/// Arbs.Count.
+		/// </summary>
+		public void SetSelected(int index)
+		{
+			if (Arbs.Count == 0)
+				return;
+			SelectedItem = Arbs[index];
+		}
+
+		/// <summary>
+		/// Builds one step per line, numbered from zero, and selects the first when there is one.
+		/// </summary>
+		public FccFileViewer_DVM(List<string> lines)
+		{
+			Arbs.Clear();
+			for (int i = 0; i < lines.Count; i++)
+				Arbs.Add(new ArbCtrlStep(i, lines[i]));
+			if (Arbs.Count > 0)
+				SelectedItem = Arbs[0];
+		}
+
+	}
+}
