@@ -1,6 +1,5 @@
 using JalteMex.S890;
 using System.Diagnostics;
-using static ExeServer.PstatClass;
 
 namespace ExeServer
 {

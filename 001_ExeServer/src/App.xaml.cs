@@ -31,11 +31,11 @@ namespace ExeServer
                 // Only the first argument is checked. Both slash and dash forms are accepted, in
                 // any letter case.
                 if (arg.Equals("/regserver", StringComparison.OrdinalIgnoreCase) || arg.Equals("-regserver", StringComparison.OrdinalIgnoreCase)) {
-                    LocalServer.Register(Contract.Constants.ServerClassGuid, System.IO.Path.Combine(AppContext.BaseDirectory, "ExeServer.exe"), "Server.Contract.tlb");
+                    LocalServer.Register(ContractGuids.ServerClassGuid, System.IO.Path.Combine(AppContext.BaseDirectory, "ExeServer.exe"), "Server.Contract.tlb");
                     Environment.Exit(0);
                     }
                 else if (arg.Equals("/unregserver", StringComparison.OrdinalIgnoreCase) || arg.Equals("-unregserver", StringComparison.OrdinalIgnoreCase)) {
-                    LocalServer.Unregister(Contract.Constants.ServerClassGuid, System.IO.Path.Combine(AppContext.BaseDirectory, "Server.Contract.tlb"));
+                    LocalServer.Unregister(ContractGuids.ServerClassGuid, System.IO.Path.Combine(AppContext.BaseDirectory, "Server.Contract.tlb"));
                     Environment.Exit(0);
                     }
                 }
@@ -79,7 +79,7 @@ namespace ExeServer
         private static void OnDoWork(object? sender, System.ComponentModel.DoWorkEventArgs e) {
             // In-proc COM Local server             
             using (LocalServer inprocAsynch = new LocalServer()) {
-                inprocAsynch.RegisterClass<Server>(Contract.Constants.ServerClassGuid);
+                inprocAsynch.RegisterClass<Server>(ContractGuids.ServerClassGuid);
                 inprocAsynch.Run();              //Start COM Local server
                 }
             }

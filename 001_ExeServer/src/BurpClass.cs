@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using JalteMex.S890.IMessages;
+using static JalteMex.S890.IMessages;
 using static System.Math;
 
 namespace ExeServer

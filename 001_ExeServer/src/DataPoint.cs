@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-using SAIconDataClasses;
 using JalteMex;
 
 namespace ExeServer
@@ -35,12 +34,17 @@ namespace ExeServer
                 }
                             } }
        
-        public AlarmsClass la = new AlarmsClass();
-        public GasClass lg = new GasClass();
+        public AlarmsClass la;
+        public GasClass lg;
         public LoadConfig? lc;
         public LoadState ls;
         public LoadComms lcomms;
 
+        public LoadShared()
+        {
+            la = new AlarmsClass(this);
+            lg = new GasClass(this);
+        }
     }
 
     /// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Numerics;
 using System.Text.Json;
-using JalteMex.S890.IMessages;
+using static JalteMex.S890.IMessages;
 
 namespace ExeServer;
 

@@ -1,6 +1,5 @@
-using NationalInstruments.Restricted;
 using JalteMex;
-using JalteMex.S890.IMessages;
+using static JalteMex.S890.IMessages;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -75,9 +74,9 @@ namespace ExeServer
             return result;
         }
 
-        JalteMex.LoadShared _da;
+        LoadShared _da;
 
-        public FlowClass(JalteMex.LoadShared ld, char side)
+        public FlowClass(LoadShared ld, char side)
         {
             _da = ld;
             _fuelCell = side;
@@ -168,7 +167,7 @@ namespace ExeServer
         /// </summary>
         public void DoMixTest(double lastI)
         {
-            if (TankList.IsEmpty()) return;
+            if (TankList.Count == 0) return;
             double value = 0.0;
             double defaultMixFlow = 0.0;
             double[] mixFlow = new double[5];

@@ -1,6 +1,6 @@
 using System;
 using JalteMex.S890;
-using JalteMex.S890.IMessages;
+using static JalteMex.S890.IMessages;
 
 namespace ExeServer
 {

@@ -67,7 +67,7 @@ namespace ExeServer
         }
       catch( Exception ex )
         {
-        _ = MainWindowViewModel.LogErrorMessage( $"USB {ex.Message}" );
+        MainWindowViewModel.LogErrorMessage( $"USB {ex.Message}" );
         return null;
         }
       if( lUsbDev != null )
@@ -80,9 +80,9 @@ namespace ExeServer
       catch( Exception ex )
         {
         if(ex is DllNotFoundException)
-          _ = MainWindowViewModel.LogErrorMessage( $"GPIB Driver not installed" );
+          MainWindowViewModel.LogErrorMessage( $"GPIB Driver not installed" );
         else
-          _ = MainWindowViewModel.LogErrorMessage( $"GPIB Board {gpibBoard} not available" );
+          MainWindowViewModel.LogErrorMessage( $"GPIB Board {gpibBoard} not available" );
         return null;
         }
 
@@ -93,7 +93,7 @@ namespace ExeServer
         }
       catch( Exception ex )
         {
-        _ = MainWindowViewModel.LogErrorMessage( $"GPIB {ex.Message}" );
+        MainWindowViewModel.LogErrorMessage( $"GPIB {ex.Message}" );
         return null;
         }
 
@@ -103,7 +103,7 @@ namespace ExeServer
         }
       catch( Exception )
         {
-        _ = MainWindowViewModel.LogErrorMessage( $"GPIB Address {gpibAddress} not available" );
+        MainWindowViewModel.LogErrorMessage( $"GPIB Address {gpibAddress} not available" );
         return null;
         }
 
@@ -113,7 +113,7 @@ namespace ExeServer
         }
       catch( Exception ex )
         {
-        _ = MainWindowViewModel.LogErrorMessage( $"GPIB SerialPoll {ex.Message}" );
+        MainWindowViewModel.LogErrorMessage( $"GPIB SerialPoll {ex.Message}" );
         return null;
         }
 
@@ -124,11 +124,11 @@ namespace ExeServer
       // The device is accepted only if its identity reply contains "890".
       if( lResponce.Contains( "890" ) )
         {
-        _ = MainWindowViewModel.LogStatusMessage( $"GPIB {gpibBoard} {gpibAddress} *IDN? {lResponce}" );
+        MainWindowViewModel.LogStatusMessage( $"GPIB {gpibBoard} {gpibAddress} *IDN? {lResponce}" );
         return lGpibLoadComms;
         }
 
-      _ = MainWindowViewModel.LogErrorMessage( $"GPIB *IDN? {lResponce}" );
+      MainWindowViewModel.LogErrorMessage( $"GPIB *IDN? {lResponce}" );
       return null;
       }
 
@@ -143,12 +143,12 @@ namespace ExeServer
         string lReply = OutInDev( outS );
 
         if(lReply.Contains( "-999" ))
-          _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn {outS} {lReply}" );
+          MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn {outS} {lReply}" );
 
         if( lReply.Length == 0 )
-          _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn {outS} length 0" );
+          MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn {outS} length 0" );
 
-        _ = MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn {PointETW.DeltaMS}{outS} {lReply}" );
+        MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn {PointETW.DeltaMS}{outS} {lReply}" );
 
         return lReply;
         }
@@ -161,7 +161,7 @@ namespace ExeServer
         {
         PointETW.Reset();
         OutOkDev( outS );
-        _ = MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutOk {PointETW.DeltaMS}{outS}" );
+        MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutOk {PointETW.DeltaMS}{outS}" );
         }
       }
 
@@ -173,9 +173,9 @@ namespace ExeServer
         byte[] lBytes = OutInBinDev( outS );
 
         if( lBytes.Length == 0 )
-          _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutInBin {outS} length 0" );
+          MainWindowViewModel.LogErrorMessage( $"{LogName}OutInBin {outS} length 0" );
 
-        _ = MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutInBin {PointETW.DeltaMS}{outS} {lBytes.Length}" );
+        MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutInBin {PointETW.DeltaMS}{outS} {lBytes.Length}" );
 
         return lBytes;
         }
@@ -200,12 +200,12 @@ namespace ExeServer
       string outS = "SC " + Encoding.ASCII.GetString( outB, 0, outB.Length ).TrimEnd( '\r' );
 
       if( lReply.Contains( "-999" ) )
-        _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 {outS} {lReply}" );
+        MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 {outS} {lReply}" );
 
       if( lReply.Length == 0 )
-        _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 {outS} length 0" );
+        MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 {outS} length 0" );
 
-      _ = MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn485 {PointETW.DeltaMS}{outS} {lReply}" );
+      MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn485 {PointETW.DeltaMS}{outS} {lReply}" );
 
       return lReply;
       }
@@ -272,7 +272,7 @@ namespace ExeServer
       if( reply.Length > 5 )
         if( reply.Substring( 5, 2 ) != "01" )
           {
-          _ = MainWindowViewModel.LogErrorMessage( $"doSetTempExternalManualMode {cmd} {reply}" );
+          MainWindowViewModel.LogErrorMessage( $"doSetTempExternalManualMode {cmd} {reply}" );
           return false;
           }
 
@@ -318,13 +318,13 @@ namespace ExeServer
       string reply = OutIn485( cmdB );
       if(reply.Contains( "-999" ))
         {
-        _ = MainWindowViewModel.LogErrorMessage( $"doSetTempExternal {cmd} {reply}" );
+        MainWindowViewModel.LogErrorMessage( $"doSetTempExternal {cmd} {reply}" );
         return false;
         }
       if( reply.Length > 5 )
        if(reply.Substring( 5, 2 ) != "01" )
           {
-          _ = MainWindowViewModel.LogErrorMessage( $"doSetTempExternal {cmd} {reply}" );
+          MainWindowViewModel.LogErrorMessage( $"doSetTempExternal {cmd} {reply}" );
           return false;
           }
      
@@ -335,30 +335,30 @@ namespace ExeServer
 
     protected virtual string OutInDev( string outS )
       {
-      _ = MainWindowViewModel.LogErrorMessage( $"OutIn from Base Method {outS}" );
+      MainWindowViewModel.LogErrorMessage( $"OutIn from Base Method {outS}" );
       return "";
       }
 
     protected virtual void OutOkDev( string outS )
       {
-      _ = MainWindowViewModel.LogErrorMessage( $"OutOk from Base Method {outS}" );
+      MainWindowViewModel.LogErrorMessage( $"OutOk from Base Method {outS}" );
       }
 
     protected virtual byte[] OutInBinDev( string outS )
       {
-      _ = MainWindowViewModel.LogErrorMessage( $"OutInBin from Base Method {outS}" );
+      MainWindowViewModel.LogErrorMessage( $"OutInBin from Base Method {outS}" );
       return Array.Empty<byte>();
       }
 
     protected virtual string OutIn485Dev( byte[] outB )
       {
-      _ = MainWindowViewModel.LogErrorMessage( $"OutIn485 from Base Method {outB.Length}" );
+      MainWindowViewModel.LogErrorMessage( $"OutIn485 from Base Method {outB.Length}" );
       return "";
       }
 
     protected virtual string OutInClear( )
       {
-      _ = MainWindowViewModel.LogErrorMessage( $"OutInClear from Base Method" );
+      MainWindowViewModel.LogErrorMessage( $"OutInClear from Base Method" );
       return "";
       }
 
@@ -385,7 +385,7 @@ namespace ExeServer
           }while( RX.Length > 0 && idx < 10 );
 
         string name = ( lDev.Info.Manufacturer + @" " + lDev.Info.Product ).Replace( " Associates", "" ).Replace( " SAI", "" );
-        _ = MainWindowViewModel.LogStatusMessage( $"USB: {name}" );
+        MainWindowViewModel.LogStatusMessage( $"USB: {name}" );
 
         }
 
@@ -416,23 +416,23 @@ namespace ExeServer
           int cc = (LinesOfPoints * 30) -1;
 
           if( reply.Length > cc )
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Length {cmd} {reply} {reply.Length}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Length {cmd} {reply} {reply.Length}" );
 
           // When the reply is short, reads once with no command to drain leftovers, then sends the
           // request again. If the reply is still short, the points read so far are returned.
           if( reply.Length < cc )
             {
 
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Length {cmd} {reply} {reply.Length}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Length {cmd} {reply} {reply.Length}" );
 
             reply = OutInDev( "" );
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Clear {cmd} {reply} {reply.Length}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Clear {cmd} {reply} {reply.Length}" );
 
             reply = OutInDev( cmd );
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Repeat {cmd} {reply} {reply.Length}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}READ2H Repeat {cmd} {reply} {reply.Length}" );
             }
 
-          _ = MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn {PointETWU.DeltaMS}{cmd} {reply}" );
+          MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn {PointETWU.DeltaMS}{cmd} {reply}" );
 
           if( reply.Length < cc )
             return lOutR2;
@@ -481,14 +481,14 @@ namespace ExeServer
           if( l_lastLength == 0 )
             {
             if( TestBench )
-              _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn {outS} length 0" );
+              MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn {outS} length 0" );
             _ = readEndpoint.Read( buff, 1000, out l_lastLength );
             if( TestBench )
-              _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn Reread {outS} {l_lastLength}" );
+              MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn Reread {outS} {l_lastLength}" );
             }
 
           if( l_lastLength == 0 )
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn Reread {outS} {l_lastLength}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn Reread {outS} {l_lastLength}" );
 
           RX = Encoding.ASCII.GetString( buff, 0, l_lastLength ).TrimEnd( '\0' );
           RV += RX;
@@ -522,14 +522,14 @@ namespace ExeServer
           if( l_lastLength == 0 )
             {
             if( TestBench )
-              _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 {outB} length 0" );
+              MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 {outB} length 0" );
             _ = readEndpoint.Read( buff, 1000, out l_lastLength );
             if( TestBench )
-              _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 Reread {outB} {l_lastLength}" );
+              MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 Reread {outB} {l_lastLength}" );
             }
 
           if( l_lastLength == 0 )
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 Reread {outB} {l_lastLength}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}OutIn485 Reread {outB} {l_lastLength}" );
 
           for( int i = 0; i < l_lastLength; i++ )
             if( buff[i] == 0x80 )
@@ -548,7 +548,7 @@ namespace ExeServer
         string rV = OutInDev( outS );
 
         if(rV != "OK" )
-          _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutOK {outS} {rV}" );
+          MainWindowViewModel.LogErrorMessage( $"{LogName}OutOK {outS} {rV}" );
         }
 
       readonly IUsbDevice lDev;
@@ -601,14 +601,14 @@ namespace ExeServer
           int B4 = (LinesOfPoints * 12);
 
           if( gpibByte.Length > B4 )
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}READ2B Length {cmd} {gpibByte.Length} {LinesOfPoints * 12}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}READ2B Length {cmd} {gpibByte.Length} {LinesOfPoints * 12}" );
           if( gpibByte.Length < B4 )
             {
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}READ2B Length {cmd} {gpibByte.Length} {LinesOfPoints * 12}" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}READ2B Length {cmd} {gpibByte.Length} {LinesOfPoints * 12}" );
             // A short binary reply returns null instead of a partial collection.
             return null;
             }
-          _ = MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn {DeltaTimerLC.DeltaMS}{cmd} {gpibByte.Length}" );
+          MainWindowViewModel.LogErrorMessageIf( $"{LogName}OutIn {DeltaTimerLC.DeltaMS}{cmd} {gpibByte.Length}" );
 
           int idxB = 0;
           while( ReadIndex != ll )
@@ -651,7 +651,7 @@ namespace ExeServer
           timeOut++;
           if( timeOut > 100 )
             {
-            _ = MainWindowViewModel.LogErrorMessage( $"{LogName}WaitforRSP timeout" );
+            MainWindowViewModel.LogErrorMessage( $"{LogName}WaitforRSP timeout" );
             return false;
             }
           }
@@ -669,7 +669,7 @@ namespace ExeServer
           }
         catch( Exception ex )
           {
-          _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutInBin {outS} {ex.Message}" );
+          MainWindowViewModel.LogErrorMessage( $"{LogName}OutInBin {outS} {ex.Message}" );
           }
 
         return Array.Empty<byte>();
@@ -691,7 +691,7 @@ namespace ExeServer
           }
         catch( Exception ex )
           {
-          _ = MainWindowViewModel.LogErrorMessage( $"{LogName}OutOk {outS} {ex.Message}" );
+          MainWindowViewModel.LogErrorMessage( $"{LogName}OutOk {outS} {ex.Message}" );
           }
         }
 
@@ -765,7 +765,7 @@ namespace ExeServer
           }
         catch( Exception ex )
           {
-          _ = MainWindowViewModel.LogErrorMessage( LogName + "OutIn485 " + ex.Message );
+          MainWindowViewModel.LogErrorMessage( LogName + "OutIn485 " + ex.Message );
           }
 
         return "";

@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using JalteMex.S890.IMessages;
+using static JalteMex.S890.IMessages;
 using static System.Math;
 
 

@@ -1,9 +1,7 @@
 using HidSharp;
-using LoadStationClassLibrary;
-using NationalInstruments.Restricted;
 using JalteMex;
 using JalteMex.S890;
-using JalteMex.S890.IMessages;
+using static JalteMex.S890.IMessages;
 using JalteMex.Utils;
 using System;
 using System.Collections.Concurrent;
@@ -372,7 +370,7 @@ namespace ExeServer {
                 MinE = 0,
                 MaxE = 0
             };
-            if (!m_ListOfSteps.IsEmpty())
+            if (m_ListOfSteps.Count != 0)
                 m_ExecutionLogic.StepSettings = new PstatStepSettings(m_ListOfSteps[0].Settings);
             m_ExecutionLogic.StepIndex = -1;
             m_ExecutionLogic.CurrentStep = null;
@@ -1444,7 +1442,7 @@ namespace ExeServer {
             if (msg.Bandwidth < 1 || msg.Bandwidth > 2) return;
             // Range and bandwidth apply to the most recently added step, or become the default for
             // later steps when the list is empty.
-            if (!m_ListOfSteps.IsEmpty()) {
+            if (m_ListOfSteps.Count != 0) {
                 m_ListOfSteps.Last().Settings.IRange = (E_PstatRangeI)msg.Range;
                 m_ListOfSteps.Last().Settings.Bandwidth = (PstatBandwidth)msg.Bandwidth;
             } else {
@@ -1568,7 +1566,7 @@ namespace ExeServer {
             System.Threading.Thread.Sleep(100);
             OutOk(HID_885G.IRANGE, "H");
             aCmd = OutIn(HID_885G.DEV_TIMESTAMP);
-            if (aCmd.IsEmpty())
+            if (string.IsNullOrEmpty(aCmd))
                 MainWindowViewModel.LogErrorMessage($"Pstat device timestamp is bad");
             if (RomIsG) {
                 aCmd = OutIn(HID_885G.RRATEV);

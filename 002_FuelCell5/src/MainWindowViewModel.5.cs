@@ -6,7 +6,6 @@ using FuelCell5.ViewModels;
 using Microsoft.Win32;
 using MvvmDialogs;
 using MvvmDialogs.FrameworkDialogs;
-using MvvmDialogs.FrameworkDialogs.MessageBox;
 using MvvmDialogs.FrameworkDialogs.OpenFile;
 using MvvmDialogs.FrameworkDialogs.SaveFile;
 using JalteMex;

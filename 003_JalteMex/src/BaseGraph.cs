@@ -143,7 +143,7 @@ namespace JalteMex
         public void SetCustomContextMenu(WpfPlot p)
         {
             p.Menu.Clear();
-            p.Menu.Add("Save Image", (ScottPlot.IPlotControl p) =>
+            p.Menu.Add("Save Image", (ScottPlot.Plot _) =>
            {
                SaveFileDialog dialog = new()
                {
@@ -167,7 +167,7 @@ namespace JalteMex
                        // The format is chosen from the file extension, and an unknown extension
                        // throws ArgumentException. Choosing "All files" with an unlisted extension
                        // therefore shows the unsupported format message.
-                       fmt = ImageFormatLookup.FromFilePath(dialog.FileName);
+                       fmt = ImageFormats.FromFilename(dialog.FileName);
                    }
                    catch (ArgumentException)
                    {
@@ -189,7 +189,7 @@ namespace JalteMex
                }
            });
 
-            p.Menu.Add("Copy to Clipboard", (ScottPlot.IPlotControl p) =>
+            p.Menu.Add("Copy to Clipboard", (ScottPlot.Plot _) =>
                 {
                     var size = p.Plot.RenderManager.LastRender.FigureRect.Size;
                     // The image is rendered as BMP bytes and loaded into a BitmapImage for the WPF

@@ -182,7 +182,7 @@ namespace JalteMex
         {
             // Time going backwards means a new run has started, so the old points and the log
             // range are dropped before the new point is added.
-            if (arr[TORVAVOData.mElapsSec] < lastTime)
+            if (arr[Constants.EDATATYPE_GraphSecond] < lastTime)
             {
                 WP.Plot.RenderManager.EnableRendering = false;
                 // Waits for any render in progress to finish so the arrays are not changed while
@@ -216,7 +216,7 @@ namespace JalteMex
             double yVal = arr[dataTypeY];
             if (dataScaleY == E_GraphScaleMode.Log) yVal = YLogVal(yVal);
             // Recorded after the reset check so that the next call compares against this point.
-            lastTime = arr[TORVAVOData.mElapsSec];
+            lastTime = arr[Constants.EDATATYPE_GraphSecond];
 
             dataX[index] = xVal;
             dataY[index] = yVal;
@@ -226,7 +226,7 @@ namespace JalteMex
 
         public virtual void AddDataPointDot(double[] arr)
         {
-            if (arr[TORVAVOData.mElapsSec] < lastTimeDot)
+            if (arr[Constants.EDATATYPE_GraphSecond] < lastTimeDot)
             {
                 WP.Plot.RenderManager.EnableRendering = false;
                 while (WP.Plot.RenderManager.IsRendering) { }
@@ -254,7 +254,7 @@ namespace JalteMex
             if (dataScaleX == E_GraphScaleMode.Log) xVal = XLogVal(xVal);
             double yVal = arr[dataTypeY];
             if (dataScaleY == E_GraphScaleMode.Log) yVal = YLogVal(yVal);
-            lastTimeDot = arr[TORVAVOData.mElapsSec];
+            lastTimeDot = arr[Constants.EDATATYPE_GraphSecond];
 
             dataXd[indexDot] = xVal;
             dataYd[indexDot] = yVal;
@@ -264,15 +264,16 @@ namespace JalteMex
 
         /// <summary>
         /// Rebuilds both series from the history buffer, keeping only the newest capacity points.
-        /// Dot mode reads the dot history, other modes read the full history.
+        /// ExpData mode reads the experiment histories, other modes the background ones; the dot
+        /// series reads the matching dot history.
         /// </summary>
         public virtual void AssignDataBufferSource(E_GraphDataMode mode)
         {
             ClearAllPoints();
             minValsNInit();
 
-            eHistoryBufferType hst = (mode == E_GraphDataMode.Dot) ? eHistoryBufferType.Dot : eHistoryBufferType.Full;
-            eHistoryBufferType hstd = (mode == E_GraphDataMode.Dot) ? eHistoryBufferType.DotDaily : eHistoryBufferType.FullDaily;
+            eHistoryBufferType hst = (mode == E_GraphDataMode.ExpData) ? eHistoryBufferType.Exp : eHistoryBufferType.Back;
+            eHistoryBufferType hstd = (mode == E_GraphDataMode.ExpData) ? eHistoryBufferType.ExpDot : eHistoryBufferType.BackDot;
 
             double[] hxArr = historyBuffer.GetHistoricData(dataTypeX, hst);
             double[] hxArrd = historyBuffer.GetHistoricData(dataTypeX, hstd);

@@ -15,7 +15,12 @@ namespace JalteMex
     public enum E_GraphDataMode
     {
         BackData,
-        ExpData
+        ExpData,
+        /// <summary>
+        /// The saved (dot) points; the graph cursor then follows the dot series.
+        /// </summary>
+        Counted,
+        Dot = Counted,
     }
 
     public enum E_GraphScaleMode

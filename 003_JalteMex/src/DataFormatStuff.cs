@@ -12,6 +12,7 @@ namespace JalteMex
         public E_OnOff LoadMode = E_OnOff.Off;
         public E_OnOff FuelMode = E_OnOff.Off;
         public E_OnOff PressMode = E_OnOff.Off;
+        public E_ControlMode ControlMode = E_ControlMode.None;
         public Enum? AlarmSources, AlarmDigitals;
 
         public double[] DataArray;
@@ -62,6 +63,7 @@ namespace JalteMex
             LoadMode = aDP.LoadMode;
             FuelMode = aDP.FuelMode;
             PressMode = aDP.PressMode;
+            ControlMode = aDP.ControlMode;
             AlarmSources = aDP.AlarmSources;
             AlarmDigitals = aDP.AlarmDigitals;
             StepName = aDP.StepName;
@@ -102,12 +104,12 @@ namespace JalteMex
             double d;
 
             d = (TimeMS - aGraphStartMS) / 1000.0;
-            DataArray[TORVAVOData.mElapsSec] = d;
-            DataArray[TORVAVOData.mElapsMin] = d / 60.0;
-            DataArray[TORVAVOData.mElapsHr] = d / (60.0 * 60);
-            DataArray[TORVAVOData.mElapsDay] = d / (60.0 * 60 * 24);
+            DataArray[Constants.EDATATYPE_GraphSecond] = d;
+            DataArray[Constants.EDATATYPE_GraphMinute] = d / 60.0;
+            DataArray[Constants.EDATATYPE_GraphHour] = d / (60.0 * 60);
+            DataArray[Constants.EDATATYPE_GraphDay] = d / (60.0 * 60 * 24);
 
-            DataArray[TORVAVOData.mElapsSecAbs] = (TimeMS - aFileStartMS) / 1000.0;
+            DataArray[Constants.EDATATYPE_FileSecond] = (TimeMS - aFileStartMS) / 1000.0;
         }
 
         /// <summary>
@@ -197,10 +199,10 @@ namespace JalteMex
 
                 // Unknown formats fall through to this general layout, which switches to exponent
                 // form below 0.0001 and from 10000 up.
-                case E_DataFormat.fmtGen:
+                case E_DataFormat.fmtGeneral:
                 default:
                     if (echeck == 0) return "0";
-                    if (echeck < 0.0001) return string.Format("{0:0.00+0#}", aD);
+                    if (echeck < 0.0001) return string.Format("{0:0.00E+00}", aD);
                     else if (echeck < 0.01) return string.Format($"{aD:F6}");
                     else if (echeck < 0.1) return string.Format($"{aD:F5}");
                     else if (echeck < 1) return string.Format($"{aD:F4}");
@@ -208,7 +210,7 @@ namespace JalteMex
                     else if (echeck < 100) return string.Format($"{aD:F2}");
                     else if (echeck < 1000) return string.Format($"{aD:F1}");
                     else if (echeck < 10000) return string.Format($"{aD:F0}");
-                    else return string.Format("{0:0.0###+0#}", aD);
+                    else return string.Format("{0:0.0###E+00}", aD);
             }
         }
 

@@ -1,38 +1,38 @@
-using ExeServer.Properties.ArrayListEnumeratorgetOriginalString;
-using ExeServer.Properties.ManualResetEventSlimResourceSetType;
+using ExeServer.Properties.PstatLogic;
+using ExeServer.Properties.PstatSettings;
 
-namespace ExeServer.GetSubKeyNamessetNewLine
+namespace ExeServer.PstatCycleSteps
 {
     /// <summary>
-    /// Scan step; the constructor sets its own StepType, and ScanState carries the scan state that
+    /// Scan step; the constructor sets its own Type, and ScanState carries the scan state that
     /// goes with the step.
     /// </summary>
-    class ScanStepDefinition : StepDefinition
+    class CycleStep : Step
     {
         public double Value1;
         public double Value2;
         public double Value3;
         public double Value4;
-        public int Count1;
-        public int Count2;
-        public int Count3;
-        public int Count4;
-        public int Count5;
-        public int Count6;
-        public int Count7;
-        public double Value5;
-        public double Value6;
-        public int Count8;
-        public double Value7;
-        public double Value8;
-        public int Count9;
-        public double Value9;
-        public double Value10;
+        public int Type1;
+        public int Type2;
+        public int Type3;
+        public int Type4;
+        public int VertexCount;
+        public int CycleNo;
+        public int ScanType;
+        public double ScanRate;
+        public double StepTime;
+        public int DataType;
+        public double Rate1;
+        public double Rate2;
+        public int TermType;
+        public double TermPol1;
+        public double TermPol2;
         public E_PstatScanState ScanState;
-        public ScanStepDefinition()
+        public CycleStep()
         {
-            // Callers can tell a scan step from a parameter step by this tag.
-            this.StepType = ThreadStartExceptionASCII.DayOfWeekFinalReleaseComObject;
+            // Callers can tell a cycle step from a static step by this tag.
+            this.Type = StepType.PCycle;
         }
     }
 }

@@ -23,5 +23,19 @@ namespace ExeServer.Properties
                 return ((bool)(this["TraceOn"]));
             }
         }
+
+        /// <summary>
+        /// Class id of the COM server (ContractGuids.ServerClass) that the window connects through.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("F497EB3E-0EC0-4986-9760-9FC35343ADA4")]
+        public global::System.Guid S890COMS
+        {
+            get
+            {
+                return ((global::System.Guid)(this["S890COMS"]));
+            }
+        }
     }
 }

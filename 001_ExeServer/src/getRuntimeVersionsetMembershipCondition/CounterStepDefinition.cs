@@ -1,15 +1,15 @@
-using ExeServer.Properties.ArrayListEnumeratorgetOriginalString;
+using ExeServer.Properties.PstatLogic;
 
-namespace ExeServer.getRuntimeVersionsetMembershipCondition
+namespace ExeServer.PstatRepeatSteps
 {
     /// <summary>
-    /// Counter step; unlike the other kinds it sets no StepType, so the tag stays at the enum
+    /// Repeat step; unlike the other kinds it sets no Type, so the tag stays at the enum
     /// default unless assigned.
     /// </summary>
-    class CounterStepDefinition : StepDefinition
+    class RepeatStep : Step
     {
-        public int Count1;
-        public int Count2;
-        public int Count3;
+        public int RepeatId;
+        public int RepeatNo;
+        public int RepeatCount;
     }
 }

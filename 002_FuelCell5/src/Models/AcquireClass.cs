@@ -197,7 +197,7 @@ namespace FuelCell5.Models
 
                 // Disconnect is reached only on a normal terminate; when an exception leaves the
                 // loop the connection is not closed here.
-                runState.sai890.Disconnect();
+                runState.torvavo890.Disconnect();
             }
             catch (Exception ex)
             {
@@ -269,14 +269,14 @@ namespace FuelCell5.Models
             msg_AuxPLC = new qExpAuxPLC(runState.ExpAuxPLC);
 
             if (InstOptions.UseCom890)
-                runState.sai890 = new LoadCom890();
+                runState.torvavo890 = new LoadCom890();
             else
-                runState.sai890 = new LoadOle890();
+                runState.torvavo890 = new LoadOle890();
 
 
             // Only indexes 1 to 3 of the returned array are read, as major, minor and build; a
             // null result leaves the version fields unchanged.
-            double[] version = runState.sai890.GetSAI890OLEVersion();
+            double[] version = runState.torvavo890.GetSAI890OLEVersion();
             if (version != null)
             {
                 InstOptions.OLEVersionMajor = Convert.ToInt32(version[1]);
@@ -284,16 +284,16 @@ namespace FuelCell5.Models
                 InstOptions.OLEVersionBuild = Convert.ToInt32(version[3]);
             }
             //Attempt to open connection to the instrument
-            runState.sai890Id = runState.sai890.Connect(InstOptions.IniFuelCell, InstOptions.IniReformA, InstOptions.IniReformC);
+            runState.torvavo890Id = runState.torvavo890.Connect(InstOptions.IniFuelCell, InstOptions.IniReformA, InstOptions.IniReformC);
 
             // A connection id of 0 means no connection; every later read then goes through the
             // simulated path in ReadData.
-            runState.sai890Available = runState.sai890Id != 0;
+            runState.torvavo890Available = runState.torvavo890Id != 0;
 
             //If conneciton made, read config and sweep status.
-            if (runState.sai890Available)
+            if (runState.torvavo890Available)
             {
-                double[] config = runState.sai890.GetConfig();
+                double[] config = runState.torvavo890.GetConfig();
                 // GetConfig is indexed without a null check, so a connected instrument must return
                 // at least five elements.
                 InstOptions.RomVersion = config[2];
@@ -302,7 +302,7 @@ namespace FuelCell5.Models
                 InstOptions.EnableAnodeReform = config[3] > 0;
                 InstOptions.EnableCathodeReform = config[4] > 0;
 
-                double[] sweep880 = runState.sai890.Get880Status();
+                double[] sweep880 = runState.torvavo890.Get880Status();
 
                 if (sweep880 != null)
                 {
@@ -313,14 +313,14 @@ namespace FuelCell5.Models
                         InstOptions.LoadFraType = (eFraType)(int)sweep880[2];
                         // The sweep mode is reset to 0 only when the load FRA reports itself
                         // present.
-                        runState.sai890.Set880SweepMode(0);
+                        runState.torvavo890.Set880SweepMode(0);
                     }
                 }
 
                 // 885 step
                 if (InstOptions.PstatType != ePstatType.None)
                 { // else turned off by usage
-                    double[] sweep885 = runState.sai890.Get885Status();
+                    double[] sweep885 = runState.torvavo890.Get885Status();
                     if (sweep885 != null)
                     {
                         InstOptions.Enable885Pstat = sweep885[1] > 0;
@@ -343,7 +343,7 @@ namespace FuelCell5.Models
                             if (InstOptions.EnablePstatFra)
                             {
                                 InstOptions.Rom885_880Version = sweep885[23];
-                                runState.sai890.Set880_885SweepMode(0);
+                                runState.torvavo890.Set880_885SweepMode(0);
                             }
                         }
                     }
@@ -384,7 +384,7 @@ namespace FuelCell5.Models
                     InstOptions.EnablePstatFra = true;
             }
             //So 805 doesnt blow
-            runState.sai890.SetCellLimits(-1, -2, 10, 10, 10, 10, 50);
+            runState.torvavo890.SetCellLimits(-1, -2, 10, 10, 10, 10, 50);
 
             //Wait for first data point
             bool newData = false;
@@ -409,19 +409,19 @@ namespace FuelCell5.Models
             if (msg_FuelMode.Changed)
             {
                 var fuel = msg_FuelMode.FuelMode;
-                runState.sai890.SetGasMode((int)fuel);
+                runState.torvavo890.SetGasMode((int)fuel);
                 if (fuel == E_OnOff.On) point.AlarmAux892Channel = 0;
             }
             if (msg_PressMode.Changed)
             {
                 var pre = msg_PressMode.PressMode;
-                runState.sai890.SetGasPressureMode((int)pre);
+                runState.torvavo890.SetGasPressureMode((int)pre);
                 if (pre == E_OnOff.On) point.AlarmAux892Channel = 0;
             }
             if (msg_LoadMode.Changed)
             {
                 var load = msg_LoadMode.LoadMode;
-                runState.sai890.SetLoadMode((int)load);
+                runState.torvavo890.SetLoadMode((int)load);
                 if (load == E_OnOff.On) point.AlarmAux892Channel = 0;
             }
             if (msg_TempMode.Changed)
@@ -448,7 +448,7 @@ namespace FuelCell5.Models
                     runState.TempFAnodeMode = tem.FAnodeMode == E_OnOff.On;
                     runState.TempFCathodeMode = tem.FCathodeMode == E_OnOff.On;
 
-                    runState.sai890.SetTemperatureMode((int)tem.CellMode, (int)tem.AnodeMode, (int)tem.CathodeMode, (int)tem.AuxMode, (int)tem.FCellMode, (int)tem.FAnodeMode,
+                    runState.torvavo890.SetTemperatureMode((int)tem.CellMode, (int)tem.AnodeMode, (int)tem.CathodeMode, (int)tem.AuxMode, (int)tem.FCellMode, (int)tem.FAnodeMode,
                         (int)tem.FCathodeMode, (int)tem.FAuxMode);
                 }
             }
@@ -600,7 +600,7 @@ namespace FuelCell5.Models
         private void ReadData()
         {
             //Without an instrument, simulate the data
-            if (!runState.sai890Available)
+            if (!runState.torvavo890Available)
             {
                 SetupPoint();
                 return;
@@ -610,12 +610,12 @@ namespace FuelCell5.Models
             var savedIndex = point.OlePointNo;
             var rawStatus = new RawStatus
             {
-                Status = runState.sai890.GetStatus(true),
-                ReformAFlow = runState.sai890.GetReformAFlow(),
-                ReformCFlow = runState.sai890.GetReformCFlow(),
-                Aux892 = runState.sai890.GetAux892(),
-                AuxControl = runState.sai890.GetAuxControl(),
-                HfrPoint = runState.sai890.Get880HFRPoint()
+                Status = runState.torvavo890.GetStatus(true),
+                ReformAFlow = runState.torvavo890.GetReformAFlow(),
+                ReformCFlow = runState.torvavo890.GetReformCFlow(),
+                Aux892 = runState.torvavo890.GetAux892(),
+                AuxControl = runState.torvavo890.GetAuxControl(),
+                HfrPoint = runState.torvavo890.Get880HFRPoint()
             };
             ProcessStatus(rawStatus);
 
@@ -628,7 +628,7 @@ namespace FuelCell5.Models
                 while (savedIndex < 1000)
                 {
                     savedIndex++;
-                    var subvalues = runState.sai890.GetCellValue(savedIndex);
+                    var subvalues = runState.torvavo890.GetCellValue(savedIndex);
                     pointBuffer.Add(ConvertDoubleArrayToPoint(rawStatus, subvalues));
                 }
                 savedIndex = 0;
@@ -638,12 +638,12 @@ namespace FuelCell5.Models
             while (point.OlePointNo > savedIndex)
             {
                 savedIndex++;
-                var subvalues = runState.sai890.GetCellValue(savedIndex);
+                var subvalues = runState.torvavo890.GetCellValue(savedIndex);
                 pointBuffer.Add(ConvertDoubleArrayToPoint(rawStatus, subvalues));
             }
 
             //Get point data
-            var values = runState.sai890.GetCellValue(0);
+            var values = runState.torvavo890.GetCellValue(0);
 
             //Create new data point to send back to main thread
             cachePoint = ConvertDoubleArrayToPoint(rawStatus, values);
@@ -803,7 +803,7 @@ namespace FuelCell5.Models
             {
                 // Get885Status is indexed without a null check here, although Setup allows it to
                 // return null.
-                var sweep885 = runState.sai890.Get885Status();
+                var sweep885 = runState.torvavo890.Get885Status();
                 point.PstatState = (ePstatState)(int)sweep885[4];
                 point.PstatAlarms = (ePstatAlarms)(int)sweep885[5];
                 point.PstatIRange = (ePstatRangeI)(int)sweep885[6];

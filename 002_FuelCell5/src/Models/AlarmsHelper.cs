@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalteMex;
 using JalteMex.Param;
-using SAIutilities;
 
 namespace FuelCell5.Models;
 

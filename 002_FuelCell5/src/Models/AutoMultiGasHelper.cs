@@ -43,7 +43,7 @@ public partial class AutoMultiGasHelper : ObservableValidator
 
     /* -------------------------------------------------- */
 
-    public void GetIni(SAIConfig aIni)
+    public void GetIni(TORVAVOConfig aIni)
     {
         // The current field value is passed as the default, so a missing key keeps the value
         // already held.
@@ -74,7 +74,7 @@ public partial class AutoMultiGasHelper : ObservableValidator
 
     /* -------------------------------------------------- */
 
-    public void SetIni(SAIConfig aIni)
+    public void SetIni(TORVAVOConfig aIni)
     {
         MultiGasControlType = IsEnabled ? 1 : 0;
         aIni.Write(MultiGasControlType, "Aux893", "ControlType");

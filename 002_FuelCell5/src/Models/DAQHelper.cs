@@ -95,7 +95,7 @@ public partial class DAQHelper : ObservableValidator
     /// <summary>
     /// Save parameter values to the Config.
     /// </summary>
-    public void SaveToConfig(SAIConfig cfg, string sec)
+    public void SaveToConfig(TORVAVOConfig cfg, string sec)
     {
         // Rate Type is 1 for fixed and 2 for delta; LoadFromConfig relies on these exact values.
         var rateType = 1;
@@ -109,7 +109,7 @@ public partial class DAQHelper : ObservableValidator
     /// <summary>
     /// Load parameter values from the Config file.
     /// </summary>
-    public void LoadFromConfig(SAIConfig cfg, string sec)
+    public void LoadFromConfig(TORVAVOConfig cfg, string sec)
     {
         // rate
         var rateType = 1;
@@ -173,7 +173,7 @@ public partial class DAQHelper : ObservableValidator
             // The instrument is never asked to measure slower than every 0.1 s, so there are
             // enough readings for RunSave to choose from.
             if (brate > 0.1) brate = 0.1; // Max rate for running analog outputs (SACV sequences)
-            aRunState.sai890.SetMeasRate(brate, brate, 0.0, 0.0, false, false, filter);
+            aRunState.torvavo890.SetMeasRate(brate, brate, 0.0, 0.0, false, false, filter);
         }
         else
         {
@@ -184,7 +184,7 @@ public partial class DAQHelper : ObservableValidator
             if (filter > 50) filter = 50;
             var brate = RateFast.Value;
             if (brate > 0.1) brate = 0.1; // Max rate for running analog outputs (SACV sequences)
-            aRunState.sai890.SetMeasRate(brate, brate, 0.0, 0.0, false, false, filter);
+            aRunState.torvavo890.SetMeasRate(brate, brate, 0.0, 0.0, false, false, filter);
         }
 
         // The event times are offsets from aRunStartMS in milliseconds, to match dataTime in

@@ -43,7 +43,7 @@ namespace FuelCell5.Models
         /// Modules whose section has no RS485Address keep their constructor defaults and stay
         /// disabled.
         /// </summary>
-        public void GetIni(SAIConfig aIni)  
+        public void GetIni(TORVAVOConfig aIni)  
         {
             for (int j = 0; j < DEModules.Length; j++)
             {
@@ -79,7 +79,7 @@ namespace FuelCell5.Models
         /// Disabled modules only get their address zeroed; their input keys are left as they were
         /// in the INI.
         /// </summary>
-        public void SetIni(SAIConfig aIni)
+        public void SetIni(TORVAVOConfig aIni)
         {
             for (int j = 0; j < DEModules.Length; j++)
             {

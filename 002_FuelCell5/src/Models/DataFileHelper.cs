@@ -58,7 +58,7 @@ public partial class DataFileHelper : ObservableValidator
         DataName!.Value = ExpUtils.ExpandDataFileWithDefaultPath(DataName.Value);
     }
 
-    public void LoadFromConfig(SAIConfig cfg, string sec)
+    public void LoadFromConfig(TORVAVOConfig cfg, string sec)
     {
         // File
         DataName!.Value = cfg.Read(DataName.Value!, sec, DataName.NameSave!);
@@ -90,7 +90,7 @@ public partial class DataFileHelper : ObservableValidator
         }
     }
 
-    public void SaveToConfig(SAIConfig cfg, string sec)
+    public void SaveToConfig(TORVAVOConfig cfg, string sec)
     {
         // File
         cfg.Write(DataName!.Value!, sec, DataName.NameSave!);

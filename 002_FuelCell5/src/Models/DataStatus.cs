@@ -1,5 +1,4 @@
 using JalteMex;
-using FuelCell5.DataAccess;
 using FuelCell5.ViewModels;
 using System;
 using System.Windows;

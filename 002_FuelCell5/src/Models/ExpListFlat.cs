@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows;
 using FuelCell5.ViewModels;
 using JalteMex;
-using JalteMex.ViewModels.Dialogs;
 
 namespace FuelCell5.Models;
 

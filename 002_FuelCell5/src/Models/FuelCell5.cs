@@ -957,4 +957,18 @@ namespace Elsavio
         [return: MarshalAs(UnmanagedType.BStr)]
         string UniMsgAsync([In] int sn, [MarshalAs(UnmanagedType.BStr)][In] string msg);
     }
+
+    /// <summary>
+    /// The co-class interface of 001_ExeServer's Server: LoadCom890 creates the server from its class
+    /// id and holds it as this; the calls are IServer890's.
+    /// </summary>
+    [ComImport, Guid("C04F4AC7-A98B-4F1A-A442-464401901B3C"), CoClass(typeof(Server890Class))]
+    public interface Server890 : IServer890
+    {
+    }
+
+    [ComImport, Guid("F497EB3E-0EC0-4986-9760-9FC35343ADA4")]
+    public class Server890Class
+    {
+    }
 }

@@ -50,7 +50,7 @@ public partial class FuelCfgAnode : FuelCfgACBase
     /// Each Read receives the current value as its default, so a key missing from the file keeps
     /// whatever the constructor or base set. Pump and multi-range keys are read for every gas type.
     /// </summary>
-    public void GetIni(SAIConfigIni aIni)
+    public void GetIni(TORVAVOConfigIni aIni)
     {
         FuelAorC.Value = aIni.Read<eFuelType>((eFuelType)FuelAorC.Value, "System", "EnableAnodeGas");
         FuelUnits.Value = aIni.Read<eFlowUnits>((eFlowUnits)FuelUnits.Value, "GasInfo", "AnodeUnits");
@@ -81,7 +81,7 @@ public partial class FuelCfgAnode : FuelCfgACBase
     /// <summary>
     /// Writes the keys mirrored by GetIni. The anode side alone owns EnableGasFlowRamp.
     /// </summary>
-    public void SetIni(SAIConfigIni aIni)
+    public void SetIni(TORVAVOConfigIni aIni)
     {
         aIni.Write((eFuelType)FuelAorC.Value, "System", "EnableAnodeGas");
         aIni.Write((eFlowUnits)FuelUnits.Value, "GasInfo", "AnodeUnits");

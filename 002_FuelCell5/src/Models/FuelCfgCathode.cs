@@ -61,7 +61,7 @@ public partial class FuelCfgCathode : FuelCfgACBase
     /// Each Read uses the current value as its fallback, so absent keys leave the defaults in
     /// place. All pump and multi-range keys are read whatever the gas type.
     /// </summary>
-    public void GetIni(SAIConfigIni aIni)
+    public void GetIni(TORVAVOConfigIni aIni)
     {
         FuelAorC.Value = aIni.Read<eFuelType>((eFuelType)FuelAorC.Value, "System", "EnableCathodeGas");
         FuelUnits.Value = aIni.Read<eFlowUnits>((eFlowUnits)FuelUnits.Value, "GasInfo", "CathodeUnits");
@@ -90,7 +90,7 @@ public partial class FuelCfgCathode : FuelCfgACBase
     /// <summary>
     /// This has no flow-ramp key, because that setting belongs to the anode side.
     /// </summary>
-    public void SetIni(SAIConfigIni aIni)
+    public void SetIni(TORVAVOConfigIni aIni)
     {
         aIni.Write((eFuelType)FuelAorC.Value, "System", "EnableCathodeGas");
         aIni.Write((eFlowUnits)FuelUnits.Value, "GasInfo", "CathodeUnits");

@@ -48,7 +48,7 @@ namespace FuelCell5.Models
         /// Reads anode settings first and cathode settings second. For a tank with a nonzero valve
         /// in both files, the cathode values overwrite the anode ones and the side becomes Cathode.
         /// </summary>
-        public void GetIni(SAIConfig aIni, SAIConfig cIni)
+        public void GetIni(TORVAVOConfig aIni, TORVAVOConfig cIni)
         {
 
             ReformAnodeUnits.Value = aIni.Read<eReformUnits>((eReformUnits)ReformAnodeUnits.Value, "Program", "ReformerUnits");
@@ -104,7 +104,7 @@ namespace FuelCell5.Models
         /// tank on this file's side gets j+1 and any other tank gets 0. For example, an Anode tank
         /// in slot 2 writes ValveNo 3 to the anode file.
         /// </summary>
-        public void SetIni(SAIConfig aIni, SAIConfig cIni)
+        public void SetIni(TORVAVOConfig aIni, TORVAVOConfig cIni)
         {
             this.rnode = 0;
 

@@ -43,21 +43,21 @@ public partial class ImpPotHelper : ObservableValidator
 	/// The current values are passed as the read defaults, so keys that are missing leave the
 	/// constructor defaults in place.
 	/// </summary>
-	public void GetIni(SAIConfigIni aIni)
+	public void GetIni(TORVAVOConfigIni aIni)
 	{
-		FraTypeCombo.Value = ((SAIConfig)aIni).Read((eFraType)FraTypeCombo.Value, "Impedance", "Type");
-		PstatTypeCombo.Value = ((SAIConfig)aIni).Read((ePstatType)PstatTypeCombo.Value, "Potentiostat", "Type");
-		SerialNumber.Value = ((SAIConfig)aIni).Read(SerialNumber.Value, "Potentiostat", "SerialNo");
+		FraTypeCombo.Value = ((TORVAVOConfig)aIni).Read((eFraType)FraTypeCombo.Value, "Impedance", "Type");
+		PstatTypeCombo.Value = ((TORVAVOConfig)aIni).Read((ePstatType)PstatTypeCombo.Value, "Potentiostat", "Type");
+		SerialNumber.Value = ((TORVAVOConfig)aIni).Read(SerialNumber.Value, "Potentiostat", "SerialNo");
 	}
 
 	/// <summary>
 	/// Uses the same sections and keys as GetIni, so a saved configuration reads back into the same
 	/// fields.
 	/// </summary>
-	public void SetIni(SAIConfigIni aIni)
+	public void SetIni(TORVAVOConfigIni aIni)
 	{
-		((SAIConfig)aIni).Write((eFraType)FraTypeCombo.Value, "Impedance", "Type");
-		((SAIConfig)aIni).Write((ePstatType)PstatTypeCombo.Value, "Potentiostat", "Type");
-		((SAIConfig)aIni).Write(SerialNumber.Value, "Potentiostat", "SerialNo");
+		((TORVAVOConfig)aIni).Write((eFraType)FraTypeCombo.Value, "Impedance", "Type");
+		((TORVAVOConfig)aIni).Write((ePstatType)PstatTypeCombo.Value, "Potentiostat", "Type");
+		((TORVAVOConfig)aIni).Write(SerialNumber.Value, "Potentiostat", "SerialNo");
 	}
 }

@@ -3,7 +3,7 @@ using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Elsavio;
-using JalteMex.S890.IMessages;
+using static JalteMex.S890.IMessages;
 
 namespace FuelCell5.Models
 {

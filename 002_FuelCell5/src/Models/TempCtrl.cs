@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FuelCell5.Utility;
 
 namespace FuelCell5.Models
 {

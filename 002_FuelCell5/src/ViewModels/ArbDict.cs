@@ -1,4 +1,3 @@
-using FuelCell5.Commands.Command_classes;
 
 using System.Collections.Generic;
 

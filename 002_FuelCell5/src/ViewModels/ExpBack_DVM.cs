@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FuelCell5.Converters;
 using FuelCell5.Models;
 using JalteMex;
 using JalteMex.Param;
@@ -217,7 +216,7 @@ namespace FuelCell5.ViewModels
         /// recording choice are. UsePS is forced off when the power supply is not enabled, whatever
         /// was saved.
         /// </summary>
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             RateSlow.Value = aCfg.Read(RateSlow.Value, aSection, RateSlow.NameSave);
@@ -234,7 +233,7 @@ namespace FuelCell5.ViewModels
 
             RecordDuringExp.Value = aCfg.Read((eBackRecording)RecordDuringExp.Value, aSection, RecordDuringExp.NameSave);
         }
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write(RateSlow.Value, aSection, RateSlow.NameSave);
@@ -295,16 +294,16 @@ namespace FuelCell5.ViewModels
                         {
                             case E_ControlMode.I:
                                 aRunState.I = PolI.Value;
-                                aRunState.ControlMode = E_ControlMode.I; aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
+                                aRunState.ControlMode = E_ControlMode.I; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
                             case E_ControlMode.E:
                                 aRunState.E = PolE.Value;
-                                aRunState.ControlMode = E_ControlMode.E; aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
+                                aRunState.ControlMode = E_ControlMode.E; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
                             case E_ControlMode.EiR:
                                 aRunState.EiR = PolEiR.Value;
-                                aRunState.ControlMode = E_ControlMode.EiR; aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR); break;
+                                aRunState.ControlMode = E_ControlMode.EiR; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR); break;
                             case E_ControlMode.P:
                                 aRunState.P = PolP.Value;
-                                aRunState.ControlMode = E_ControlMode.P; aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.P); break;
+                                aRunState.ControlMode = E_ControlMode.P; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.P); break;
                             default: break;
                         }
                 }
@@ -322,10 +321,10 @@ namespace FuelCell5.ViewModels
                     {
                         case E_ControlMode.I:
                             aRunState.I = PolI.Value;
-                            aRunState.ControlMode = E_ControlMode.I; aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
+                            aRunState.ControlMode = E_ControlMode.I; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
                         case E_ControlMode.E:
                             aRunState.E = PolE.Value;
-                            aRunState.ControlMode = E_ControlMode.E; aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
+                            aRunState.ControlMode = E_ControlMode.E; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
                         default: break;
                     }
                 }
@@ -334,7 +333,7 @@ namespace FuelCell5.ViewModels
                 // background range.
                 aRunState.RangeI = (eRangeI)RangeI.Value;
                 aRunState.RangeIBackground = aRunState.RangeI;
-                aRunState.sai890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
+                aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
                 if (UseDeltaE.Value || UseDeltaI.Value)
                 {
@@ -348,7 +347,7 @@ namespace FuelCell5.ViewModels
                     if (paveSlow > 50) paveSlow = 50;
                     double slow = RateFast.Value;
                         if (slow > 0.1) slow = 0.1;
-                    aRunState.sai890.SetMeasRate(slow, slow, 0, 0, false, false, paveSlow);
+                    aRunState.torvavo890.SetMeasRate(slow, slow, 0, 0, false, false, paveSlow);
                 }
                 else
                 {
@@ -357,7 +356,7 @@ namespace FuelCell5.ViewModels
                     if (paveSlow > 50) paveSlow = 50;
                     double slow = RateSlow.Value;
                     if (slow > 0.1) slow = 0.1;
-                    aRunState.sai890.SetMeasRate(slow, slow, 0, 0, false, false, paveSlow);
+                    aRunState.torvavo890.SetMeasRate(slow, slow, 0, 0, false, false, paveSlow);
                 }
             }
 

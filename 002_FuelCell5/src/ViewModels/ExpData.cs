@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FuelCell5.Converters;
 using FuelCell5.Models;
 using JalteMex;
 using JalteMex.Utils;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text.Json.Serialization;
 using MvvmDialogs;
-using MvvmDialogs.Behaviors;
 using MvvmDialogs.FrameworkDialogs.OpenFile;
 
 namespace FuelCell5.ViewModels;

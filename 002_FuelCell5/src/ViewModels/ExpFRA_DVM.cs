@@ -6,7 +6,6 @@ using FuelCell5.Models;
 using JalteMex;
 using JalteMex.Param;
 using System.Windows;
-using static FuelCell5.Models.ModelView;
 
 namespace FuelCell5.ViewModels
 {
@@ -259,7 +258,7 @@ namespace FuelCell5.ViewModels
         /// </summary>
         /// <param name="aCfg"></param>
         /// <param name="aSection"></param>
-        public override void LoadFromConfig(SAIConfig aCfg, String aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, String aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             // Each value read passes the current value as the fallback, so a key missing from the
@@ -292,7 +291,7 @@ namespace FuelCell5.ViewModels
         /// </summary>
         /// <param name="aCfg"></param>
         /// <param name="aSection"></param>
-        public override void SaveToConfig(SAIConfig aCfg, String aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, String aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write(IntegSeconds.Value, aSection, IntegSeconds.NameSave);

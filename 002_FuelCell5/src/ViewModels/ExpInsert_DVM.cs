@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FuelCell5.Models;
-using ModelsEIS;
 using MvvmDialogs.FrameworkDialogs.OpenFile;
 using MvvmDialogs.FrameworkDialogs.SaveFile;
 using MvvmDialogs;
@@ -9,7 +8,6 @@ using JalteMex;
 using JalteMex.Param;
 using System.Collections.ObjectModel;
 using System.IO;
-using FuelCell5.Controls;
 
 namespace FuelCell5.ViewModels
 {

@@ -14,7 +14,6 @@ using JalteMex.Param;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using FuelCell5.Models;
-using FuelCell5.Converters;
 using System.Collections.Generic;
 using System.Linq;
 using JalteMex.Utils;
@@ -193,7 +192,7 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
     /// </summary>
     /// <param name="aCfg">SAIconfig object (SAI configuration file).</param>
     /// <param name="aSection">Section to load.</param>
-    public virtual void LoadFromConfig(SAIConfig aCfg, string aSection)
+    public virtual void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
     {
         ExpType = aCfg.Read(ExpType, aSection, "Experiment Type");
         DataFileH.LoadFromConfig(aCfg, aSection);
@@ -204,7 +203,7 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
     /// </summary>
     /// <param name="aCfg">SAIconfig object (SAI configuration file).</param>
     /// <param name="aSection">Section to save.</param>
-    public virtual void SaveToConfig(SAIConfig aCfg, string aSection)
+    public virtual void SaveToConfig(TORVAVOConfig aCfg, string aSection)
     {
         aCfg.Write(ExpType, aSection, "Experiment Type");
         DataFileH.SaveToConfig(aCfg, aSection);
@@ -312,7 +311,7 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
         public PstatPoint(AcquireRunState aRunState)
         {
             double[]? EI = null;
-            if (aRunState.sai890Available) EI = aRunState.sai890.Get885EIPoint();
+            if (aRunState.torvavo890Available) EI = aRunState.torvavo890.Get885EIPoint();
             if (EI == null)
             {
                 long deltaMS = MathUtils.UtcNowMS() - acqOffsetMS;
@@ -402,7 +401,7 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
         RunPstatFinished = false;
         if (IsOn)
         {
-            aRunState.sai890.Set885Mode(1, 0);
+            aRunState.torvavo890.Set885Mode(1, 0);
             aRunState.PstatOn = true;
         }
         else
@@ -414,14 +413,14 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
             {
                 aRunState.I = 0;
                 aRunState.ControlMode = E_ControlMode.Current;
-                aRunState.sai890.Set885Mode(0, 0);
+                aRunState.torvavo890.Set885Mode(0, 0);
                 int count = 0;
                 while (true)
                 {
                     Thread.Sleep(100);
                     count += 1;
                     double[]? S = null;
-                    if (aRunState.sai890Available) aRunState.sai890.Get885Status();
+                    if (aRunState.torvavo890Available) aRunState.torvavo890.Get885Status();
                     bool b;
                     if (S == null) b = true;
                     else b = (S[4] == 0);
@@ -460,8 +459,8 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
             }
             // The relay is closed before the output is enabled, and when switching off the output
             // is disabled before the relay opens.
-            aRunState.sai890.SetPSRelay(1);
-            aRunState.sai890.SetPSOn(1);
+            aRunState.torvavo890.SetPSRelay(1);
+            aRunState.torvavo890.SetPSOn(1);
             aRunState.I = 0;
             aRunState.ControlMode = E_ControlMode.Current;
             aRunState.PSOn = true;
@@ -470,8 +469,8 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
         {
             if (aRunState.PSOn)
             {
-                aRunState.sai890.SetPSOn(0);
-                aRunState.sai890.SetPSRelay(0);
+                aRunState.torvavo890.SetPSOn(0);
+                aRunState.torvavo890.SetPSRelay(0);
                 int count = 0;
                 // Waits until status element 14 is no longer 1 or a null status is read, giving up
                 // after about 10 s.
@@ -479,7 +478,7 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
                 {
                     Thread.Sleep(100);
                     count += 1;
-                    double[]? S = aRunState.sai890.GetStatus(true);
+                    double[]? S = aRunState.torvavo890.GetStatus(true);
                     bool b;
                     if (S == null) b = true;
                     else b = (S[14] != 1);
@@ -496,15 +495,15 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
     public static bool RunPstatStopStep(AcquireRunState aRunState)
     {
         IsSRev = true;
-        if (!(aRunState.sai890Available)) return true;
-            aRunState.sai890.Set885Mode(3, 0);
+        if (!(aRunState.torvavo890Available)) return true;
+            aRunState.torvavo890.Set885Mode(3, 0);
             int spatdataval;
             int count = 0;
             // Polls until the reported segment reaches 0 or a null point is read, for at most 100
             // reads; the result is true either way.
             do
             {
-                double[]? EI = aRunState.sai890.Get885EIPoint();
+                double[]? EI = aRunState.torvavo890.Get885EIPoint();
                 if (EI == null) spatdataval = 0;
                 else spatdataval = (int)EI[5];
                 count+=1;

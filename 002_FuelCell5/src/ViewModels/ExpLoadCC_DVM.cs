@@ -86,7 +86,7 @@ namespace FuelCell5.ViewModels
             bValid &= Daq.ExtraValidation();
             return bValid;
         }
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             Daq.LoadFromConfig(aCfg, aSection);
@@ -99,7 +99,7 @@ namespace FuelCell5.ViewModels
             DurationType.Value = aCfg.Read((eDurationUnits)DurationType.Value, aSection, DurationType.NameSave);
             RangeI.Value = aCfg.Read((eRangeI)RangeI.Value, aSection, RangeI.NameSave);
         }
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             Daq.SaveToConfig(aCfg, aSection);
@@ -149,7 +149,7 @@ namespace FuelCell5.ViewModels
             // BackGround's value is -2 or higher.
             if ((int)(eRangeI)RangeI.Value >= -2) aRunState.RangeI = (eRangeI)RangeI.Value; // I range value is valid (may be NoChange)
             // The same range index goes to all three range arguments of the 890.
-            aRunState.sai890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
+            aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
             // calculate duration in milliseconds
             switch ((eDurationUnits)DurationType.Value)
@@ -178,7 +178,7 @@ namespace FuelCell5.ViewModels
             aRunState.I = polVal;
             aRunState.ControlMode = E_ControlMode.Current;
             // Control mode Current is sent together with the current to apply.
-            aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); // master mode 0=I control
+            aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); // master mode 0=I control
             Daq.RunInit(runStartMS, aRunState);
             Term.RunTermInit(runStartMS);
             Term.RunDeltaTempInit();

@@ -97,7 +97,7 @@ public partial class ExpLoadCV_DVM : ExpItem {
     /// The Bandwidth setting is never read from or written to the config file, so it keeps its
     /// constructor default or its copied value.
     /// </summary>
-    public override void LoadFromConfig(SAIConfig aCfg, string aSection) {
+    public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection) {
         base.LoadFromConfig(aCfg, aSection);
         this.Daq.LoadFromConfig(aCfg, aSection);
         this.Term.LoadFromConfig(aCfg, aSection);
@@ -108,7 +108,7 @@ public partial class ExpLoadCV_DVM : ExpItem {
         this.RangeI.Value = aCfg.Read((eRangeI)this.RangeI.Value, aSection, this.RangeI.NameSave);
         this.EType.Value = aCfg.Read((eVoltageEType)this.EType.Value, aSection, this.EType.NameSave);
     }
-    public override void SaveToConfig(SAIConfig aCfg, string aSection) {
+    public override void SaveToConfig(TORVAVOConfig aCfg, string aSection) {
         base.SaveToConfig(aCfg, aSection);
         this.Daq.SaveToConfig(aCfg, aSection);
         this.Term.SaveToConfig(aCfg, aSection);
@@ -156,7 +156,7 @@ public partial class ExpLoadCV_DVM : ExpItem {
         if ((int)(eRangeI)this.RangeI.Value >= -2)
             aRunState.RangeI = (eRangeI)this.RangeI.Value;
         // The same range is passed for all three current range arguments.
-        aRunState.sai890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
+        aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
         switch ((eDurationUnits)this.DurationType.Value) {
         case eDurationUnits.Seconds:
@@ -200,7 +200,7 @@ public partial class ExpLoadCV_DVM : ExpItem {
         }
         // The setpoint passed here is always aRunState.E, even in compensated mode where only EiR
         // was updated above.
-        aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+        aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
 
         // The Daq and Term timers both start from runStartMS, so both must use the same start time
         // as the duration check in RunSave.

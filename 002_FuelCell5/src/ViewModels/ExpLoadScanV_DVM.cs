@@ -8,7 +8,6 @@ using JalteMex.Utils;
 
 using FuelCell5.Models;
 using FuelCell5.ViewModels;
-using FuelCell5.Converters;
 using System.Diagnostics.Tracing;
 
 namespace FuelCell5.ViewModels
@@ -175,7 +174,7 @@ namespace FuelCell5.ViewModels
         /// Each read passes the current value as the fallback. The keys come from NameSave and must
         /// match the ones written in SaveToConfig.
         /// </summary>
-        public override void LoadFromConfig(JalteMex.SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(JalteMex.TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             Pol1.Value = aCfg.Read<double>(Pol1.Value, aSection, Pol1.NameSave);
@@ -201,7 +200,7 @@ namespace FuelCell5.ViewModels
             TermPol.Value = aCfg.Read<double>(TermPol.Value, aSection, TermPol.NameSave);
             RangeI.Value = (Enum)aCfg.Read<eRangeI>((eRangeI)RangeI.Value, aSection, RangeI.NameSave);
         }
-        public override void SaveToConfig(JalteMex.SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(JalteMex.TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write<double>(Pol1.Value, aSection, Pol1.NameSave);
@@ -369,7 +368,7 @@ namespace FuelCell5.ViewModels
                 aRunState.RangeI = aRunState.RangeIBackground;
             if ((int)(eRangeI)RangeI.Value >= -2)
                 aRunState.RangeI = (eRangeI)RangeI.Value;
-            aRunState.sai890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
+            aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
             runScanSegs.Clear();
             switch (DurationType.Value)
@@ -490,13 +489,13 @@ namespace FuelCell5.ViewModels
             {
                 aRunState.E = rsitem.StartPol;
                 aRunState.ControlMode = E_ControlMode.E;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
             }
             else
             {
                 aRunState.EiR = rsitem.StartPol;
                 aRunState.ControlMode = E_ControlMode.I;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
             }
             double durS = 0.0;
             switch (DurationType.Value)
@@ -522,7 +521,7 @@ namespace FuelCell5.ViewModels
             if (div10 < 1) div10 = 1;
             if (div10 > 50) div10 = 50;
             double rate = RateMS; if (rate > 0.1) rate = 0.1;
-            aRunState.sai890.SetMeasRate(rate, rate, 0.0, 0.0, false, false, div10);
+            aRunState.torvavo890.SetMeasRate(rate, rate, 0.0, 0.0, false, false, div10);
             // durationMS is the spacing between timed saves. dtMS is the end of the first di/dt
             // window, measured from the run start.
             durationMS = (long)(durS * 1000);
@@ -628,12 +627,12 @@ namespace FuelCell5.ViewModels
             if ((eVoltageEType)EType.Value == eVoltageEType.Ref)
             {
                 aRunState.E += runScanSegs[0].StepPol;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
             }
             else
             {
                 aRunState.EiR += runScanSegs[0].StepPol;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR); ;
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR); ;
             }
             return retVal;
         }

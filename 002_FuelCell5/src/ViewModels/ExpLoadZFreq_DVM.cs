@@ -155,7 +155,7 @@ namespace FuelCell5.ViewModels
             return result;
         }
 
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
 
@@ -187,7 +187,7 @@ namespace FuelCell5.ViewModels
             }
         }
 
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
 
@@ -350,7 +350,7 @@ namespace FuelCell5.ViewModels
 
             // The sweep table is cleared before points are added, so points from an earlier run
             // never remain.
-            aRunState.sai890.Set880SweepClear();
+            aRunState.torvavo890.Set880SweepClear();
             if (IIO.LoadFraType == eFraType.Fra880)
             {
                 // The Fra880 type is capped at 10 kHz; the cap is written back into the settings,
@@ -392,7 +392,7 @@ namespace FuelCell5.ViewModels
 
                     while (true)
                     {
-                        aRunState.sai890.Set880SweepAdd(f1, 0, ampl, ampl,
+                        aRunState.torvavo890.Set880SweepAdd(f1, 0, ampl, ampl,
                             aRunState.ExpFRA.IntegSeconds.Value, aRunState.ExpFRA.IntegCycles.Value,
                             (int)(eFraRange)aRunState.ExpFRA.RangeV1.Value, (int)(eFraRange)aRunState.ExpFRA.RangeV2.Value);
 
@@ -464,7 +464,7 @@ namespace FuelCell5.ViewModels
 
                     while (true)
                     {
-                        aRunState.sai890.Set880SweepAdd(f1, 0, ampl, ampl,
+                        aRunState.torvavo890.Set880SweepAdd(f1, 0, ampl, ampl,
                             aRunState.ExpFRA.IntegSeconds.Value, aRunState.ExpFRA.IntegCycles.Value,
                             (int)(eFraRange)aRunState.ExpFRA.RangeV1.Value, (int)(eFraRange)aRunState.ExpFRA.RangeV2.Value);
 
@@ -502,7 +502,7 @@ namespace FuelCell5.ViewModels
                         // List entries are capped one by one without changing the stored list, so
                         // saved values keep what the user entered.
                         if (IIO.LoadFraType == eFraType.Fra880 && freqLimited > 10000) freqLimited = 10000;
-                        aRunState.sai890.Set880SweepAdd(freqLimited, 0, ampl, ampl,
+                        aRunState.torvavo890.Set880SweepAdd(freqLimited, 0, ampl, ampl,
                             aRunState.ExpFRA.IntegSeconds.Value, aRunState.ExpFRA.IntegCycles.Value,
                             (int)(eFraRange)aRunState.ExpFRA.RangeV1.Value, (int)(eFraRange)aRunState.ExpFRA.RangeV2.Value);
                     }
@@ -512,9 +512,9 @@ namespace FuelCell5.ViewModels
             // Load control is turned off before the sweep mode starts, so the analyser drives the
             // load during the sweep.
             aRunState.ControlMode = E_ControlMode.Off;
-            aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
-            aRunState.sai890.SetMeasRate(0.1, 0.1, 0, 0, false, false, 10);
-            aRunState.sai890.Set880SweepMode(1);
+            aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
+            aRunState.torvavo890.SetMeasRate(0.1, 0.1, 0, 0, false, false, 10);
+            aRunState.torvavo890.Set880SweepMode(1);
 
             // Live and collected results are cleared so the point numbering sent to the viewer
             // starts again at 1.
@@ -526,9 +526,9 @@ namespace FuelCell5.ViewModels
         public override bool RunStop(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState)
         {
             // The sweep mode is turned off before the table is cleared, then the base stop runs.
-            aRunState.sai890.Set880SweepMode(0);
+            aRunState.torvavo890.Set880SweepMode(0);
 
-            aRunState.sai890.Set880SweepClear();
+            aRunState.torvavo890.Set880SweepClear();
 
             return base.RunStop(aStatus, aPoint, ref aRunState);
         }
@@ -540,14 +540,14 @@ namespace FuelCell5.ViewModels
             // Points from the base save are dropped; only sweep results are added below.
             aDataList.Clear();
 
-            double[] stat = aRunState.sai890.Get880Status();
+            double[] stat = aRunState.torvavo890.Get880Status();
             // A sweep point is read only when the status reports one ready; when stat[7] is zero
             // the step moves on after this point.
             if (stat[8] > 0)
             {
                 if (stat[7] == 0) result = eGoto.NextStep;
 
-                double[] point = aRunState.sai890.Get880SweepPoint();
+                double[] point = aRunState.torvavo890.Get880SweepPoint();
 
                 aRunState.FraLive.Freq = point[2];
                 aRunState.FraLive.Ampl = point[3];

@@ -22,14 +22,14 @@ namespace FuelCell5.ViewModels {
             MarkerNo = new ParamC(prev.MarkerNo);
         }
 
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection) {
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection) {
             base.LoadFromConfig(aCfg, aSection);
             // The current value is the default passed to Read, so a section without this key keeps
             // Marker1 or the copied value. The cast assumes Value holds an eMarker.
             MarkerNo.Value = aCfg.Read<eMarker>((eMarker)(MarkerNo.Value as System.Enum), aSection, MarkerNo.NameSave);
         }
 
-        public override void SaveToConfig(SAIConfig aCfg, string aSection) {
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection) {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write<eMarker>((eMarker)(MarkerNo.Value as System.Enum), aSection, MarkerNo.NameSave);
         }

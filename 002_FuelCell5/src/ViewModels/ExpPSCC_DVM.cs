@@ -110,7 +110,7 @@ namespace FuelCell5.ViewModels
         //////////////////////////////////////////////////////////////////////////////////
         //  Persistence
 
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             // The base class and helpers load first, then this step's own parameters, all from the
             // same section. SaveToConfig writes them in the same order.
@@ -124,7 +124,7 @@ namespace FuelCell5.ViewModels
             RangeI.Value = aCfg.Read((eRangeI)RangeI.Value, aSection, RangeI.NameSave);
         }
 
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             Daq.SaveToConfig(aCfg, aSection);
@@ -188,7 +188,7 @@ namespace FuelCell5.ViewModels
             if ((eRangeI)RangeI.Value == eRangeI.BackGround) aRunState.RangeI = aRunState.RangeIBackground;
             if ((int)(eRangeI)RangeI.Value >= (int)eRangeI.I25Amps) aRunState.RangeI = (eRangeI)RangeI.Value;
             // The same range is passed for all three arguments.
-            aRunState.sai890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
+            aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
             switch ((eDurationUnits)DurationType.Value)
             {
@@ -217,7 +217,7 @@ namespace FuelCell5.ViewModels
             // previous value.
             aRunState.I = polVal;
             aRunState.ControlMode = E_ControlMode.I;
-            aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
+            aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
             Daq.RunInit(runStartMS, aRunState);
             Term.RunTermInit(runStartMS);
             Term.RunDeltaTempInit();

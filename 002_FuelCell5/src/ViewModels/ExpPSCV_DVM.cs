@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using FuelCell5.Converters;
 using FuelCell5.Models;
 using JalteMex;
 using JalteMex.Param;
@@ -106,7 +105,7 @@ namespace FuelCell5.ViewModels
         /// Bandwidth is neither read here nor written in SaveToConfig, so it keeps its default or
         /// copied value after loading.
         /// </summary>
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             Daq.LoadFromConfig(aCfg, aSection);
@@ -122,7 +121,7 @@ namespace FuelCell5.ViewModels
             EType.Value = aCfg.Read((eVoltageEType)EType.Value, aSection, EType.NameSave);
         }
 
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             Daq.SaveToConfig(aCfg, aSection);
@@ -183,7 +182,7 @@ namespace FuelCell5.ViewModels
             // keep the range from the previous step.
             if ((eRangeI)RangeI.Value >= eRangeI.BackGround)
                 aRunState.RangeI = (eRangeI)RangeI.Value;
-            aRunState.sai890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
+            aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
             // DurationMS is recalculated at every run start, so it reflects any edits to Duration
             // or its units. Example: 2.5 Minutes gives 150 000 ms.
@@ -230,7 +229,7 @@ namespace FuelCell5.ViewModels
             }
             // The voltage argument is always aRunState.E, even in ECSI mode, where the new
             // setpoint was written to EiR instead.
-            aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+            aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
 
             Daq.RunInit(runStartMS, aRunState);
             Term.RunTermInit(runStartMS);

@@ -1,12 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using FuelCell5.Converters;
 using FuelCell5.Models;
 using JalteMex;
-using JalteMex.Attenuators;
-using JalteMex.Instruments;
 using JalteMex.Param;
 using JalteMex.Utils;
-using Setting = FuelCell5.Properties.Settings;
 
 namespace FuelCell5.ViewModels
 {
@@ -159,7 +155,7 @@ namespace FuelCell5.ViewModels
             }
             return b;
         }
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             Pol1.Value = aCfg.Read(Pol1.Value, aSection, Pol1.NameSave);
@@ -183,7 +179,7 @@ namespace FuelCell5.ViewModels
             TermPol.Value = aCfg.Read(TermPol.Value, aSection, TermPol.NameSave);
             RangeI.Value = aCfg.Read((eRangeI)RangeI.Value, aSection, RangeI.NameSave);
         }
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write(Pol1.Value, aSection, Pol1.NameSave);
@@ -307,7 +303,7 @@ namespace FuelCell5.ViewModels
             // any enum value of -2 or more.
             if ((eRangeI)RangeI.Value == eRangeI.BackGround) aRunState.RangeI = aRunState.RangeIBackground;
             if ((int)(eRangeI)RangeI.Value >= -2) aRunState.RangeI = (eRangeI)RangeI.Value;
-            aRunState.sai890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
+            aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
             scanSegList.Clear();
 
@@ -395,13 +391,13 @@ namespace FuelCell5.ViewModels
             {
                 aRunState.E = seg.StartPol;
                 aRunState.ControlMode = JalteMex.E_ControlMode.E;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
             }
             else
             {
                 aRunState.EiR = seg.StartPol;
                 aRunState.ControlMode = JalteMex.E_ControlMode.EiR;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
             }
 
             double seconds;
@@ -424,7 +420,7 @@ namespace FuelCell5.ViewModels
             // The measure interval is capped at 0.1 s so the di/dt and timing checks see data at
             // least ten times a second.
             if (measStep > 10d / 100) measStep = 10d / 100;
-            aRunState.sai890.SetMeasRate(measStep, measStep, 0, 0, false, false, nAvg);
+            aRunState.torvavo890.SetMeasRate(measStep, measStep, 0, 0, false, false, nAvg);
 
             // Step time in ms for the fixed-duration path. nextTimeMS was already set to the same
             // value above.
@@ -542,12 +538,12 @@ namespace FuelCell5.ViewModels
                 // own start point is never held as a separate point; it sits one step from where
                 // the last segment ended.
                 aRunState.E += scanSegList[0].StepPol;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
             }
             else
             {
                 aRunState.EiR += scanSegList[0].StepPol;
-                aRunState.sai890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
+                aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
             }
 
             return eg;

@@ -1,13 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using FuelCell5.Matrix;
 using FuelCell5.Models;
 using System;
 using System.Collections.Generic;
-using FuelCell5.Helpers;
 using JalteMex;
-using JalteMex.Models;
 using JalteMex.Param;
-using static Matrix.XConv;
 namespace FuelCell5.ViewModels
 {
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0090:Використовувати вираз нової області", Justification = "<Ожидание>")]
@@ -88,7 +84,7 @@ namespace FuelCell5.ViewModels
         /// Keys come from each parameter's NameSave; current values act as defaults when a key is
         /// missing. The enum casts must match those used in SaveToConfig.
         /// </summary>
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             Daq.LoadFromConfig(aCfg, aSection);
@@ -100,7 +96,7 @@ namespace FuelCell5.ViewModels
             RangeI.Value = aCfg.Read((ePstatRangeI)RangeI.Value, aSection, RangeI.NameSave);
             Bandwidth.Value = aCfg.Read((ePstatBandwidth)Bandwidth.Value, aSection, Bandwidth.NameSave);
         }
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             Daq.SaveToConfig(aCfg, aSection);
@@ -154,8 +150,8 @@ namespace FuelCell5.ViewModels
         {
 
             eGoto res = base.RunStart(aStatus, aPoint,  ref aRunState, aRpList);
-            aRunState.sai890.Set885Clear();
-            aRunState.sai890.Set885Pstat((int)(ePstatRangeI)RangeI.Value, (int)(ePstatBandwidth)Bandwidth.Value, 0, 0);
+            aRunState.torvavo890.Set885Clear();
+            aRunState.torvavo890.Set885Pstat((int)(ePstatRangeI)RangeI.Value, (int)(ePstatBandwidth)Bandwidth.Value, 0, 0);
 
             // Converted in double without truncation; 2.5 minutes gives 150 s. Duration is limited
             // to 0.001..1e6 in its own units, so hours can reach 3.6e9 s.
@@ -186,7 +182,7 @@ namespace FuelCell5.ViewModels
 
             // The pol-type enum is sent as its integer value, so the enum's numeric order must
             // match what Set885AddGStatic expects.
-            aRunState.sai890.Set885AddGStatic(Pol.Value, (int)(eCurrentOrPowerPolType)PolType.Value, durationS, rateSlow
+            aRunState.torvavo890.Set885AddGStatic(Pol.Value, (int)(eCurrentOrPowerPolType)PolType.Value, durationS, rateSlow
                 , term_XltEn, Term.XltVal.Value, term_XGtEn, Term.XgtVal.Value, term_DxDtEn
                 , Term.DXVal.Value, Term.DtXVal.Value);
                             

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using FuelCell5.Models;
 using JalteMex;
 using JalteMex.Param;
-using JalteMex.Sim;
 
 namespace FuelCell5.ViewModels;
 
@@ -102,7 +101,7 @@ public partial class ExpPstatCV_DVM : ExpItem
     /// constructor values. Enum casts pick the typed overloads and must match those in
     /// SaveToConfig.
     /// </summary>
-    public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+    public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
     {
         base.LoadFromConfig(aCfg, aSection);
 
@@ -127,7 +126,7 @@ public partial class ExpPstatCV_DVM : ExpItem
     /// <summary>
     /// Keys and types mirror LoadFromConfig; change both together.
     /// </summary>
-    public override void SaveToConfig(SAIConfig aCfg, string aSection)
+    public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
     {
         base.SaveToConfig(aCfg, aSection);
 
@@ -190,8 +189,8 @@ public partial class ExpPstatCV_DVM : ExpItem
 
         // Clear before adding the static step, so the step list sent to the instrument holds only
         // this step's range, bandwidth and potential.
-        aRunState.sai890.Set885Clear();
-        aRunState.sai890.Set885Pstat((int)(ePstatRangeI)RangeI.Value, (int)(ePstatBandwidth)Bandwidth.Value, 0, 0);
+        aRunState.torvavo890.Set885Clear();
+        aRunState.torvavo890.Set885Pstat((int)(ePstatRangeI)RangeI.Value, (int)(ePstatBandwidth)Bandwidth.Value, 0, 0);
 
         // Unlike DurationEstimateS, the interval stays fractional, so 1.5 minutes runs 90.0 s. An
         // unknown unit leaves interval at 0.
@@ -224,7 +223,7 @@ public partial class ExpPstatCV_DVM : ExpItem
         // switched.
         aRunState.I = 0.0;
         aRunState.ControlMode = E_ControlMode.PStat;
-        aRunState.sai890.Set885AddPStatic(Pol.Value, (int)(ePstatVoltagePolType)PolType.Value, interval, rate,
+        aRunState.torvavo890.Set885AddPStatic(Pol.Value, (int)(ePstatVoltagePolType)PolType.Value, interval, rate,
             xltuse, Term.XltVal.Value, xgtuse, Term.XgtVal.Value, dxuse, Term.DXVal.Value, Term.DtXVal.Value);
 
         // Daq and temperature tracking start from runStartMS so acquisition timing and the

@@ -1,7 +1,4 @@
-using FuelCell5.Converters;
-using FuelCell5.Interfaces;
 using FuelCell5.Models;
-using FuelCell5.Models.InstrumentLib;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalteMex;
@@ -251,7 +248,7 @@ public partial class ExpPstatScanV_DVM : ExpItem
     return ans;
   }
 
-  public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+  public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
   {
     base.LoadFromConfig(aCfg, aSection);
 
@@ -297,7 +294,7 @@ public partial class ExpPstatScanV_DVM : ExpItem
     Bandwidth.Value = aCfg.Read((ePstatBandwidth)Bandwidth.Value, aSection, Bandwidth.NameSave);
   }
 
-  public override void SaveToConfig(SAIConfig aCfg, string aSection)
+  public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
   {
     base.SaveToConfig(aCfg, aSection);
 
@@ -508,8 +505,8 @@ public partial class ExpPstatScanV_DVM : ExpItem
     else if (CycleNo.Value > 1)
       aElist[aNV++] = (Pol3.Value, Convert.ToInt32(Pol3Type.Value));
 
-    aRunState.sai890.Set885Clear();
-    aRunState.sai890.Set885Pstat(Convert.ToInt32(RangeI.Value), Convert.ToInt32(Bandwidth.Value), 0, 0);
+    aRunState.torvavo890.Set885Clear();
+    aRunState.torvavo890.Set885Pstat(Convert.ToInt32(RangeI.Value), Convert.ToInt32(Bandwidth.Value), 0, 0);
 
     RunPstatFirstSeg = 1;
     // vertPrev is reset so that the first point of a run is never taken as the start of a new
@@ -526,7 +523,7 @@ public partial class ExpPstatScanV_DVM : ExpItem
       aPoints = RateAvg.Value;
       // aNV - 2 is passed as the vertex count argument. With all four vertices used it is 2.
       // Trailing entries of aElist stay at the default (0.0, 0) when fewer vertices are used.
-      aRunState.sai890.Set885AddPCycle(aElist[0].Item1, aElist[1].Item1, aElist[2].Item1, aElist[3].Item1,
+      aRunState.torvavo890.Set885AddPCycle(aElist[0].Item1, aElist[1].Item1, aElist[2].Item1, aElist[3].Item1,
                                        aElist[0].Item2, aElist[1].Item2, aElist[2].Item2, aElist[3].Item2,
                                        aNV - 2, CycleNo.Value, Convert.ToInt32(ePstatScanType.Linear),
                                        ScanRate.Value, 0, Convert.ToInt32(DataRateType), aSlow, aPoints,
@@ -543,7 +540,7 @@ public partial class ExpPstatScanV_DVM : ExpItem
         aSlow = RatePoints.Value;
         aPoints = RateAvg.Value;
       }
-      aRunState.sai890.Set885AddPCycle(aElist[0].Item1, aElist[1].Item1, aElist[2].Item1, aElist[3].Item1,
+      aRunState.torvavo890.Set885AddPCycle(aElist[0].Item1, aElist[1].Item1, aElist[2].Item1, aElist[3].Item1,
                                        aElist[0].Item2, aElist[1].Item2, aElist[2].Item2, aElist[3].Item2,
                                        aNV - 2, CycleNo.Value, Convert.ToInt32(ePstatScanType.Step),
                                        StepSize.Value, StepTime.Value, Convert.ToInt32(DataRateType), aSlow, aPoints,
@@ -557,7 +554,7 @@ public partial class ExpPstatScanV_DVM : ExpItem
     int aMesRatePcnt = (int)Math.Round(RateSlow.Value * 5.0);
     if (aMesRatePcnt < 1) aMesRatePcnt = 1;
     if (aMesRatePcnt > 50) aMesRatePcnt = 50;
-    aRunState.sai890.SetMeasRate(0.1, 0.1, 0, 0, false, false, aMesRatePcnt);
+    aRunState.torvavo890.SetMeasRate(0.1, 0.1, 0, 0, false, false, aMesRatePcnt);
 
     // The power supply is switched off before the potentiostat is switched on.
     RunPSOn(aStatus, aRunState, false);

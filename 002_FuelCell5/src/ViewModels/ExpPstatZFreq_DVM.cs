@@ -12,36 +12,36 @@ namespace FuelCell5.ViewModels
     public partial class ExpPstatZFreq_DVM : ExpItem
     {
         [ObservableProperty]
-        private Param.ParamC rangeI;
+        private JalteMex.Param.ParamC rangeI;
         [ObservableProperty]
-        private Param.ParamC bandwidth;
+        private JalteMex.Param.ParamC bandwidth;
         [ObservableProperty]
-        private Param.ParamF integSeconds;
+        private JalteMex.Param.ParamF integSeconds;
         [ObservableProperty]
-        private Param.ParamI integCycles;
+        private JalteMex.Param.ParamI integCycles;
         [ObservableProperty]
-        private Param.ParamC amplType;
+        private JalteMex.Param.ParamC amplType;
         [ObservableProperty]
-        private Param.ParamF amplmV;
+        private JalteMex.Param.ParamF amplmV;
         [ObservableProperty]
-        private Param.ParamF amplmA;
+        private JalteMex.Param.ParamF amplmA;
         [ObservableProperty]
-        private Param.ParamC rangeV1, rangeV2;
+        private JalteMex.Param.ParamC rangeV1, rangeV2;
         [ObservableProperty]
-        private Param.ParamC linLogType;
+        private JalteMex.Param.ParamC linLogType;
         [ObservableProperty]
-        private Param.ParamC linearType;
+        private JalteMex.Param.ParamC linearType;
         [ObservableProperty]
-        private Param.ParamF linearInterval;
+        private JalteMex.Param.ParamF linearInterval;
         [ObservableProperty]
-        private Param.ParamC logType;
+        private JalteMex.Param.ParamC logType;
         [ObservableProperty]
-        private Param.ParamF logInterval;
+        private JalteMex.Param.ParamF logInterval;
         [ObservableProperty]
-        private Param.ParamF freqInit, freqFinal;
+        private JalteMex.Param.ParamF freqInit, freqFinal;
         [ObservableProperty]
-        private Param.ParamS freqListText;
-        private Param.ParamI objFreqCnt;
+        private JalteMex.Param.ParamS freqListText;
+        private JalteMex.Param.ParamI objFreqCnt;
         private List<double> lstFrq;
         double ampl;
 
@@ -49,44 +49,44 @@ namespace FuelCell5.ViewModels
         {
             ExpType = eExpType.PstatZFreq;
 
-            DataFileH.DataSaveMultiple = new Param.ParamC(eSaveType.Single, "Save Multiple", "Save", "Save in",
+            DataFileH.DataSaveMultiple = new JalteMex.Param.ParamC(eSaveType.Single, "Save Multiple", "Save", "Save in",
                 "Save each repeat in a seperate file", ["Single File", "Separate Files", "Separate Cycles"],
                 [eSaveType.Single, eSaveType.Separate, eSaveType.Cycle]);
 
-            IntegSeconds = new Param.ParamF(0.5, "Integration Seconds", "", "Integration Time (Seconds)", "", 0, ">", 0);
-            IntegCycles = new Param.ParamI(3, "Integration Cycles", "", "Minimum Integration Cycles", "Minimum number of cycles for each measurement ", 0, ">", 0);
-            RangeI = new Param.ParamC(ePstatRangeI.High, "Current Range", "Range", "I Range", "Select the current range for this experiment",
+            IntegSeconds = new JalteMex.Param.ParamF(0.5, "Integration Seconds", "", "Integration Time (Seconds)", "", 0, ">", 0);
+            IntegCycles = new JalteMex.Param.ParamI(3, "Integration Cycles", "", "Minimum Integration Cycles", "Minimum number of cycles for each measurement ", 0, ">", 0);
+            RangeI = new JalteMex.Param.ParamC(ePstatRangeI.High, "Current Range", "Range", "I Range", "Select the current range for this experiment",
                 IIO.PstatRateIComboText(), IIO.PstatRateIComboEnum());
-            Bandwidth = new Param.ParamC(ePstatBandwidth.High, "Bandwidth", "", "", "",
+            Bandwidth = new JalteMex.Param.ParamC(ePstatBandwidth.High, "Bandwidth", "", "", "",
                 ["High", "Low"], [ePstatBandwidth.High, ePstatBandwidth.Low]);
-            AmplType = new Param.ParamC(ePstatZAmplType.AmplmV, "PGMode", "", "", "",
+            AmplType = new JalteMex.Param.ParamC(ePstatZAmplType.AmplmV, "PGMode", "", "", "",
                 ["Pstat - Apply AC voltage", "Gstat - Apply AC current"], [ePstatZAmplType.AmplmV, ePstatZAmplType.AmplmA]);
-            AmplmV = new Param.ParamF(10, "Ampl V", "", "Amplitude (mV)", "", 0.1, ">=",1000, "<=");
-            AmplmA = new Param.ParamF(10, "Ampl A", "", "Amplitude (mA)", "", 0.001, ">=", 1000, "<=");
-            RangeV1 = new Param.ParamC(eFraRange.Auto50mVMinimum, "Range V1", "", "V1 Range", "",
+            AmplmV = new JalteMex.Param.ParamF(10, "Ampl V", "", "Amplitude (mV)", "", 0.1, ">=",1000, "<=");
+            AmplmA = new JalteMex.Param.ParamF(10, "Ampl A", "", "Amplitude (mA)", "", 0.001, ">=", 1000, "<=");
+            RangeV1 = new JalteMex.Param.ParamC(eFraRange.Auto50mVMinimum, "Range V1", "", "V1 Range", "",
                 ["Auto: 50 mV Min", "Auto: 500 mV Min", "Fixed: 50 mV", "Fixed: 500 mV", "Fixed: 5 V"],
                 [eFraRange.Auto50mVMinimum, eFraRange.Auto500mVMinimum, eFraRange.Fixed50mV, eFraRange.Fixed500mV, eFraRange.Fixed5V]);
-            RangeV2 = new Param.ParamC(eFraRange.Auto50mVMinimum, "Range V2", "", "V2 Range", "",
+            RangeV2 = new JalteMex.Param.ParamC(eFraRange.Auto50mVMinimum, "Range V2", "", "V2 Range", "",
                 ["Auto: 50 mV Min", "Auto: 500 mV Min", "Fixed: 50 mV", "Fixed: 500 mV", "Fixed: 5 V"],
                 [eFraRange.Auto50mVMinimum, eFraRange.Auto500mVMinimum, eFraRange.Fixed50mV, eFraRange.Fixed500mV, eFraRange.Fixed5V]);
 
-            LinLogType = new Param.ParamC(eZSweepType.Logarithmic, "LinLog Type", "", "Sweep Type", "",
+            LinLogType = new JalteMex.Param.ParamC(eZSweepType.Logarithmic, "LinLog Type", "", "Sweep Type", "",
                 ["Linear", "Logarithmic", "Freq. List"],
                 [eZSweepType.Linear, eZSweepType.Logarithmic, eZSweepType.List]);
-            LinearType = new Param.ParamC(eZLinearType.HertzPerStep, "Linear Type", "", "", "",
+            LinearType = new JalteMex.Param.ParamC(eZLinearType.HertzPerStep, "Linear Type", "", "", "",
                 ["Hertz Per Step", "Steps Per Sweep"],
                 [eZLinearType.HertzPerStep, eZLinearType.StepsPerSweep]);
-            LinearInterval = new Param.ParamF(1, "Linear Interval", "", "Linear Interval", "", 0.001, ">=", 10000, "<=");
-            LogType = new Param.ParamC(eZLogType.StepsPerDecade, "Log Type", "", "", "",
+            LinearInterval = new JalteMex.Param.ParamF(1, "Linear Interval", "", "Linear Interval", "", 0.001, ">=", 10000, "<=");
+            LogType = new JalteMex.Param.ParamC(eZLogType.StepsPerDecade, "Log Type", "", "", "",
                 ["Steps/Decade", "Steps/Octave", "Steps/Sweep", "Ratio"],
                 [eZLogType.StepsPerDecade, eZLogType.StepsPerOctave, eZLogType.StepsPerSweep, eZLogType.Ratio]);
-            LogInterval = new Param.ParamF(10, "Log Interval", "", "Log Interval", "", 1, ">=", 1000, "<=");
-            FreqInit = new Param.ParamF(1000, "Freq Initial", "", "Initial Frequency (Hz)", "",
+            LogInterval = new JalteMex.Param.ParamF(10, "Log Interval", "", "Log Interval", "", 1, ">=", 1000, "<=");
+            FreqInit = new JalteMex.Param.ParamF(1000, "Freq Initial", "", "Initial Frequency (Hz)", "",
                 Models.InstrInfo.GetInstance.PstatZFreq);
-            FreqFinal = new Param.ParamF(0.1, "Freq Final", "", "Final Frequency (Hz)", "",
+            FreqFinal = new JalteMex.Param.ParamF(0.1, "Freq Final", "", "Final Frequency (Hz)", "",
                 Models.InstrInfo.GetInstance.PstatZFreq);
-            FreqListText = new Param.ParamS("", "Freq List Text", "", "Frequency List Text", "");
-            objFreqCnt = new Param.ParamI(0, "Freq List", "", "Frequency List", "", 0, ">=", 100, "<=");
+            FreqListText = new JalteMex.Param.ParamS("", "Freq List Text", "", "Frequency List Text", "");
+            objFreqCnt = new JalteMex.Param.ParamI(0, "Freq List", "", "Frequency List", "", 0, ">=", 100, "<=");
             lstFrq = new List<double>();
 
             DialogResult = false;
@@ -94,24 +94,24 @@ namespace FuelCell5.ViewModels
 
         public ExpPstatZFreq_DVM(ExpPstatZFreq_DVM prev) : base(prev)
         {
-            IntegSeconds = new Param.ParamF(prev.IntegSeconds);
-            IntegCycles = new Param.ParamI(prev.IntegCycles);
-            RangeI = new Param.ParamC(prev.RangeI);
-            Bandwidth = new Param.ParamC(prev.Bandwidth);
-            AmplType = new Param.ParamC(prev.AmplType);
-            AmplmV = new Param.ParamF(prev.AmplmV);
-            AmplmA = new Param.ParamF(prev.AmplmA);
-            RangeV1 = new Param.ParamC(prev.RangeV1);
-            RangeV2 = new Param.ParamC(prev.RangeV2);
-            LinLogType = new Param.ParamC(prev.LinLogType);
-            LinearType = new Param.ParamC(prev.LinearType);
-            LinearInterval = new Param.ParamF(prev.LinearInterval);
-            LogType = new Param.ParamC(prev.LogType);
-            LogInterval = new Param.ParamF(prev.LogInterval);
-            FreqInit = new Param.ParamF(prev.FreqInit);
-            FreqFinal = new Param.ParamF(prev.FreqFinal);
-            FreqListText = new Param.ParamS(prev.FreqListText);
-            objFreqCnt = new Param.ParamI(prev.objFreqCnt);
+            IntegSeconds = new JalteMex.Param.ParamF(prev.IntegSeconds);
+            IntegCycles = new JalteMex.Param.ParamI(prev.IntegCycles);
+            RangeI = new JalteMex.Param.ParamC(prev.RangeI);
+            Bandwidth = new JalteMex.Param.ParamC(prev.Bandwidth);
+            AmplType = new JalteMex.Param.ParamC(prev.AmplType);
+            AmplmV = new JalteMex.Param.ParamF(prev.AmplmV);
+            AmplmA = new JalteMex.Param.ParamF(prev.AmplmA);
+            RangeV1 = new JalteMex.Param.ParamC(prev.RangeV1);
+            RangeV2 = new JalteMex.Param.ParamC(prev.RangeV2);
+            LinLogType = new JalteMex.Param.ParamC(prev.LinLogType);
+            LinearType = new JalteMex.Param.ParamC(prev.LinearType);
+            LinearInterval = new JalteMex.Param.ParamF(prev.LinearInterval);
+            LogType = new JalteMex.Param.ParamC(prev.LogType);
+            LogInterval = new JalteMex.Param.ParamF(prev.LogInterval);
+            FreqInit = new JalteMex.Param.ParamF(prev.FreqInit);
+            FreqFinal = new JalteMex.Param.ParamF(prev.FreqFinal);
+            FreqListText = new JalteMex.Param.ParamS(prev.FreqListText);
+            objFreqCnt = new JalteMex.Param.ParamI(prev.objFreqCnt);
             lstFrq = new List<double>();
             foreach (double d in prev.lstFrq)
                 lstFrq.Add(d);
@@ -163,7 +163,7 @@ namespace FuelCell5.ViewModels
             return ret;
         }
 
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             IntegSeconds.Value = aCfg.Read(IntegSeconds.Value, aSection, IntegSeconds.NameSave);
@@ -197,7 +197,7 @@ namespace FuelCell5.ViewModels
             }
         }
 
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write(IntegSeconds.Value, aSection, IntegSeconds.NameSave);
@@ -344,10 +344,10 @@ namespace FuelCell5.ViewModels
                 return eGoto.NextStep;
             }
 
-            aRunState.sai890.Set885Clear();
+            aRunState.torvavo890.Set885Clear();
             // Any earlier 885 program is cleared first, so the static step and sweep below are the
             // only ones loaded.
-            aRunState.sai890.Set885Pstat(
+            aRunState.torvavo890.Set885Pstat(
                 Convert.ToInt32(RangeI.Value), Convert.ToInt32(Bandwidth.Value),
                 0, 0); // No area factor or molar factors for an FRA
 
@@ -356,7 +356,7 @@ namespace FuelCell5.ViewModels
                 aRunState.ControlMode = E_ControlMode.Potentiostat;
                 ampl = AmplmV.Value / 1000.0; // Convert mV into Volts
                 // Standard steps take 0.1 seconds and are continued until an FRA action occurs
-                aRunState.sai890.Set885AddPStatic(0,
+                aRunState.torvavo890.Set885AddPStatic(0,
                     2, 24 * 3600, 0.1, 0,
                     0, 0, 0, 0,
                     0, 0); // //WE and CE start and stop are not used in FRA
@@ -365,7 +365,7 @@ namespace FuelCell5.ViewModels
             {
                 // The galvanostatic hold uses the same 24-hour 0.1 s step as the potentiostatic
                 // one. The FRA sweep, not the step, ends the run.
-                aRunState.sai890.Set885AddGStatic(0,
+                aRunState.torvavo890.Set885AddGStatic(0,
                     1, 24 * 3600, 0.1, 0,
                     0, 0, 0, 0,
                     0, 0); // //WE and CE start and stop are not used in FRA
@@ -376,7 +376,7 @@ namespace FuelCell5.ViewModels
 
             // The sweep list is cleared before points are added, so points from an earlier run are
             // not replayed.
-            aRunState.sai890.Set880_885SweepClear();
+            aRunState.torvavo890.Set880_885SweepClear();
             switch ((eZSweepType)LinLogType.Value)
             {
                 case eZSweepType.Linear:
@@ -405,7 +405,7 @@ namespace FuelCell5.ViewModels
                         d2 = -d2;
                     while (true)
                     {
-                        aRunState.sai890.Set880_885SweepAdd(d,
+                        aRunState.torvavo890.Set880_885SweepAdd(d,
                             Convert.ToInt32(AmplType.Value), ampl,
                             IntegSeconds.Value, IntegCycles.Value,
                             Convert.ToInt32(RangeV1.Value), Convert.ToInt32(RangeV2.Value));
@@ -470,7 +470,7 @@ namespace FuelCell5.ViewModels
                         d2 = 1 / d2;
                     while (true)
                     {
-                        aRunState.sai890.Set880_885SweepAdd(d,
+                        aRunState.torvavo890.Set880_885SweepAdd(d,
                             Convert.ToInt32(AmplType.Value), ampl,
                             IntegSeconds.Value, IntegCycles.Value,
                             Convert.ToInt32(RangeV1.Value), Convert.ToInt32(RangeV2.Value));
@@ -500,21 +500,21 @@ namespace FuelCell5.ViewModels
                     break;
                 case eZSweepType.List:
                     foreach (double d5 in lstFrq)
-                        aRunState.sai890.Set880_885SweepAdd(d5,
+                        aRunState.torvavo890.Set880_885SweepAdd(d5,
                             Convert.ToInt32(AmplType.Value), ampl,
                             IntegSeconds.Value, IntegCycles.Value,
                             Convert.ToInt32(RangeV1.Value), Convert.ToInt32(RangeV2.Value));
                     break;
             }
             // What rate to measure?
-            aRunState.sai890.SetMeasRate(0.1, 0.1, (int)eMeasInterval.Seconds,
+            aRunState.torvavo890.SetMeasRate(0.1, 0.1, (int)eMeasInterval.Seconds,
                 0, false, false, 10); // Not using SoC and PSS features.
 
             // Power and Pstat are switched on before sweep mode is enabled. Live and plot data are
             // cleared so this run's points start from index 1.
             RunPSOn(aStatus, aRunState, false);
             ExpItem.RunPstatOn(aStatus, aRunState, true);
-            aRunState.sai890.Set880_885SweepMode(1);
+            aRunState.torvavo890.Set880_885SweepMode(1);
             aRunState.FraLive.Clear();
             IIO.PstatFraDataList.Clear();
             return base.RunStart(aStatus, aPoint, ref aRunState, aRpList);
@@ -523,8 +523,8 @@ namespace FuelCell5.ViewModels
         public override bool RunStop(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState)
         {
             // Pstat FRA special handling
-            aRunState.sai890.Set880_885SweepMode(0);
-            aRunState.sai890.Set880_885SweepClear();
+            aRunState.torvavo890.Set880_885SweepMode(0);
+            aRunState.torvavo890.Set880_885SweepClear();
             RunPstatStopStep(aRunState);
 
             return base.RunStop(aStatus, aPoint, ref aRunState);
@@ -537,7 +537,7 @@ namespace FuelCell5.ViewModels
             // experiment.
             aDataList.Clear();     // Ditch the unwanted sample pnts
 
-            double[] sa = aRunState.sai890.Get880_885Status();
+            double[] sa = aRunState.torvavo890.Get880_885Status();
             if (sa[8] > 0) // 880_885SweepALL
             {
                 // When the sweep reports this point as no longer valid, the step ends after this
@@ -545,7 +545,7 @@ namespace FuelCell5.ViewModels
                 if (sa[7] == 0) // 880_885SweepROAVD - point no longer valid
                     egRet = eGoto.NextStep;
 
-                double[] d = aRunState.sai890.Get880_885SweepPoint();
+                double[] d = aRunState.torvavo890.Get880_885SweepPoint();
                 aRunState.FraLive.Freq = d[2];                  // 880_885SweepFreq
                 aRunState.FraLive.Ampl = d[3];                  // 880_885SweepAppliedAmpl
                 aRunState.FraLive.Pol = aRunState.I;            // Actually average results

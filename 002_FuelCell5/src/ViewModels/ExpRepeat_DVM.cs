@@ -31,14 +31,14 @@ namespace FuelCell5.ViewModels
             RepeatNo = new ParamI(prev.RepeatNo);
         }
 
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             // The current value is passed as the default, so a missing key keeps the constructor's
             // count.
             RepeatNo.Value = aCfg.Read(RepeatNo.Value, aSection, RepeatNo.NameSave);
         }
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write(RepeatNo.Value, aSection, RepeatNo.NameSave);

@@ -48,7 +48,7 @@ namespace FuelCell5.ViewModels
             StopPressure = new ParamB(prev.StopPressure);
         }
 
-        public override void LoadFromConfig(SAIConfig aCfg, string aSection)
+        public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             // Reads use the current value as the default, so keys absent from an older setup keep
@@ -58,7 +58,7 @@ namespace FuelCell5.ViewModels
             StopTemperature.Value = aCfg.Read(StopTemperature.Value, aSection, StopTemperature.NameSave);
             StopPressure.Value = aCfg.Read(StopPressure.Value, aSection, StopPressure.NameSave);
         }
-        public override void SaveToConfig(SAIConfig aCfg, string aSection)
+        public override void SaveToConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.SaveToConfig(aCfg, aSection);
             aCfg.Write(StopFuel.Value, aSection, StopFuel.NameSave);

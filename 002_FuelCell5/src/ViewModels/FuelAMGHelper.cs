@@ -87,12 +87,12 @@ namespace FuelCell5.ViewModels
       Enabled = prev.Enabled;
     }
 
-    public void SaveToConfig(JalteMex.SAIConfig cfg, string sec)
+    public void SaveToConfig(JalteMex.TORVAVOConfig cfg, string sec)
     {
       cfg.Write((eAMGType)Channel.Value, sec, Channel.NameSave);
     }
     
-    public void LoadFromConfig(JalteMex.SAIConfig cfg, string sec)
+    public void LoadFromConfig(JalteMex.TORVAVOConfig cfg, string sec)
     {
       Channel.Value=cfg.Read((eAMGType)Channel.Value, sec, Channel.NameSave);
     }
@@ -157,7 +157,7 @@ namespace FuelCell5.ViewModels
         }
         // Sends both sides together, so the other side's Multigas must already hold its own value
         // for this run.
-        aRunState.sai890.SetMultiGas((int)aRunState.Anode.Multigas, (int)aRunState.Cathode.Multigas);
+        aRunState.torvavo890.SetMultiGas((int)aRunState.Anode.Multigas, (int)aRunState.Cathode.Multigas);
       }
     }
 

@@ -1,21 +1,14 @@
 using JalteMex.Param;
-using JalteMex.Runs;
 using JalteMex;
 using System.Collections.Generic;
 using FuelCell5.Models;
 using Microsoft.Win32;
-using JalteMex.Files;
 using System.Windows;
-using FuelCell5.Converters;
 using FuelCell5.UserControls;
-using JalteMex.FilesDb;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using JalteMex.MFC;
-using JalteMex.Files.Params;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using TreeNode = JalteMex.Files.TreeNode;
 using Thread = System.Threading.Thread;
 
 namespace FuelCell5.ViewModels
@@ -117,7 +110,7 @@ namespace FuelCell5.ViewModels
             BurpDurationNeedsFocus = prev.BurpDurationNeedsFocus;
         }
 
-        public void SaveToConfig(SAIConfig cfg, string sec)
+        public void SaveToConfig(TORVAVOConfig cfg, string sec)
         {
             cfg.Write(Temp.Value, sec, Temp.NameSave);
             cfg.Write(TempMax.Value, sec, TempMax.NameSave);
@@ -126,7 +119,7 @@ namespace FuelCell5.ViewModels
             cfg.Write(IsWet.Value, sec, IsWet.NameSave);
         }
 
-        public void LoadFromConfig(SAIConfig cfg, string sec)
+        public void LoadFromConfig(TORVAVOConfig cfg, string sec)
         {
             // The current value is passed as the default, so a missing key keeps whatever the
             // parameter already held.
@@ -178,7 +171,7 @@ namespace FuelCell5.ViewModels
             // burp values are whatever its own helper last stored there, so the anode and cathode
             // values sent depend on which helper ran first.
             if (enableBurp)
-                aRunState.sai890.SetGasBurp(aRunState.Anode.BurpInterval, aRunState.Anode.BurpDuration, aRunState.Cathode.BurpInterval, aRunState.Cathode.BurpDuration);
+                aRunState.torvavo890.SetGasBurp(aRunState.Anode.BurpInterval, aRunState.Anode.BurpDuration, aRunState.Cathode.BurpInterval, aRunState.Cathode.BurpDuration);
             fuel.Wet = false;
             // Humidification is only requested when the side actually has a wet/dry valve or
             // auxiliary output. Otherwise Wet stays false whatever IsWet holds.
@@ -199,15 +192,15 @@ namespace FuelCell5.ViewModels
                 cathodeWet = aRunState.Cathode.Wet ? 0 : 1;
             // Wet/dry is sent every time, for both sides, even when neither option is enabled; a
             // side with no option enabled is sent 0.
-            aRunState.sai890.SetGasWetDry(anodeWet, cathodeWet);
+            aRunState.torvavo890.SetGasWetDry(anodeWet, cathodeWet);
             fuel.TempOn = Temp.Value;
             fuel.TempMax = TempMax.Value;
             // While the temperature alarm is latched, new setpoints and limits are kept in the run
             // state but not sent to the instrument.
             if (!aRunState.TempAlarmLocked)
             {
-                aRunState.sai890.SetTemperature(aRunState.TempCellOn, aRunState.Anode.TempOn, aRunState.Cathode.TempOn, aRunState.TempAuxOn);
-                aRunState.sai890.SetTemperatureLimits(aRunState.TempMaxCell, aRunState.Anode.TempMax, aRunState.Cathode.TempMax, aRunState.TempMaxAux);
+                aRunState.torvavo890.SetTemperature(aRunState.TempCellOn, aRunState.Anode.TempOn, aRunState.Cathode.TempOn, aRunState.TempAuxOn);
+                aRunState.torvavo890.SetTemperatureLimits(aRunState.TempMaxCell, aRunState.Anode.TempMax, aRunState.Cathode.TempMax, aRunState.TempMaxAux);
             }
             // Each follower tied to this side with a nonzero address overwrites TempFOn. The last
             // one matching wins. Example: TempOn 60, Multiply 0.5, Offset 10 gives 40. If none

@@ -170,7 +170,7 @@ namespace FuelCell5.ViewModels
         /// 25000, so the stored meaning stays the same if the unit option changes between save and
         /// load.
         /// </summary>
-        public void SaveToConfig(SAIConfig cfg, string sec)
+        public void SaveToConfig(TORVAVOConfig cfg, string sec)
         {
             cfg.Write(PPM1.Value * UserToPPM, sec, PPM1.NameSave);
             cfg.Write(PPM2.Value * UserToPPM, sec, PPM2.NameSave);
@@ -196,7 +196,7 @@ namespace FuelCell5.ViewModels
         /// Reading divides by the same factor used when saving. For example, 25000 stored with
         /// percent units loads as 2.5. A missing amount loads as 0.
         /// </summary>
-        public void LoadFromConfig(SAIConfig cfg, string sec)
+        public void LoadFromConfig(TORVAVOConfig cfg, string sec)
         {
             PPM1.Value = cfg.Read(0.0, sec, PPM1.NameSave)/UserToPPM;
             PPM2.Value = cfg.Read(0.0, sec, PPM2.NameSave)/UserToPPM;
@@ -249,17 +249,17 @@ namespace FuelCell5.ViewModels
             if (mix_on) on_off = 1;
             if (activeSideMode == eSideAC.SideA)
             {
-                aRunState.sai890.SetReformAFlow(
+                aRunState.torvavo890.SetReformAFlow(
                     UserToPPM * PPM1.Value, UserToPPM * PPM2.Value, UserToPPM * PPM3.Value,
                     UserToPPM * PPM4.Value, UserToPPM * PPM5.Value, 0);
-                aRunState.sai890.SetReformAMode(on_off);
+                aRunState.torvavo890.SetReformAMode(on_off);
             }
             else
             {
-                aRunState.sai890.SetReformCFlow(
+                aRunState.torvavo890.SetReformCFlow(
                     UserToPPM * PPM1.Value, UserToPPM * PPM2.Value, UserToPPM * PPM3.Value,
                     UserToPPM * PPM4.Value, UserToPPM * PPM5.Value, 0);
-                aRunState.sai890.SetReformCMode(on_off);
+                aRunState.torvavo890.SetReformCMode(on_off);
             }
         }
     }

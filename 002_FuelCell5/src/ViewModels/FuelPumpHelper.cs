@@ -8,7 +8,6 @@ using JalteMex.Param;
 using JalteMex.Utils;
 using FuelCell5.Models;
 using FuelCell5.Views;
-using FuelCell5.Utils;
 
 namespace FuelCell5.ViewModels
 {
@@ -376,7 +375,7 @@ namespace FuelCell5.ViewModels
         /// of the pump units. LoadPure and LoadStoic are not saved, and so must be derived again
         /// after loading.
         /// </summary>
-        public void SaveToConfig(SAIConfig cfg, string sec)
+        public void SaveToConfig(TORVAVOConfig cfg, string sec)
         {
             cfg.Write((eGasControlMode)controlType.Value, sec, controlType.NameSave);
             cfg.Write((eAMGType)mainGasType.Value, sec, mainGasType.NameSave);
@@ -386,7 +385,7 @@ namespace FuelCell5.ViewModels
             cfg.Write(ramp.Value * FlowDenomOnlyCathode, sec, ramp.NameSave);
         }
 
-        public void LoadFromConfig(SAIConfig cfg, string sec)
+        public void LoadFromConfig(TORVAVOConfig cfg, string sec)
         {
             ControlType.Value = (Enum)cfg.Read((eGasControlMode)ControlType.Value, sec, ControlType.NameSave);
             MainGasType.Value = (Enum)cfg.Read((eAMGType)MainGasType.Value, sec, MainGasType.NameSave);
@@ -446,9 +445,9 @@ namespace FuelCell5.ViewModels
                 // Sends both sides' setpoints, not just this helper's side, so the other side's
                 // run state must already hold valid values; each value is divided by that side's
                 // pump units to go back to base units.
-                aRunState.sai890.SetPumpFlow(aRunState.Anode.PumpMin / (int)FuelOptions.AnodePumpUnits,
+                aRunState.torvavo890.SetPumpFlow(aRunState.Anode.PumpMin / (int)FuelOptions.AnodePumpUnits,
                     aRunState.Anode.PumpLoadMin / (int)FuelOptions.AnodePumpUnits, aRunState.Anode.PumpLoadMult / (int)FuelOptions.AnodePumpUnits);
-                aRunState.sai890.SetPumpFlowC(aRunState.Cathode.PumpMin / (int)FuelOptions.CathodePumpUnits,
+                aRunState.torvavo890.SetPumpFlowC(aRunState.Cathode.PumpMin / (int)FuelOptions.CathodePumpUnits,
                     aRunState.Cathode.PumpLoadMin / (int)FuelOptions.CathodePumpUnits, aRunState.Cathode.PumpLoadMult / (int)FuelOptions.CathodePumpUnits);
             }
         }

@@ -1,9 +1,7 @@
 #nullable disable
-using FuelCell5.Dialogs;
 using FuelCell5.Models;
 using System.Windows;
 using System.Windows.Controls;
-using static FuelCell5.ViewModels.SegmentViewModel;
 
 
 namespace FuelCell5.Views

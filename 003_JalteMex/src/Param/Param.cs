@@ -127,6 +127,17 @@ namespace JalteMex.Param
         }
 
         /// <summary>
+        /// Returns "" when the value meets MinComp and MaxComp (a side with no comparison is not
+        /// checked), else a message naming the limits.
+        /// </summary>
+        public string ValidateLimit(T value)
+        {
+            bool ok = MinComp switch { ">=" => value.CompareTo(MinVal) >= 0, ">" => value.CompareTo(MinVal) > 0, _ => true }
+                && MaxComp switch { "<=" => value.CompareTo(MaxVal) <= 0, "<" => value.CompareTo(MaxVal) < 0, _ => true };
+            return ok ? "" : $"Value out of range: {Limit}";
+        }
+
+        /// <summary>
         /// Accepts either ',' or '.' as the decimal mark and always parses with en-US rules. For
         /// int the double is rounded by Convert.ChangeType, so "2,5" becomes 2 and "3.5" becomes 4.
         /// An empty string or one with no digits returns a message and leaves Value unchanged.

@@ -58,6 +58,10 @@ namespace JalteMex.Param
 			Items = new ObservableCollection<Item>(prev.Items);
 			Value = prev.Value;
 			SItem = prev.SItem;
+			NameLong = prev.NameLong;
+			NameShort = prev.NameShort;
+			NameSave = prev.NameSave;
+			Hint = prev.Hint;
 		} // Duplicate the class
 
 		public string? Text { get { return SItem.Name; } }

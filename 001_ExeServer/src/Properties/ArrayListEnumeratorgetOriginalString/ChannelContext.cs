@@ -1,22 +1,22 @@
-using ExeServer.Properties.ManualResetEventSlimResourceSetType;
+using ExeServer.Properties.PstatSettings;
 using JalteMex.S890;
 
-namespace ExeServer.Properties.ArrayListEnumeratorgetOriginalString
+namespace ExeServer.Properties.PstatLogic
 {
     /// <summary>
     /// Per-channel working state; all fields are public and have no locking, so callers must
     /// coordinate access.
     /// </summary>
-    class ChannelContext
+    class ExecutionState
     {
-        public bool IsEnabled = true;
+        public bool CellOn = true;
         public E_CellMode CellMode;
 
         /// <summary>
         /// Starts in the Load state with an unknown current range and no scan, so code reading
-        /// LastPoint before the first reading gets these values and not null.
+        /// Point before the first reading gets these values and not null.
         /// </summary>
-        public PstatPoint LastPoint = new PstatPoint()
+        public PstatPoint Point = new PstatPoint()
         {
             ConnectState = E_ConnectState.Load,
             CellState = E_CellState.Load,
@@ -35,78 +35,78 @@ namespace ExeServer.Properties.ArrayListEnumeratorgetOriginalString
         /// <summary>
         /// Both start at 1, so values stay unchanged until they are set.
         /// </summary>
-        public double ScaleFactor1 = 1d;
-        public double ScaleFactor2 = 1d;
+        public double ScaleE = 1d;
+        public double ScaleI = 1d;
 
         /// <summary>
         /// A default step so that CurrentStep is never null before a step has been loaded.
         /// </summary>
-        public StepDefinition CurrentStep = new()
+        public Step CurrentStep = new()
         {
-            StepType = ThreadStartExceptionASCII.FormatIsExplicitlyDereferenced,
-            State = new()
+            Type = StepType.OC,
+            Settings = new()
             {
                 IRange = E_PstatRangeI.Unknown,
-                Mode =
-                    WriteDataCMSASSEMBLYREFERENCEDEPENDENTASSEMBLYFLAG.BinaryAssemblyInfoVirtual,
-                Flag1 = false,
-                Flag2 = false,
-                Flag3 = false,
-                Flag4 = false,
-                Value1 = 0.0,
-                Value2 = 0.0,
-                Value3 = 0.0,
-                Value4 = 0.0
+                Bandwidth =
+                    Bandwidth.Unknown,
+                UseMinI = false,
+                UseMaxI = false,
+                UseMinE = false,
+                UseMaxE = false,
+                MinI = 0.0,
+                MaxI = 0.0,
+                MinE = 0.0,
+                MaxE = 0.0
             }
         };
 
         /// <summary>
-        /// Built as its own object, apart from CurrentStep.State, so a change to one does not reach
+        /// Built as its own object, apart from CurrentStep.Settings, so a change to one does not reach
         /// the other.
         /// </summary>
-        public ExeServer.Properties.ManualResetEventSlimResourceSetType.PstatState
-            InitialState = new()
+        public StepSettings
+            DefaultSettings = new()
             {
                 IRange = E_PstatRangeI.Unknown,
-                Mode =
-                    WriteDataCMSASSEMBLYREFERENCEDEPENDENTASSEMBLYFLAG.BinaryAssemblyInfoVirtual,
-                Flag1 = false,
-                Flag2 = false,
-                Flag3 = false,
-                Flag4 = false,
-                Value1 = 0.0,
-                Value2 = 0.0,
-                Value3 = 0.0,
-                Value4 = 0.0
+                Bandwidth =
+                    Bandwidth.Unknown,
+                UseMinI = false,
+                UseMaxI = false,
+                UseMinE = false,
+                UseMaxE = false,
+                MinI = 0.0,
+                MaxI = 0.0,
+                MinE = 0.0,
+                MaxE = 0.0
             };
 
         /// <summary>
-        /// PreviousState and CurrentState start as null; check them before use.
+        /// StepSettings and CommandSettings start as null; check them before use.
         /// </summary>
-        public ExeServer.Properties.ManualResetEventSlimResourceSetType.PstatState
-            PreviousState;
+        public StepSettings
+            StepSettings;
 
-        public ExeServer.Properties.ManualResetEventSlimResourceSetType.PstatState
-            CurrentState;
+        public StepSettings
+            CommandSettings;
 
-        public E_PstatScanState ScanState;
-        public long Time1;
-        public double Value1;
-        public double Value2;
-        public int Count1;
-        public double Value3;
-        public int Count2;
-        public long Time2;
-        public double Value4;
+        public E_PstatScanState ReadyState;
+        public long Timer;
+        public double LastE;
+        public double LastI;
+        public int StepIndex;
+        public double OcE;
+        public int PointCount;
+        public long FilterEndTime;
+        public double FilterSum;
         /// <summary>
-        /// The only field here that starts as true besides IsEnabled.
+        /// The only field here that starts as true besides CellOn.
         /// </summary>
-        public bool Flag = true;
-        public double Value5;
+        public bool ZAtten1 = true;
+        public double PrevFilterAvg;
         public double Value6;
         public double Value7;
-        public int Count3;
-        public int Count4;
+        public int FilterCount;
+        public int ScanRepeats;
         public double Value8;
         public double Value9;
     }

@@ -1,14 +1,14 @@
-using ExeServer.Properties.ManualResetEventSlimResourceSetType;
+using ExeServer.Properties.PstatSettings;
 
-namespace ExeServer.Properties.ArrayListEnumeratorgetOriginalString
+namespace ExeServer.Properties.PstatLogic
 {
     /// <summary>
-    /// Base of the step kinds; StepType tells which kind a step is, and State holds the cell
+    /// Base of the step kinds; Type tells which kind a step is, and Settings holds the cell
     /// settings for the step.
     /// </summary>
-    class StepDefinition
+    class Step
     {
-        public ThreadStartExceptionASCII StepType;
-        public PstatState State;
+        public StepType Type;
+        public StepSettings Settings;
     }
 }

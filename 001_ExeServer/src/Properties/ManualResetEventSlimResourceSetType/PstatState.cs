@@ -1,25 +1,25 @@
-using ExeServer.Properties.ArrayListEnumeratorgetOriginalString;
+using ExeServer.Properties.PstatLogic;
 
-namespace ExeServer.Properties.ManualResetEventSlimResourceSetType
+namespace ExeServer.Properties.PstatSettings
 {
     /// <summary>
     /// Mutable settings of the cell for one step; a class, so assigning it shares the object and
     /// only the copy constructor makes an independent one.
     /// </summary>
-    class PstatState
+    class StepSettings
     {
         public E_PstatRangeI IRange;
-        public WriteDataCMSASSEMBLYREFERENCEDEPENDENTASSEMBLYFLAG Mode;
-        public bool Flag1;
-        public bool Flag2;
-        public bool Flag3;
-        public bool Flag4;
-        public double Value1;
-        public double Value2;
-        public double Value3;
-        public double Value4;
+        public Bandwidth Bandwidth;
+        public bool UseMinI;
+        public bool UseMaxI;
+        public bool UseMinE;
+        public bool UseMaxE;
+        public double MinI;
+        public double MaxI;
+        public double MinE;
+        public double MaxE;
 
-        public PstatState()
+        public StepSettings()
         {
         }
 
@@ -27,19 +27,42 @@ namespace ExeServer.Properties.ManualResetEventSlimResourceSetType
         /// Copies every field by value; a new field must be added here or copies will silently keep
         /// its default.
         /// </summary>
-        public PstatState(PstatState prev)
+        public StepSettings(StepSettings prev)
         {
             this.IRange = prev.IRange;
-            this.Mode = prev.Mode;
-            this.Flag1 = prev.Flag1;
-            this.Flag2 = prev.Flag2;
-            this.Flag3 = prev.Flag3;
-            this.Flag4 = prev.Flag4;
-            this.Value1 = prev.Value1;
-            this.Value2 = prev.Value2;
-            this.Value3 = prev.Value3;
-            this.Value4 = prev.Value4;
+            this.Bandwidth = prev.Bandwidth;
+            this.UseMinI = prev.UseMinI;
+            this.UseMaxI = prev.UseMaxI;
+            this.UseMinE = prev.UseMinE;
+            this.UseMaxE = prev.UseMaxE;
+            this.MinI = prev.MinI;
+            this.MaxI = prev.MaxI;
+            this.MinE = prev.MinE;
+            this.MaxE = prev.MaxE;
         }
     }
 
+    /// <summary>
+    /// Kind of a step in the list the 885 runs.
+    /// </summary>
+    enum StepType
+    {
+        OC,
+        PStatic,
+        PCycle,
+        GStatic,
+        GCycle,
+        RepeatBegin,
+        RepeatEnd
+    }
+
+    /// <summary>
+    /// In the order of Pstat885's 'U','H','L' bandwidth table, and of the client's bandwidth values.
+    /// </summary>
+    enum Bandwidth
+    {
+        Unknown,
+        High,
+        Low
+    }
 }

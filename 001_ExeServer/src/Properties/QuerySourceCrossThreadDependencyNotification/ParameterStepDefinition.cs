@@ -1,30 +1,30 @@
-using ExeServer.Properties.ArrayListEnumeratorgetOriginalString;
-using ExeServer.Properties.ManualResetEventSlimResourceSetType;
+using ExeServer.Properties.PstatLogic;
+using ExeServer.Properties.PstatSettings;
 
-namespace ExeServer.Properties.QuerySourceCrossThreadDependencyNotification
+namespace ExeServer.Properties.PstatStaticSteps
 {
     /// <summary>
-    /// Parameter step; the constructor fixes StepType, so the type tag follows the class unless a
+    /// Parameter step; the constructor fixes Type, so the type tag follows the class unless a
     /// caller overwrites it.
     /// </summary>
-    class ParameterStepDefinition : StepDefinition
+    class StaticStep : Step
     {
-        public double Value1;
-        public int Count1;
-        public double Value2;
-        public double Value3;
-        public int Count2;
-        public int Count3;
-        public int Count4;
-        public double Value4;
-        public double Value5;
-        public double Value6;
-        public double Value7;
-        public ParameterStepDefinition()
+        public double Level;
+        public int LevelType;
+        public double Duration;
+        public double Interval;
+        public int UseMin;
+        public int UseMax;
+        public int UseDelta;
+        public double Min;
+        public double Max;
+        public double Delta;
+        public double DeltaT;
+        public StaticStep()
         {
-            // Same StepType as the default CurrentStep in ChannelContext, so the default step
+            // Same Type as the default CurrentStep in ExecutionState, so the default step
             // matches this kind.
-            this.StepType = ThreadStartExceptionASCII.FormatIsExplicitlyDereferenced;
+            this.Type = StepType.OC;
         }
     }
 }

@@ -48,7 +48,7 @@ public class GraphVsTime:BaseGraphData
         if (indexDot < 0) return;
         if (pltXYd == null) return;
 
-        if (gdvm.GraphScrollMode == E_GraphScrollMode.ManScroll)
+        if (gdvm.GraphScrollMode == E_GraphScrollMode.Manual)
         {
             //check if we are about to capture more data...
             bool x = false;

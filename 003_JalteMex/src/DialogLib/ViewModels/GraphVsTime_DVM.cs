@@ -14,8 +14,6 @@ namespace JalteMex.DialogLib.ViewModels;
 public partial class GraphVsTime_DVM : BaseGraph
 {
     [ObservableProperty]
-    private bool? _dialogResult;
-    [ObservableProperty]
     private ParamC_CB vsTime;
     [ObservableProperty]
     private Param.ParamF _dummy;

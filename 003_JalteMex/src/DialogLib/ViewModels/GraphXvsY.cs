@@ -307,7 +307,7 @@ namespace JalteMex.DialogLib.ViewModels
                 {
                     // This finds the nearest point by X within 15 pixels of the cursor in the last
                     // render. Outside that radius the point is not real.
-                    DataPoint point = which.Data.GetNearestX(mouseLocation, g.WP.Plot.LastRender, 15);
+                    ScottPlot.DataPoint point = which.Data.GetNearestX(mouseLocation, g.WP.Plot.LastRender, 15);
                     Crosshair cr = g.WP.Plot.GetPlottables<Crosshair>().First();
 
                     if (point.IsReal)
