@@ -142,7 +142,7 @@ namespace ExeServer
                 {
                     if (l.lc.TMPArray[i].SetPointIsOn)
                     {
-                        AlarmType |= E_AlarmActions.EnterCoolingDwell;
+                        AlarmType |= E_AlarmActions.TempRemoved;
                         AlarmDigital |= AAlarmDigital;
                         AlarmCell |= AAlarmCell;
                         l.ls.ChangeTMP = true;
@@ -170,11 +170,11 @@ namespace ExeServer
                         {
                             switch (i)
                             {
-                                case 0: AlarmType |= E_AlarmActions.EnterAnodeIdleDwell; break;
-                                case 1: AlarmType |= E_AlarmActions.EnterAnodeDwell; break;
-                                case 2: AlarmType |= E_AlarmActions.EnterCathodeDwell; break;
-                                case 3: AlarmType |= E_AlarmActions.EnterEquipDwell; break;
-                                default: if (tmp.FollowChannel >= 0) AlarmType |= E_AlarmActions.EnterBOPTransition; break;
+                                case 0: AlarmType |= E_AlarmActions.TempRemovedCell; break;
+                                case 1: AlarmType |= E_AlarmActions.TempRemovedAnode; break;
+                                case 2: AlarmType |= E_AlarmActions.TempRemovedCathode; break;
+                                case 3: AlarmType |= E_AlarmActions.TempRemovedAux; break;
+                                default: if (tmp.FollowChannel >= 0) AlarmType |= E_AlarmActions.TempRemovedOther; break;
                             }
 
                             AlarmDigital |= AAlarmDigital;
@@ -191,7 +191,7 @@ namespace ExeServer
                     PLCControllerClass tmp = l.lc.TMPArray[i];
                     if (tmp.SetPointIsOn)
                     {
-                        AlarmType |= E_AlarmActions.EnterCoolingDwell;
+                        AlarmType |= E_AlarmActions.TempRemoved;
                         AlarmDigital |= AAlarmDigital;
                         AlarmCell |= AAlarmCell;
                         l.ls.ChangeTMP = true;
@@ -216,7 +216,7 @@ namespace ExeServer
                 l.ls.IsLoadOn = false;
                 AlarmDigital |= AAlarmDigital;
                 AlarmCell |= AAlarmCell;
-                AlarmType |= E_AlarmActions.LoadOff;
+                AlarmType |= E_AlarmActions.LoadRemoved;
             }
         }
 
@@ -230,7 +230,7 @@ namespace ExeServer
                 l.ls.IsGasOn = false;
                 AlarmDigital |= AAlarmDigital;
                 AlarmCell |= AAlarmCell;
-                AlarmType |= E_AlarmActions.GasOff;
+                AlarmType |= E_AlarmActions.GasRemoved;
             }
         }
 
@@ -241,7 +241,7 @@ namespace ExeServer
                 // Pressure is removed only when reduction is configured or the alarm is the
                 // pressure limit itself. Both electrode temperatures must be below 95 first;
                 // otherwise pressure stays on.
-                if (l.lc.AlarmPressureReduce || AAlarmCell == E_AlarmSources.Pressure_Exceeded_Hardware_Limit)
+                if (l.lc.AlarmPressureReduce || AAlarmCell == E_AlarmSources.BackPressure)
                 {
                     if (l.ls.InstPoint.AnodeTemp < 95 && l.ls.InstPoint.CathodeTemp < 95)
                     {
@@ -249,7 +249,7 @@ namespace ExeServer
                         l.ls.IsPressureOn = false;
                         AlarmDigital |= AAlarmDigital;
                         AlarmCell |= AAlarmCell;
-                        AlarmType |= E_AlarmActions.PressureOff;
+                        AlarmType |= E_AlarmActions.PressureRemoved;
                     }
                 }
             }
@@ -293,7 +293,7 @@ namespace ExeServer
                 l.ls.ChangeControlValue = true;
                 AlarmDigital |= AAlarmDigital;
                 AlarmCell |= AAlarmCell;
-                AlarmType |= E_AlarmActions.ControlValueReduced;
+                AlarmType |= E_AlarmActions.LoadReduced;
             }
         }
 
@@ -309,30 +309,30 @@ namespace ExeServer
             switch (l.ls.ControlMode)
             {
                 case E_ControlMode.Current:
-                    if (Current < lim.MinE) tmpLoadAlarmCellLimit |= E_AlarmSources.Minimum_Load_Voltage;
+                    if (Current < lim.MinE) tmpLoadAlarmCellLimit |= E_AlarmSources.MinE;
                     if ((Voltage * Current) > lim.MaxP)
                     {
-                        tmpLoadAlarmCellLimit |= E_AlarmSources.Load_On_Watchdog;
+                        tmpLoadAlarmCellLimit |= E_AlarmSources.MaxP;
                     }
                     break;
                 case E_ControlMode.Voltage:
                 case E_ControlMode.VoltageIR:
-                    if (Voltage > lim.MaxI) tmpLoadAlarmCellLimit |= E_AlarmSources.Maximum_Load_Current;
+                    if (Voltage > lim.MaxI) tmpLoadAlarmCellLimit |= E_AlarmSources.MaxI;
                     if ((Voltage * Current) > lim.MaxP)
                     {
-                        tmpLoadAlarmCellLimit |= E_AlarmSources.Load_On_Watchdog;
+                        tmpLoadAlarmCellLimit |= E_AlarmSources.MaxP;
                     }
                     break;
                 case E_ControlMode.Power:
-                    if (Current < lim.MinE) tmpLoadAlarmCellLimit |= E_AlarmSources.Minimum_Load_Voltage;
-                    if (Voltage > lim.MaxI) tmpLoadAlarmCellLimit |= E_AlarmSources.Maximum_Load_Current;
+                    if (Current < lim.MinE) tmpLoadAlarmCellLimit |= E_AlarmSources.MinE;
+                    if (Voltage > lim.MaxI) tmpLoadAlarmCellLimit |= E_AlarmSources.MaxI;
                     break;
                 case E_ControlMode.LoadE:
-                    if (Current < lim.MinE) tmpLoadAlarmCellLimit |= E_AlarmSources.Minimum_Load_Voltage;
-                    if (Voltage > lim.MaxI) tmpLoadAlarmCellLimit |= E_AlarmSources.Maximum_Load_Current;
+                    if (Current < lim.MinE) tmpLoadAlarmCellLimit |= E_AlarmSources.MinE;
+                    if (Voltage > lim.MaxI) tmpLoadAlarmCellLimit |= E_AlarmSources.MaxI;
                     if ((Voltage * Current) > lim.MaxP)
                     {
-                        tmpLoadAlarmCellLimit |= E_AlarmSources.Load_On_Watchdog;
+                        tmpLoadAlarmCellLimit |= E_AlarmSources.MaxP;
                     }
                     break;
                 case E_ControlMode.Impedance:
@@ -424,7 +424,7 @@ namespace ExeServer
                                     l.ls.ChangeTMP = true;
                                     ChangeTMPDelay = DateTime.MinValue;
                                     l.lc.TMPArray[1].SetPointIsOn = false;
-                                    AlarmType |= E_AlarmActions.EnterAnodeDwell;
+                                    AlarmType |= E_AlarmActions.TempRemovedAnode;
                                 }
                                 if (l.lc.TMPArray[2].SetPointIsOn)
                                 {
@@ -432,7 +432,7 @@ namespace ExeServer
                                     l.ls.ChangeTMP = true;
                                     ChangeTMPDelay = DateTime.MinValue;
                                     l.lc.TMPArray[2].SetPointIsOn = false;
-                                    AlarmType |= E_AlarmActions.EnterCathodeDwell;
+                                    AlarmType |= E_AlarmActions.TempRemovedCathode;
                                 }
                                 break;
                             case E_AlarmIniActions.RemoveSoftAnodeT:
@@ -442,7 +442,7 @@ namespace ExeServer
                                     l.ls.ChangeTMP = true;
                                     ChangeTMPDelay = DateTime.MinValue;
                                     l.lc.TMPArray[1].SetPointIsOn = false;
-                                    AlarmType |= E_AlarmActions.EnterAnodeDwell;
+                                    AlarmType |= E_AlarmActions.TempRemovedAnode;
                                 }
                                 break;
                             case E_AlarmIniActions.RemoveSoftCathodeT:
@@ -452,7 +452,7 @@ namespace ExeServer
                                     l.ls.ChangeTMP = true;
                                     ChangeTMPDelay = DateTime.MinValue;
                                     l.lc.TMPArray[2].SetPointIsOn = false;
-                                    AlarmType |= E_AlarmActions.EnterCathodeDwell;
+                                    AlarmType |= E_AlarmActions.TempRemovedCathode;
                                 }
                                 break;
                             case E_AlarmIniActions.EnterStandby:
@@ -474,7 +474,7 @@ namespace ExeServer
                 {
                     if (AlmStateDict[E_AlmSetType.CellTemperature] != E_AlarmIniActions.None)
                     {
-                        TmpCell |= E_AlarmSources.AnyCellTempAlarm;
+                        TmpCell |= E_AlarmSources.ShutDownCellTMP;
                         if (l.lc.TMPArray[0].SetPointIsOn)
                         {
                             Trace.WriteLine($"Firmware Cell Temperature Alarm: {l.lc.TMPArray[0].AlarmMinTMP} {l.lc.TMPArray[0].AlarmMaxTMP}");
@@ -483,22 +483,22 @@ namespace ExeServer
                 }
                 if (l.lc.TMPArray[0].IsLimitAlarm)
                 {
-                    TmpCell |= E_AlarmSources.AnyCellTempAlarm;
+                    TmpCell |= E_AlarmSources.ShutDownCellTMP;
                     Trace.WriteLine($"OLE Cell Temperature Alarm: {l.lc.TMPArray[0].AlarmMinTMP} {l.lc.TMPArray[0].AlarmMaxTMP}");
                 }
-                if (l.lc.TMPArray[1].IsLimitAlarm) TmpCell |= E_AlarmSources.AnodeTempAlarm;
-                if (l.lc.TMPArray[2].IsLimitAlarm) TmpCell |= E_AlarmSources.CathodeTempAlarm;
-                if (l.lc.TMPArray[3].IsLimitAlarm) TmpCell |= E_AlarmSources.EquipTempAlarm;
+                if (l.lc.TMPArray[1].IsLimitAlarm) TmpCell |= E_AlarmSources.ShutdownAnodeTMP;
+                if (l.lc.TMPArray[2].IsLimitAlarm) TmpCell |= E_AlarmSources.ShutdownCathodeTMP;
+                if (l.lc.TMPArray[3].IsLimitAlarm) TmpCell |= E_AlarmSources.ShutdownAuxTMP;
 
                 if (l.lc.TMPArray[0].IsWatchdogAlarm)
                 {
-                    TmpCell |= E_AlarmSources.AnyCellTempAlarm | E_AlarmSources.Temperature_Watchdog;
+                    TmpCell |= E_AlarmSources.ShutDownCellTMP | E_AlarmSources.WatchdogTMP;
                     Trace.WriteLine($"OLE Cell Watchdog Temperature Alarm: {l.lc.TMPArray[0].AlarmMinTMP} {l.lc.TMPArray[0].AlarmMaxTMP}");
                 }
-                if (l.lc.TMPArray[1].IsWatchdogAlarm) TmpCell |= E_AlarmSources.AnodeTempAlarm | E_AlarmSources.Temperature_Watchdog;
-                if (l.lc.TMPArray[2].IsWatchdogAlarm) TmpCell |= E_AlarmSources.CathodeTempAlarm | E_AlarmSources.Temperature_Watchdog;
-                if (l.lc.TMPArray[3].IsWatchdogAlarm) TmpCell |= E_AlarmSources.EquipTempAlarm | E_AlarmSources.Temperature_Watchdog;
-                if ((l.lc.TMPArray[0].SetPointIsOn) && (TmpCell & E_AlarmSources.AnyCellTempAlarm) != 0)
+                if (l.lc.TMPArray[1].IsWatchdogAlarm) TmpCell |= E_AlarmSources.ShutdownAnodeTMP | E_AlarmSources.WatchdogTMP;
+                if (l.lc.TMPArray[2].IsWatchdogAlarm) TmpCell |= E_AlarmSources.ShutdownCathodeTMP | E_AlarmSources.WatchdogTMP;
+                if (l.lc.TMPArray[3].IsWatchdogAlarm) TmpCell |= E_AlarmSources.ShutdownAuxTMP | E_AlarmSources.WatchdogTMP;
+                if ((l.lc.TMPArray[0].SetPointIsOn) && (TmpCell & E_AlarmSources.ShutDownCellTMP) != 0)
                 {
                     Trace.WriteLine($"Any Cell Temperature Alarm: {l.lc.TMPArray[0].AlarmMinTMP} {l.lc.TMPArray[0].AlarmMaxTMP}");
                 }
@@ -518,34 +518,34 @@ namespace ExeServer
                 // shutdown.
                 if (FirmwareAlarmLimit[(int)E_AlarmArrayA.OverI] && l.ls.IsLoadOn)
                 {
-                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Current_Hardware);
-                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Current_Hardware);
-                    AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Current_Hardware);
-                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Current_Hardware);
+                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.ShutDownI);
+                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.ShutDownI);
+                    AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.ShutDownI);
+                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.ShutDownI);
                 }
                 if (FirmwareAlarmLimit[(int)E_AlarmArrayA.UnderV] && l.ls.IsLoadOn)
                 {
-                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.Minimum_Load_Voltage_Hardware);
-                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.Minimum_Load_Voltage_Hardware);
-                    AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.Minimum_Load_Voltage_Hardware);
-                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.Minimum_Load_Voltage_Hardware);
+                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.ShutDownE);
+                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.ShutDownE);
+                    AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.ShutDownE);
+                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.ShutDownE);
                 }
                 if (FirmwareAlarmLimit[(int)E_AlarmArrayA.OverP] && l.ls.IsLoadOn)
                 {
-                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Power_Hardware);
-                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Power_Hardware);
+                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.ShutDownP);
+                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.ShutDownP);
 
-                    AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Power_Hardware);
-                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.Maximum_Load_Power_Hardware);
+                    AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.ShutDownP);
+                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.ShutDownP);
                 }
                 // Host comms loss acts even with the load off, and forces heaters off with the 5 s
                 // hardware delay.
                 if (FirmwareAlarmLimit[(int)E_AlarmArrayA.HostComms])
                 {
-                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.Host_Communication_Watchdog);
-                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.Host_Communication_Watchdog);
-                    AlarmSetTempA(true, true, (E_AlarmDigitals)0, E_AlarmSources.Host_Communication_Watchdog);
-                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.Host_Communication_Watchdog);
+                    AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.Gpib);
+                    AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.Gpib);
+                    AlarmSetTempA(true, true, (E_AlarmDigitals)0, E_AlarmSources.Gpib);
+                    AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.Gpib);
                 }
 
                 PressureClass pm = l.lg.Pressure;
@@ -587,7 +587,7 @@ namespace ExeServer
                         {
                             // Setting this source also lets AlarmCurrentGetPS drop pressure even
                             // when AlarmPressureReduce is off.
-                            AlarmCell |= E_AlarmSources.Pressure_Exceeded_Hardware_Limit;
+                            AlarmCell |= E_AlarmSources.BackPressure;
                             AlarmType |= E_AlarmActions.Notify;
                             ChangePressureDelay = DateTime.UtcNow.AddSeconds(5);
                         }                           
@@ -595,10 +595,10 @@ namespace ExeServer
                     else ChangePressureDelay = DateTime.MinValue;
                     if (ChangePressureDelay != DateTime.MinValue && DateTime.UtcNow > ChangePressureDelay)
                     {
-                        AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.Pressure_Exceeded_Hardware_Limit);
-                        AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.Pressure_Exceeded_Hardware_Limit);
-                        AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.Pressure_Exceeded_Hardware_Limit);
-                        AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.Pressure_Exceeded_Hardware_Limit);
+                        AlarmVoltGetCurrentE((E_AlarmDigitals)0, E_AlarmSources.BackPressure);
+                        AlarmGetVoltCurrentI((E_AlarmDigitals)0, E_AlarmSources.BackPressure);
+                        AlarmSetTempA(false, false, (E_AlarmDigitals)0, E_AlarmSources.BackPressure);
+                        AlarmCurrentGetPS((E_AlarmDigitals)0, E_AlarmSources.BackPressure);
                     }
                 }
                 else ChangePressureDelay = DateTime.MinValue;
@@ -642,7 +642,7 @@ namespace ExeServer
                             l.ls.ChangeTMP = true;
                             ChangeTMPDelay = DateTime.MinValue;
                             l.lc.TMPArray[1].SetPointIsOn = false;
-                            AlarmType |= E_AlarmActions.EnterAnodeDwell;
+                            AlarmType |= E_AlarmActions.TempRemovedAnode;
                         }
                         if (l.lc.TMPArray[2].SetPointIsOn)
                         {
@@ -650,7 +650,7 @@ namespace ExeServer
                             l.ls.ChangeTMP = true;
                             ChangeTMPDelay = DateTime.MinValue;
                             l.lc.TMPArray[2].SetPointIsOn = false;
-                            AlarmType |= E_AlarmActions.EnterCathodeDwell;
+                            AlarmType |= E_AlarmActions.TempRemovedCathode;
                         }
                         break;
                     case E_AlarmIniActions.RemoveSoftAnodeT:
@@ -660,7 +660,7 @@ namespace ExeServer
                             l.ls.ChangeTMP = true;
                             ChangeTMPDelay = DateTime.MinValue;
                             l.lc.TMPArray[1].SetPointIsOn = false;
-                            AlarmType |= E_AlarmActions.EnterAnodeDwell;
+                            AlarmType |= E_AlarmActions.TempRemovedAnode;
                         }
                         break;
                     case E_AlarmIniActions.RemoveSoftCathodeT:
@@ -670,7 +670,7 @@ namespace ExeServer
                             l.ls.ChangeTMP = true;
                             ChangeTMPDelay = DateTime.MinValue;
                             l.lc.TMPArray[2].SetPointIsOn = false;
-                            AlarmType |= E_AlarmActions.EnterCathodeDwell;
+                            AlarmType |= E_AlarmActions.TempRemovedCathode;
                         }
                         break;
                 }
@@ -685,7 +685,7 @@ namespace ExeServer
                 {
                     if (!AntiFlicker_CAlarm)
                     {
-                        AlarmCell |= E_AlarmSources.Remote_Sense_Active;
+                        AlarmCell |= E_AlarmSources.LoadLimit;
                         AntiFlicker_CAlarm = true;
                     }
                 }

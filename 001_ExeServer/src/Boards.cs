@@ -232,7 +232,7 @@ namespace ExeServer
 
             // Decimal scaling applies only in Analog mode. For example, "0253" with Decimal 1
             // reads as 25.3 before ReadScale and ReadOffset are applied.
-            if (plc.ReadMode == PLCReadMode.Analog)
+            if (plc.ReadMode == E_PLCReadMode.Auto)
             {
                 switch (plc.Decimal)
                 {
@@ -253,7 +253,7 @@ namespace ExeServer
             temp = temp * plc.ReadScale + plc.ReadOffset;
             // Only analog readings are checked against TempLimitMin. Other read modes are stored
             // as they come.
-            if (plc.ReadMode == PLCReadMode.Analog)
+            if (plc.ReadMode == E_PLCReadMode.Auto)
             {
                 if (temp > lh.lc.TempLimitMin)
                 {
@@ -318,7 +318,7 @@ namespace ExeServer
             // chiller. Here only its on/off state is sent, chosen by chiller type.
             if (plc == lh.lc.TMPArray[0] && lh.lc.ChillerPort > 0)
             {
-                if (lh.lc.ChillerType == ChillerModel.Lauda)
+                if (lh.lc.ChillerType == E_ChillerType.AC200)
                 {
                     DoSetAC200OnOff(plc.SetPointIsOn ? 1 : 0);
                     return true;
@@ -345,7 +345,7 @@ namespace ExeServer
             // Decimal comes from the DoReadTemp*Decimal methods. Until that has run, the setpoint
             // is scaled by the current Decimal value, 0 unless set elsewhere.
             int setpt = (int)(plc.SetPoint * Math.Pow(10, plc.Decimal));
-            if (plc.FollowChannel >= 0 && plc.SetPointIsOn)
+            if (plc.FollowChannel > 0 && plc.SetPointIsOn)
                 setpt = (int)(lh.lc.TMPArray[plc.FollowChannel - 1].SetPoint * plc.FollowMultiplier * plc.SetScale + plc.FollowOffset);
             // Setpoints are sent as four characters. Positive values are zero-padded, and negative
             // ones are '-' plus three digits. For example, 25.3 at Decimal 1 gives 253 and "0253",
@@ -398,7 +398,7 @@ namespace ExeServer
             // The first SETT uses the present reading (Value), not the target, so the ramp starts
             // from where the process is now.
             int setpt = (int)(plc.Value * Math.Pow(10, plc.Decimal));
-            if (plc.FollowChannel >= 0 && plc.SetPointIsOn)
+            if (plc.FollowChannel > 0 && plc.SetPointIsOn)
                 setpt = (int)(lh.lc.TMPArray[plc.FollowChannel - 1].SetPoint * plc.FollowMultiplier * plc.SetScale + plc.FollowOffset);
             string setpointStr = setpt >= 0 ? $"{setpt:D4}" : $"-{Math.Abs(setpt):D3}";
 

@@ -372,12 +372,12 @@ namespace ExeServer
                 NextFastTimeMS = NextSlowTimeMS + MinIntervalMS;
                 NextSlowTimeMS = NextSlowTimeMS + MaxIntervalMS;
             }
-            else if (PrevMainPoint.TimeMS >= MinIntervalMS && UseDeltaE && Math.Abs(PrevMainPoint.E - PrevMainPoint.E) > DeltaE)
+            else if (PrevMainPoint.TimeMS >= MinIntervalMS && UseDeltaE && Math.Abs(dp.E - PrevMainPoint.E) > DeltaE)
             {
                 save = true;
                 NextSlowTimeMS = NextFastTimeMS + MaxIntervalMS;
                 NextFastTimeMS = NextFastTimeMS + MinIntervalMS;
-                if (UseDeltaI && Math.Abs(PrevMainPoint.I - PrevMainPoint.I) > DeltaI)
+                if (UseDeltaI && Math.Abs(dp.I - PrevMainPoint.I) > DeltaI)
                 {
                     save = true;
                     NextSlowTimeMS = NextFastTimeMS + MaxIntervalMS;
@@ -574,7 +574,7 @@ namespace ExeServer
             {
                 LastMeasureI = InstPoint.I;
                 if (LastMeasureI < 0) LastMeasureI = 0; //to avoid decrease of pressure  
-                if (ControlMode == E_ControlMode.Off) LastSetI = IsLoadOn ? ControlValue : 0;
+                if (ControlMode == E_ControlMode.Current) LastSetI = IsLoadOn ? ControlValue : 0;
                 else if (ControlMode != E_ControlMode.Impedance)
                 {
                     // With the PS relay off, a raw current below 10 counts as no current.

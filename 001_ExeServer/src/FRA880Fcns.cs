@@ -117,7 +117,7 @@ public partial class FRA880
 		// Get cal file and cal record state
 		if (_is881)
 		{
-			_calDate = Send(CMD_880.NONE, "GCALD");
+			_calDate = Send(0, "GCALD");
 			try
 			{
 				if (File.Exists(CalFileName))
@@ -139,7 +139,7 @@ public partial class FRA880
 					// point each time, until CalCount points are held.
 					Cal881.CalDownloadCount = 0;
 					Cal881.CalDate = _calDate;
-					int cc = UTILS.ParseOrDef(Send(CMD_880.NONE, "CTC"), 0);
+					int cc = UTILS.ParseOrDef(Send(0, "CTC"), 0);
 					Cal881.CalCount = cc;
 				}
 			}
@@ -290,6 +290,8 @@ public partial class FRA880
 						{
 							// End of one sweep point because all the Mux Positions are done
 							_sweepResultBuffer.Enqueue(_fRAState.ResultSweepPoint);
+							// The queued point is handed over; the next one is measured into a new object.
+							_fRAState.ResultSweepPoint = new FRA880Point();
 							// This removes the point just finished. TryPeek below leaves the next
 							// one queued until it is done, so a sweep clear also drops the point
 							// in progress.
@@ -407,7 +409,7 @@ public partial class FRA880
 
 		// Keep the largest measured codes of V1 and V2 for the range decisions
 		_fRAState.MaxCodeV1 = 0; _fRAState.MaxCodeV2=0;
-		if (status.Length >= 27)
+		if (status.Length >= 34)
 		{
 			// Measure the maximum of the main measurement and the cal signals and store for both V1 and V2
 			_fRAState.MaxCodeV1 = Math.Abs(UTILS.ParseOrDef(status.Substring(7, 6), 0));
@@ -850,7 +852,7 @@ public partial class FRA880
 			_fRAState.NextPoint.RangeV1 = 1;
 		if (_fRAState.NextPoint.RangeV1 > _fRAState.RangeV1Min)
 			_fRAState.NextPoint.RangeV1 = _fRAState.RangeV1Min; // if there is a {known} lower limit global min use it
-		Send(CMD_880.RV1, _rangeCodes[_fRAState.NextPoint.RangeV1 - 1]);
+		Send(CMD_880.V1GAIN, _rangeCodes[_fRAState.NextPoint.RangeV1 - 1]);
 
 		// Same for V2
 		if (point.RangeV2 > 0)
@@ -863,7 +865,7 @@ public partial class FRA880
 			_fRAState.NextPoint.RangeV2 = 1;
 		if (_fRAState.NextPoint.RangeV2 > _fRAState.RangeV2Min)
 			_fRAState.NextPoint.RangeV2 = _fRAState.RangeV2Min; // if there is a {known} lower limit global min use it
-		Send(CMD_880.RV2, _rangeCodes[_fRAState.NextPoint.RangeV2 - 1]);
+		Send(CMD_880.V2GAIN, _rangeCodes[_fRAState.NextPoint.RangeV2 - 1]);
 
 		// Compute the measurement amplitude as a percent of the measured current and convert to the FRA amplitude
 		_fRAState.NextPoint.AmplMaxV = point.AmplMaxV;
@@ -900,7 +902,7 @@ public partial class FRA880
 		if (newF > 4095) newF = 4095; // max amplitude is 4095
 
 		_fRAState.NextPoint.AmplmV = (int)newF;
-		Send(CMD_880.AMPL, $"{_fRAState.NextPoint.AmplmV}");
+		Send(CMD_880.AMP, $"{_fRAState.NextPoint.AmplmV}");
 
 		// Compute the necessary integration cycles to measure the correct frequency in the correct time interval
 		// Requested integration time times frequency is roughly the number of cycles of measurement
@@ -919,7 +921,7 @@ public partial class FRA880
 
 		// Compute the actual integration time based on the actual cycle count divided by the frequency
 		_fRAState.NextPoint.IntegS = _fRAState.NextPoint.IntegC / _fRAState.NextPoint.Freq;
-		Send(CMD_880.INTEG, $"{_fRAState.NextPoint.IntegC}");
+		Send(CMD_880.INTCYC, $"{_fRAState.NextPoint.IntegC}");
 
 		return true;
 	}
@@ -950,14 +952,14 @@ public partial class FRA880
 		// Download the Cal constants for the cal point
 		for (int i = 0; i < 3; i++)
 		{
-			Send(CMD_880.RV1, _rangeCodes[i]);
-			Send(CMD_880.RV2, _rangeCodes[i]);
+			Send(CMD_880.V1GAIN, _rangeCodes[i]);
+			Send(CMD_880.V2GAIN, _rangeCodes[i]);
 
 			// Get the frequency of the cal point at the first range only
 			if (i == 0)
 			{
 				// Reply fields that fail to parse become 1.0.
-				string[] got = Send(CMD_880.NONE, $"GCF {Cal881.CalDownloadCount}").Split(' ');
+				string[] got = Send(0, $"GCF {Cal881.CalDownloadCount}").Split(' ');
 				double[] readGet = new double[got.Length];
 				for (int ii = 0; ii < got.Length; ii++)
 					readGet[ii] = UTILS.ParseOrDef(got[ii], 1.0);
@@ -966,7 +968,7 @@ public partial class FRA880
 			}
 
 			// Get V1 Magnitude and Offsets for the frequencies and range arrays
-			string[] gotP = Send(CMD_880.NONE, $"GCALP {Cal881.CalDownloadCount} 1").Split(' ');
+			string[] gotP = Send(0, $"GCALP {Cal881.CalDownloadCount} 1").Split(' ');
 			double[] readGetP = new double[gotP.Length];
 			for (int ii = 0; ii < gotP.Length; ii++)
 				readGetP[ii] = UTILS.ParseOrDef(gotP[ii], 1.0);
@@ -980,7 +982,7 @@ public partial class FRA880
 			}
 
 			// Repeat for V2
-			gotP = Send(CMD_880.NONE, $"GCALP {Cal881.CalDownloadCount} 2").Split(' ');
+			gotP = Send(0, $"GCALP {Cal881.CalDownloadCount} 2").Split(' ');
 			readGetP = new double[gotP.Length];
 			for (int ii = 0; ii < gotP.Length; ii++)
 				readGetP[ii] = UTILS.ParseOrDef(gotP[ii], 1.0);

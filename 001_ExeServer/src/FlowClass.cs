@@ -259,16 +259,16 @@ namespace ExeServer
                 if (SetRamp > 0)
                 {
                     // Each pair of fields holds the working value and the value from the previous
-                    // tick. The step is taken from the previous tick's value and clamped at the
-                    // setpoint, so it never overshoots.
-                    if (_currentMinFlow > _currentExcessFlow)
+                    // tick. A working value below or above its setpoint steps from the previous
+                    // tick's value and is clamped at the setpoint, so it never overshoots.
+                    if (_currentMinFlow < SetMin)
                     {
                         _currentMinFlow = _currentExcessFlow + rampMaxVal;
                         if (_currentMinFlow > SetMin)
                             _currentMinFlow = SetMin;
                         _currentExcessFlow = _currentMinFlow;
                     }
-                    if (_currentMinFlow < _currentExcessFlow)
+                    if (_currentMinFlow > SetMin)
                     {
                         _currentMinFlow = _currentExcessFlow - rampMaxVal;
                         if (_currentMinFlow < SetMin)
@@ -276,28 +276,28 @@ namespace ExeServer
                         _currentExcessFlow = _currentMinFlow;
                     }
 
-                    if (_currentFlow > _setOffsetReturnFlow)
+                    if (_currentFlow < SetOffset)
                     {
                         _currentFlow =  _setOffsetReturnFlow + rampMaxVal;
                         if (_currentFlow > SetOffset)
                             _currentFlow = SetOffset;
                         _setOffsetReturnFlow = _currentFlow;
                     }
-                    if (_currentFlow < _setOffsetReturnFlow)
+                    if (_currentFlow > SetOffset)
                     {
                         _currentFlow = _setOffsetReturnFlow - rampMaxVal;
                         if (_currentFlow <  SetOffset)
                             _currentFlow = SetOffset;
                         _setOffsetReturnFlow = _currentFlow;
                     }
-                    if (_currentOffsetFlow > _setSlopeReturnFlow)
+                    if (_currentOffsetFlow < SetExcess)
                     {
                         _currentOffsetFlow = _setSlopeReturnFlow + rampMaxVal;
                         if (_currentOffsetFlow > SetExcess)
                             _currentOffsetFlow = SetExcess;
                         _setSlopeReturnFlow = _currentOffsetFlow;
                     }
-                    if (_currentOffsetFlow < _setSlopeReturnFlow)
+                    if (_currentOffsetFlow > SetExcess)
                     {
                         _currentOffsetFlow = _setSlopeReturnFlow - rampMaxVal;
                         if (_currentOffsetFlow < SetExcess)

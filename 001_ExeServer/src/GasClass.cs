@@ -145,7 +145,7 @@ namespace ExeServer
             // current is used instead, so flows follow the commanded current rather than a lagging
             // reading.
             double I = ParameterTokenSymLanguageVendor.ls.LastMeasureI;
-            if (ParameterTokenSymLanguageVendor.ls.IsLoadOn && ParameterTokenSymLanguageVendor.ls.ControlMode == E_ControlModes.Auto) I = ParameterTokenSymLanguageVendor.ls.LastSetI;
+            if (ParameterTokenSymLanguageVendor.ls.IsLoadOn && ParameterTokenSymLanguageVendor.ls.ControlMode == E_ControlMode.Current) I = ParameterTokenSymLanguageVendor.ls.LastSetI;
             // Validity is reset every cycle and only the flow steps below can clear it, so an
             // alarm reflects this cycle alone; the checks after the steps must stay last.
             Anode.IsValid = true;
@@ -162,13 +162,13 @@ namespace ExeServer
             Burp.DoGasBurp();
             if (!Anode.IsValid)
             {
-                ParameterTokenSymLanguageVendor.la.AlarmCell |= E_AlarmSources.GasInlet;
-                ParameterTokenSymLanguageVendor.la.AlarmType |= E_AlarmActions.ShutGasOff;
+                ParameterTokenSymLanguageVendor.la.AlarmCell |= E_AlarmSources.ReformateA;
+                ParameterTokenSymLanguageVendor.la.AlarmType |= E_AlarmActions.GasRemoved;
             }
             if (!Cathode.IsValid)
             {
-                ParameterTokenSymLanguageVendor.la.AlarmCell |= E_AlarmSources.GasOutlet;
-                ParameterTokenSymLanguageVendor.la.AlarmType |= E_AlarmActions.ShutGasOff;
+                ParameterTokenSymLanguageVendor.la.AlarmCell |= E_AlarmSources.ReformateC;
+                ParameterTokenSymLanguageVendor.la.AlarmType |= E_AlarmActions.GasRemoved;
             }
         }
 

@@ -62,7 +62,8 @@ namespace ExeServer
 		int IServer890.Connect(string aFcIni)
 		{
 			var n = LoadBase.CreateLoad(aFcIni);
-			RefCount++;
+			if (n != 0)
+				RefCount++;
 			cmsLogCategory($"Running {nameof(Server)}.{nameof(IServer890.Connect)} RefCount:{RefCount}");
 			return n;
 		}

@@ -256,7 +256,7 @@ namespace ExeServer
 
       string command;
          
-      if( plc.SetMode == E_PLCSetMode.IndicatedTemp )
+      if( plc.SetMode == E_PLCSetMode.Auto )
         command = ( plc.Model == E_PLCModel.Love1600 || plc.Model == E_PLCModel.Love76000 ) ? "0405" : "0408";
       else
         command = ( plc.Model == E_PLCModel.Love1600 || plc.Model == E_PLCModel.Love76000 ) ? "0406" : "0409";
@@ -288,7 +288,7 @@ namespace ExeServer
       int outV;
       string command;
 
-      if( plc.SetMode == E_PLCSetMode.IndicatedTemp )
+      if( plc.SetMode == E_PLCSetMode.Auto )
         {
         // In indicated mode the set point is scaled by its decimal places. Example: 25.5 with
         // Decimal 1 is sent as 255.
@@ -587,11 +587,6 @@ namespace ExeServer
             ll = ReadIndex + 79;
 
           int LinesOfPoints = ll - ReadIndex;
-
-          // A batch of 7 is requested as 5, so the loop below still steps ReadIndex through all 7
-          // points.
-          if( LinesOfPoints == 7)
-            LinesOfPoints = 5;
 
           string cmd = $"READ2B {ReadIndex + 1:D3} {LinesOfPoints}";
 

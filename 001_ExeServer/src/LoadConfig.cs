@@ -97,7 +97,7 @@ namespace ExeServer
         public int PressureClampReform = 0;
 
         public SuperLogic8018ModuleClass[] SuperLogic8018Array = new SuperLogic8018ModuleClass[8];
-        public E_Enable893 EnableAux893 = E_Enable893.Off;
+        public E_Enable893 EnableAux893 = E_Enable893.None;
         public int Aux893AnodeAddr = 0;
         public int Aux893CathodeAddr = 0;
         public int Aux893HumidifierAddr = 0;
@@ -651,7 +651,7 @@ namespace ExeServer
             Aux893CathodeAddr = cfgAux.Read(0, "Aux893", "CathodeAddress");
             // Off clears both device addresses, so the anode and cathode 893 units are treated as
             // absent.
-            if ((int)EnableAux893 == (int)E_Enable893.Off)
+            if ((int)EnableAux893 == (int)E_Enable893.None)
             {
                 Aux893AnodeAddr = 0; //disable device address if disabled
                 Aux893CathodeAddr = 0;

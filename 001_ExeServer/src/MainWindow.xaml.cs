@@ -27,6 +27,9 @@ namespace ExeServer
             LicenseBox.SelectAll();
                 LicenseBox.Selection.Load(rtfStream, System.Windows.DataFormats.Rtf);
                 ShowActivated = false;  // Do not get activated when clicking and moving window
+            // The two events have no command binding in XAML; they reach the view model's commands here.
+            cbSelection.SelectionChanged += (s, e) => (DataContext as MainWindowViewModel)?.LogSelChangedCommand.Execute(cbSelection);
+            Closing += (s, e) => (DataContext as MainWindowViewModel)?.MainWindowClosingCommand.Execute(e);
 
             }
 

@@ -269,10 +269,10 @@ namespace ExeServer
                             // applies only if its Use flag is set.
                             if (requestOn)
                             {
-                                if (UseAlarmMinI && measureI < AlarmMinI) alarmSources |= E_AlarmSources.PSMinInAlarm;
-                                if (UseAlarmMaxI && measureI > AlarmMaxI) alarmSources |= E_AlarmSources.PSMaxInAlarm;
-                                if (UseAlarmMinE && measureE < AlarmMinE) alarmSources |= E_AlarmSources.PSMinEnAlarm;
-                                if (UseAlarmMaxE && measureE > AlarmMaxE) alarmSources |= E_AlarmSources.PSMaxEnAlarm;
+                                if (UseAlarmMinI && measureI < AlarmMinI) alarmSources |= E_AlarmSources.PSTATMinI;
+                                if (UseAlarmMaxI && measureI > AlarmMaxI) alarmSources |= E_AlarmSources.PSTATMaxI;
+                                if (UseAlarmMinE && measureE < AlarmMinE) alarmSources |= E_AlarmSources.PSTATMinE;
+                                if (UseAlarmMaxE && measureE > AlarmMaxE) alarmSources |= E_AlarmSources.PSTATMaxE;
                             }
 
                             // A trip turns the output off but leaves requestOn set. The limits are

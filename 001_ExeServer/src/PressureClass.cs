@@ -15,7 +15,7 @@ namespace ExeServer
     {
         readonly LoadShared ldsh;
 
-        public E_PressureType EnablePressure = E_PressureType.None;
+        public E_PressureType EnablePressure = E_PressureType.Off;
         Stopwatch sw = new Stopwatch();
 
         double vAdir = 0;
@@ -142,7 +142,7 @@ namespace ExeServer
                             // The clamp output is limited to 0..5 before it is sent. For example,
                             // a computed 7.2 goes out as 5.
                             if (clampout > 5) clampout = 5;
-                            ldsh.lcomms.OutOk($"MINF {ldsh.lg.FloatToStrShort(ldsh.lc.PressureClampReform)} {clampout}");
+                            ldsh.lcomms.OutOk($"MINF {ldsh.lc.PressureClampReform} {ldsh.lg.FloatToStrShort(clampout)}");
                         }
                         // Excess flow from an earlier rise is cleared before ramping down. Only
                         // Cathode.ChangeFlow is raised here, so the anode change waits for some
@@ -211,7 +211,7 @@ namespace ExeServer
 
                         if (dC < 0.001)
                         {
-                            ldsh.lc.PLCPressureCathode.SetPointOnValue = 0;
+                            ldsh.lc.PLCPressureCathode.SetPointOffValue = 0;
                             ldsh.lc.PLCPressureCathode.SetPointIsOn = false;
                             ldsh.lcomms.DoSetTempExternal(ldsh.lc.PLCPressureCathode);
                         }
@@ -307,7 +307,7 @@ namespace ExeServer
                                 clampout = (ContactPressure + FuelPressure) * ldsh.lc.PressureClampScale;
                                 if (clampout < 0) clampout = 0;
                                 if (clampout > 5) clampout = 5;
-                                ldsh.lcomms.OutOk($"MINF {ldsh.lg.FloatToStrShort(ldsh.lc.PressureClampReform)} {clampout}");
+                                ldsh.lcomms.OutOk($"MINF {ldsh.lc.PressureClampReform} {ldsh.lg.FloatToStrShort(clampout)}");
                             }
                         }
                         break;
@@ -356,8 +356,6 @@ namespace ExeServer
             ldsh.lc.PLCPressureCathode.SetPointOffValue = 0;
             ldsh.lc.PLCPressureCathode.SetPointIsOn = false;
             ldsh.lcomms.DoSetTempExternal(ldsh.lc.PLCPressureCathode);
-            // The clamp is sent with the argument order swapped compared with the other MINF
-            // calls: the raw reform value first, then a formatted zero.
             if (ldsh.lc.PressureClampReform > 0) ldsh.lcomms.OutOk($"MINF {ldsh.lc.PressureClampReform} {ldsh.lg.FloatToStrShort(0)}");
         }
     }

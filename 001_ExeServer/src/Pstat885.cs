@@ -960,27 +960,27 @@ namespace ExeServer {
                     }
                     m_ExecutionLogic.Point.OverloadState = v.AlarmOverload;
                     if (v.AlarmMinE) {
-                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatTimeMin;
+                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMinE;
                         DoSaveData();
                         OutOk(HID_885G.ALMCLR, "E");
                     }
                     if (v.AlarmMaxE) {
-                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatTimeMax;
+                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMaxE;
                         DoSaveData();
                         OutOk(HID_885G.ALMCLR, "V");
                     }
                     if (v.AlarmMinI) {
-                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatSignalMin;
+                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMinI;
                         DoSaveData();
                         OutOk(HID_885G.ALMCLR, "I");
                     }
                     if (v.AlarmMaxI) {
-                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatSignalMax;
+                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMaxI;
                         DoSaveData();
                         OutOk(HID_885G.ALMCLR, "A");
                     }
                     if (v.AlarmHost) {
-                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatHost;
+                        m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.Gpib;
                         DoSaveData();
                         OutOk(HID_885G.ALMCLR, "H");
                     }
@@ -1145,19 +1145,19 @@ namespace ExeServer {
                     if (!RomIsG || !m_ExecutionLogic.CellOn) {
                         PstatStepSettings limits = m_ExecutionLogic.CurrentStep.Settings;
                         if (limits.UseMinI && m_ExecutionLogic.Point.I < limits.MinI) {
-                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatSignalMin;
+                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMinI;
                             DoSaveData();
                         }
                         if (limits.UseMaxI && m_ExecutionLogic.Point.I > limits.MaxI) {
-                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatSignalMax;
+                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMaxI;
                             DoSaveData();
                         }
                         if (limits.UseMinE && m_ExecutionLogic.Point.E < limits.MinE) {
-                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatTimeMin;
+                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMinE;
                             DoSaveData();
                         }
                         if (limits.UseMaxE && m_ExecutionLogic.Point.E > limits.MaxE) {
-                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.pstatTimeMax;
+                            m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMaxE;
                             DoSaveData();
                         }
                         m_ExecutionLogic.Point.AlarmSources = 0;
@@ -1235,7 +1235,7 @@ namespace ExeServer {
             ResultPoint = m_ExecutionLogic.Point;
             // The reference values for the analyser multiplexer are refreshed only while the
             // analyser is idle, so they stay fixed during an impedance sweep.
-            if (Fra.GetStatus() == E_ConnectState.Start) {
+            if (Fra.GetStatus() == E_FRAStatus.Idle) {
                 m_ReportingE = m_ExecutionLogic.Point.E;
                 m_ReportingI = m_ExecutionLogic.Point.I;
             }
@@ -1472,7 +1472,7 @@ namespace ExeServer {
                 break;
             case E_PstatRunMode.StartList:
                 if (m_ExecutionLogic.Point.ConnectState == E_ConnectState.Start
-                 || m_ExecutionLogic.Point.ConnectState == E_ConnectState.Paused
+                 || m_ExecutionLogic.Point.ConnectState == E_ConnectState.Load
                  || m_ExecutionLogic.Point.ConnectState == E_ConnectState.Stopped) {
                     m_ExecutionLogic.Point.ConnectState = E_ConnectState.Start;
                     m_ExecutionLogic.StepIndex = -1;
@@ -1632,7 +1632,7 @@ namespace ExeServer {
                         Pstat885.PstatDict.TryGetValue(Key, out Pstat885 pstat1);
                         pstat1.m_HidDevice = device;
                         pstat1.Available = true;
-                        return;
+                        continue;
                     }
                     pstat = new Pstat885(device);
                     // Instances are keyed by the serial number they report themselves.

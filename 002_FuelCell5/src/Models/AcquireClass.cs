@@ -37,7 +37,7 @@ namespace FuelCell5.Models
         private qTerminate msg_Terminate = new(false);
 
         private List<ExpItem> experiments = [];
-        private ExpListFlat currentExpLoop = new ExpListFlat([]);
+        private ExpListFlat currentExpLoop = new ExpListFlat(new List<ExpItem>());
 
         private readonly double baseMSADOIndex = DateTime.Now.ToOADate();
         private readonly long lastWriteTime = MathUtils.UtcNowMS() + 100;
@@ -663,31 +663,31 @@ namespace FuelCell5.Models
             {
                 switch (point.ControlMode)
                 {
-                    case E_ControlMode.CLoadE:
+                    case E_ControlMode.Current:
                         runState.E = cachePoint.DataArray[11];
                         runState.EiR = cachePoint.DataArray[21];
                         if (point.ControlValue == 0)
                             runState.OCP = runState.E;
                         runState.P = cachePoint.DataArray[5];
                         break;
-                    case E_ControlMode.CLoadI:
+                    case E_ControlMode.Potential:
                         runState.EiR = cachePoint.DataArray[21];
                         runState.I = cachePoint.DataArray[1];
                         runState.P = cachePoint.DataArray[5];
                         break;
-                    case E_ControlMode.Free:
+                    case E_ControlMode.PotentialIR:
                         runState.E = cachePoint.DataArray[11];
                         runState.I = cachePoint.DataArray[1];
                         runState.P = cachePoint.DataArray[5];
                         break;
-                    case E_ControlMode.CPowerE:
+                    case E_ControlMode.Power:
                         runState.I = cachePoint.DataArray[1];
                         runState.E = cachePoint.DataArray[11];
                         runState.EiR = cachePoint.DataArray[21];
                         if (point.ControlValue == 0)
                             runState.OCP = runState.E;
                         break;
-                    case E_ControlMode.CPowerI:
+                    case E_ControlMode.LoadE:
                         runState.I = cachePoint.DataArray[1];
                         runState.E = cachePoint.DataArray[11];
                         runState.EiR = cachePoint.DataArray[21];
@@ -699,7 +699,7 @@ namespace FuelCell5.Models
 
                 // A TempOff alarm action locks temperature control until a new temperature command
                 // clears it in ProcessModes.
-                if (MathUtils.IsDecimalSet(point.AlarmActions, E_AlarmActions.TempOff))
+                if (MathUtils.IsDecimalSet(point.AlarmActions, E_AlarmActions.TempRemoved))
                     runState.TempAlarmLocked = true;
             }
         }
@@ -712,9 +712,9 @@ namespace FuelCell5.Models
         {
             if (StatusTransfer.ClearAlarms)
             {
-                point.AlarmActions = E_AlarmActions.None;
-                point.AlarmSources = E_AlarmSources.None;
-                point.AlarmDigitals = E_AlarmDigitals.None;
+                point.AlarmActions = 0;
+                point.AlarmSources = 0;
+                point.AlarmDigitals = 0;
                 StatusTransfer.ClearAlarms = false;
             }
 
@@ -767,7 +767,7 @@ namespace FuelCell5.Models
                         // ignored until AlarmAux892Channel is reset to 0 in ProcessModes.
                         if (point.AlarmAux892Channel <= 0)
                         {
-                            point.AlarmSources |= E_AlarmSources.Aux892Limit;
+                            point.AlarmSources |= E_AlarmSources.AuxLimits;
                             // The channel is stored one-based, so 0 still means no channel is
                             // latched.
                             point.AlarmAux892Channel = aux892.Index + 1;
@@ -775,23 +775,23 @@ namespace FuelCell5.Models
                             switch (aux892.AlarmMode)
                             {
                                 case eAux892AlarmMode.RemoveLoad:
-                                    point.AlarmActions |= E_AlarmActions.RemoveLoad;
+                                    point.AlarmActions |= E_AlarmActions.LoadRemoved;
                                     break;
                                 case eAux892AlarmMode.RemoveLoadFlow:
-                                    point.AlarmActions |= E_AlarmActions.RemoveLoad;
-                                    point.AlarmActions |= E_AlarmActions.FuelOff;
+                                    point.AlarmActions |= E_AlarmActions.LoadRemoved;
+                                    point.AlarmActions |= E_AlarmActions.GasRemoved;
                                     break;
                                 case eAux892AlarmMode.RemoveLoadFlowTemp:
-                                    point.AlarmActions |= E_AlarmActions.RemoveLoad;
-                                    point.AlarmActions |= E_AlarmActions.FuelOff;
-                                    point.AlarmActions |= E_AlarmActions.TempOff;
+                                    point.AlarmActions |= E_AlarmActions.LoadRemoved;
+                                    point.AlarmActions |= E_AlarmActions.GasRemoved;
+                                    point.AlarmActions |= E_AlarmActions.TempRemoved;
                                     break;
                                 case eAux892AlarmMode.RemoveLoadTemp:
-                                    point.AlarmActions |= E_AlarmActions.RemoveLoad;
-                                    point.AlarmActions |= E_AlarmActions.TempOff;
+                                    point.AlarmActions |= E_AlarmActions.LoadRemoved;
+                                    point.AlarmActions |= E_AlarmActions.TempRemoved;
                                     break;
                                 case eAux892AlarmMode.NotifyOnly:
-                                    point.AlarmActions |= E_AlarmActions.MessageBox;
+                                    point.AlarmActions |= E_AlarmActions.Notify;
                                     break;
                             }
                         }
@@ -858,15 +858,15 @@ namespace FuelCell5.Models
                     if (runState.FRAOverloadV1)
                     {
                         runState.FRAOverloadV1 = false;
-                        point.AlarmSources |= E_AlarmSources.EHFR;
-                        point.AlarmActions |= E_AlarmActions.MessageBox;
+                        point.AlarmSources |= E_AlarmSources.FRAOverload;
+                        point.AlarmActions |= E_AlarmActions.Notify;
                     }
 
                     if (runState.FRAOverloadV2)
                     {
                         runState.FRAOverloadV2 = false;
-                        point.AlarmSources |= E_AlarmSources.EHFR;
-                        point.AlarmActions |= E_AlarmActions.MessageBox;
+                        point.AlarmSources |= E_AlarmSources.FRAOverload;
+                        point.AlarmActions |= E_AlarmActions.Notify;
                     }
                 }
             }
@@ -912,7 +912,7 @@ namespace FuelCell5.Models
                 {
                     if ((dA[1] < 0) || (point.LoadMode == E_OnOff.Off))
                         dA[1] = 0;
-                    if ((point.ControlMode == E_ControlMode.CLoadE) || (point.ControlMode == E_ControlMode.CPowerE))
+                    if ((point.ControlMode == E_ControlMode.Current) || (point.ControlMode == E_ControlMode.Power))
                         if (point.ControlValue == 0)
                             dA[1] = 0;
                 }
@@ -1143,8 +1143,8 @@ namespace FuelCell5.Models
                     if (dA[auxIndex] > runState.TempMaxDP)
                         if (runState.Anode.Wet | runState.Cathode.Wet)
                         {
-                            point.AlarmSources |= E_AlarmSources.TemperatureHumidity;
-                            point.AlarmActions |= E_AlarmActions.HumidityWarning;
+                            point.AlarmSources |= E_AlarmSources.ShutdownDP;
+                            point.AlarmActions |= E_AlarmActions.Notify;
                         }
                     dA[auxIndex] = MathUtils.CalcRH(dA[auxIndex], dA[51] + InstOptions.Aux892RHOffsetT);
                 }
@@ -1179,7 +1179,7 @@ namespace FuelCell5.Models
 
             switch (runState.ControlMode)
             {
-                case E_ControlMode.CLoadI:
+                case E_ControlMode.Potential:
                     {
                         if (point.LoadMode == E_OnOff.On) dA[11] = runState.E; else dA[11] = 0.959;
                         if (dA[11] > 0.959) dA[11] = 0.959;
@@ -1189,7 +1189,7 @@ namespace FuelCell5.Models
                         dA[5] = dA[1] * 0.8;
                         break;
                     }
-                case E_ControlMode.Free:
+                case E_ControlMode.PotentialIR:
                     {
                         if (point.LoadMode == E_OnOff.On) dA[11] = runState.E; else dA[11] = 0.959;
                         if (dA[11] > 0.959) dA[11] = 0.959;
@@ -1197,7 +1197,7 @@ namespace FuelCell5.Models
                         dA[5] = dA[1] * 0.8;
                         break;
                     }
-                case E_ControlMode.CPowerE:
+                case E_ControlMode.Power:
                     {
                         if (point.LoadMode == E_OnOff.On) dA[5] = runState.P; else dA[5] = 0;
                         dA[1] = dA[5] * 1.3;

@@ -30,7 +30,7 @@ namespace FuelCell5.Models
         /// <summary>
         /// Starts undefined, so no control mode is assumed before one is set.
         /// </summary>
-        public E_ControlMode ControlMode = E_ControlMode.undefined;
+        public E_ControlMode ControlMode = E_ControlMode.None;
         /// <summary>
         /// Defaults to 1 so that values divided by area or cell count come out unscaled until real
         /// values are set.

@@ -26,59 +26,59 @@ public class AlarmGenerator : ObservableObject
     /// </summary>
     private readonly Dictionary<Enum, string> _alarmStrings = new()
     {
-        { S.E_AlarmSources.CELL_POTENTIAL_UNDER_LIMIT, "Cell Potential Under Limits" },
-        { S.E_AlarmSources.CELL_POTENTIAL_UNDER_SHUT_DOWN_LIMIT, "Cell Potential Under Shut Down Limits" },
-        { S.E_AlarmSources.CELL_CURRENT_OVER_LIMIT, "Cell Current Over Limits" },
-        { S.E_AlarmSources.CELL_CURRENT_OVER_SHUT_DOWN_LIMIT, "Cell Current Over Shut Down Limits" },
-        { S.E_AlarmSources.CELL_POWER_OVER_LIMIT, "Cell Power Over Limits" },
-        { S.E_AlarmSources.CELL_POWER_OVER_SHUT_DOWN_LIMIT, "Cell Power Over Shut Down Limits" },
-        { S.E_AlarmSources.CELL_TEMP_EXCEED, "Cell Temperature Exceeded Limits" },
-        { S.E_AlarmSources.COMM_ERROR, "USB/Gpib Communications Error" },
-		{ S.E_AlarmSources.INVALID_FUEL_FLOW_A, "Invalid Anode Fuel Flow: Requested flow > flow controller size" },
-        { S.E_AlarmSources.INVALID_FUEL_FLOW_C, "Invalid Cathode Fuel Flow: Requested flow > flow controller size" },
-        { S.E_AlarmSources.FRA_OVERLOAD, "FRA input overload, Impedance value will not be accurate" },
-		{ S.E_AlarmSources.CURRENT_RESTRAINED, "Desired current/voltage cannot be applied, the total current is being limited by the lead resistance or low cell voltage" },
-		{ S.E_AlarmSources.PRESSURE_EXCEED, "Back Pressure or Differential Pressure Exceeded Limits" },
-		{ S.E_AlarmSources.ANODE_OVER_TEMP, "Anode Temperature Exceeded Limits" },
-		{ S.E_AlarmSources.CATHODE_OVER_TEMP, "Cathode Temperature Exceeded Limits" },
-		{ S.E_AlarmSources.AUX_OVER_TEMP, "Aux Temperature Exceeded Limits" },
-		{ S.E_AlarmSources.STACK_MONITOR_ALARM, "Stack Monitor Alarm" },
-		{ S.E_AlarmSources.OVERLOAD_U, "PSTAT Overload, Step Terminated" },
-		{ S.E_AlarmSources.MIN_I, "Cell Current < PSTAT/PS Min I" },
-		{ S.E_AlarmSources.MAX_I, "Cell Current > PSTAT/PS Max I" },
-		{ S.E_AlarmSources.MIN_E, "Cell Potential < PSTAT/PS Min E" },
-		{ S.E_AlarmSources.MAX_E, "Cell Potential > PSTAT/PS Max E" },
-		{ S.E_AlarmSources.TEMP_WATCHDOG, "Temperature Rise Slower Than Watchdog Limit" },
-		{ S.E_AlarmSources.UNUSED1, "Unused1" },
-		{ S.E_AlarmSources.UNUSED2, "Unused2" },
-		{ S.E_AlarmSources.UNUSED3, "Unused3" },
-		{ S.E_AlarmSources.UNUSED4, "Unused4" },
-		{ S.E_AlarmSources.UNUSED5, "Unused5" },
-		{ S.E_AlarmSources.FILE_NOT_SAVED, "Data Not Saved. Data File Locked or Missing"},	//#10000000
-		{ S.E_AlarmSources.FRA_COMM_ERROR, "FRA communications failure, Impedance measurements will be skipped" },	//#20000000
-		{ S.E_AlarmSources.AUX_OVER_LIMIT, "Aux Alarm Limit" },	//#40000000
-		{ S.E_AlarmSources.HUMIDIFIER_OVER, "Dewpoint Maximum Exceeded. Set Background to dry gas" },	//#80000000
-		{ S.E_AlarmDigitals.EMERGENCY_STOP_SWITCH_ALARM, "Emergency stop switch is pressed"},
-		{ S.E_AlarmDigitals.INERT_PRESSURE_LOST, "Inert Gas Pressure Lost"},
-		{ S.E_AlarmDigitals.CATHODE_PRESSURE_LOST, "Cathode Gas Pressure Lost, Cell Gases Purged"},
-		{ S.E_AlarmDigitals.ANODE_PRESSURE_LOST, "Anode Gas Pressure Lost, Cell Gases Purged"},
-		{ S.E_AlarmDigitals.LOAD_TEMP_EXCEED, "Load Temperature Exceeded Limits, Load Removed"},
-		{ S.E_AlarmDigitals.UNUSED, "unused bit5"},	//#20
-		{ S.E_AlarmDigitals.UNUSED2, "unused bit6"},	//#40
-		{ S.E_AlarmDigitals.UNUSED3, "unused bit7"},	//#80
-        { S.E_AlarmActions.LOAD, "Load Removed" },
-        { S.E_AlarmActions.GAS, "Fuel Removed" },
-        { S.E_AlarmActions.I_LIMIT, "Load Reduced" },
-        { S.E_AlarmActions.ZERO_I, "Temperature Removed" },
-        { S.E_AlarmActions.BEEP, "Alarm Notification" },	//#16
-        { S.E_AlarmActions.PRESSURE, "Pressure Removed" },	//#32
-		{ S.E_AlarmActions.STANDBY, "Standby Mode Activated" }, //#64
-		{ S.E_AlarmActions.TEMP_CELL, "Cell Temperature Removed" },	//#128
-		{ S.E_AlarmActions.TEMP_ANODE, "Anode Temperature Removed" }, //#256
-		{ S.E_AlarmActions.TEMP_CATHODE, "Cathode Temperature Removed" }, //#512
-		{ S.E_AlarmActions.TEMP_AUX, "Aux Temperature Removed" },	//#1024
-		{ S.E_AlarmActions.TEMP_DRYER, "Temperature Removed" },	//#2048
-        { S.E_AlarmActions.CONFIG, "Apply Background Settings" }	//#4096
+        { S.E_AlarmSources.MinE, "Cell Potential Under Limits" },
+        { S.E_AlarmSources.ShutDownE, "Cell Potential Under Shut Down Limits" },
+        { S.E_AlarmSources.MaxI, "Cell Current Over Limits" },
+        { S.E_AlarmSources.ShutDownI, "Cell Current Over Shut Down Limits" },
+        { S.E_AlarmSources.MaxP, "Cell Power Over Limits" },
+        { S.E_AlarmSources.ShutDownP, "Cell Power Over Shut Down Limits" },
+        { S.E_AlarmSources.ShutDownCellTMP, "Cell Temperature Exceeded Limits" },
+        { S.E_AlarmSources.Gpib, "USB/Gpib Communications Error" },
+		{ S.E_AlarmSources.ReformateA, "Invalid Anode Fuel Flow: Requested flow > flow controller size" },
+        { S.E_AlarmSources.ReformateC, "Invalid Cathode Fuel Flow: Requested flow > flow controller size" },
+        { S.E_AlarmSources.FRAOverload, "FRA input overload, Impedance value will not be accurate" },
+		{ S.E_AlarmSources.LoadLimit, "Desired current/voltage cannot be applied, the total current is being limited by the lead resistance or low cell voltage" },
+		{ S.E_AlarmSources.BackPressure, "Back Pressure or Differential Pressure Exceeded Limits" },
+		{ S.E_AlarmSources.ShutdownAnodeTMP, "Anode Temperature Exceeded Limits" },
+		{ S.E_AlarmSources.ShutdownCathodeTMP, "Cathode Temperature Exceeded Limits" },
+		{ S.E_AlarmSources.ShutdownAuxTMP, "Aux Temperature Exceeded Limits" },
+		{ S.E_AlarmSources.StackMonitor, "Stack Monitor Alarm" },
+		{ S.E_AlarmSources.PSTATOverload, "PSTAT Overload, Step Terminated" },
+		{ S.E_AlarmSources.PSTATMinI, "Cell Current < PSTAT/PS Min I" },
+		{ S.E_AlarmSources.PSTATMaxI, "Cell Current > PSTAT/PS Max I" },
+		{ S.E_AlarmSources.PSTATMinE, "Cell Potential < PSTAT/PS Min E" },
+		{ S.E_AlarmSources.PSTATMaxE, "Cell Potential > PSTAT/PS Max E" },
+		{ S.E_AlarmSources.WatchdogTMP, "Temperature Rise Slower Than Watchdog Limit" },
+		{ S.E_AlarmSources.Unused1, "Unused1" },
+		{ S.E_AlarmSources.Unused2, "Unused2" },
+		{ S.E_AlarmSources.Unused3, "Unused3" },
+		{ S.E_AlarmSources.Unused4, "Unused4" },
+		{ S.E_AlarmSources.Unused5, "Unused5" },
+		{ S.E_AlarmSources.DataNotSaved, "Data Not Saved. Data File Locked or Missing"},	//#10000000
+		{ S.E_AlarmSources.FRAMissing, "FRA communications failure, Impedance measurements will be skipped" },	//#20000000
+		{ S.E_AlarmSources.AuxLimits, "Aux Alarm Limit" },	//#40000000
+		{ S.E_AlarmSources.ShutdownDP, "Dewpoint Maximum Exceeded. Set Background to dry gas" },	//#80000000
+		{ S.E_AlarmDigitals.EStop, "Emergency stop switch is pressed"},
+		{ S.E_AlarmDigitals.InertGas, "Inert Gas Pressure Lost"},
+		{ S.E_AlarmDigitals.CathodeGas, "Cathode Gas Pressure Lost, Cell Gases Purged"},
+		{ S.E_AlarmDigitals.AnodeGas, "Anode Gas Pressure Lost, Cell Gases Purged"},
+		{ S.E_AlarmDigitals.LoadTemp, "Load Temperature Exceeded Limits, Load Removed"},
+		{ S.E_AlarmDigitals.Bit5, "unused bit5"},	//#20
+		{ S.E_AlarmDigitals.Bit6, "unused bit6"},	//#40
+		{ S.E_AlarmDigitals.Bit7, "unused bit7"},	//#80
+        { S.E_AlarmActions.LoadRemoved, "Load Removed" },
+        { S.E_AlarmActions.GasRemoved, "Fuel Removed" },
+        { S.E_AlarmActions.LoadReduced, "Load Reduced" },
+        { S.E_AlarmActions.TempRemoved, "Temperature Removed" },
+        { S.E_AlarmActions.Notify, "Alarm Notification" },	//#16
+        { S.E_AlarmActions.PressureRemoved, "Pressure Removed" },	//#32
+		{ S.E_AlarmActions.Standby, "Standby Mode Activated" }, //#64
+		{ S.E_AlarmActions.TempRemovedCell, "Cell Temperature Removed" },	//#128
+		{ S.E_AlarmActions.TempRemovedAnode, "Anode Temperature Removed" }, //#256
+		{ S.E_AlarmActions.TempRemovedCathode, "Cathode Temperature Removed" }, //#512
+		{ S.E_AlarmActions.TempRemovedAux, "Aux Temperature Removed" },	//#1024
+		{ S.E_AlarmActions.TempRemovedOther, "Temperature Removed" },	//#2048
+        { S.E_AlarmActions.Background, "Apply Background Settings" }	//#4096
     };
 
     /// <summary>
@@ -98,9 +98,9 @@ public class AlarmGenerator : ObservableObject
     /// </summary>
     public void UpdateDictionary()
     {
-        _alarmStrings[S.E_AlarmDigitals.UNUSED] = infoStore.AlarmText[5];
-        _alarmStrings[S.E_AlarmDigitals.UNUSED2] = infoStore.AlarmText[6];
-        _alarmStrings[S.E_AlarmDigitals.UNUSED3] = infoStore.AlarmText[7];
+        _alarmStrings[S.E_AlarmDigitals.Bit5] = infoStore.AlarmText[5];
+        _alarmStrings[S.E_AlarmDigitals.Bit6] = infoStore.AlarmText[6];
+        _alarmStrings[S.E_AlarmDigitals.Bit7] = infoStore.AlarmText[7];
     }
 
     /// <summary>
@@ -134,28 +134,28 @@ public class AlarmGenerator : ObservableObject
     /// </summary>
     public void CheckAlarms(DataStatus ds, ObservableCollection<Alarm> alarms)
     {
-        // All action texts are joined with a comma before any entry is added. For example, LOAD
-        // plus BEEP gives "Load Removed, Alarm Notification".
+        // All action texts are joined with a comma before any entry is added. For example,
+        // LoadRemoved plus Notify gives "Load Removed, Alarm Notification".
         string action = "";
-        if (ds.AlarmActions != S.E_AlarmActions.NONE)
+        if (ds.AlarmActions != 0)
         {
-            // Enum.GetValues also yields NONE. If NONE is zero, HasFlag(NONE) is always true, so
-            // NONE would also need a dictionary entry.
+            // The enums have no zero member (HasFlag of a zero member is always true), so every
+            // value Enum.GetValues yields is a single bit with a dictionary entry.
             foreach (S.E_AlarmActions action1 in Enum.GetValues(typeof(S.E_AlarmActions)))
                 if (ds.AlarmActions.HasFlag(action1))
                     action = action + (action != "" ? ", " : "") + _alarmStrings[action1];
         }
-        if (ds.AlarmSources != S.E_AlarmSources.NONE)
+        if (ds.AlarmSources != 0)
         {
             foreach (S.E_AlarmSources source in Enum.GetValues(typeof(S.E_AlarmSources)))
                 if (ds.AlarmSources.HasFlag(source))
                     AddAlarm(_alarmStrings[source], action, alarms);
             // The aux channel entry is added after the generic "Aux Alarm Limit" entry and has an
             // empty action, so it never starts the external program.
-            if (ds.AlarmSources.HasFlag(S.E_AlarmSources.AUX_OVER_LIMIT))
+            if (ds.AlarmSources.HasFlag(S.E_AlarmSources.AuxLimits))
                 AddAlarm($"Aux Alarm On Channel: {ds.AlarmAux892Channel}: {ds.AlarmAux892Name}", "", alarms);
         }
-        if (ds.AlarmDigitals != S.E_AlarmDigitals.NONE)
+        if (ds.AlarmDigitals != 0)
             foreach (S.E_AlarmDigitals digital in Enum.GetValues(typeof(S.E_AlarmDigitals)))
                 if (ds.AlarmDigitals.HasFlag(digital))
                     AddAlarm(_alarmStrings[digital], action, alarms);

@@ -149,7 +149,7 @@ public partial class AlarmsHelper : ObservableValidator
 	{
 		// Choosing "Not used" plays nothing. Single and repeat bell both preview the same single
 		// play of one file.
-		if (AlarmSounds.SItem.Id == (int) eAlarmSound.None) return;
+		if ((eAlarmSound)AlarmSounds.SItem.Id == eAlarmSound.None) return;
 		var sound = "Bell_mono.wav";
 		var assembly = Assembly.GetExecutingAssembly();
 		// The resource name is built from the assembly name plus the sounds folder, so the wav

@@ -181,20 +181,20 @@ namespace FuelCell5.Models
             {
                 // Time is always the first column, rounded to two decimals with invariant culture
                 // so the tab-separated file reads the same on any locale.
-                lLine = item.DataArray[(int)E_DataType.CtrlProgTime].ToString("0.##", CultureInfo.InvariantCulture);
+                lLine = item.DataArray[(int)E_DataType.TSecond].ToString("0.##", CultureInfo.InvariantCulture);
                 foreach (var iPoint in PointsUsed)
                 {
                     if (lLine != "") lLine += "\t";
                     // The date value keeps seven decimals, since single precision would lose the
                     // time of day.
-                    if (iPoint.DataType == E_DataType.CtrlDateTime)
+                    if ((E_DataType)iPoint.DataType == E_DataType.CtrlDateTime)
                         lLine += item.DataArray[Convert.ToInt32(iPoint.DataType)].ToString("0.#######", CultureInfo.InvariantCulture);
                     else
                         lLine += Convert.ToSingle(item.DataArray[Convert.ToInt32(iPoint.DataType)]).ToString(CultureInfo.InvariantCulture);
                 }
                 fHeader.Add(lLine);
             }
-            long nowMS = Utils.MathUtils.UtcNowMS();
+            long nowMS = JalteMex.Utils.MathUtils.UtcNowMS();
             // Saves at most once per fLastSavedDiffMS; lines added in between wait in the buffer
             // for a later call.
             if (nowMS > fLastSavedTimeMS)

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalteMex;
 using JalteMex.Param;
+using FuelCell5.ViewModels;
 
 namespace FuelCell5.Models;
 
@@ -22,7 +23,7 @@ public partial class DataFileHelper : ObservableValidator
     [ObservableProperty] private ParamS? dataComments;
 
     // sidebar
-    [ObservableProperty] private bool mIsNotBaseFileName;
+    [ObservableProperty] private bool isNotBaseFileName;
     
     public DataFileHelper()
     {

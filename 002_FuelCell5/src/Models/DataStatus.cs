@@ -57,7 +57,7 @@ namespace FuelCell5.Models
         public int ExperimentsFlatIndex = -1;
         public int PstatStepNo = -1;
         public int OlePointNo = 0;
-        public ePstatScanState PstatScanState = ePstatScanState.NoState;
+        public ePstatScanState PstatScanState = ePstatScanState.NotScanning;
 
         /// <summary>
         /// Copies every field one by one, so a field added to this class must also be added here or

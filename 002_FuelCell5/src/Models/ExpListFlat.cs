@@ -130,6 +130,22 @@ public class ExpListFlat
 		return ExpList.IndexOf(item);
 	}
 
+	/// <summary>
+	/// The first step of the given type at or below aItem in list order, or null when there is
+	/// none (or aItem is not in the list).
+	/// </summary>
+	public ExpItem? FindFirstCompatableBelow(eExpType aType, ExpItem aItem)
+	{
+		for (int i = IndexOf(aItem); i >= 0 && i < ExpList.Count; i++)
+		{
+			if (ExpList[i].ExpType == aType)
+			{
+				return ExpList[i];
+			}
+		}
+		return null;
+	}
+
 	public ExpItem? ItemAt(int index)
 	{
 		if (index < 0)

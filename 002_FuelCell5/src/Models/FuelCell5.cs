@@ -426,7 +426,7 @@ namespace FuelCell5.Models
     }
     /// <summary>
     /// This is a combinable bit mask. For example, FuelOn | LoadOn is 3, and a value of 0 means no
-    /// trigger.
+    /// trigger; Always checks the limits whatever the modes.
     /// </summary>
     [Flags] public enum eAux892TriggerMode
     {
@@ -435,6 +435,7 @@ namespace FuelCell5.Models
         LoadOn = 2,
         TempOn = 4,
         PressOn = 8,
+        Always = 16,
     }
     public enum eAux892Use
     {
@@ -594,6 +595,37 @@ namespace FuelCell5.Models
     /// No explicit values are given, so st890e is 0 and st890g is 1. Inserting a member before them
     /// would renumber both.
     /// </summary>
+    /// <summary>
+    /// The marker a goto jumps to: eGoto.MarkerN is -N.
+    /// </summary>
+    public enum eMarker
+    {
+        Marker1 = 1,
+        Marker2,
+        Marker3,
+        Marker4,
+        Marker5,
+        Marker6,
+        Marker7,
+        Marker8,
+    }
+    /// <summary>
+    /// Indexes into a DataPoint's data array for the termination tests; the values are the
+    /// E_DataType columns.
+    /// </summary>
+    public enum cAI
+    {
+        Amps = (int)E_DataType.I,
+        Volts = (int)E_DataType.E,
+        CellTemp = (int)E_DataType.TempCell,
+        AnodeTemp = (int)E_DataType.TempAnode,
+        CathodeTemp = (int)E_DataType.TempCathode,
+        AuxTemp = (int)E_DataType.TempAux,
+        CellTemp_SetPt = (int)E_DataType.CtrlTempCell,
+        AuxTemp_SetPt = (int)E_DataType.CtrlTempAux,
+        AnodeTemp_SetPt = (int)E_DataType.CtrlTempAnode,
+        CathodeTemp_SetPt = (int)E_DataType.CtrlTempCathode,
+    }
     public enum eStationType
     {
         st890e,
@@ -885,6 +917,15 @@ namespace FuelCell5.ViewModels
         Comment = -999,
         ArbControlForcedAcquireException = -1234,
         ArbControlForcedComException = -1235,
+    }
+    /// <summary>
+    /// Which group of result columns of an 880 sweep point holds the impedances.
+    /// </summary>
+    public enum eFrameH
+    {
+        FMeasH = 0,
+        LMeasH,
+        HMeasH,
     }
     public enum eSideAC
     {

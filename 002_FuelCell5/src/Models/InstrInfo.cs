@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.AccessControl;
 using JalteMex;
 using JalteMex.Param;

@@ -69,25 +69,25 @@ namespace FuelCell5.ViewModels
         {
             switch (p.Value)
             {
-                case E_ControlMode.I:
+                case E_ControlMode.Current:
                     IsVisiblePolI = true;
                     IsVisiblePolP = false;
                     IsVisiblePolE = false;
                     IsVisiblePolEiR = false;
                     break;
-                case E_ControlMode.E:
+                case E_ControlMode.Potential:
                     IsVisiblePolE = true;
                     IsVisiblePolI = false;
                     IsVisiblePolP = false;
                     IsVisiblePolEiR = false;
                     break;
-                case E_ControlMode.EiR:
+                case E_ControlMode.PotentialIR:
                     IsVisiblePolEiR = true;
                     IsVisiblePolI = false;
                     IsVisiblePolP = false;
                     IsVisiblePolE = false;
                     break;
-                case E_ControlMode.P:
+                case E_ControlMode.Power:
                     IsVisiblePolP = true;
                     IsVisiblePolE = false;
                     IsVisiblePolI = false;
@@ -96,7 +96,7 @@ namespace FuelCell5.ViewModels
                 default:
                     break;
             }
-            IIO.Mwvm.ExpBackApplyCommand.Execute(null);
+            IIO.Mwvm.BasicParams_ChangedCommand.Execute(null);
         }
 
         /// <summary>
@@ -107,18 +107,18 @@ namespace FuelCell5.ViewModels
         {
             switch (p.Value)
             {
-                case E_ControlMode.I:
+                case E_ControlMode.Current:
                     IsVisiblePolE = false;
                     IsVisiblePolI = true;
                     break;
-                case E_ControlMode.E:
+                case E_ControlMode.Potential:
                     IsVisiblePolE = true;
                     IsVisiblePolI = false;
                     break;
                 default:
                     break;
             }
-            IIO.Mwvm.ExpBackApplyCommand.Execute(null);
+            IIO.Mwvm.BasicParams_ChangedCommand.Execute(null);
         }
 
         /// <summary>
@@ -140,10 +140,10 @@ namespace FuelCell5.ViewModels
             IsVisiblePolI = true;
             // Every mode switch starts in current control at 0 A, and the setting is applied at
             // once.
-            if (s.StartsWith("RBPS")) PolTypePS.Value = E_ControlMode.I; else PolTypeLD.Value = E_ControlMode.I;
+            if (s.StartsWith("RBPS")) PolTypePS.Value = E_ControlMode.Current; else PolTypeLD.Value = E_ControlMode.Current;
             PolI.Value = 0.0;
             OnPropertyChanged(nameof(PolI));
-            IIO.Mwvm.ExpBackApplyCommand.Execute(null);
+            IIO.Mwvm.BasicParams_ChangedCommand.Execute(null);
         }
 
         public ExpBack_DVM() : base("Background")
@@ -162,8 +162,8 @@ namespace FuelCell5.ViewModels
             PolEiR = new ParamF(0.0, "PolEiR", "iR Volts", "Initial iR Potential (Volts)", "Potential to be applied", InstrInfo.GetInstance.LoadRateE);
             PolP = new ParamF(0.0, "PolP", "Watts", "Initial Power (Watts)", "Power to be applied", InstrInfo.GetInstance.LoadRateP);
 
-            PolTypeLD = new ParamC(E_ControlMode.I, "Pol type", "", "", "", new string[] { "Current", "Potential", "Power", "Potential (iR)" }, new Enum[] { E_ControlMode.I, E_ControlMode.E, E_ControlMode.P, E_ControlMode.EiR });
-            PolTypePS = new ParamC(E_ControlMode.I, "Pol type", "", "", "", new string[] { "Current", "Potential" }, new Enum[] { E_ControlMode.I, E_ControlMode.E });
+            PolTypeLD = new ParamC(E_ControlMode.Current, "Pol type", "", "", "", new string[] { "Current", "Potential", "Power", "Potential (iR)" }, new Enum[] { E_ControlMode.Current, E_ControlMode.Potential, E_ControlMode.Power, E_ControlMode.PotentialIR });
+            PolTypePS = new ParamC(E_ControlMode.Current, "Pol type", "", "", "", new string[] { "Current", "Potential" }, new Enum[] { E_ControlMode.Current, E_ControlMode.Potential });
             IsVisiblePolI = false; IsVisiblePolE = false; IsVisiblePolEiR = false; IsVisiblePolP = false;
             // Called before RangeI and UsePS are assigned, and each call also executes the apply
             // command.
@@ -292,18 +292,18 @@ namespace FuelCell5.ViewModels
                     if (changed)
                         switch (PolTypeLD.Value)
                         {
-                            case E_ControlMode.I:
+                            case E_ControlMode.Current:
                                 aRunState.I = PolI.Value;
-                                aRunState.ControlMode = E_ControlMode.I; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
-                            case E_ControlMode.E:
+                                aRunState.ControlMode = E_ControlMode.Current; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
+                            case E_ControlMode.Potential:
                                 aRunState.E = PolE.Value;
-                                aRunState.ControlMode = E_ControlMode.E; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
-                            case E_ControlMode.EiR:
+                                aRunState.ControlMode = E_ControlMode.Potential; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
+                            case E_ControlMode.PotentialIR:
                                 aRunState.EiR = PolEiR.Value;
-                                aRunState.ControlMode = E_ControlMode.EiR; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR); break;
-                            case E_ControlMode.P:
+                                aRunState.ControlMode = E_ControlMode.PotentialIR; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR); break;
+                            case E_ControlMode.Power:
                                 aRunState.P = PolP.Value;
-                                aRunState.ControlMode = E_ControlMode.P; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.P); break;
+                                aRunState.ControlMode = E_ControlMode.Power; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.P); break;
                             default: break;
                         }
                 }
@@ -319,12 +319,12 @@ namespace FuelCell5.ViewModels
                     if (changed)
                     switch (PolTypePS.Value)
                     {
-                        case E_ControlMode.I:
+                        case E_ControlMode.Current:
                             aRunState.I = PolI.Value;
-                            aRunState.ControlMode = E_ControlMode.I; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
-                        case E_ControlMode.E:
+                            aRunState.ControlMode = E_ControlMode.Current; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I); break;
+                        case E_ControlMode.Potential:
                             aRunState.E = PolE.Value;
-                            aRunState.ControlMode = E_ControlMode.E; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
+                            aRunState.ControlMode = E_ControlMode.Potential; aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E); break;
                         default: break;
                     }
                 }

@@ -28,7 +28,7 @@ namespace FuelCell5.ViewModels
             LimitsList = new ObservableCollection<Aux892Class>(alist);
             // Only channels whose Use is not None are shown, loaded and saved, so unused channels
             // keep their limits untouched.
-            VisibleList = new(LimitsList.Where(x => x.Use != eUse.None).ToList());
+            VisibleList = new(LimitsList.Where(x => x.Use != eAux892Use.Unused).ToList());
 
             // With no channel in use the step starts disabled.
             Enabled = VisibleList.Count > 0;

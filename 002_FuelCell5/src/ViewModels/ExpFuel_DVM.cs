@@ -147,10 +147,10 @@ public partial class ExpFuel_DVM : ExpItem {
         MsgUtils.WarnBox("Pressurized Operation with Humidifiers >95 C can result in flash steam generation.\n\nCheck all pressure settings for compatibility with high temperature operation.","High Temperature Operation");
       }
       // otherwise check for inert gas with stoich
-      else if(AnodeGas.ControlType.Value!=eGasControlMode.FixedFlow && AnodeGas.errGasStoich) {
+      else if((eGasControlMode)AnodeGas.ControlType.Value!=eGasControlMode.FixedFlow && AnodeGas.errGasStoich) {
         MsgUtils.WarnBox("Anode Stoich Control cannot be used with an Inert Gas. Use the Fixed Flow method.","Anode Gas");
         good=false;
-      } else if( CathodeGas.ControlType.Value!=eGasControlMode.FixedFlow && CathodeGas.errGasStoich) {
+      } else if( (eGasControlMode)CathodeGas.ControlType.Value!=eGasControlMode.FixedFlow && CathodeGas.errGasStoich) {
         MsgUtils.WarnBox("Cathode Stoich Control cannot be used with an Inert Gas. Use the Fixed Flow method.","Cathode Gas");
         good=false;
       }

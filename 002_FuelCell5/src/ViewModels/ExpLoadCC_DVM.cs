@@ -213,7 +213,7 @@ namespace FuelCell5.ViewModels
                     bAdd = true;
                 }
                 if (bAdd) aSaveList.Add(element);
-                if (gt != eGoto.ErrorRecover) aDataList.Clear(); // on error let data continue to accumulate. It will be cleared on RunStop.
+                if (gt != eGoto.Continue) aDataList.Clear(); // on error let data continue to accumulate. It will be cleared on RunStop.
             }
             // Only the saved points advance the point counter.
             runPointNo += aSaveList.Count;

@@ -235,7 +235,7 @@ namespace FuelCell5.ViewModels
 			aRunState.P = pol;
 			// The control mode must be stored before SetLoadControl, which sends both the mode and
 			// the power setpoint.
-			aRunState.ControlMode = E_ControlMode.P;
+			aRunState.ControlMode = E_ControlMode.Power;
 			aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.P);
 
             // These initializations come after the load is set and are referenced to runStartMS,
@@ -286,7 +286,7 @@ namespace FuelCell5.ViewModels
 
 
                 // We are saving, must be last point
-                if (ret != eGoto.NoChange)
+                if (ret != eGoto.Continue)
 					aDataList.Clear();
 			}
 			// Points are counted only once they are queued for saving.

@@ -192,11 +192,11 @@ public partial class ExpLoadCV_DVM : ExpItem {
 
         if ((eVoltageEType)this.EType.Value == eVoltageEType.Comp) {
             aRunState.EiR = pol;
-            aRunState.ControlMode = E_ControlMode.EiR_dac;
+            aRunState.ControlMode = E_ControlMode.PotentialIR;
         }
         else {
             aRunState.E = pol;
-            aRunState.ControlMode = E_ControlMode.E_dac;
+            aRunState.ControlMode = E_ControlMode.Potential;
         }
         // The setpoint passed here is always aRunState.E, even in compensated mode where only EiR
         // was updated above.
@@ -239,7 +239,7 @@ public partial class ExpLoadCV_DVM : ExpItem {
                 aSaveList.Add(iPt);
             // Any outcome other than NextLine empties the list, so i < Count fails and the loop
             // stops after this point. Points after an end condition are never tested or saved.
-            if (b != eGoto.NextLine)
+            if (b != eGoto.Continue)
                 aDataList.Clear();
         }
 

@@ -592,7 +592,7 @@ public partial class ExpLoadScanC_DVM : ExpItem
         polRun.Add(new RunScanSeg(startPol, toPol, mstep));
 
         //select constant current on instrument
-        aRunState.ControlMode = E_ControlMode.Galvanostat;
+        aRunState.ControlMode = E_ControlMode.Current;
         // The instrument starts at the first segment's start, which includes any log clamp, rather
         // than at initalPol.
         RunScanSeg temp = polRun[0];

@@ -488,13 +488,13 @@ namespace FuelCell5.ViewModels
             if ((eVoltageEType)EType.Value == eVoltageEType.Ref)
             {
                 aRunState.E = rsitem.StartPol;
-                aRunState.ControlMode = E_ControlMode.E;
+                aRunState.ControlMode = E_ControlMode.Potential;
                 aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
             }
             else
             {
                 aRunState.EiR = rsitem.StartPol;
-                aRunState.ControlMode = E_ControlMode.I;
+                aRunState.ControlMode = E_ControlMode.Current;
                 aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
             }
             double durS = 0.0;

@@ -12,6 +12,11 @@ namespace FuelCell5.ViewModels
     public partial class ExpLoadZFreq_DVM : ExpItem
     {
         /// <summary>
+        /// The eFrameH group of sweep-point columns RunSave reads the impedances from.
+        /// </summary>
+        int RunTypeIdx = (int)eFrameH.FMeasH;
+
+        /// <summary>
         /// Selects whether the AC amplitude comes from AmplAmps directly or from AmplPercent of the
         /// DC current at run start.
         /// </summary>
@@ -511,7 +516,7 @@ namespace FuelCell5.ViewModels
 
             // Load control is turned off before the sweep mode starts, so the analyser drives the
             // load during the sweep.
-            aRunState.ControlMode = E_ControlMode.Off;
+            aRunState.ControlMode = E_ControlMode.None;
             aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
             aRunState.torvavo890.SetMeasRate(0.1, 0.1, 0, 0, false, false, 10);
             aRunState.torvavo890.Set880SweepMode(1);
@@ -616,15 +621,15 @@ namespace FuelCell5.ViewModels
                 // The measured point is copied from the current data point and gets the impedance
                 // values in its extra signal slots.
                 var linkedPoint = new DataPoint(aPoint);
-                linkedPoint.DataArray[(int)eZExtraSignals.FreqHz] = aRunState.FraLive.Freq;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_Za] = aRunState.FraLive.Za;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_Zb] = aRunState.FraLive.Zb;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_ZMag] = aRunState.FraLive.Mag;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_ZPhase] = aRunState.FraLive.Angle;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_ZaR1] = aRunState.FraLive.ZRef1a;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_ZbR1] = aRunState.FraLive.ZRef1b;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_ZaR2] = aRunState.FraLive.ZRef2a;
-                linkedPoint.DataArray[(int)eZExtraSignals.LoadFra_ZbR2] = aRunState.FraLive.ZRef2b;
+                linkedPoint.DataArray[(int)E_DataType.ZFreq] = aRunState.FraLive.Freq;
+                linkedPoint.DataArray[(int)E_DataType.Za] = aRunState.FraLive.Za;
+                linkedPoint.DataArray[(int)E_DataType.Zb] = aRunState.FraLive.Zb;
+                linkedPoint.DataArray[(int)E_DataType.ZMag] = aRunState.FraLive.Mag;
+                linkedPoint.DataArray[(int)E_DataType.ZAngle] = aRunState.FraLive.Angle;
+                linkedPoint.DataArray[(int)E_DataType.ZRef1a] = aRunState.FraLive.ZRef1a;
+                linkedPoint.DataArray[(int)E_DataType.ZRef1b] = aRunState.FraLive.ZRef1b;
+                linkedPoint.DataArray[(int)E_DataType.ZRef2a] = aRunState.FraLive.ZRef2a;
+                linkedPoint.DataArray[(int)E_DataType.ZRef2b] = aRunState.FraLive.ZRef2b;
                 aSaveList.Add(linkedPoint);
             }
             // Counts every saved point, including those made by the base step.

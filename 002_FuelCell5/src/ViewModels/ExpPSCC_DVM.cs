@@ -186,7 +186,7 @@ namespace FuelCell5.ViewModels
             // Background restores the range saved in the run state. Ranges from I25Amps upward are
             // set explicitly, and any other choice keeps the range already in the run state.
             if ((eRangeI)RangeI.Value == eRangeI.BackGround) aRunState.RangeI = aRunState.RangeIBackground;
-            if ((int)(eRangeI)RangeI.Value >= (int)eRangeI.I25Amps) aRunState.RangeI = (eRangeI)RangeI.Value;
+            if ((int)(eRangeI)RangeI.Value >= (int)eRangeI.AutoLow) aRunState.RangeI = (eRangeI)RangeI.Value;
             // The same range is passed for all three arguments.
             aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
@@ -216,7 +216,7 @@ namespace FuelCell5.ViewModels
             // The applied current is stored in the run state so the next step can use it as its
             // previous value.
             aRunState.I = polVal;
-            aRunState.ControlMode = E_ControlMode.I;
+            aRunState.ControlMode = E_ControlMode.Current;
             aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
             Daq.RunInit(runStartMS, aRunState);
             Term.RunTermInit(runStartMS);
@@ -276,7 +276,7 @@ namespace FuelCell5.ViewModels
 
                 // Once any exit is chosen, clearing the list ends the loop, so later points in
                 // this batch are neither tested nor saved.
-                if (gotoValue != eGoto.Nothing)
+                if (gotoValue != eGoto.Continue)
                     aDataList.Clear();
             }
 

@@ -220,12 +220,12 @@ namespace FuelCell5.ViewModels
             if ((eVoltageEType)EType.Value == eVoltageEType.Comp)
             {
                 aRunState.EiR = V;
-                aRunState.ControlMode = JalteMex.E_ControlMode.ECSI;
+                aRunState.ControlMode = JalteMex.E_ControlMode.PotentialIR;
             }
             else
             {
                 aRunState.E = V;
-                aRunState.ControlMode = JalteMex.E_ControlMode.E;
+                aRunState.ControlMode = JalteMex.E_ControlMode.Potential;
             }
             // The voltage argument is always aRunState.E, even in ECSI mode, where the new
             // setpoint was written to EiR instead.
@@ -278,7 +278,7 @@ namespace FuelCell5.ViewModels
                 // When the result is not NextRep, the remaining buffered points are cleared.
                 // Clearing aDataList while it is being iterated makes Count zero, so the loop ends
                 // after the current point.
-                if (result != eGoto.NextRep)
+                if (result != eGoto.Continue)
                     aDataList.Clear();
             }
 

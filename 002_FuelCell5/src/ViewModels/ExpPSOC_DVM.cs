@@ -157,7 +157,7 @@ public partial class ExpPSOC_DVM: ExpItem
 
     // Holding zero current under current control is what keeps the cell at open circuit.
     aRunState.I= 0;
-    aRunState.ControlMode= E_ControlMode.I;
+    aRunState.ControlMode= E_ControlMode.Current;
     aRunState.torvavo890!.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
     Daq!.RunInit(runStartMS, aRunState);
     Term!.RunTermInit(runStartMS);
@@ -202,7 +202,7 @@ public partial class ExpPSOC_DVM: ExpItem
       if(isSave)
         aSaveList.Add(dp);
 
-      if(rc != eGoto.Stay)  // We're terminating this expriment
+      if(rc != eGoto.Continue)  // We're terminating this expriment
         aDataList.Clear();
     }
 

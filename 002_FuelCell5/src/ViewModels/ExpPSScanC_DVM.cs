@@ -495,7 +495,7 @@ namespace FuelCell5.ViewModels
 
             // The control mode must be set before SetLoadControl, which sends it with the starting
             // current.
-            aRunState.ControlMode = E_ControlMode.I;
+            aRunState.ControlMode = E_ControlMode.Current;
             RunScanSeg vSeg = vec[0];
             aRunState.I = vSeg.StartPol;            //initial point
             aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
@@ -561,7 +561,7 @@ namespace FuelCell5.ViewModels
                     // Every new point is added to the running sum, but only the last point's time
                     // is used for the check.
                     vSaveTimeMS = vPoint.TimeMS - runStartMS;
-                    vPrevSlope += vPoint.DataArray[(int)eData.I];
+                    vPrevSlope += vPoint.DataArray[(int)E_DataType.I];
                     vPrevSlopeCount++;
                 }
 
@@ -642,7 +642,7 @@ namespace FuelCell5.ViewModels
                 {
                     // Reverse only forces a move to the next segment. If this is the last one, the
                     // step ends below.
-                    if (aDataList[^1].DataArray[(int)eData.I] < termPol!.Value)
+                    if (aDataList[^1].DataArray[(int)E_DataType.I] < termPol!.Value)
                     {
                         vChangeStep = true;
                     }
@@ -650,7 +650,7 @@ namespace FuelCell5.ViewModels
 
                 if ((eScanTerm)termType.Value == eScanTerm.Terminate)
                 {
-                    if (aDataList[^1].DataArray[(int)eData.I] < termPol!.Value)
+                    if (aDataList[^1].DataArray[(int)E_DataType.I] < termPol!.Value)
                     {
                         vChangeStep = true;
                         // Clearing the list drops the count to 0, so the check below ends the step

@@ -390,13 +390,13 @@ namespace FuelCell5.ViewModels
             if ((eVoltageEType)EType.Value == eVoltageEType.Ref)
             {
                 aRunState.E = seg.StartPol;
-                aRunState.ControlMode = JalteMex.E_ControlMode.E;
+                aRunState.ControlMode = JalteMex.E_ControlMode.Potential;
                 aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
             }
             else
             {
                 aRunState.EiR = seg.StartPol;
-                aRunState.ControlMode = JalteMex.E_ControlMode.EiR;
+                aRunState.ControlMode = JalteMex.E_ControlMode.PotentialIR;
                 aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.EiR);
             }
 

@@ -178,7 +178,7 @@ namespace FuelCell5.ViewModels
             // Current is zeroed and control left idle before the segment is queued; the
             // potentiostat is switched on only after the segment is added.
             aRunState.I = 0;
-            aRunState.ControlMode = E_ControlMode.CmIdle;
+            aRunState.ControlMode = E_ControlMode.None;
 
             // The pol-type enum is sent as its integer value, so the enum's numeric order must
             // match what Set885AddGStatic expects.

@@ -222,7 +222,7 @@ public partial class ExpPstatCV_DVM : ExpItem
         // Current is reset and mode set to potentiostatic before the step is added and the supply
         // switched.
         aRunState.I = 0.0;
-        aRunState.ControlMode = E_ControlMode.PStat;
+        aRunState.ControlMode = E_ControlMode.Potential;
         aRunState.torvavo890.Set885AddPStatic(Pol.Value, (int)(ePstatVoltagePolType)PolType.Value, interval, rate,
             xltuse, Term.XltVal.Value, xgtuse, Term.XgtVal.Value, dxuse, Term.DXVal.Value, Term.DtXVal.Value);
 

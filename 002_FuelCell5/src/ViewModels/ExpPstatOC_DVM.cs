@@ -152,7 +152,7 @@ namespace FuelCell5.ViewModels
             // Open circuit means no current is controlled, so the requested current is zeroed
             // before the segment is added.
             aRunState.I = 0.0;
-            aRunState.ControlMode = E_ControlMode.Open;
+            aRunState.ControlMode = E_ControlMode.None;
             aRunState.torvavo890.Set885AddOC(runTime, slowInterval, xl, Term.XltVal.Value, xg, Term.XgtVal.Value, dx, Term.DXVal.Value, Term.DtXVal.Value);
             Daq.RunInit(runStartMS, aRunState);
             Term.RunDeltaTempInit();

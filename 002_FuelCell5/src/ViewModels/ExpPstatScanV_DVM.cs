@@ -547,7 +547,7 @@ public partial class ExpPstatScanV_DVM : ExpItem
                                        Convert.ToInt32(TermType.Value), TermPol1.Value, TermPol2.Value);
     }
 
-    aRunState.ControlMode = JalteMex.E_ControlMode.Undefined;
+    aRunState.ControlMode = JalteMex.E_ControlMode.None;
     // The measurement rate percentage is five times the time/point, clamped to 1..50. For example,
     // 1.0 s gives 5, 0.1 s gives 1 (0.5 rounds to even, which is 0, then the clamp raises it), and
     // 20 s or more gives 50.

@@ -353,7 +353,7 @@ namespace FuelCell5.ViewModels
 
             if ((ePstatZAmplType)AmplType.Value == ePstatZAmplType.AmplmV)
             {
-                aRunState.ControlMode = E_ControlMode.Potentiostat;
+                aRunState.ControlMode = E_ControlMode.Potential;
                 ampl = AmplmV.Value / 1000.0; // Convert mV into Volts
                 // Standard steps take 0.1 seconds and are continued until an FRA action occurs
                 aRunState.torvavo890.Set885AddPStatic(0,
@@ -371,7 +371,7 @@ namespace FuelCell5.ViewModels
                     0, 0); // //WE and CE start and stop are not used in FRA
 
                 ampl = AmplmA.Value / 1000.0; // Convert mA into Amps
-                aRunState.ControlMode = E_ControlMode.Galvanostat;
+                aRunState.ControlMode = E_ControlMode.Current;
             }
 
             // The sweep list is cleared before points are added, so points from an earlier run are
@@ -507,7 +507,7 @@ namespace FuelCell5.ViewModels
                     break;
             }
             // What rate to measure?
-            aRunState.torvavo890.SetMeasRate(0.1, 0.1, (int)eMeasInterval.Seconds,
+            aRunState.torvavo890.SetMeasRate(0.1, 0.1, (int)eDurationUnits.Seconds,
                 0, false, false, 10); // Not using SoC and PSS features.
 
             // Power and Pstat are switched on before sweep mode is enabled. Live and plot data are

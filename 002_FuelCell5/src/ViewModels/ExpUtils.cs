@@ -551,22 +551,22 @@ namespace FuelCell5.ViewModels
                 if (left + width > right) left = right - width;
                 if (top + height > bottom) top = bottom - height;
                 Window win1 = new Window();
-                E_GraphType aGraphType = cfg.Read<E_GraphType>(E_GraphType.Time, aSection, "Type");
-                if (aGraphType == E_GraphType.Time)
+                E_GraphType aGraphType = cfg.Read<E_GraphType>(E_GraphType.vsTime, aSection, "Type");
+                if (aGraphType == E_GraphType.vsTime)
                 {
                     int i1 = 0;
                     List<Enum> list = new List<Enum>();
                     GraphVsTime_DVM graph = new GraphVsTime_DVM(col, InstrInfo.GetInstance.historyBuffer, InstrInfo.GetOptions.Mwvm.dialogService, InstrInfo.GetOptions.GraphBufferSize, E_DataType.Count);
                     graph.TimeUnitsChanged(InstrInfo.GetInstance.InstrInfoOptions.DisplayTimeUnits);
 
-                    graph.BackVsExpCmb.Value = cfg.Read<E_GraphDataMode>(E_GraphDataMode.Experiment, aSection, graph.BackVsExpCmb.NameSave);
-                    graph.XScaleMode.Value = cfg.Read<E_GraphScaleMode>(E_GraphScaleMode.Auto, aSection, graph.XScaleMode.NameSave);
-                    graph.YScaleMode.Value = cfg.Read<E_GraphScaleMode>(E_GraphScaleMode.Auto, aSection, graph.YScaleMode.NameSave);
-                    graph.GraphScrollMode = cfg.Read<E_GraphScrollMode>(E_GraphScrollMode.AutoScaleMax, aSection, "GraphScrollMode");
+                    graph.BackVsExpCmb.Value = cfg.Read<E_GraphDataMode>(E_GraphDataMode.ExpData, aSection, graph.BackVsExpCmb.NameSave);
+                    graph.XScaleMode.Value = cfg.Read<E_GraphScaleMode>(E_GraphScaleMode.Linear, aSection, graph.XScaleMode.NameSave);
+                    graph.YScaleMode.Value = cfg.Read<E_GraphScaleMode>(E_GraphScaleMode.Linear, aSection, graph.YScaleMode.NameSave);
+                    graph.GraphScrollMode = cfg.Read<E_GraphScrollMode>(E_GraphScrollMode.AutoScale, aSection, "GraphScrollMode");
                     graph.AutoScrollMode = graph.GraphScrollMode == E_GraphScrollMode.AutoScroll;
-                    graph.AutoScaleMode = graph.GraphScrollMode == E_GraphScrollMode.AutoScaleMax;
+                    graph.AutoScaleMode = graph.GraphScrollMode == E_GraphScrollMode.AutoScale;
                     graph.XAxisSpan.Value = cfg.Read<double>(100, aSection, graph.XAxisSpan.NameSave);
-                    graph.ManualMode = graph.GraphScrollMode == E_GraphScrollMode.ManualScaleMax;
+                    graph.ManualMode = graph.GraphScrollMode == E_GraphScrollMode.Manual;
                     graph.FixedMode = graph.GraphScrollMode == E_GraphScrollMode.Fixed;
 
                     E_DataType list1;
@@ -586,18 +586,18 @@ namespace FuelCell5.ViewModels
                     graph.ModeSelectedChangedCommand.Execute(null);
                     win1.Content = graph;
                 }
-                if (aGraphType == E_GraphType.XY)
+                if (aGraphType == E_GraphType.XvsY)
                 {
                     GraphXvsY_DVM graph = new GraphXvsY_DVM(col, InstrInfo.GetInstance.historyBuffer, InstrInfo.GetOptions.Mwvm.dialogService, InstrInfo.GetOptions.GraphBufferSize, E_DataType.Count,
                         E_DataType.GraphSecond,E_DataType.GraphMinute,E_DataType.GraphHour);
 
-                    graph.BackVsExpCmb.Value = cfg.Read(E_GraphDataMode.Experiment, aSection, graph.BackVsExpCmb.NameSave);
-                    graph.XScaleMode.Value = cfg.Read(E_GraphScaleMode.Auto, aSection, graph.XScaleMode.NameSave);
-                    graph.YScaleMode.Value = cfg.Read(E_GraphScaleMode.Auto, aSection, graph.YScaleMode.NameSave);
-                    graph.GraphScrollMode = cfg.Read(E_GraphScrollMode.AutoScaleMax, aSection, "GraphScrollMode");
+                    graph.BackVsExpCmb.Value = cfg.Read(E_GraphDataMode.ExpData, aSection, graph.BackVsExpCmb.NameSave);
+                    graph.XScaleMode.Value = cfg.Read(E_GraphScaleMode.Linear, aSection, graph.XScaleMode.NameSave);
+                    graph.YScaleMode.Value = cfg.Read(E_GraphScaleMode.Linear, aSection, graph.YScaleMode.NameSave);
+                    graph.GraphScrollMode = cfg.Read(E_GraphScrollMode.AutoScale, aSection, "GraphScrollMode");
                     graph.AutoScrollMode = graph.GraphScrollMode == E_GraphScrollMode.AutoScroll;
-                    graph.AutoScaleMode = graph.GraphScrollMode == E_GraphScrollMode.AutoScaleMax;
-                    graph.ManualMode = graph.GraphScrollMode == E_GraphScrollMode.ManualScaleMax;
+                    graph.AutoScaleMode = graph.GraphScrollMode == E_GraphScrollMode.AutoScale;
+                    graph.ManualMode = graph.GraphScrollMode == E_GraphScrollMode.Manual;
                     graph.FixedMode = graph.GraphScrollMode == E_GraphScrollMode.Fixed;
                     graph.XList.Value = cfg.Read<E_DataType>(E_DataType.TSecond, aSection, graph.XList.NameSave);
                     graph.YList.Value = cfg.Read<E_DataType>(E_DataType.TSecond, aSection, graph.YList.NameSave);
@@ -835,8 +835,8 @@ namespace FuelCell5.ViewModels
         }
 
         /// <summary>
-        /// Writes version 5 so that ReadFC accepts the file. ManualScaleMax is saved as
-        /// AutoScaleMax, so manual scrolling is not restored on reload.
+        /// Writes version 5 so that ReadFC accepts the file. Manual scrolling is saved as
+        /// AutoScale, so manual scrolling is not restored on reload.
         /// </summary>
         public static bool WriteFC(string aFileName,ObservableCollection<ExpItem> expl, List<Window> winlist)
         {
@@ -892,7 +892,7 @@ namespace FuelCell5.ViewModels
                         // reads it under the combo's NameSave key.
                         cfg.Write<E_GraphDataMode>((E_GraphDataMode)graph.BackVsExpCmb.Value, section, "DataMode");
                         E_GraphScrollMode oldscrollmode = graph.GraphScrollMode;
-                        if (oldscrollmode == E_GraphScrollMode.ManualScaleMax) oldscrollmode = E_GraphScrollMode.AutoScaleMax;
+                        if (oldscrollmode == E_GraphScrollMode.Manual) oldscrollmode = E_GraphScrollMode.AutoScale;
                         cfg.Write<E_GraphScrollMode>(oldscrollmode, section, "GraphScrollMode");
                         cfg.Write<double>(graph.XAxisSpan.Value, section, graph.XAxisSpan.NameSave);
                         foreach (BaseGraphData element in graph.AllData)
@@ -922,7 +922,7 @@ namespace FuelCell5.ViewModels
                         cfg.Write<double>(graph.RangeMinMax.YMax, section, "RangeYMax");
 
                         E_GraphScrollMode oldscrollmode = graph.GraphScrollMode;
-                        if (oldscrollmode == E_GraphScrollMode.ManualScaleMax) oldscrollmode = E_GraphScrollMode.AutoScaleMax;
+                        if (oldscrollmode == E_GraphScrollMode.Manual) oldscrollmode = E_GraphScrollMode.AutoScale;
                         cfg.Write<E_GraphScrollMode>(oldscrollmode, section, "GraphScrollMode");
                         cfg.Write<E_DataType>((E_DataType)graph.XList.Value, section, "XAxis");
                         cfg.Write<E_DataType>((E_DataType)graph.YList.Value, section, "YAxis");

@@ -30,14 +30,14 @@ namespace FuelCell5.ViewModels
       InstrInfoOptions lOpt = InstrInfo.GetOptions;
       activeSide = mode;
 
-      String lAN = mode == eSideAC.Anode ? "Anode" : "Cathode";
+      String lAN = mode == eSideAC.A ? "Anode" : "Cathode";
       Header = lOpt.EnableAMG ? "Auto Multi Gas Switch" : "Gas Selection";
 
       string[] sl;
       Enum[] en;
       List<int> lUsedChannels = new List<int>();
 
-      if (activeSide == eSideAC.Anode)
+      if (activeSide == eSideAC.A)
       {
         for (int ii = 0; ii < lOpt.AnodeAMGArray.Length; ii++)
           if (lOpt.AnodeAMGArray[ii].Used) lUsedChannels.Add(ii);
@@ -118,7 +118,7 @@ namespace FuelCell5.ViewModels
       Aux893Class[] AMGArray;
       double MainFraction;
 
-      if (activeSide == eSideAC.Anode)
+      if (activeSide == eSideAC.A)
       {
         rs = aRunState.Anode;
         EnableAMG = aOpt.EnableAnodeAMG;

@@ -71,7 +71,7 @@ namespace FuelCell5.ViewModels
             InstrInfoOptions options = InstrInfo.GetOptions;
 
             GasSide = mode;
-            if (GasSide == eSideAC.Anode)
+            if (GasSide == eSideAC.A)
             {
                 GasName = "Anode";
                 GasNameShort = options.AnodeFlowUnitsStringShort;
@@ -87,7 +87,7 @@ namespace FuelCell5.ViewModels
                 //
                 List<int> lstValid = new List<int>();
                 for (int i = 0; i < options.AnodeMainGasArray.Length; i++)
-                    if (options.AnodeMainGasArray[i].Valve != eAMGType.None) lstValid.Add(i);
+                    if ((eAMGType)options.AnodeMainGasArray[i].Valve != eAMGType.None) lstValid.Add(i);
                 // With no main gas valve configured, index 1 is used so the selector still has one
                 // entry. The same fallback applies on the cathode side.
                 if (lstValid.Count == 0) lstValid.Add(1);
@@ -122,7 +122,7 @@ namespace FuelCell5.ViewModels
                 //
                 List<int> lstValid = new List<int>();
                 for (int i = 0; i < options.CathodeMainGasArray.Length; i++)
-                    if (options.CathodeMainGasArray[i].Valve != eAMGType.None) lstValid.Add(i);
+                    if ((eAMGType)options.CathodeMainGasArray[i].Valve != eAMGType.None) lstValid.Add(i);
                 if (lstValid.Count == 0) lstValid.Add(1);
                 string[] strLst = new string[lstValid.Count];
                 Enum[] enmList = new Enum[lstValid.Count];
@@ -362,7 +362,7 @@ namespace FuelCell5.ViewModels
             double purityMnGs = 1;
             double pureReformFrac = 1;
             double[] impurityPPM = new double[6];
-            if (GasSide == eSideAC.Anode)
+            if (GasSide == eSideAC.A)
             {
                 fuelAMG = DvmParent.AnodeAMG;
                 fuelMix = DvmParent.AnodeMix;
@@ -377,7 +377,7 @@ namespace FuelCell5.ViewModels
                 }
                 else if (options.EnableAnodeAMG) pureFrac = options.AnodeAMGArray[(int)(eAMGType)fuelAMG.Channel.Value].PureFraction;
                 // SI units enter impurities in ppm (1e-6); otherwise they are percent (1e-2).
-                pureReformFrac = options.AnodeReformUnits == eReformUnits.SI ? 1e-6 : 1e-2;
+                pureReformFrac = options.AnodeReformUnits == eReformUnits.ppm ? 1e-6 : 1e-2;
             }
             else
             {
@@ -390,7 +390,7 @@ namespace FuelCell5.ViewModels
                     if (options.EnableCathodeAMG && (eAMGType)MainGasType.Value == eAMGType.AMG1) pureFrac = options.CathodeAMGArray[(int)(eAMGType)fuelAMG.Channel.Value].PureFraction;
                 }
                 else if (options.EnableCathodeAMG) pureFrac = options.CathodeAMGArray[(int)(eAMGType)fuelAMG.Channel.Value].PureFraction;
-                pureReformFrac = options.CathodeReformUnits == eReformUnits.SI ? 1e-6 : 1e-2;
+                pureReformFrac = options.CathodeReformUnits == eReformUnits.ppm ? 1e-6 : 1e-2;
             }
             // Slot 0 is never filled from the mix, so it always contributes nothing to either sum.
             for (int i = 0; i < impurityPPM.Length; i++) impurityPPM[i] = 0;
@@ -462,7 +462,7 @@ namespace FuelCell5.ViewModels
             InstrInfoOptions options = InstrInfo.GetOptions;
             AcquireRunFuel gasStream;
             eFuelType fuelType;
-            if (GasSide == eSideAC.Anode)
+            if (GasSide == eSideAC.A)
             {
                 gasStream = aRunState.Anode;
                 fuelType = options.EnableAnodeFuel;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using FuelCell5.Models;
 using Microsoft.Win32;
 using System.Windows;
-using FuelCell5.UserControls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows.Controls;
@@ -45,7 +44,7 @@ namespace FuelCell5.ViewModels
             DryStr = "Dry";
             WetStr = "Wet";
             string humidName = "Humidification";
-            if (iMode == eSideAC.Anode)
+            if (iMode == eSideAC.A)
             {
                 this.mode = "Anode";
                 EnableTemp = opts.EnableAnodeTemp;
@@ -151,7 +150,7 @@ namespace FuelCell5.ViewModels
             bool enableBurp;
             bool enableWetDry;
             eFollow tempFollow;
-            if (iMode == eSideAC.Anode)
+            if (iMode == eSideAC.A)
             {
                 fuel = aRunState.Anode;
                 enableBurp = io.EnableAnodeBurp;

@@ -70,7 +70,7 @@ namespace FuelCell5.ViewModels
             // Channels 1 to 5 read entries 1 to 5 of the reform array. Entry 0 fills
             // options_array[0] but is never read.
             var options_array = new string[6];
-            if (activeSideMode == eSideAC.SideA)
+            if (activeSideMode == eSideAC.A)
             {
                 sideAC = "Anode";
                 Units = options.AnodeReformUnits;
@@ -247,7 +247,7 @@ namespace FuelCell5.ViewModels
             if (PPM1.Value > 0 || PPM2.Value > 0 || PPM3.Value > 0 || PPM4.Value > 0 || PPM5.Value > 0) mix_on = true;
             int on_off = 0;
             if (mix_on) on_off = 1;
-            if (activeSideMode == eSideAC.SideA)
+            if (activeSideMode == eSideAC.A)
             {
                 aRunState.torvavo890.SetReformAFlow(
                     UserToPPM * PPM1.Value, UserToPPM * PPM2.Value, UserToPPM * PPM3.Value,

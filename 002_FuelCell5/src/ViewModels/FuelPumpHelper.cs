@@ -7,7 +7,6 @@ using JalteMex;
 using JalteMex.Param;
 using JalteMex.Utils;
 using FuelCell5.Models;
-using FuelCell5.Views;
 
 namespace FuelCell5.ViewModels
 {
@@ -61,7 +60,7 @@ namespace FuelCell5.ViewModels
             InstrInfoOptions FuelOptions = InstrInfo.GetOptions;
             Side = mode;
             // Populate side-specific properties
-            if (Side == eSideAC.Anode)
+            if (Side == eSideAC.A)
             {
                 SectionName = "Anode";
                 UnitStrShort = FuelOptions.AnodePumpUnitsStringShort;
@@ -312,7 +311,7 @@ namespace FuelCell5.ViewModels
             double fuelTotAmt = 1;
             double[] refPpms = new double[6];
             double ppmCoef;
-            if (Side == eSideAC.Anode) //Anode
+            if (Side == eSideAC.A) //Anode
             {
                 amgHelper = Parent.AnodeAMG;
                 mixHelper = Parent.AnodeMix;
@@ -330,7 +329,7 @@ namespace FuelCell5.ViewModels
                     mainFrac = FuelOptions.AnodeAMGArray[(int)(eAMGType)amgHelper.Channel.Value].PureFraction;
                 // Mix values are in either ppm or percent, and this scales them to a plain
                 // fraction.
-                ppmCoef = FuelOptions.AnodeReformUnits == eAnodeReformUnits.PartsPerMillion ? 0.000001 : 0.01;
+                ppmCoef = FuelOptions.AnodeReformUnits == eReformUnits.ppm ? 0.000001 : 0.01;
             }
             else //Cathode
             {
@@ -345,7 +344,7 @@ namespace FuelCell5.ViewModels
                 }
                 else if (FuelOptions.EnableCathodeAMG)
                     mainFrac = FuelOptions.CathodeAMGArray[(int)(eAMGType)amgHelper.Channel.Value].PureFraction;
-                ppmCoef = FuelOptions.CathodeReformUnits == eCathodeReformUnits.PartsPerMillion ? 0.000001 : 0.01;
+                ppmCoef = FuelOptions.CathodeReformUnits == eReformUnits.ppm ? 0.000001 : 0.01;
             }
             for (int i = 0; i < refPpms.Length; i++)
                 refPpms[i] = 0;
@@ -417,7 +416,7 @@ namespace FuelCell5.ViewModels
             InstrInfoOptions FuelOptions = InstrInfo.GetOptions;
             AcquireRunFuel runFuel;
             bool enabledFlag;
-            if (Side == eSideAC.Anode)
+            if (Side == eSideAC.A)
             {
                 runFuel = aRunState.Anode;
                 enabledFlag = FuelOptions.EnableAnodePump;
