@@ -456,6 +456,17 @@ namespace ExeServer
         public bool IsPSRelayOn;
         public bool IsPSBoostOn;
 
+        /// <summary>
+        /// Client settings that no 890 command in this program carries; they are kept here.
+        /// </summary>
+        public bool IsLoadLocked;
+        public int Bandwidth;
+        public int Bits890;
+        public bool IsStandby;
+        public double StandbyI;
+        public double[] ArbList = [];
+        public int ArbRepeat;
+
         DataPointCalc _InstPoint;
         public DataPointCalc InstPoint
         {

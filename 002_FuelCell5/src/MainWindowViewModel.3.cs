@@ -33,7 +33,7 @@ namespace FuelCell5
         {
             // Copies of both lists are taken before the dialog opens, because the dialog edits the
             // shared view model in place and Cancel has to undo those edits.
-            MeterSetup_DVM vm = meterSetupVm;
+            OrderSelect_DVM vm = orderSelect;
             List<Point> origAvailUnused = new List<Point>(vm.Available);
             List<Point> origSel         = new List<Point>(vm.Selected);
             bool? ret = dialogService.ShowDialog(this, vm);
@@ -60,20 +60,20 @@ namespace FuelCell5
             // Only a Point sender means a grid double-click. Any other sender just resends the
             // used-point list.
             bool fromGrid = sender is Point;
-            Point pDblClick = (Point)sender;
+            Point pDblClick = sender as Point;
 
             List<Point> pointsUsed = new List<Point>();
             // On the test bench every point counts as used, whatever its IsUsed flag says.
             foreach (Point p in DPoints)
-                if (AppInfo.TestBench || p.IsUsed)
+                if (instrInfoOptions.TestBench || p.IsUsed)
                     pointsUsed.Add(p);
 
-            CmdQueue.QueueToAcquire.Enqueue(new qPointsUsed(pointsUsed));
+            acquire.QueueToAcquire.Enqueue(new qPointsUsed(pointsUsed));
 
             if (!fromGrid)
                 return;
 
-            MeterPointNew(pDblClick);
+            PointUsed_Changed(pDblClick);
 
             foreach (Window w in Graphs)
             {
@@ -103,14 +103,14 @@ namespace FuelCell5
             if (FuelBtnState == eFuelOrLoadState.Apply)
             {
                 FuelBtnState = eFuelOrLoadState.Applying;
-                CmdQueue.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.ON));
+                acquire.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.ON));
                 return;
             }
 
             if (FuelBtnState.GetValueOrDefault() == eFuelOrLoadState.Stop)
             {
                 FuelBtnState = eFuelOrLoadState.Stopping;
-                CmdQueue.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.OFF));
+                acquire.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.OFF));
                 // Stopping fuel also stops the load unless the load button already shows Apply,
                 // which means the load is not running. This is done through the load command
                 // itself, so its Stopping state and OFF message follow the same path as a manual
@@ -142,14 +142,14 @@ namespace FuelCell5
                     return;
                 }
                 LoadBtnState = eFuelOrLoadState.Applying;
-                CmdQueue.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.ON));
+                acquire.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.ON));
                 return;
             }
 
             if (LoadBtnState.GetValueOrDefault() == eFuelOrLoadState.Stop)
             {
                 LoadBtnState = eFuelOrLoadState.Stopping;
-                CmdQueue.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.OFF));
+                acquire.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.OFF));
             }
         }
 
@@ -164,7 +164,7 @@ namespace FuelCell5
             if (PressBtnState == eFuelOrLoadState.Apply)
             {
                 PressBtnState = eFuelOrLoadState.Applying;
-                CmdQueue.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.ON));
+                acquire.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.ON));
                 return;
             }
 
@@ -173,20 +173,20 @@ namespace FuelCell5
                 // Pressure is not removed while either of these two raw inputs reads above 95; the
                 // message names that limit as a humidifier temperature in C. The button keeps its
                 // Stop state, so the user can press it again later.
-                if (RawIn.DataArray[52] > 95
-                 || RawIn.DataArray[53] > 95)
+                if (_dp.DataArray[52] > 95
+                 || _dp.DataArray[53] > 95)
                 {
                     MessageBox.Show("Humidifier Temperature >95 C. Pressure cannot be removed", "Information", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
                 PressBtnState = eFuelOrLoadState.Stopping;
-                CmdQueue.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.OFF));
+                acquire.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.OFF));
             }
         }
 
         public void SendMsgQueue(qBaseClass m)
         {
-            CmdQueue.QueueToAcquire.Enqueue(m);
+            acquire.QueueToAcquire.Enqueue(m);
         }
 
         public void TempStateForce(eFuelOrLoadState state)
@@ -241,7 +241,7 @@ namespace FuelCell5
                 m.FAuxMode = m.AuxMode = E_OnOff.OFF;
             }
 
-            CmdQueue.QueueToAcquire.Enqueue(new qTempMode(m));
+            acquire.QueueToAcquire.Enqueue(new qTempMode(m));
         }
 
         [RelayCommand]
@@ -249,10 +249,10 @@ namespace FuelCell5
         {
             // Graphs are only told about a change when the units really differ from the stored
             // ones.
-            if (AppInfo.DisplayTimeUnits == this.TimeUnits)
+            if (instrInfoOptions.DisplayTimeUnits == this.TimeUnits)
                 return;
 
-            AppInfo.DisplayTimeUnits = this.TimeUnits;
+            instrInfoOptions.DisplayTimeUnits = this.TimeUnits;
 
             foreach (Window w in Graphs)
                 ((BaseGraph)w.Content).TimeUnitsChanged(TimeUnits);
@@ -286,7 +286,7 @@ namespace FuelCell5
                 m.FAuxMode == E_OnOff.ON)
                 ? 1 : 0;
 
-            CmdQueue.QueueToAcquire.Enqueue(new qTempMode(m));
+            acquire.QueueToAcquire.Enqueue(new qTempMode(m));
         }
 
         [RelayCommand]
@@ -301,7 +301,7 @@ namespace FuelCell5
 
             // Acquisition and the display timer start only after the reminder dialog closes,
             // whatever the user answered.
-            CmdQueue.StartAcquire();
+            acquire.StartAcquire();
             UpdateTimer.Start();
         }
 
@@ -315,8 +315,8 @@ namespace FuelCell5
 
             // An empty setup file name marks an unsaved setup, so a later Save falls through to
             // SaveAs.
-            AppInfo.SetupFile = "";
-            Graphs_CollectionChanged();
+            instrInfoOptions.SetupFile = "";
+            UpdateWindowTitle();
 
             // Graphs was not cleared above, so this default graph is only built when no graph
             // windows are left.
@@ -328,7 +328,7 @@ namespace FuelCell5
         {
             // Yes saves through SaveAs before opening. Cancel stops the open, and No drops the
             // changes.
-            if (AppInfo.Modified)
+            if (instrInfoOptions.Modified)
             {
                 MessageBoxResult mRes = MessageBox.Show("Save changes?", "Experiment Setup has changed!", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
                 if (mRes == MessageBoxResult.Yes)
@@ -341,8 +341,8 @@ namespace FuelCell5
             OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog
             {
                 Filter = "FC files (*.fc3,*.fc5)|*.fc3;*.fc5|All files (*.*)|*.*",
-                FileName = Path.GetFileName(AppInfo.SetupFile),
-                InitialDirectory = AppInfo.SetupFileDir
+                FileName = Path.GetFileName(instrInfoOptions.SetupFile),
+                InitialDirectory = instrInfoOptions.SetupFileDir
             };
 
             // Show open file dialog box and process the results
@@ -352,11 +352,11 @@ namespace FuelCell5
 
                 ExpUtils.ReadFC(fn, Experiments, Graphs, DPoints);
 
-                AppInfo.Modified = false;
-                AppInfo.SetupFile = fn;
+                instrInfoOptions.Modified = false;
+                instrInfoOptions.SetupFile = fn;
                 // A path with no directory part falls back to the working folder, so SetupFileDir
                 // never becomes null.
-                AppInfo.SetupFileDir = Path.GetDirectoryName(fn) ?? Directory.GetCurrentDirectory();
+                instrInfoOptions.SetupFileDir = Path.GetDirectoryName(fn) ?? Directory.GetCurrentDirectory();
 
                 HandleDisplayFcChanged();
 
@@ -372,35 +372,35 @@ namespace FuelCell5
         private void HandleDisplayFcChanged()
         {
             // Restore the Main Window Pos/Size
-            Application.Current.MainWindow.Left   = AppInfo.MainLeft;
-            Application.Current.MainWindow.Top    = AppInfo.MainTop;
-            Application.Current.MainWindow.Width  = AppInfo.MainWidth;
-            Application.Current.MainWindow.Height = AppInfo.MainHeight;
+            Application.Current.MainWindow.Left   = instrInfoOptions.MainLeft;
+            Application.Current.MainWindow.Top    = instrInfoOptions.MainTop;
+            Application.Current.MainWindow.Width  = instrInfoOptions.MainWidth;
+            Application.Current.MainWindow.Height = instrInfoOptions.MainHeight;
 
             // Update the window titles just to be sure that they are correct
-            Graphs_CollectionChanged();
+            UpdateWindowTitle();
 
-            m_graphNames.Clear();
+            _graphNumbers.Clear();
             int i = 0;
             foreach (Window w in Graphs)
             {
                 // The handler is removed before it is added again, so a window kept across reloads
                 // never gets two Closing handlers.
-                w.Closing -= GraphWindow_Closing;
-                w.Closing += GraphWindow_Closing;
+                w.Closing -= GraphClosing;
+                w.Closing += GraphClosing;
 
                 // update window name  "Graph #"
                 BaseGraph tWindowClass = (BaseGraph)w.Content;
                 // Graphs are renumbered from 1 in collection order. For example, three windows
-                // become "Graph 1" to "Graph 3", and m_graphNames is rebuilt to match.
+                // become "Graph 1" to "Graph 3", and _graphNumbers is rebuilt to match.
                 tWindowClass.GraphNumber = $"Graph {++i}";
                 w.Title = $"{tWindowClass.GraphNumber}: {tWindowClass.GraphType}";
-                m_graphNames.Add(tWindowClass.GraphNumber);
+                _graphNumbers.Add(tWindowClass.GraphNumber);
             }
 
             // FC3 setups carry no graph windows of their own, so a default time graph is built for
             // them when none exist.
-            if (AppInfo.SetupFile.ToLower().EndsWith(".fc3"))
+            if (instrInfoOptions.SetupFile.ToLower().EndsWith(".fc3"))
                 DefGraphAndDataCollection();
 
             SelectedStuff.Clear();
@@ -409,10 +409,10 @@ namespace FuelCell5
                 SelectedStuff.Add(Experiments[0]);
 
             // The Base Data File needs to be updated
-            BaseDataFileName.Path = Path.GetDirectoryName(AppInfo.BaseDataFile) ?? Directory.GetCurrentDirectory();
-            BaseDataFileName.Name = Path.GetFileName(AppInfo.BaseDataFile);
-            BaseDataFileName.UseBase = AppInfo.BaseDataFileUse;
-            RunNumber = AppInfo.BaseDataFileRunNo;
+            BaseDataFileName.Path = Path.GetDirectoryName(instrInfoOptions.BaseDataFile) ?? Directory.GetCurrentDirectory();
+            BaseDataFileName.Name = Path.GetFileName(instrInfoOptions.BaseDataFile);
+            BaseDataFileName.UseBase = instrInfoOptions.BaseDataFileUse;
+            RunNumber = instrInfoOptions.BaseDataFileRunNo;
         }
 
         /// <summary>
@@ -429,7 +429,7 @@ namespace FuelCell5
             List<Enum> pValues = new List<Enum>();
 
             // Create the graph window
-            GraphVsTime_DVM pvm = new JalteMex.DialogLib.ViewModels.GraphVsTime_DVM(DPoints, historian.historyBuffer, dialogService, AppInfo.GraphBufferSize, E_DataType.Count);
+            GraphVsTime_DVM pvm = new JalteMex.DialogLib.ViewModels.GraphVsTime_DVM(DPoints, instrInfo.historyBuffer, dialogService, instrInfoOptions.GraphBufferSize, E_DataType.Count);
             pvm.TimeUnitsChanged(TimeUnits);
 
             // Build the collection holding both plots
@@ -453,21 +453,21 @@ namespace FuelCell5
 
 
             // Now resize and place the main window
-            Application.Current.MainWindow.Left    = AppInfo.MainLeft;
-            Application.Current.MainWindow.Top     = AppInfo.MainTop;
-            Application.Current.MainWindow.Width   = AppInfo.MainWidth;
-            Application.Current.MainWindow.Height  = AppInfo.MainHeight;
+            Application.Current.MainWindow.Left    = instrInfoOptions.MainLeft;
+            Application.Current.MainWindow.Top     = instrInfoOptions.MainTop;
+            Application.Current.MainWindow.Width   = instrInfoOptions.MainWidth;
+            Application.Current.MainWindow.Height  = instrInfoOptions.MainHeight;
 
-            Graphs_CollectionChanged();
+            UpdateWindowTitle();
 
             // and the 1st graph window
             pvm.GraphNumber = "Graph 1";
             Window gw = new Window
             {
-                Left = AppInfo.GraphLeft,
-                Top = AppInfo.GraphTop,
-                Width = AppInfo.GraphWidth,
-                Height = AppInfo.GraphHeight,
+                Left = instrInfoOptions.GraphLeft,
+                Top = instrInfoOptions.GraphTop,
+                Width = instrInfoOptions.GraphWidth,
+                Height = instrInfoOptions.GraphHeight,
                 Content = pvm,
                 Title = pvm.GraphNumber + ": vsTime"
             };
@@ -483,20 +483,20 @@ namespace FuelCell5
         {
             // The window geometry is stored in the setup before writing, so reopening the file
             // restores it. The casts drop the fractional part of device-independent units.
-            AppInfo.MainLeft = (int)Application.Current.MainWindow.Left;
-            AppInfo.MainTop = (int)Application.Current.MainWindow.Top;
-            AppInfo.MainWidth = (int)Application.Current.MainWindow.Width;
-            AppInfo.MainHeight = (int)Application.Current.MainWindow.Height;
-            AppInfo.MainMaximized = Application.Current.MainWindow.WindowState == WindowState.Maximized;
+            instrInfoOptions.MainLeft = (int)Application.Current.MainWindow.Left;
+            instrInfoOptions.MainTop = (int)Application.Current.MainWindow.Top;
+            instrInfoOptions.MainWidth = (int)Application.Current.MainWindow.Width;
+            instrInfoOptions.MainHeight = (int)Application.Current.MainWindow.Height;
+            instrInfoOptions.MainMaximized = Application.Current.MainWindow.WindowState == WindowState.Maximized;
 
-            AppInfo.BaseDataFileRunNo = RunNumber;
+            instrInfoOptions.BaseDataFileRunNo = RunNumber;
 
             // An FC3 setup is always written back as FC5 under the same name, so the legacy file
             // is left unchanged.
-            if (Path.GetExtension(AppInfo.SetupFile).ToLower() == ".fc3")
-                 AppInfo.SetupFile = Path.ChangeExtension(AppInfo.SetupFile, ".fc5");
+            if (Path.GetExtension(instrInfoOptions.SetupFile).ToLower() == ".fc3")
+                 instrInfoOptions.SetupFile = Path.ChangeExtension(instrInfoOptions.SetupFile, ".fc5");
 
-            string fn = AppInfo.SetupFile;
+            string fn = instrInfoOptions.SetupFile;
 
             // With no existing file on disk, the user is asked for a name through SaveAs instead
             // of a new file being written silently.
@@ -504,12 +504,12 @@ namespace FuelCell5
             {
                 ExpUtils.WriteFC(fn, Experiments, Graphs);
 
-                AppInfo.Modified = false;
+                instrInfoOptions.Modified = false;
             }
             else
                 SaveAs();
             
-            Graphs_CollectionChanged();
+            UpdateWindowTitle();
         }
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace FuelCell5
             string filename = (string)o;
             int idx = RecentSetupFileList.IndexOf(filename);
 
-            if (AppInfo.Modified)
+            if (instrInfoOptions.Modified)
             {
                 MessageBoxResult mRes = MessageBox.Show("Save changes?", "Experiment Setup has changed!", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
                 if (mRes == MessageBoxResult.Yes)
@@ -553,9 +553,9 @@ namespace FuelCell5
 
             ExpUtils.ReadFC(filename, Experiments, Graphs, DPoints);
 
-            AppInfo.Modified = false;
-            AppInfo.SetupFile = filename;
-            AppInfo.SetupFileDir = Path.GetDirectoryName(filename) ?? Directory.GetCurrentDirectory();
+            instrInfoOptions.Modified = false;
+            instrInfoOptions.SetupFile = filename;
+            instrInfoOptions.SetupFileDir = Path.GetDirectoryName(filename) ?? Directory.GetCurrentDirectory();
 
             HandleDisplayFcChanged();
         }
@@ -563,22 +563,22 @@ namespace FuelCell5
         [RelayCommand]
         private void SaveAs()
         {
-            AppInfo.MainLeft = (int)Application.Current.MainWindow.Left;
-            AppInfo.MainTop = (int)Application.Current.MainWindow.Top;
-            AppInfo.MainWidth = (int)Application.Current.MainWindow.Width;
-            AppInfo.MainHeight = (int)Application.Current.MainWindow.Height;
-            AppInfo.MainMaximized = Application.Current.MainWindow.WindowState == WindowState.Maximized;
+            instrInfoOptions.MainLeft = (int)Application.Current.MainWindow.Left;
+            instrInfoOptions.MainTop = (int)Application.Current.MainWindow.Top;
+            instrInfoOptions.MainWidth = (int)Application.Current.MainWindow.Width;
+            instrInfoOptions.MainHeight = (int)Application.Current.MainWindow.Height;
+            instrInfoOptions.MainMaximized = Application.Current.MainWindow.WindowState == WindowState.Maximized;
 
-            if (Path.GetExtension(AppInfo.SetupFile).ToLower() == ".fc3")
-                 AppInfo.SetupFile = Path.ChangeExtension(AppInfo.SetupFile, ".fc5");
+            if (Path.GetExtension(instrInfoOptions.SetupFile).ToLower() == ".fc3")
+                 instrInfoOptions.SetupFile = Path.ChangeExtension(instrInfoOptions.SetupFile, ".fc5");
 
             // Get the path that the file was opened from and its file name.
-            string dir = Path.GetDirectoryName(AppInfo.SetupFile) ?? string.Empty;
-            string file = Path.GetFileName(AppInfo.SetupFile) ?? string.Empty;
+            string dir = Path.GetDirectoryName(instrInfoOptions.SetupFile) ?? string.Empty;
+            string file = Path.GetFileName(instrInfoOptions.SetupFile) ?? string.Empty;
 
             // A bare file name with no folder falls back to the folder last used for setups.
             if (dir == "")
-                dir = AppInfo.SetupFileDir;
+                dir = instrInfoOptions.SetupFileDir;
 
             // Prepare the save file dialog box
             SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog
@@ -594,11 +594,11 @@ namespace FuelCell5
 
                 ExpUtils.WriteFC(fn, Experiments, Graphs);
 
-                AppInfo.Modified = false;
-                AppInfo.SetupFile = fn;
-                AppInfo.SetupFileDir = Path.GetDirectoryName(fn) ?? Directory.GetCurrentDirectory();
+                instrInfoOptions.Modified = false;
+                instrInfoOptions.SetupFile = fn;
+                instrInfoOptions.SetupFileDir = Path.GetDirectoryName(fn) ?? Directory.GetCurrentDirectory();
 
-                Graphs_CollectionChanged();
+                UpdateWindowTitle();
 
                 int idx = RecentSetupFileList.IndexOf(fn);
                 if (idx != -1)
@@ -612,9 +612,9 @@ namespace FuelCell5
         private void BaseDataFileSetup()
         {
             BaseDataFile_DVM fv = BaseDataFileName;
-            fv.UseBase = AppInfo.BaseDataFileUse;
-            fv.Path = Path.GetDirectoryName(AppInfo.BaseDataFile) ?? Directory.GetCurrentDirectory();
-            fv.Name = Path.GetFileName(AppInfo.BaseDataFile) ?? string.Empty;
+            fv.UseBase = instrInfoOptions.BaseDataFileUse;
+            fv.Path = Path.GetDirectoryName(instrInfoOptions.BaseDataFile) ?? Directory.GetCurrentDirectory();
+            fv.Name = Path.GetFileName(instrInfoOptions.BaseDataFile) ?? string.Empty;
 
             // This copy holds the values from before the dialog, so the Modified flag only turns
             // on when the dialog really changed something.
@@ -623,20 +623,20 @@ namespace FuelCell5
             bool? ret = dialogService.ShowDialog(this, fv);
             if (ret ?? false)
             {
-                AppInfo.BaseDataFileUse = fv.UseBase;
+                instrInfoOptions.BaseDataFileUse = fv.UseBase;
                 // The name is trimmed before it is joined, so stray spaces do not count as a new
                 // file.
                 string filename = $"{fv.Path}{Path.DirectorySeparatorChar}{fv.Name.Trim()}";
 
                 // A different base file restarts run numbering at 1. Keeping the same file keeps
                 // the current run number.
-                if (filename != AppInfo.BaseDataFile)
-                    AppInfo.BaseDataFileRunNo = 1;
+                if (filename != instrInfoOptions.BaseDataFile)
+                    instrInfoOptions.BaseDataFileRunNo = 1;
 
-                RunNumber = AppInfo.BaseDataFileRunNo;
-                AppInfo.BaseDataFile = filename;
+                RunNumber = instrInfoOptions.BaseDataFileRunNo;
+                instrInfoOptions.BaseDataFile = filename;
 
-                AppInfo.Modified |= fv.IsModified(fvOrig);
+                instrInfoOptions.Modified |= fv.IsModified(fvOrig);
                 fv.DialogResult = false;
                 // The flat list is rebuilt from the current experiments before the file names are
                 // reformatted against the new base file.

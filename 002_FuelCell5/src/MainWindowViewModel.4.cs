@@ -31,7 +31,7 @@ public partial class MainWindowViewModel : ObservableObject
 	[RelayCommand]
 	void WindowClosing(CancelEventArgs e)
 	{
-		if (E_OnOff.on == _ctrlStatus.LoadMode || E_OnOff.on == _ctrlStatus.FuelMode)
+		if (E_OnOff.on == GUI_DataStatus.LoadMode || E_OnOff.on == GUI_DataStatus.FuelMode)
 		{
 			String capt = "Stop Fuel and Load before exiting FuelCell.";
 			String title = "Closing Application";
@@ -55,7 +55,7 @@ public partial class MainWindowViewModel : ObservableObject
 			e.Cancel = true;
 			return;
 		}
-		if (E_OnOff.on == _ctrlStatus.PressMode)
+		if (E_OnOff.on == GUI_DataStatus.PressMode)
 		{
 			String capt = "Stop Pressure before exiting the FuelCell Program";
 			String title = "Closing Application";
@@ -63,13 +63,13 @@ public partial class MainWindowViewModel : ObservableObject
 			e.Cancel = true;
 			return;
 		}
-		if (_appSettings.Modified)
+		if (instrInfoOptions.Modified)
 		{
 			// Yes saves and then closes, No closes without saving, Cancel keeps the application
 			// open.
 			MessageBoxResult result = MessageBox.Show("Experiment Setup has changed. Save file before closing?", "Closing Application", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
 			if (result == MessageBoxResult.Yes)
-				SaveCommand();
+				Save();
 			if (result == MessageBoxResult.Cancel)
 			{
 				e.Cancel = true;
@@ -88,6 +88,23 @@ public partial class MainWindowViewModel : ObservableObject
 		// The FCC viewer is a separate top-level window, so it is closed here explicitly once
 		// closing is no longer cancelled.
 		vwr?.Close();
+	}
+
+	/// <summary>The main window, whose close WindowClosingConfirm asks about.</summary>
+	Window myWindow;
+
+	/// <summary>
+	/// Asks through WindowClosing; when the close may go on, Exit (queued after this handler, as a
+	/// window can't be closed again from its own Closing) stops acquisition, saves the settings and
+	/// closes the main window without asking again.
+	/// </summary>
+	void WindowClosingConfirm(object? sender, CancelEventArgs e)
+	{
+		WindowClosing(e);
+		if (e.Cancel)
+			return;
+		e.Cancel = true;
+		myWindow.Dispatcher.BeginInvoke(new Action(Exit));
 	}
 
 	[RelayCommand]
@@ -117,7 +134,7 @@ public partial class MainWindowViewModel : ObservableObject
 		// With the power supply relay enabled, power supply and load/Pstat steps may be mixed;
 		// otherwise every step must match the background cell mode, and one mismatch aborts the
 		// whole run before anything is queued.
-		if (!_appSettings.EnablePSPowerRelay)
+		if (!instrInfoOptions.EnablePSPowerRelay)
 		{
 			foreach (ExpItem item in ExperimentsRunning)
 			{
@@ -152,17 +169,17 @@ public partial class MainWindowViewModel : ObservableObject
 				pointsInUse.Add(pt);
 		// sometimes extra files are saved and the run number jumps.  
 		// But this ensures that it will read the file for run 1 etc.
-		_appSettings.BaseDataFileRunNo = RunNumber;
+		instrInfoOptions.BaseDataFileRunNo = RunNumber;
 		if (!experimentsFlat.ValidateExperiments(pointsInUse))
 			return;
 		// Read back after validation because ValidateExperiments can change BaseDataFileRunNo; the
 		// run number shown follows whatever validation settled on.
-		RunNumber = _appSettings.BaseDataFileRunNo;
+		RunNumber = instrInfoOptions.BaseDataFileRunNo;
 		// The run is handed to acquisition through its queue; the history buffers are cleared only
 		// after a run has passed validation, so a rejected run keeps the old graph history.
-		_acquisition.QueueToAcquire.Enqueue(new qExperiments(ExperimentsRunning.ToList<ExpItem>()));
-		_history.HBClear(eHistoryBufferType.eCell);
-		_history.HBClear(eHistoryBufferType.eFuel);
+		acquire.QueueToAcquire.Enqueue(new qExperiments(ExperimentsRunning.ToList<ExpItem>()));
+		instrInfo.HBClear(eHistoryBufferType.eCell);
+		instrInfo.HBClear(eHistoryBufferType.eFuel);
 	}
 
 
@@ -170,14 +187,14 @@ public partial class MainWindowViewModel : ObservableObject
 	void StopCommand()
 	{
 		IsRunning = false;
-		_acquisition.QueueToAcquire.Enqueue(new qGoto(eGoto.ExitList));
+		acquire.QueueToAcquire.Enqueue(new qGoto(eGoto.ExitList));
 	}
 
 	[RelayCommand]
-	void NextStep() => _acquisition.QueueToAcquire.Enqueue(new qGoto(eGoto.NextStep));
+	void NextStep() => acquire.QueueToAcquire.Enqueue(new qGoto(eGoto.NextStep));
 
 	[RelayCommand]
-	void SetAlarms() => _alarmGenerator.GenerateSingleAlarm(S890.E_AlarmDigitals.ConAlarm, "simulated", AllAlarms);
+	void SetAlarms() => alarmGenerator.GenerateSingleAlarm(S890.E_AlarmDigitals.ConAlarm, "simulated", AllAlarms);
 
 	[RelayCommand]
 	void SetSelected(Object o)
@@ -185,7 +202,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpCell = (ExpCell_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpCell(ExpCell));
+		acquire.QueueToAcquire.Enqueue(new qExpCell(ExpCell));
 	}
 
 	[RelayCommand]
@@ -194,7 +211,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpFuel = (ExpFuel_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpFuel(ExpFuel));
+		acquire.QueueToAcquire.Enqueue(new qExpFuel(ExpFuel));
 	}
 
 	[RelayCommand]
@@ -203,7 +220,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpPress = (ExpPress_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpPress(ExpPress));
+		acquire.QueueToAcquire.Enqueue(new qExpPress(ExpPress));
 	}
 
 	[RelayCommand]
@@ -212,7 +229,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpFRA = (ExpFRA_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpFRA(ExpFRA));
+		acquire.QueueToAcquire.Enqueue(new qExpFRA(ExpFRA));
 	}
 
 	[RelayCommand]
@@ -221,7 +238,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpPstatLimits = (ExpPstatLimits_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpPstatLimits(ExpPstatLimits));
+		acquire.QueueToAcquire.Enqueue(new qExpPstatLimits(ExpPstatLimits));
 	}
 
 	[RelayCommand]
@@ -230,7 +247,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpPSLimits = (ExpPSLimits_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpPSLimits(ExpPSLimits));
+		acquire.QueueToAcquire.Enqueue(new qExpPSLimits(ExpPSLimits));
 	}
 
 	[RelayCommand]
@@ -239,7 +256,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpAuxPLC = (ExpAuxPLC_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpAuxPLC(ExpAuxPLC));
+		acquire.QueueToAcquire.Enqueue(new qExpAuxPLC(ExpAuxPLC));
 	}
 
 	[RelayCommand]
@@ -248,7 +265,7 @@ public partial class MainWindowViewModel : ObservableObject
 		if (null == o) return;
 
 		ExpAux892Limits = (ExpAux892Limits_DVM)o;
-		_acquisition.QueueToAcquire.Enqueue(new qExpAux892Limits(ExpAux892Limits));
+		acquire.QueueToAcquire.Enqueue(new qExpAux892Limits(ExpAux892Limits));
 	}
 
 	[RelayCommand]
@@ -282,16 +299,16 @@ public partial class MainWindowViewModel : ObservableObject
 
 		// Windows made here get no GraphClosing handler, so closing them does not remove them from
 		// Graphs or free a graph number.
-		GraphVsTime_DVM graph = new GraphVsTime_DVM(DPoints, _history.historyBuffer, dialogService, _appSettings.GraphBufferSize,
+		GraphVsTime_DVM graph = new GraphVsTime_DVM(DPoints, instrInfo.historyBuffer, dialogService, instrInfoOptions.GraphBufferSize,
 			E_DataType.Count);
 		graph.TimeUnitsChanged(TimeUnits);
 		graph.AddPointPlots(axisList);
 		Window w = new Window()
 		{
-			Left = _appSettings.GraphLeft,
-			Top = _appSettings.GraphTop,
-			Width = _appSettings.GraphWidth,
-			Height = _appSettings.GraphHeight,
+			Left = instrInfoOptions.GraphLeft,
+			Top = instrInfoOptions.GraphTop,
+			Width = instrInfoOptions.GraphWidth,
+			Height = instrInfoOptions.GraphHeight,
 			Content = graph
 		};
 		w.Show();
@@ -310,7 +327,7 @@ public partial class MainWindowViewModel : ObservableObject
 	{
 		if (SelectedStuff.Count == 0) return;
 		ExpUtils.DeleteSelected(Experiments, SelectedStuff);
-		_appSettings.Modified = true;
+		instrInfoOptions.Modified = true;
 		// Set to false and then true so the change notification fires even when the value was
 		// already true, which hands focus back to the experiment list.
 		ExpListNeedsFocus = false;
@@ -331,7 +348,7 @@ public partial class MainWindowViewModel : ObservableObject
 	{
 		if (itemsToCopy.Count == 0) return;
 		ExpUtils.PasteList(Experiments, SelectedStuff, itemsToCopy);
-		_appSettings.Modified = true;
+		instrInfoOptions.Modified = true;
 		ExpListNeedsFocus = false;
 		ExpListNeedsFocus = true;
 	}
@@ -340,7 +357,7 @@ public partial class MainWindowViewModel : ObservableObject
 	void MoveUp()
 	{
 		ExpUtils.MoveUp(Experiments, SelectedStuff);
-		_appSettings.Modified = true;
+		instrInfoOptions.Modified = true;
 		ExpListNeedsFocus = false;
 		ExpListNeedsFocus = true;
 	}
@@ -349,7 +366,7 @@ public partial class MainWindowViewModel : ObservableObject
 	void MoveDown()
 	{
 		ExpUtils.MoveDown(Experiments, SelectedStuff);
-		_appSettings.Modified = true;
+		instrInfoOptions.Modified = true;
 		ExpListNeedsFocus = false;
 		ExpListNeedsFocus = true;
 	}
@@ -357,17 +374,17 @@ public partial class MainWindowViewModel : ObservableObject
 	[RelayCommand]
 	void AddVsTimeGraph()
 	{
-		GraphVsTime_DVM graph = new GraphVsTime_DVM(DPoints, _history.historyBuffer, dialogService, _appSettings.GraphBufferSize,
+		GraphVsTime_DVM graph = new GraphVsTime_DVM(DPoints, instrInfo.historyBuffer, dialogService, instrInfoOptions.GraphBufferSize,
 			E_DataType.Count);
 		graph.TimeUnitsChanged(TimeUnits);
 		Window w = new Window();
 		w.Closing += GraphClosing;
-		w.Width = _appSettings.GraphWidth;
-		w.Height = _appSettings.GraphHeight;
-		w.Left = _appSettings.GraphLeft;
+		w.Width = instrInfoOptions.GraphWidth;
+		w.Height = instrInfoOptions.GraphHeight;
+		w.Left = instrInfoOptions.GraphLeft;
 		// Each new graph is placed 50 pixels lower than the one before it, so stacked windows stay
 		// visible; with two graphs open the new one sits at GraphTop + 100.
-		w.Top = _appSettings.GraphTop + Graphs.Count * 50;
+		w.Top = instrInfoOptions.GraphTop + Graphs.Count * 50;
 		w.Content = graph;
 		Graphs.Add(w);
 		string graphNumber = "";
@@ -392,15 +409,15 @@ public partial class MainWindowViewModel : ObservableObject
 	[RelayCommand]
 	void AddXvsYGraph()
 	{
-		BaseGraph graph = new GraphXvsY_DVM(DPoints, _history.historyBuffer, dialogService, _appSettings.GraphBufferSize,
+		BaseGraph graph = new GraphXvsY_DVM(DPoints, instrInfo.historyBuffer, dialogService, instrInfoOptions.GraphBufferSize,
 		   E_DataType.Count, E_DataType.GraphSecond, E_DataType.GraphMinute, E_DataType.GraphHour);
 
 		Window w = new Window();
 		w.Closing += GraphClosing;
-		w.Width = _appSettings.GraphWidth;
-		w.Height = _appSettings.GraphHeight;
-		w.Left = _appSettings.GraphLeft;
-		w.Top = _appSettings.GraphTop + Graphs.Count * 50;
+		w.Width = instrInfoOptions.GraphWidth;
+		w.Height = instrInfoOptions.GraphHeight;
+		w.Left = instrInfoOptions.GraphLeft;
+		w.Top = instrInfoOptions.GraphTop + Graphs.Count * 50;
 		w.Content = graph;
 		Graphs.Add(w);
 		string graphNumber = "";
@@ -435,6 +452,9 @@ public partial class MainWindowViewModel : ObservableObject
 		}
 	}
 
+	/// <summary>The alarm log window, made once by LaunchAlarmLog.</summary>
+	Window alarmWin;
+
 	void LaunchAlarmLog()
 	{
 		AlarmLog_DVM alarmLog = new AlarmLog_DVM(AllAlarms);
@@ -446,8 +466,8 @@ public partial class MainWindowViewModel : ObservableObject
 			Content = alarmLog,
 			WindowStyle = WindowStyle.ToolWindow,
 			ShowInTaskbar = false,
-			Left = _appSettings.GraphLeft + 50,
-			Top = _appSettings.GraphTop + 50
+			Left = instrInfoOptions.GraphLeft + 50,
+			Top = instrInfoOptions.GraphTop + 50
 		};
 		// Made once and kept hidden; AlarmWinClosing cancels every close, so this same window and
 		// its alarm view model are reused for the life of the application.
@@ -485,7 +505,7 @@ public partial class MainWindowViewModel : ObservableObject
 	{
 		if (null == o) return;
 		// New alarms go in at index 0 so the log lists the newest first.
-		AllAlarms.Insert(0, _alarmGenerator.GenerateTextAlarm((TextAlarmInfo)o));
+		AllAlarms.Insert(0, alarmGenerator.GenerateTextAlarm((TextAlarmInfo)o));
 	}
 
 	[RelayCommand]
@@ -493,8 +513,8 @@ public partial class MainWindowViewModel : ObservableObject
 	{
 		if (!File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Ralritec\\FuelCell5\\FuelCell5Manual.pdf"))
 		{
-			String capt = "Manual";
-			String title = "Document not found";
+			String capt = "Document not found";
+			String title = "Manual";
 			MsgUtils.InfoBox(ref capt, ref title);
 			return;
 		}
@@ -506,8 +526,8 @@ public partial class MainWindowViewModel : ObservableObject
 	{
 		if (!File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Ralritec\\FuelCell5\\FuelCell5NewFeatures.pdf"))
 		{
-			String capt = "New Features";
-			String title = "Document not found";
+			String capt = "Document not found";
+			String title = "New Features";
 			MsgUtils.InfoBox(ref capt, ref title);
 			return;
 		}
@@ -571,6 +591,9 @@ public partial class MainWindowViewModel : ObservableObject
 			UnCheck(child);
 	}
 
+	/// <summary>The viewer has no title bar, so it is dragged by any point of it.</summary>
+	void FccViewerMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => vwr.DragMove();
+
 	[RelayCommand]
 	void ViewFcc(Object o)
 	{
@@ -612,6 +635,9 @@ public partial class MainWindowViewModel : ObservableObject
 			vwr.Hide();
 	}
 
+	RelayCommand<object> _dragCommand;
+	RelayCommand<object> _dropCommand;
+
 	/// <summary>
 	/// Built lazily and cached so that every binding shares one command instance.
 	/// </summary>
@@ -630,7 +656,7 @@ public partial class MainWindowViewModel : ObservableObject
 		get
 		{
 			if (_dropCommand == null)
-				_dropCommand = new RelayCommand<object>(Drop, CanDrop);
+				_dropCommand = new RelayCommand<object>(DropToItem, CanDropToItem);
 			return _dropCommand;
 		}
 	}

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FuelCell5.Converters;
 using FuelCell5.Models;
 using FuelCell5.ViewModels;
 using Microsoft.Win32;
@@ -82,7 +81,7 @@ public partial class MainWindowViewModel : ObservableObject
                 chld.Remove(chld[i]);
                 return;
             }
-            expType.Modified = true;
+            instrInfoOptions.Modified = true;
         }
     }
     private void MoveOrInsertChildNode(ExpItem? node, int index, ExpItem newNode)
@@ -97,23 +96,11 @@ public partial class MainWindowViewModel : ObservableObject
         }
         else
             chld.Insert(index, newNode);
-        expType.Modified = true;
+        instrInfoOptions.Modified = true;
     }
     [ObservableProperty] private MeterList meters = null;
     [ObservableProperty] private bool _expListNeedsFocus = false;
-    [ObservableProperty] private ExpBack_DVM expBack = null;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotBackRecording))] private bool _isBackRecording = false;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotBackPaused))] private bool _isBackPaused = false;
-    [ObservableProperty] private ExpCell_DVM expCell = null;
-    [ObservableProperty] private ExpFuel_DVM expFuel = null;
-    [ObservableProperty] private ExpPress_DVM expPress = null;
-    [ObservableProperty] private ExpAux892Limits_DVM expAux892Limits = null;
-    [ObservableProperty] private ExpAuxPLC_DVM expAuxPLC = null;
-    [ObservableProperty] private ExpFRA_DVM expFRA = null;
     [ObservableProperty] private string loadLabel = null;
-    [ObservableProperty] private ExpPSLimits_DVM expPSLimits = null;
-    [ObservableProperty] private ExpPstatLimits_DVM expPstatLimits = null;
-    [ObservableProperty] private TempCtrl tempCtrl = null;
     [ObservableProperty] private bool _isPointListExpanded = false;
     [ObservableProperty] private bool _isPointListCollapsed = false;
     [ObservableProperty] private int? _dataPointCount = 0;
@@ -124,5 +111,4 @@ public partial class MainWindowViewModel : ObservableObject
     [ObservableProperty] private string? _dataPointTimeTotal = "";
     [ObservableProperty] private string? _dataStatusMessage = "";
     [ObservableProperty] private int _experimentsFlatIndex = -1;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotRunning))] private bool _isRunning = false;
 }

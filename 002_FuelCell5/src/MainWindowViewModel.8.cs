@@ -10,5 +10,10 @@ namespace FuelCell5
         /// member is used.
         /// </summary>
         static MainWindowViewModel() => InitializeStatics();
+
+        /// <summary>
+        /// The class keeps no static state, so this hook has no body and the call compiles away.
+        /// </summary>
+        static partial void InitializeStatics();
     }
 }

@@ -9,7 +9,6 @@ using IOPath = System.IO.Path;
 using System.Text.Json;
 
 using Microsoft.Win32;
-using MVVM.DataFileViewModel;
 using JalteMex;
 using System.Windows.Threading;
 
@@ -186,7 +185,7 @@ public partial class MainWindowViewModel : ObservableObject
         // The result is cleared so that the next time the dialog opens it does not start with this
         // result still set.
         ExpBack.DialogResult = false;
-        RefreshAll(null);
+        BasicParams_Changed(null);
     }
 
     [RelayCommand]
@@ -213,7 +212,7 @@ public partial class MainWindowViewModel : ObservableObject
             ExpBack.DataFileH.DataName.Value = "";
             IsBackRecording = false;
         }
-        RefreshAll(null);
+        BasicParams_Changed(null);
     }
 
     public bool IsNotBackRecording => !IsBackRecording;
@@ -226,7 +225,7 @@ public partial class MainWindowViewModel : ObservableObject
         IsBackPaused = !IsBackPaused ;
         ExpBack.IsPaused = IsBackPaused ;
 
-        RefreshAll(null);
+        BasicParams_Changed(null);
     }
 
     public bool IsNotBackPaused => !IsBackPaused;
@@ -239,7 +238,7 @@ public partial class MainWindowViewModel : ObservableObject
         // InvalidCastException before the mode changes.
         Param.ParamC mp = (Param.ParamC)o;
         ExpBack.ControlModeChangedLD(mp);
-        RefreshAll(null);
+        BasicParams_Changed(null);
     }
 
     [RelayCommand]
@@ -247,14 +246,14 @@ public partial class MainWindowViewModel : ObservableObject
     {
         Param.ParamC mp = (Param.ParamC)o;
         ExpBack.ControlModeChangedPS(mp);
-        RefreshAll(null);
+        BasicParams_Changed(null);
     }
 
 
     [RelayCommand]
     void EditPress(object o)
     {
-        RefreshAll(null);
+        BasicParams_Changed(null);
     }
 
     //----------------------------------

@@ -29,10 +29,8 @@ namespace FuelCell5 {
             if ((dialogResult??false) && winVM.ExpAvailable != null) {
                 var expType = (eExpType)winVM.ExpAvailable.Value;
                 var newExp = CreateNewExperiment(expType);
-                // This runs before the null check below, so a null from CreateNewExperiment fails
-                // here rather than reaching the NotImplementedException branch.
-                newExp.DataFileH.IsNotBaseFileName = !DataStore.BaseDataFileUse;
                 if(newExp != null) {
+                    newExp.DataFileH.IsNotBaseFileName = !instrInfoOptions.BaseDataFileUse;
                     if (dialogService.ShowDialog((INotifyPropertyChanged)this, newExp)
                         ?? false)
                         exp = newExp;
@@ -47,7 +45,7 @@ namespace FuelCell5 {
                         if (SelectedStuff.Count == 0) {
                             Experiments.Insert(0, exp);
                             SelectedStuff.Add(exp);
-                            DataStore.Modified = true;
+                            instrInfoOptions.Modified = true;
                         }
                         else
                             InsertChildExpBeforeOrAfterSelectedExp(Experiments, SelectedStuff[0], exp, flag);
@@ -78,9 +76,9 @@ namespace FuelCell5 {
                     SelectedStuff.Clear();
                     SelectedStuff.Add(exp);
                 }
-                // The new item takes the parent of the item at ix; after a "B" insert that item is
-                // the new one itself, so its parent is left unchanged.
-                exp.parent = parent[ix].parent;
+                // The new item takes the parent of the selected item beside it, which a "B" insert
+                // has moved to ix + 1.
+                exp.parent = parent[flag == "B" ? ix + 1 : ix].parent;
                 return;
             }
             foreach(var p in parent) 
@@ -132,7 +130,7 @@ namespace FuelCell5 {
             // A copy is taken before the dialog so that cancelling can restore the previous
             // settings, since the dialog edits the selected object in place.
             ExpItem expCopy = ExpUtils.CreateExp(expSelected);
-            expSelected.DataFileH.IsNotBaseFileName = !DataStore.BaseDataFileUse;
+            expSelected.DataFileH.IsNotBaseFileName = !instrInfoOptions.BaseDataFileUse;
             var dialogResult = dialogService.ShowDialog(this, expSelected);
             if (expSelected.ExpType == eExpType.ArbControl)
                 vwr?.Hide();
@@ -149,7 +147,7 @@ namespace FuelCell5 {
                 CollectionViewSource.GetDefaultView(Experiments).Refresh();
                 // The setup is marked modified only when the edit changed something compared with
                 // the copy.
-                if(expSelected.IsModified(expCopy)) DataStore.Modified = true;
+                if(expSelected.IsModified(expCopy)) instrInfoOptions.Modified = true;
             }
             expSelected.DialogResult = false;
             ExpListNeedsFocus = false;
@@ -175,11 +173,11 @@ namespace FuelCell5 {
         }
 
         void UpdateWindowTitle() {
-            if (string.IsNullOrEmpty(DataStore.SetupFile)) {
-                Application.Current.MainWindow.Title = DataStore.StationName + " - New Setup";
+            if (string.IsNullOrEmpty(instrInfoOptions.SetupFile)) {
+                Application.Current.MainWindow.Title = instrInfoOptions.StationName + " - New Setup";
                 return;       
             }
-            Application.Current.MainWindow.Title = DataStore.StationName + " - " + Path.GetFileName(DataStore.SetupFile);
+            Application.Current.MainWindow.Title = instrInfoOptions.StationName + " - " + Path.GetFileName(instrInfoOptions.SetupFile);
         }
 
 
@@ -189,19 +187,19 @@ namespace FuelCell5 {
         /// readouts.
         /// </summary>
         private void OnCollect(object? sender, EventArgs e) {
-            DataParse.CopyFrom(mhp.PointTransfer.Point);
-            DataStatus.CopyFrom(mhp.StatusTransfer.Status);
-            DataPointCount = DataStatus.StatusPoints;
-            DataPointTime = MathUtils.SecToHMS(DataStatus.StatusTimeS);
-            DataPointTimeRemaining = MathUtils.SecToHMS(DataStatus.StatusRemainingDurationS);
-            DataPointTimeTotal = MathUtils.SecToHMS(DataStatus.StatusTotalDurationS);
-            DataStatusMessage = DataStatus.StatusMessage;
+            _dp.CopyFrom(acquire.PointTransfer.Point);
+            GUI_DataStatus.CopyFrom(acquire.StatusTransfer.Status);
+            DataPointCount = GUI_DataStatus.StatusPoints;
+            DataPointTime = MathUtils.SecToHMS(GUI_DataStatus.StatusTimeS);
+            DataPointTimeRemaining = MathUtils.SecToHMS(GUI_DataStatus.StatusRemainingDurationS);
+            DataPointTimeTotal = MathUtils.SecToHMS(GUI_DataStatus.StatusTotalDurationS);
+            DataStatusMessage = GUI_DataStatus.StatusMessage;
             if (IsBackRecording)
-                DataPointBackCount = DataStatus.ExpBackPoints.ToString();
+                DataPointBackCount = GUI_DataStatus.ExpBackPoints.ToString();
             else
                 DataPointBackCount = "----";
-            DataPointBackTime = MathUtils.SecToHMS(DataStatus.ExpBackTimeS);
-            ExperimentsFlatIndex = DataStatus.ExperimentsFlatIndex;
+            DataPointBackTime = MathUtils.SecToHMS(GUI_DataStatus.ExpBackTimeS);
+            ExperimentsFlatIndex = GUI_DataStatus.ExperimentsFlatIndex;
             // A non-negative flat index means the hardware is running that experiment, so the
             // running marker follows it.
             if (ExperimentsFlatIndex >= 0) {
@@ -213,22 +211,21 @@ namespace FuelCell5 {
                 // Once the index drops below zero while the view still shows running, the stop
                 // command brings the UI back in line.
                 if (IsRunning)
-                    StopRunningCommand.Execute(null);
+                    StopCommand();
                 if (ProcessRunning) {
                     // Durations are recalculated only when idle, using the present E reading and
                     // the FRA settings.
-                    SelectedDuration = $"Selected " + MathUtils.SecToHMS(ExpUtils.ExpListDurationS(SelectedStuff, DataParse.DataArray[(int)E_DataType.E], ExpFRA));
-                    AllDuration = $"Total " + MathUtils.SecToHMS(ExpUtils.ExpListDurationS(Experiments, DataParse.DataArray[(int)E_DataType.E], ExpFRA));
+                    SelectedDuration = $"Selected " + MathUtils.SecToHMS(ExpUtils.ExpListDurationS(SelectedStuff, _dp.DataArray[(int)E_DataType.E], ExpFRA));
+                    AllDuration = $"Total " + MathUtils.SecToHMS(ExpUtils.ExpListDurationS(Experiments, _dp.DataArray[(int)E_DataType.E], ExpFRA));
                 }
             }
-            CheckAlarms();
             DataPoint p;
             // Each queue is emptied completely on every tick, so graphs catch up even after a gap.
             // Back points go only to graphs in Back mode and Exp points only to graphs in Exp
             // mode; the dot queues use the separate dot path.
-            while (mhp.DataQueueBack.TryDequeue(out p)) {
-                HBHook.HBAddDataPoint(p, eHistoryBufferType.Back);
-                foreach (Window w in GraphWindows) {
+            while (acquire.DataQueueBack.TryDequeue(out p)) {
+                instrInfo.HBAddDataPoint(p, eHistoryBufferType.Back);
+                foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
                     if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Back) {
                         foreach (BaseGraphData d in g.AllData)
@@ -236,9 +233,9 @@ namespace FuelCell5 {
                     }
                 }
             }
-            while (mhp.DataQueueBackDot.TryDequeue(out p)) {
-                HBHook.HBAddDataPoint(p, eHistoryBufferType.BackDot);
-                foreach (Window w in GraphWindows) {
+            while (acquire.DataQueueBackDot.TryDequeue(out p)) {
+                instrInfo.HBAddDataPoint(p, eHistoryBufferType.BackDot);
+                foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
                     if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Back) {
                         foreach (BaseGraphData d in g.AllData)
@@ -246,9 +243,9 @@ namespace FuelCell5 {
                     }
                 }
             }
-            while (mhp.DataQueueExp.TryDequeue(out p)) {
-                HBHook.HBAddDataPoint(p, eHistoryBufferType.Exp);
-                foreach (Window w in GraphWindows) {
+            while (acquire.DataQueueExp.TryDequeue(out p)) {
+                instrInfo.HBAddDataPoint(p, eHistoryBufferType.Exp);
+                foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
                     if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Exp) {
                         foreach (BaseGraphData d in g.AllData)
@@ -256,9 +253,9 @@ namespace FuelCell5 {
                     }
                 }
             }
-            while (mhp.DataQueueExpDot.TryDequeue(out p)) {
-                HBHook.HBAddDataPoint(p, eHistoryBufferType.ExpDot);
-                foreach (Window w in GraphWindows) {
+            while (acquire.DataQueueExpDot.TryDequeue(out p)) {
+                instrInfo.HBAddDataPoint(p, eHistoryBufferType.ExpDot);
+                foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
                     if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Exp) {
                         foreach (BaseGraphData d in g.AllData)
@@ -272,73 +269,73 @@ namespace FuelCell5 {
             if (ExpBack.UsePS.Value) {
                 switch (ExpBack.PolTypePS.Value) {
                     case E_ControlMode.Potential:
-                        ExpBack.PolE.Text = DataParse.CalcString((int)E_DataType.E, DataStore.fmtF);
-                        ExpBack.PolEiR.Text = DataParse.CalcString((int)E_DataType.EiR, DataStore.fmtF);
-                        ExpBack.PolP.Text = DataParse.CalcString((int)E_DataType.P, DataStore.fmtI);
+                        ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
+                        ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
+                        ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
                     case E_ControlMode.Current:
-                        ExpBack.PolI.Text = DataParse.CalcString((int)E_DataType.I, DataStore.fmtI);
-                        ExpBack.PolEiR.Text = DataParse.CalcString((int)E_DataType.EiR, DataStore.fmtF);
-                        ExpBack.PolP.Text = DataParse.CalcString((int)E_DataType.P, DataStore.fmtI);
+                        ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
+                        ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
+                        ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
                 }
             }
             else {
                 switch (ExpBack.PolTypeLD.Value) {
                     case E_ControlMode.Potential:
-                        ExpBack.PolE.Text = DataParse.CalcString((int)E_DataType.E, DataStore.fmtF);
-                        ExpBack.PolEiR.Text = DataParse.CalcString((int)E_DataType.EiR, DataStore.fmtF);
-                        ExpBack.PolP.Text = DataParse.CalcString((int)E_DataType.P, DataStore.fmtI);
+                        ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
+                        ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
+                        ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
                     case E_ControlMode.Current:
-                        ExpBack.PolI.Text = DataParse.CalcString((int)E_DataType.I, DataStore.fmtI);
-                        ExpBack.PolEiR.Text = DataParse.CalcString((int)E_DataType.EiR, DataStore.fmtF);
-                        ExpBack.PolP.Text = DataParse.CalcString((int)E_DataType.P, DataStore.fmtI);
+                        ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
+                        ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
+                        ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
                     case E_ControlMode.Power:
-                        ExpBack.PolI.Text = DataParse.CalcString((int)E_DataType.I, DataStore.fmtI);
-                        ExpBack.PolE.Text = DataParse.CalcString((int)E_DataType.E, DataStore.fmtF);
-                        ExpBack.PolP.Text = DataParse.CalcString((int)E_DataType.P, DataStore.fmtI);
+                        ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
+                        ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
+                        ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
                     case E_ControlMode.Resistance:
-                        ExpBack.PolI.Text = DataParse.CalcString((int)E_DataType.I, DataStore.fmtI);
-                        ExpBack.PolE.Text = DataParse.CalcString((int)E_DataType.E, DataStore.fmtF);
-                        ExpBack.PolEiR.Text = DataParse.CalcString((int)E_DataType.EiR, DataStore.fmtF);
+                        ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
+                        ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
+                        ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
                         break;
                 }
             }
             foreach (var d in DPointsDict) {
                 DPointsDict[d.Key].StrVal =
-                    DataParse.CalcString(Convert.ToInt32(d.Key), d.Value.DataFormat);
+                    _dp.CalcString(Convert.ToInt32(d.Key), d.Value.DataFormat);
             }
-            if (DataStatus.AlarmSources != E_AlarmSources.None)
-                FC5Utils.LogMessage($"Alarm  Sources: {DataStatus.AlarmSources:G}");
-            if (DataStatus.AlarmDigitals != E_AlarmDigitals.None)
-                FC5Utils.LogMessage($"Alarm Digitals: {DataStatus.AlarmDigitals:G}");
-            if (DataStatus.AlarmActions != E_AlarmActions.None)
-                FC5Utils.LogMessage($"Alarm  Actions: {DataStatus.AlarmActions:G}");
+            if (GUI_DataStatus.AlarmSources != E_AlarmSources.None)
+                FC5Utils.LogMessage($"Alarm  Sources: {GUI_DataStatus.AlarmSources:G}");
+            if (GUI_DataStatus.AlarmDigitals != E_AlarmDigitals.None)
+                FC5Utils.LogMessage($"Alarm Digitals: {GUI_DataStatus.AlarmDigitals:G}");
+            if (GUI_DataStatus.AlarmActions != E_AlarmActions.None)
+                FC5Utils.LogMessage($"Alarm  Actions: {GUI_DataStatus.AlarmActions:G}");
             // Each alarm action turns off its own subsystem, and also ends the running experiment
             // when the store asks for that; with several flags set, the end request can be made
             // more than once.
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.Fuel)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Fuel)) {
                 FuelStateForce(eFuelOrLoadState.Stop);
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.Load)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Load)) {
                 LoadStateForce(eFuelOrLoadState.Stop);
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.Press)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Press)) {
                 PressStateForce(eFuelOrLoadState.Stop);
                 // The pressure button is set straight back to Apply instead of waiting for the
                 // stopping handshake below.
                 PressBtnState = eFuelOrLoadState.Apply;
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.Temp)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Temp)) {
                 // A general temperature alarm unchecks every heater and its F variant before the
                 // temperature state is reset.
                 TempCtrl.IsAnodeTempChecked =
@@ -349,54 +346,54 @@ namespace FuelCell5 {
                     TempCtrl.IsCellFTempChecked = false;
                 TempCtrl.IsAuxTempChecked =
                     TempCtrl.IsAuxFTempChecked = false;
-                StateResetTemp(null);
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                TempCtrlChanged(null);
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempCell)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempCell)) {
                 TempCtrl.IsCellTempChecked =
                     TempCtrl.IsCellFTempChecked = false;
-                StateResetTemp(null);
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                TempCtrlChanged(null);
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempAux)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempAux)) {
                 TempCtrl.IsAuxTempChecked =
                     TempCtrl.IsAuxFTempChecked = false;
-                StateResetTemp(null);
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                TempCtrlChanged(null);
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempAnode)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempAnode)) {
                 TempCtrl.IsAnodeTempChecked = 
                     TempCtrl.IsAnodeFTempChecked = false;
-                StateResetTemp(null);
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                TempCtrlChanged(null);
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempCathode)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempCathode)) {
                 TempCtrl.IsCathodeTempChecked =
                     TempCtrl.IsCathodeFTempChecked = false;
-                StateResetTemp(null);
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+                TempCtrlChanged(null);
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
             // Not enough anode wetting turns humidification off on both sides, and the changed
             // fuel settings are queued to acquisition.
-            if (DataStatus.AlarmSources.HasFlag(E_AlarmSources.AnodeWetInsufficient)) {
+            if (GUI_DataStatus.AlarmSources.HasFlag(E_AlarmSources.AnodeWetInsufficient)) {
                 ExpFuel.AnodeMisc.IsWet.Value = false;
                 ExpFuel.CathodeMisc.IsWet.Value = false;
-                mhp.QueueToAcquire.Enqueue(new qExpFuel(ExpFuel));
+                acquire.QueueToAcquire.Enqueue(new qExpFuel(ExpFuel));
             }
-            if (DataStatus.AlarmActions.HasFlag(E_AlarmActions.Daqx889_1_W)) {
-                if (DataStore.AlarmExperimentAction)
-                    ForceImmediateEndOfExperiment();
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Daqx889_1_W)) {
+                if (instrInfoOptions.AlarmExperimentAction)
+                    StopCommand();
             }
-            AlarmUtils.CheckAlarms(DataStatus, AllAlarms);
+            alarmGenerator.CheckAlarms(GUI_DataStatus, AllAlarms);
             string flowType;
             string fanSpeed;
-            double anodePurge = (double)DataParse.DataArray[(int)E_DataType.AnodePurgeLpm];
-            double cathodePurge = (double)DataParse.DataArray[(int)E_DataType.CathodePurgeLpm];
+            double anodePurge = (double)_dp.DataArray[(int)E_DataType.AnodePurgeLpm];
+            double cathodePurge = (double)_dp.DataArray[(int)E_DataType.CathodePurgeLpm];
             flowType = "No Flow";
             fanSpeed = "off";
             if (anodePurge > 0) {
@@ -404,12 +401,12 @@ namespace FuelCell5 {
                 // More than 0.1 lpm after unit conversion shows the fan as high. For example, 0.2
                 // with a factor of 1 gives high and 0.05 gives low.
                 fanSpeed = anodePurge * ExpFuel.AnodeGas.unitsTolpm > 0.1 ? "high" : "low";
-                if (DataStatus.FuelMode == E_OnOff.On) {
-                    if(DataStore.EnableAMG) {
+                if (GUI_DataStatus.FuelMode == E_OnOff.On) {
+                    if(instrInfoOptions.EnableAMG) {
                         // The reading holds which gas manifold entry is in use; it is cast
                         // straight to an array index with no bounds check.
-                        var ix = (int)DataParse.DataArray[(int)E_DataType.AnodeWhichAMG];
-                        flowType = DataStore.AnodeAMGArray[ix].Name;
+                        var ix = (int)_dp.DataArray[(int)E_DataType.AnodeWhichAMG];
+                        flowType = instrInfoOptions.AnodeAMGArray[ix].Name;
                     }
                     else
                         flowType = "Fuel";
@@ -422,10 +419,10 @@ namespace FuelCell5 {
             if (cathodePurge > 0) {
                 flowType = "Purge";
                 fanSpeed = cathodePurge * ExpFuel.CathodeGas.unitsTolpm > 0.1 ? "high" : "low";
-                if (DataStatus.FuelMode == E_OnOff.On) {
-                    if (DataStore.EnableAMG) {
-                        var ix = (int)DataParse.DataArray[(int)E_DataType.CathodeWhichAMG];
-                        flowType = DataStore.CathodeAMGArray[ix].Name;
+                if (GUI_DataStatus.FuelMode == E_OnOff.On) {
+                    if (instrInfoOptions.EnableAMG) {
+                        var ix = (int)_dp.DataArray[(int)E_DataType.CathodeWhichAMG];
+                        flowType = instrInfoOptions.CathodeAMGArray[ix].Name;
                     }
                     else
                         flowType = "Fuel";
@@ -436,45 +433,45 @@ namespace FuelCell5 {
 
             // Buttons in Applying or Stopping stay there until the status confirms the new mode,
             // and then show the opposite action.
-            if (FuelBtnState == eFuelOrLoadState.Applying && DataStatus.FuelMode == E_OnOff.On)
+            if (FuelBtnState == eFuelOrLoadState.Applying && GUI_DataStatus.FuelMode == E_OnOff.On)
                 FuelBtnState = eFuelOrLoadState.Stop;
-            if (FuelBtnState == eFuelOrLoadState.Stopping && DataStatus.FuelMode == E_OnOff.Off)
+            if (FuelBtnState == eFuelOrLoadState.Stopping && GUI_DataStatus.FuelMode == E_OnOff.Off)
                 FuelBtnState = eFuelOrLoadState.Apply;
-            if (LoadBtnState == eFuelOrLoadState.Applying && DataStatus.LoadMode == E_OnOff.On)
+            if (LoadBtnState == eFuelOrLoadState.Applying && GUI_DataStatus.LoadMode == E_OnOff.On)
                 LoadBtnState = eFuelOrLoadState.Stop;
-            if (LoadBtnState == eFuelOrLoadState.Stopping && DataStatus.LoadMode == E_OnOff.Off)
+            if (LoadBtnState == eFuelOrLoadState.Stopping && GUI_DataStatus.LoadMode == E_OnOff.Off)
                 LoadBtnState = eFuelOrLoadState.Apply;
-            if (PressBtnState == eFuelOrLoadState.Applying && DataStatus.PressMode == E_OnOff.On)
+            if (PressBtnState == eFuelOrLoadState.Applying && GUI_DataStatus.PressMode == E_OnOff.On)
                 PressBtnState = eFuelOrLoadState.Stop;
-            if (PressBtnState == eFuelOrLoadState.Stopping && DataStatus.PressMode == E_OnOff.Off)
+            if (PressBtnState == eFuelOrLoadState.Stopping && GUI_DataStatus.PressMode == E_OnOff.Off)
                 PressBtnState = eFuelOrLoadState.Apply;
-            TempCtrl.CellTempStr = DataParse.CalcString((int)E_DataType.CellTemp, DataStore.fmtAT);
-            TempCtrl.AuxTempStr = DataParse.CalcString((int)E_DataType.AuxTemp, DataStore.fmtAT);
-            TempCtrl.FCellTempStr = DataParse.CalcString((int)E_DataType.FCellTemp, DataStore.fmtAT);
-            TempCtrl.FAuxTempStr = DataParse.CalcString((int)E_DataType.FAuxTemp, DataStore.fmtAT);
-            TempCtrl.AnodeTempStr = DataParse.CalcString((int)E_DataType.AnodeTemp, DataStore.fmtAT);
-            TempCtrl.CathodeTempStr = DataParse.CalcString((int)E_DataType.CathodeTemp, DataStore.fmtAT);
-            TempCtrl.FAnodeTempStr = DataParse.CalcString((int)E_DataType.FAnodeTemp, DataStore.fmtAT);
-            TempCtrl.FCathodeTempStr = DataParse.CalcString((int)E_DataType.FCathodeTemp, DataStore.fmtAT);
+            TempCtrl.CellTempStr = _dp.CalcString((int)E_DataType.CellTemp, instrInfoOptions.fmtAT);
+            TempCtrl.AuxTempStr = _dp.CalcString((int)E_DataType.AuxTemp, instrInfoOptions.fmtAT);
+            TempCtrl.FCellTempStr = _dp.CalcString((int)E_DataType.FCellTemp, instrInfoOptions.fmtAT);
+            TempCtrl.FAuxTempStr = _dp.CalcString((int)E_DataType.FAuxTemp, instrInfoOptions.fmtAT);
+            TempCtrl.AnodeTempStr = _dp.CalcString((int)E_DataType.AnodeTemp, instrInfoOptions.fmtAT);
+            TempCtrl.CathodeTempStr = _dp.CalcString((int)E_DataType.CathodeTemp, instrInfoOptions.fmtAT);
+            TempCtrl.FAnodeTempStr = _dp.CalcString((int)E_DataType.FAnodeTemp, instrInfoOptions.fmtAT);
+            TempCtrl.FCathodeTempStr = _dp.CalcString((int)E_DataType.FCathodeTemp, instrInfoOptions.fmtAT);
         }
 
         [RelayCommand]
         private void Exit() {
             // Acquisition is told to stop first, and the usage flags are then rebuilt from the
             // current points and meters before the settings are saved.
-            mhp.QueueToAcquire.Enqueue(new qTerminate(true));
+            acquire.QueueToAcquire.Enqueue(new qTerminate(true));
             // All flags are cleared first so items removed this session are saved as unused.
-            for (int ix = 0; ix < DataStore.DataValuesUsed.Length; ix++)
-                DataStore.DataValuesUsed[ix] = false;
+            for (int ix = 0; ix < instrInfoOptions.DataValuesUsed.Length; ix++)
+                instrInfoOptions.DataValuesUsed[ix] = false;
             foreach (JalteMex.Point p in DPointsDict.Values)
-                DataStore.DataValuesUsed[Convert.ToInt32(p.DataType)] = p.IsUsed;
-            for (int ix = 0; ix < DataStore.MeterValuesUsed.Length; ix++)
-                DataStore.MeterValuesUsed[ix] = false;
+                instrInfoOptions.DataValuesUsed[Convert.ToInt32(p.DataType)] = p.IsUsed;
+            for (int ix = 0; ix < instrInfoOptions.MeterValuesUsed.Length; ix++)
+                instrInfoOptions.MeterValuesUsed[ix] = false;
             foreach (MeterList.UserMeterItem umi in Meters.AllUserMeters)
-                DataStore.MeterValuesUsed[Convert.ToInt32(umi.Id)] = true;
-            DataStore.DisplayTimeUnits = TimeUnits;
-            DataStore.RecentSetupFiles = RecentSetupFileList.ToList();
-            DataStore.SetIni();
+                instrInfoOptions.MeterValuesUsed[Convert.ToInt32(umi.Id)] = true;
+            instrInfoOptions.DisplayTimeUnits = TimeUnits;
+            instrInfoOptions.RecentSetupFiles = RecentSetupFileList.ToList();
+            instrInfoOptions.SetIni();
 
             if (myWindow != null) {
                 // The closing confirmation is removed first so that this close does not ask the
@@ -484,9 +481,9 @@ namespace FuelCell5 {
             }
             // Graph windows close from the end because closing may take them out of the
             // collection.
-            for (int ix = GraphWindows.Count - 1; ix >= 0; ix--)
-                GraphWindows[ix].Close();
-            ZViewIPC.CloseShares(DataStore.zView);
+            for (int ix = Graphs.Count - 1; ix >= 0; ix--)
+                Graphs[ix].Close();
+            ZViewIPC.CloseShares(instrInfoOptions.zView);
 
         }
     }

@@ -4,7 +4,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using static JalteMex.Utils.ThreadHandling;
 
 namespace FuelCell5
 {

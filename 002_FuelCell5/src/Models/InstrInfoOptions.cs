@@ -327,9 +327,11 @@ public class InstrInfoOptions
         }
         EnableAuxPLC = auxPLCList.Count > 0;
 
-        EnablePS = aux.Read(0, "AuxPSRelay", "Address") > 0;
-        EnablePSPowerRelay = EnablePS && aux.Read(0, "AuxPSRelay", "PowerUsed") == 1;
-        EnablePSBoostRelay = EnablePS && aux.Read(0, "AuxPSRelay", "BoostUsed") == 1;
+        // As the server reads them: a power supply port, and its relay board only with one.
+        EnablePS = cell.Read(-1, "PowerSupply", "Port") != -1;
+        bool psRelay = EnablePS && aux.Read(0, "AuxPSRelay", "Address") > 0;
+        EnablePSPowerRelay = psRelay && aux.Read(0, "AuxPSRelay", "PowerUsed") == 1;
+        EnablePSBoostRelay = psRelay && aux.Read(0, "AuxPSRelay", "BoostUsed") == 1;
 
         ReadDisplay(cell);
     }
@@ -367,11 +369,15 @@ public class InstrInfoOptions
         SetupFileDir = cell.Read(SetupFileDir, Display, "SetupFileDir");
         DataFileDir = cell.Read(DataFileDir, Display, "DataFileDir");
         RecentSetupFiles = cell.Read("", Display, "RecentSetupFiles").Split('|', StringSplitOptions.RemoveEmptyEntries).ToList();
-        for (int i = 0; i < DataValuesUsed.Length; i++)
-        {
-            DataValuesUsed[i] = cell.Read(false, Display + "Data", i.ToString());
-            MeterValuesUsed[i] = cell.Read(false, Display + "Meters", i.ToString());
-        }
+        ReadIndexes(cell.Read("", Display, "DataValuesUsed"), DataValuesUsed);
+        ReadIndexes(cell.Read("", Display, "MeterValuesUsed"), MeterValuesUsed);
+    }
+
+    /* The used data types are kept as their indexes, e.g. "1 11 51". */
+    static void ReadIndexes(string text, bool[] used)
+    {
+        foreach (string part in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            if (int.TryParse(part, out int i) && i >= 0 && i < used.Length) used[i] = true;
     }
 
     /// <summary>
@@ -395,11 +401,8 @@ public class InstrInfoOptions
         cell.Write(SetupFileDir, Display, "SetupFileDir");
         cell.Write(DataFileDir, Display, "DataFileDir");
         cell.Write(string.Join("|", RecentSetupFiles), Display, "RecentSetupFiles");
-        for (int i = 0; i < DataValuesUsed.Length; i++)
-        {
-            cell.Write(DataValuesUsed[i], Display + "Data", i.ToString());
-            cell.Write(MeterValuesUsed[i], Display + "Meters", i.ToString());
-        }
+        cell.Write(string.Join(" ", Enumerable.Range(0, DataValuesUsed.Length).Where(i => DataValuesUsed[i])), Display, "DataValuesUsed");
+        cell.Write(string.Join(" ", Enumerable.Range(0, MeterValuesUsed.Length).Where(i => MeterValuesUsed[i])), Display, "MeterValuesUsed");
         if (Mwvm is not null)
             foreach (var (section, item) in BackSections())
                 item?.SaveToConfig(cell, section);

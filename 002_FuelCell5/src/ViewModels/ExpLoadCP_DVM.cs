@@ -205,8 +205,8 @@ namespace FuelCell5.ViewModels
 		{
 			eGoto ret = base.RunStart(aStatus, aPoint, ref aRunState, aRpList);
 
-			RunPstatOn(aStatus, aRunState);
-			RunPSOn(aStatus, aRunState);
+			RunPstatOn(aStatus, aRunState, false);
+			RunPSOn(aStatus, aRunState, false);
 
             // The second test runs afterward and writes any selection whose numeric value is -2 or
             // more directly. Lower values keep whatever range the run state already holds.

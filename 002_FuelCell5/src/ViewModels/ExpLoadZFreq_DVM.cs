@@ -332,8 +332,8 @@ namespace FuelCell5.ViewModels
             // instead of running.
             if (!IIO.EnableLoadFra)
             {
-                aStatus.AlarmSources |= S890.E_AlarmSources.b29_EquipLoad;
-                aStatus.AlarmActions |= (S890.E_AlarmActions)0x00000010;
+                aStatus.AlarmSources |= JalteMex.S890.E_AlarmSources.FRAMissing;
+                aStatus.AlarmActions |= (JalteMex.S890.E_AlarmActions)0x00000010;
                 return eGoto.NextStep;
             }
 

@@ -157,7 +157,7 @@ namespace FuelCell5.ViewModels
             if ((eScanTerm)termType!.Value == eScanTerm.Reverse && !pol2Use!.Value && !pol3Use!.Value)
             {
                 rv = false;
-                Utils.MsgUtils.WarnBox("Reverse Scan requires a Vertex to be used.", "User Entry Validation");
+                JalteMex.Utils.MsgUtils.WarnBox("Reverse Scan requires a Vertex to be used.", "User Entry Validation");
             }
             return rv;
         }

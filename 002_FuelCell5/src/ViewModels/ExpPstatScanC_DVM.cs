@@ -328,15 +328,12 @@ namespace FuelCell5.ViewModels
         #endregion User Input Validation
 
         #region Load & Save
-        /// <summary>
-        /// Pol1Use and Pol4Use are written by SaveToConfig but not read back here, so they keep
-        /// their current values after loading.
-        /// </summary>
         public override void LoadFromConfig(TORVAVOConfig aCfg, string aSection)
         {
             base.LoadFromConfig(aCfg, aSection);
             Pol1.Value = aCfg.Read(Pol1.Value, aSection, Pol1.NameSave);
             Pol1Type.Value = aCfg.Read((eCurrentOrPowerPolType)Pol1Type.Value, aSection, Pol1Type.NameSave);
+            Pol1Use.Value = aCfg.Read(Pol1Use.Value, aSection, Pol1Use.NameSave);
             Pol2.Value = aCfg.Read(Pol2.Value, aSection, Pol2.NameSave);
             Pol2Type.Value = aCfg.Read((eCurrentOrPowerPolType)Pol2Type.Value, aSection, Pol2Type.NameSave);
             Pol2Use.Value = aCfg.Read(Pol2Use.Value, aSection, Pol2Use.NameSave);
@@ -345,6 +342,7 @@ namespace FuelCell5.ViewModels
             Pol3Use.Value = aCfg.Read(Pol3Use.Value, aSection, Pol3Use.NameSave);
             Pol4.Value = aCfg.Read(Pol4.Value, aSection, Pol4.NameSave);
             Pol4Type.Value = aCfg.Read((eCurrentOrPowerPolType)Pol4Type.Value, aSection, Pol4Type.NameSave);
+            Pol4Use.Value = aCfg.Read(Pol4Use.Value, aSection, Pol4Use.NameSave);
             CycleNo.Value = aCfg.Read(CycleNo.Value, aSection, CycleNo.NameSave);
             ScanType.Value = aCfg.Read((ePstatScanType)ScanType.Value, aSection, ScanType.NameSave);
 

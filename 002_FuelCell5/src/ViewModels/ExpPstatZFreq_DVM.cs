@@ -53,8 +53,8 @@ namespace FuelCell5.ViewModels
                 "Save each repeat in a seperate file", ["Single File", "Separate Files", "Separate Cycles"],
                 [eSaveType.Single, eSaveType.Separate, eSaveType.Cycle]);
 
-            IntegSeconds = new JalteMex.Param.ParamF(0.5, "Integration Seconds", "", "Integration Time (Seconds)", "", 0, ">", 0);
-            IntegCycles = new JalteMex.Param.ParamI(3, "Integration Cycles", "", "Minimum Integration Cycles", "Minimum number of cycles for each measurement ", 0, ">", 0);
+            IntegSeconds = new JalteMex.Param.ParamF(0.5, "Integration Seconds", "", "Integration Time (Seconds)", "", 0, ">", 0, null);
+            IntegCycles = new JalteMex.Param.ParamI(3, "Integration Cycles", "", "Minimum Integration Cycles", "Minimum number of cycles for each measurement ", 0, ">", 0, null);
             RangeI = new JalteMex.Param.ParamC(ePstatRangeI.High, "Current Range", "Range", "I Range", "Select the current range for this experiment",
                 IIO.PstatRateIComboText(), IIO.PstatRateIComboEnum());
             Bandwidth = new JalteMex.Param.ParamC(ePstatBandwidth.High, "Bandwidth", "", "", "",
@@ -339,8 +339,8 @@ namespace FuelCell5.ViewModels
             // programming the sweep.
             if (!IIO.EnablePstatFra)
             {
-                aStatus.AlarmSources |= S890.E_AlarmSources.SelectCell;
-                aStatus.AlarmActions |= S890.E_AlarmActions.RaiseAlarm;
+                aStatus.AlarmSources |= JalteMex.S890.E_AlarmSources.FRAMissing;
+                aStatus.AlarmActions |= JalteMex.S890.E_AlarmActions.Notify;
                 return eGoto.NextStep;
             }
 

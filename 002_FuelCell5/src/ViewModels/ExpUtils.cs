@@ -737,7 +737,7 @@ namespace FuelCell5.ViewModels
                                 skey = $"SegType{Hindex}";
                             }
                             if (skey == "Potential") skey = $"PolVal{Hindex}";
-                            if (skey == "Potential Type") skey = $"PolVal{Hindex}";
+                            if (skey == "Potential Type") skey = $"PolType{Hindex}";
                             if (skey == "Potential Time") skey = $"HoldTime{Hindex}";
                             if (skey == "Scan Rate") skey = $"ScanRate{Hindex}";
                         }

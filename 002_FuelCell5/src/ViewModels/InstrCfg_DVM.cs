@@ -174,12 +174,12 @@ public partial class InstrCfg_DVM : ObservableValidator, IModalDialogViewModel
         for (int i = 0; i < 6; i++)
             devices[i] = [];
 
-        if (anodeCfg.FuelAorC.SItem.Id == (uint)eFuelType.MultiRangeGas)
+        if ((eFuelType)anodeCfg.FuelAorC.SItem.Id == eFuelType.MultiRangeGas)
         {
-            var ch = (eCtrlCh)(uint)anodeCfg.FuelChannel2.SItem.Id;
+            var ch = (eCtrlCh)anodeCfg.FuelChannel2.SItem.Id;
             devices[(int)ch].Add("Anode Controller #2");
 
-            var ch2 = (eCtrlCh)(uint)anodeCfg.FuelChannel3.SItem.Id;
+            var ch2 = (eCtrlCh)anodeCfg.FuelChannel3.SItem.Id;
             devices[(int)ch2].Add("Anode Controller #3");
 
             // For example, controller #1 at 500 and #2 at 200 fails; capacities must not decrease
@@ -200,12 +200,12 @@ public partial class InstrCfg_DVM : ObservableValidator, IModalDialogViewModel
             }
         }
 
-        if (cathodeCfg.FuelAorC.SItem.Id == (uint)eFuelType.MultiRangeGas)
+        if ((eFuelType)cathodeCfg.FuelAorC.SItem.Id == eFuelType.MultiRangeGas)
         {
-            var ch = (eCtrlCh)(uint)cathodeCfg.FuelChannel2.SItem.Id;
+            var ch = (eCtrlCh)cathodeCfg.FuelChannel2.SItem.Id;
             devices[(int)ch].Add("Cathode Controller #2");
 
-            var ch2 = (eCtrlCh)(uint)cathodeCfg.FuelChannel3.SItem.Id;
+            var ch2 = (eCtrlCh)cathodeCfg.FuelChannel3.SItem.Id;
             devices[(int)ch2].Add("Cathode Controller #3");
 
             if (cathodeCfg.FuelMax2.Value < cathodeCfg.FuelMax.Value)
@@ -228,7 +228,7 @@ public partial class InstrCfg_DVM : ObservableValidator, IModalDialogViewModel
         {
             foreach (var tank in GasMixRef.Tanks)
             {
-                if ((eReformType)(uint)tank.ReformACType.SItem.Id is not eReformType.None)
+                if ((eReformType)tank.ReformACType.SItem.Id is not eReformType.None)
                 {
                     // A valve number of 0 means the tank falls back to its own index as its
                     // channel.
@@ -239,15 +239,15 @@ public partial class InstrCfg_DVM : ObservableValidator, IModalDialogViewModel
             }
         }
 
-        if (anodeCfg.FuelAorC.SItem.Id == (uint)eFuelType.Pump)
+        if ((eFuelType)anodeCfg.FuelAorC.SItem.Id == eFuelType.Pump)
         {
-            var ch = (eCtrlCh)(uint)anodeCfg.FuelPumpChannel.SItem.Id;
+            var ch = (eCtrlCh)anodeCfg.FuelPumpChannel.SItem.Id;
             devices[(int)ch].Add("Anode Liquid Pump");
         }
 
-        if (cathodeCfg.FuelAorC.SItem.Id == (uint)eFuelType.Pump)
+        if ((eFuelType)cathodeCfg.FuelAorC.SItem.Id == eFuelType.Pump)
         {
-            var ch = (eCtrlCh)(uint)cathodeCfg.FuelPumpChannel.SItem.Id;
+            var ch = (eCtrlCh)cathodeCfg.FuelPumpChannel.SItem.Id;
             devices[(int)ch].Add("Cathode Liquid Pump");
         }
 
@@ -273,7 +273,7 @@ public partial class InstrCfg_DVM : ObservableValidator, IModalDialogViewModel
         // This runs even when gas mixing is disabled, so any tank with a reform type still needs a
         // PPM above 0.
         foreach (var tank in GasMixRef.Tanks)
-            if ((eReformType)(uint)tank.ReformACType.SItem.Id is not eReformType.None)
+            if ((eReformType)tank.ReformACType.SItem.Id is not eReformType.None)
                 if (tank.ReformPPM.Value == 0)
                 {
                     MsgUtils.WarnBox(tank.Str + " has an invalid Gas Concentration. PPM must be > 0", "Extra Validation");

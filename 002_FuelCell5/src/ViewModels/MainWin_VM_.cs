@@ -152,19 +152,19 @@ namespace FuelCell5.ViewModels
         /// -1 marks a limit as unset, and eGoto.No means crossing it triggers no jump.
         /// </summary>
         public double ILimitMin = -1, ILimitMax = -1;
-        public eGoto ILimitMinType = eGoto.No, ILimitMaxType = eGoto.No;
+        public eGoto ILimitMinType = eGoto.Continue, ILimitMaxType = eGoto.Continue;
         public double VLimitMin = -1, VLimitMax = -1;
-        public eGoto VLimitMinType = eGoto.No, VLimitMaxType = eGoto.No;
+        public eGoto VLimitMinType = eGoto.Continue, VLimitMaxType = eGoto.Continue;
         public double PLimitMin = -1, PLimitMax = -1;
-        public eGoto PLimitMinType = eGoto.No, PLimitMaxType = eGoto.No;
+        public eGoto PLimitMinType = eGoto.Continue, PLimitMaxType = eGoto.Continue;
         public double ViRLimitMin = -1, ViRLimitMax = -1;
-        public eGoto ViRLimitMinType = eGoto.No, ViRLimitMaxType = eGoto.No;
+        public eGoto ViRLimitMinType = eGoto.Continue, ViRLimitMaxType = eGoto.Continue;
         public double TempCellLimitMin = -1, TempCellLimitMax = -1;
-        public eGoto TempCellLimitMinType = eGoto.No, TempCellLimitMaxType = eGoto.No;
+        public eGoto TempCellLimitMinType = eGoto.Continue, TempCellLimitMaxType = eGoto.Continue;
         public double TempAnodeLimitMin = -1, TempAnodeLimitMax = -1;
-        public eGoto TempAnodeLimitMinType = eGoto.No, TempAnodeLimitMaxType = eGoto.No;
+        public eGoto TempAnodeLimitMinType = eGoto.Continue, TempAnodeLimitMaxType = eGoto.Continue;
         public double TempCathodeLimitMin = -1, TempCathodeLimitMax = -1;
-        public eGoto TempCathodeLimitMinType = eGoto.No, TempCathodeLimitMaxType = eGoto.No;
+        public eGoto TempCathodeLimitMinType = eGoto.Continue, TempCathodeLimitMaxType = eGoto.Continue;
     }
 
 

@@ -1,0 +1,137 @@
+using System.Text.Json;
+using ExeServer;
+using LibUsbDotNet.LibUsb;
+using static JalteMex.S890.IMessages;
+
+namespace Tests;
+
+/// <summary>
+/// Messages through Server as IServer890 to a load on the USB stand-in, which keeps the command
+/// lines the load writes.
+/// </summary>
+[Collection("Load890")]
+public class ExeServerMessageTests : IDisposable
+{
+    const int Serial = 4321;
+    readonly string dir = Directory.CreateTempSubdirectory("exeserver").FullName;
+    readonly IServer890 server = new Server();
+    UsbDevice dev;
+
+    public ExeServerMessageTests() => Environment.SetEnvironmentVariable(UsbDevice.SerialVariable, Serial.ToString());
+
+    public void Dispose()
+    {
+        server.Disconnect(Serial);
+        Directory.Delete(dir, true);
+    }
+
+    void Connect(string iniRest = "")
+    {
+        string fn = Path.Combine(dir, "FuelCell.ini");
+        File.WriteAllText(fn, $"[Program]\nStationType=890E\nUnlock={Serial}\n{iniRest}");
+        Assert.Equal(Serial, server.Connect(fn));
+        dev = (UsbDevice)LoadComms.WUH.DevDict[Serial];
+    }
+
+    void Send(params MsgAsyncBase[] msgs)
+    {
+        foreach (var m in msgs)
+            Assert.Equal("Ok", server.UniMsgAsync(Serial, JsonSerializer.Serialize(m)));
+    }
+
+    double[] Get(MsgBase m) => JsonSerializer.Deserialize<double[]>(server.UniMsg(Serial, JsonSerializer.Serialize(m)))!;
+
+    static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++) Thread.Sleep(10);
+        return done();
+    }
+
+    bool Sent(string line) => Until(() => dev.Lines.Contains(line));
+
+    [Fact]
+    public void GasModeAndRampedFlow_ReachThe890AsFuelMinfSf()
+    {
+        Connect("[System]\nEnableAnodeGas=1\n");
+        Send(new MsgSetGasMode { NewMode = 1 }, new MsgSetGasFlowRamp { AnodeRampRate = 60 },
+            new MsgSetGasFlow { AnodeMin = 2, AnodeOffset = 0.5, AnodeSlope = 0.1 });
+        Assert.True(Sent("FUEL 1"));
+        Assert.True(Sent("MINF A 2.000"));
+        Assert.True(Sent("SF A .5000 .1000"));
+        // At 60 a minute the ramp steps about 1 a second.
+        Assert.Contains(dev.Lines, l => l.StartsWith("MINF A 1."));
+    }
+
+    [Fact]
+    public void StatusConfigAndPoints_HaveTheLayoutTheClientReads()
+    {
+        Connect();
+        double[] config = Get(new MsgGetConfig());
+        Assert.Equal(5, config.Length);
+        Assert.Equal(Serial, config[1]);
+
+        Send(new MsgSetLoadMode { NewMode = 1 }, new MsgSetLoadControl { NewMode = 1, NewValue = 0.7 }, new MsgSetGasMode { NewMode = 1 });
+        Assert.True(Until(() => Get(new MsgGetStatus())[5] == 1));
+        double[] status = Get(new MsgGetStatus());
+        Assert.Equal(14, status.Length);
+        Assert.Equal([1, 0.7, 0, 1], status[2..6]);
+
+        // Readings fill the saved points; the status gives the newest index.
+        Assert.True(Until(() => Get(new MsgGetStatus())[12] > 0));
+        double[] point = Get(new MsgGetCellValue { PointNumber = 1 });
+        Assert.Equal(16, point.Length);
+        Assert.True(point[1] > 0);
+    }
+
+    [Fact]
+    public void TemperatureSetting_SendsSett_AndACrossedLimitTakesTheLoadOff()
+    {
+        Connect("[System]\nEnableCellTemp=1\n[RS485]\nCellAddress=1\n");
+        Send(new MsgSetTemperature { Temp1 = 50 }, new MsgSetTemperatureMode { Temp1 = 1 }, new MsgSetLoadMode { NewMode = 1 });
+        Assert.True(Sent("SETT F 0050"));
+        Assert.True(Until(() => Get(new MsgGetStatus())[1] == 1));
+
+        // The stand-in reads 0 degrees, below the new minimum.
+        Send(new MsgSetTemperatureMinLimits { Temp1 = 10 });
+        Assert.True(Until(() => Get(new MsgGetStatus())[1] == 0));
+        var actions = (JalteMex.S890.E_AlarmActions)(int)Get(new MsgGetStatus(){ ClearAlarms = true })[8];
+        Assert.True(actions.HasFlag(JalteMex.S890.E_AlarmActions.LoadRemoved));
+        Assert.True(Until(() => Get(new MsgGetStatus())[8] == 0));
+    }
+
+    [Fact]
+    public void LoadFra880_AsksItsIdOverRs485()
+    {
+        Connect();
+        Assert.Contains("SC Z01i\r", dev.Lines);
+        Assert.Equal(0, Get(new MsgGet880Status())[1]);
+    }
+
+    [Fact]
+    public void BadMessages_GetTheErrorReply_AndDisconnectEndsTheThread()
+    {
+        Connect();
+        int refs = server.GetRefCount();
+        Assert.Equal(0, server.Connect(Path.Combine(dir, "missing.ini")));
+        Assert.Equal(refs, server.GetRefCount());
+
+        Assert.StartsWith("Message not", server.UniMsg(Serial, "{not json"));
+        Assert.StartsWith("Message not", server.UniMsg(Serial, "{\"$type\":\"MsgBase\"}"));
+        Assert.Equal("Ok", server.UniMsgAsync(Serial, "{not json"));
+        Send(new MsgSetLoadMode { NewMode = 1 });
+        Assert.True(Until(() => Get(new MsgGetStatus())[1] == 1));
+
+        Assert.True(server.Disconnect(Serial));
+        int count = dev.Lines.Count;
+        Thread.Sleep(100);
+        Assert.Equal(count, dev.Lines.Count);
+    }
+
+    [Fact]
+    public void ClampPressure_SendsTheChannelThenTheFormattedValue()
+    {
+        Connect("[System]\nEnablePressure=3\n[PressureInfo]\nClampChannel=2\nClampScale=50\n");
+        Send(new MsgSetGasPressureMode { NewMode = 1 }, new MsgSetClampPressure { ContactPressure = 10, FuelPressure = 5 });
+        Assert.True(Sent("MINF 2 1.500"));
+    }
+}
