@@ -2,7 +2,8 @@
 // sits on that USB link. It shows one device of the VID/PID the caller looks for when the
 // environment variable EXESERVER_USB_SERIAL gives its serial number, and none otherwise. Each
 // command line written to the device is kept in Lines; each is answered as LoadCommsUsb expects:
-// "READ2H <first> <count>" with <count> zero-valued records, anything else with "OK".
+// "READ2H <first> <count>" with <count> zero-valued records, a line starting with a key of Replies
+// with its value, anything else with "OK".
 using System.Collections.Concurrent;
 using System.Text;
 using LibUsbDotNet.Main;
@@ -89,6 +90,9 @@ namespace LibUsbDotNet.LibUsb
         /// <summary>Every command line written to the device, in order ("SC " frames included).</summary>
         public ConcurrentQueue<string> Lines { get; } = new();
 
+        /// <summary>Replies by line start, for the devices on the load's RS-485 bus (a test sets "SC Z01i" to "880").</summary>
+        public ConcurrentDictionary<string, string> Replies { get; } = new();
+
         readonly ConcurrentQueue<byte> reply = new();
 
         public UsbDeviceInfo Info { get; }
@@ -107,7 +111,7 @@ namespace LibUsbDotNet.LibUsb
         {
             string line = Encoding.ASCII.GetString(buffer);
             Lines.Enqueue(line);
-            string answer = "OK";
+            string answer = Replies.FirstOrDefault(r => line.StartsWith(r.Key)).Value ?? "OK";
             string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // A point is six 4-digit hex fields, each followed by a separator but the last.
             if (parts.Length == 3 && parts[0] == "READ2H" && int.TryParse(parts[2], out int count))

@@ -22,6 +22,7 @@ public class ExeServerMessageTests : IDisposable
     public void Dispose()
     {
         server.Disconnect(Serial);
+        dev?.Replies.Clear();
         Directory.Delete(dir, true);
     }
 
@@ -60,6 +61,9 @@ public class ExeServerMessageTests : IDisposable
         Assert.True(Sent("SF A .5000 .1000"));
         // At 60 a minute the ramp steps about 1 a second.
         Assert.Contains(dev.Lines, l => l.StartsWith("MINF A 1."));
+        // Disconnect zeroes the flows before it returns.
+        Assert.True(server.Disconnect(Serial));
+        Assert.Equal("SF A 0.000 0.000", dev.Lines.Last(l => l.StartsWith("SF A")));
     }
 
     [Fact]
@@ -100,11 +104,15 @@ public class ExeServerMessageTests : IDisposable
     }
 
     [Fact]
-    public void LoadFra880_AsksItsIdOverRs485()
+    public void Fra880HfrSetting_SendsItsPointOverRs485()
     {
+        dev = (UsbDevice)new UsbContext().FindAll(new() { Vid = 0x3EB, Pid = 0x8007 })[0];
+        dev.Replies["SC Z01i"] = "880";
         Connect();
-        Assert.Contains("SC Z01i\r", dev.Lines);
-        Assert.Equal(0, Get(new MsgGet880Status())[1]);
+        Assert.Equal(880, Get(new MsgGet880Status())[2]);
+        Send(new MsgSetLoadMode { NewMode = 1 }, new MsgSet880HFR { Frequency = 1000, AmplMinI = 1, AmplMaxI = 2, IntegS = 0.01, IntervalS = 0.1 });
+        Assert.True(Sent("SC Z01F 01000 +0\r"));
+        Assert.True(Sent("SC Z01I 10\r"));
     }
 
     [Fact]

@@ -81,8 +81,15 @@ namespace ExeServer
             DoDisconnect();
         }
 
+        /// <summary>
+        /// Zeroes the gas flows and stops the power supply's thread (a foreground thread that would
+        /// keep the server running), then lets LoadBase.Disconnect return.
+        /// </summary>
         protected override void DoDisconnect()
         {
+            lock (lcomms)
+                lh.lg.DoDisconnect();
+            ps?.Disconnect();
             lock (DisconnectLock)
                 IsDisconnected = true;
         }

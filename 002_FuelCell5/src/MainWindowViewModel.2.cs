@@ -66,7 +66,7 @@ namespace FuelCell5
         public ObservableCollection<ExpItem> itemsToCopy { get; set; } = new();
 
         /// <summary>Gets a flat list of experiments.</summary>
-        public ExpListFlat experimentsFlat = new ExpListFlat([]);
+        public ExpListFlat experimentsFlat = new ExpListFlat(new List<ExpItem>());
 
         /// <summary>Gets the datapoints with meta data for display of the raw acquisition data.</summary>
         public ObservableCollection<JalteMex.Point> DPoints { get; } = new ObservableCollection<JalteMex.Point>();
@@ -230,13 +230,13 @@ namespace FuelCell5
             if (this.ExpBack.PolE.Value < this.ExpCell.MinimumE.Value)
             {
                 this.ExpBack.PolE.Value = this.ExpCell.MinimumE.Value;
-                this.ExpBack.PolE.Text = DataPoint.CalcString(this.ExpCell.MinimumE.Value, JalteMex.E_DataFormat.Voltage4);
+                this.ExpBack.PolE.Text = DataPoint.CalcString(this.ExpCell.MinimumE.Value, JalteMex.E_DataFormat.fmtI_4);
             }
 
             if (this.ExpBack.PolEiR.Value < this.ExpCell.MinimumE.Value)
             {
                 this.ExpBack.PolEiR.Value = this.ExpCell.MinimumE.Value;
-                this.ExpBack.PolEiR.Text = DataPoint.CalcString(this.ExpCell.MinimumE.Value, JalteMex.E_DataFormat.Voltage4);
+                this.ExpBack.PolEiR.Text = DataPoint.CalcString(this.ExpCell.MinimumE.Value, JalteMex.E_DataFormat.fmtI_4);
             }
 
             // The back settings are always queued after clamping, so the engine never gets a value

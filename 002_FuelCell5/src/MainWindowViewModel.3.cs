@@ -103,14 +103,14 @@ namespace FuelCell5
             if (FuelBtnState == eFuelOrLoadState.Apply)
             {
                 FuelBtnState = eFuelOrLoadState.Applying;
-                acquire.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.ON));
+                acquire.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.On));
                 return;
             }
 
             if (FuelBtnState.GetValueOrDefault() == eFuelOrLoadState.Stop)
             {
                 FuelBtnState = eFuelOrLoadState.Stopping;
-                acquire.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.OFF));
+                acquire.QueueToAcquire.Enqueue(new qFuelMode(E_OnOff.Off));
                 // Stopping fuel also stops the load unless the load button already shows Apply,
                 // which means the load is not running. This is done through the load command
                 // itself, so its Stopping state and OFF message follow the same path as a manual
@@ -142,14 +142,14 @@ namespace FuelCell5
                     return;
                 }
                 LoadBtnState = eFuelOrLoadState.Applying;
-                acquire.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.ON));
+                acquire.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.On));
                 return;
             }
 
             if (LoadBtnState.GetValueOrDefault() == eFuelOrLoadState.Stop)
             {
                 LoadBtnState = eFuelOrLoadState.Stopping;
-                acquire.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.OFF));
+                acquire.QueueToAcquire.Enqueue(new qLoadMode(E_OnOff.Off));
             }
         }
 
@@ -164,7 +164,7 @@ namespace FuelCell5
             if (PressBtnState == eFuelOrLoadState.Apply)
             {
                 PressBtnState = eFuelOrLoadState.Applying;
-                acquire.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.ON));
+                acquire.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.On));
                 return;
             }
 
@@ -180,7 +180,7 @@ namespace FuelCell5
                     return;
                 }
                 PressBtnState = eFuelOrLoadState.Stopping;
-                acquire.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.OFF));
+                acquire.QueueToAcquire.Enqueue(new qPressMode(E_OnOff.Off));
             }
         }
 
@@ -224,9 +224,9 @@ namespace FuelCell5
                 TempCtrl.IsAuxTempChecked = TempCtrl.EnableAuxTemp;
                 TempCtrl.IsAuxFTempChecked = TempCtrl.EnableFAuxTemp;
 
-                m.FAnodeMode = m.AnodeMode = m.FCathodeMode = m.CathodeMode = E_OnOff.ON;
-                m.FCellMode  = m.CellMode  = E_OnOff.ON;
-                m.FAuxMode   = m.AuxMode   = E_OnOff.ON;
+                m.FAnodeMode = m.AnodeMode = m.FCathodeMode = m.CathodeMode = E_OnOff.On;
+                m.FCellMode  = m.CellMode  = E_OnOff.On;
+                m.FAuxMode   = m.AuxMode   = E_OnOff.On;
             }
             else
             {
@@ -236,9 +236,9 @@ namespace FuelCell5
                 TempCtrl.IsCellFTempChecked = TempCtrl.IsCellTempChecked = false;
                 TempCtrl.IsAuxFTempChecked = TempCtrl.IsAuxTempChecked = false;
 
-                m.FAnodeMode = m.AnodeMode = m.FCathodeMode = m.CathodeMode = E_OnOff.OFF;
-                m.FCellMode = m.CellMode = E_OnOff.OFF;
-                m.FAuxMode = m.AuxMode = E_OnOff.OFF;
+                m.FAnodeMode = m.AnodeMode = m.FCathodeMode = m.CathodeMode = E_OnOff.Off;
+                m.FCellMode = m.CellMode = E_OnOff.Off;
+                m.FAuxMode = m.AuxMode = E_OnOff.Off;
             }
 
             acquire.QueueToAcquire.Enqueue(new qTempMode(m));
@@ -263,27 +263,27 @@ namespace FuelCell5
         {
             TempModesClass m = new TempModesClass
             {
-                AnodeMode = TempCtrl.IsAnodeTempChecked ? E_OnOff.ON : E_OnOff.OFF,
-                FAnodeMode = TempCtrl.IsAnodeFTempChecked ? E_OnOff.ON : E_OnOff.OFF,
-                CathodeMode = TempCtrl.IsCathodeTempChecked ? E_OnOff.ON : E_OnOff.OFF,
-                FCathodeMode = TempCtrl.IsCathodeFTempChecked ? E_OnOff.ON : E_OnOff.OFF,
-                CellMode = TempCtrl.IsCellTempChecked ? E_OnOff.ON : E_OnOff.OFF,
-                FCellMode = TempCtrl.IsCellFTempChecked ? E_OnOff.ON : E_OnOff.OFF,
-                AuxMode = TempCtrl.IsAuxTempChecked ? E_OnOff.ON : E_OnOff.OFF,
-                FAuxMode = TempCtrl.IsAuxFTempChecked ? E_OnOff.ON : E_OnOff.OFF
+                AnodeMode = TempCtrl.IsAnodeTempChecked ? E_OnOff.On : E_OnOff.Off,
+                FAnodeMode = TempCtrl.IsAnodeFTempChecked ? E_OnOff.On : E_OnOff.Off,
+                CathodeMode = TempCtrl.IsCathodeTempChecked ? E_OnOff.On : E_OnOff.Off,
+                FCathodeMode = TempCtrl.IsCathodeFTempChecked ? E_OnOff.On : E_OnOff.Off,
+                CellMode = TempCtrl.IsCellTempChecked ? E_OnOff.On : E_OnOff.Off,
+                FCellMode = TempCtrl.IsCellFTempChecked ? E_OnOff.On : E_OnOff.Off,
+                AuxMode = TempCtrl.IsAuxTempChecked ? E_OnOff.On : E_OnOff.Off,
+                FAuxMode = TempCtrl.IsAuxFTempChecked ? E_OnOff.On : E_OnOff.Off
             };
 
             // The button counts as on when at least one of the eight modes is on, so unchecking
             // the last box also turns the button off.
             TempCtrlBtnState =
-               (m.AnodeMode == E_OnOff.ON ||
-                m.FAnodeMode == E_OnOff.ON ||
-                m.CathodeMode == E_OnOff.ON ||
-                m.FCathodeMode == E_OnOff.ON ||
-                m.CellMode == E_OnOff.ON ||
-                m.FCellMode == E_OnOff.ON ||
-                m.AuxMode == E_OnOff.ON ||
-                m.FAuxMode == E_OnOff.ON)
+               (m.AnodeMode == E_OnOff.On ||
+                m.FAnodeMode == E_OnOff.On ||
+                m.CathodeMode == E_OnOff.On ||
+                m.FCathodeMode == E_OnOff.On ||
+                m.CellMode == E_OnOff.On ||
+                m.FCellMode == E_OnOff.On ||
+                m.AuxMode == E_OnOff.On ||
+                m.FAuxMode == E_OnOff.On)
                 ? 1 : 0;
 
             acquire.QueueToAcquire.Enqueue(new qTempMode(m));

@@ -31,7 +31,7 @@ public partial class MainWindowViewModel : ObservableObject
 	[RelayCommand]
 	void WindowClosing(CancelEventArgs e)
 	{
-		if (E_OnOff.on == GUI_DataStatus.LoadMode || E_OnOff.on == GUI_DataStatus.FuelMode)
+		if (E_OnOff.On == GUI_DataStatus.LoadMode || E_OnOff.On == GUI_DataStatus.FuelMode)
 		{
 			String capt = "Stop Fuel and Load before exiting FuelCell.";
 			String title = "Closing Application";
@@ -55,7 +55,7 @@ public partial class MainWindowViewModel : ObservableObject
 			e.Cancel = true;
 			return;
 		}
-		if (E_OnOff.on == GUI_DataStatus.PressMode)
+		if (E_OnOff.On == GUI_DataStatus.PressMode)
 		{
 			String capt = "Stop Pressure before exiting the FuelCell Program";
 			String title = "Closing Application";
@@ -178,8 +178,8 @@ public partial class MainWindowViewModel : ObservableObject
 		// The run is handed to acquisition through its queue; the history buffers are cleared only
 		// after a run has passed validation, so a rejected run keeps the old graph history.
 		acquire.QueueToAcquire.Enqueue(new qExperiments(ExperimentsRunning.ToList<ExpItem>()));
-		instrInfo.HBClear(eHistoryBufferType.eCell);
-		instrInfo.HBClear(eHistoryBufferType.eFuel);
+		instrInfo.HBClear(eHistoryBufferType.Exp);
+		instrInfo.HBClear(eHistoryBufferType.ExpDot);
 	}
 
 
@@ -194,7 +194,7 @@ public partial class MainWindowViewModel : ObservableObject
 	void NextStep() => acquire.QueueToAcquire.Enqueue(new qGoto(eGoto.NextStep));
 
 	[RelayCommand]
-	void SetAlarms() => alarmGenerator.GenerateSingleAlarm(S890.E_AlarmDigitals.ConAlarm, "simulated", AllAlarms);
+	void SetAlarms() => alarmGenerator.GenerateSingleAlarm(JalteMex.S890.E_AlarmDigitals.Bit5, "simulated", AllAlarms);
 
 	[RelayCommand]
 	void SetSelected(Object o)

@@ -201,8 +201,8 @@ public partial class MainWindowViewModel : ObservableObject
                 IsBackRecording = true;
                 // Both history buffers are cleared only when recording actually starts, so the new
                 // file holds no samples from before it.
-                instrInfo.HBClear(eHistoryBufferType.Process);
-                instrInfo.HBClear(eHistoryBufferType.Event);
+                instrInfo.HBClear(eHistoryBufferType.Back);
+                instrInfo.HBClear(eHistoryBufferType.BackDot);
             }
         }
         else
@@ -234,9 +234,9 @@ public partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     void ChangeControlModeLD(object o)
     {
-        // The command parameter has to be a Param.ParamC. Any other type throws
+        // The command parameter has to be a JalteMex.Param.ParamC. Any other type throws
         // InvalidCastException before the mode changes.
-        Param.ParamC mp = (Param.ParamC)o;
+        JalteMex.Param.ParamC mp = (JalteMex.Param.ParamC)o;
         ExpBack.ControlModeChangedLD(mp);
         BasicParams_Changed(null);
     }
@@ -244,7 +244,7 @@ public partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     void ChangeControlModePS(object o)
     {
-        Param.ParamC mp = (Param.ParamC)o;
+        JalteMex.Param.ParamC mp = (JalteMex.Param.ParamC)o;
         ExpBack.ControlModeChangedPS(mp);
         BasicParams_Changed(null);
     }

@@ -227,7 +227,7 @@ namespace FuelCell5 {
                 instrInfo.HBAddDataPoint(p, eHistoryBufferType.Back);
                 foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
-                    if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Back) {
+                    if ((E_GraphDataMode)g.BackVsExpCmb.SItem.Id == E_GraphDataMode.BackData) {
                         foreach (BaseGraphData d in g.AllData)
                             d.AddDataPoint(p.DataArray);
                     }
@@ -237,7 +237,7 @@ namespace FuelCell5 {
                 instrInfo.HBAddDataPoint(p, eHistoryBufferType.BackDot);
                 foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
-                    if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Back) {
+                    if ((E_GraphDataMode)g.BackVsExpCmb.SItem.Id == E_GraphDataMode.BackData) {
                         foreach (BaseGraphData d in g.AllData)
                             d.AddDataPointDot(p.DataArray);
                     }
@@ -247,7 +247,7 @@ namespace FuelCell5 {
                 instrInfo.HBAddDataPoint(p, eHistoryBufferType.Exp);
                 foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
-                    if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Exp) {
+                    if ((E_GraphDataMode)g.BackVsExpCmb.SItem.Id == E_GraphDataMode.ExpData) {
                         foreach (BaseGraphData d in g.AllData)
                             d.AddDataPoint(p.DataArray);
                     }
@@ -257,7 +257,7 @@ namespace FuelCell5 {
                 instrInfo.HBAddDataPoint(p, eHistoryBufferType.ExpDot);
                 foreach (Window w in Graphs) {
                     var g = (BaseGraph)w.Content;
-                    if (g.BackVsExpCmb.SItem.Id == E_GraphDataMode.Exp) {
+                    if ((E_GraphDataMode)g.BackVsExpCmb.SItem.Id == E_GraphDataMode.ExpData) {
                         foreach (BaseGraphData d in g.AllData)
                             d.AddDataPointDot(p.DataArray);
                     }
@@ -268,12 +268,12 @@ namespace FuelCell5 {
             // text stays; the PS branch covers only Potential and Current.
             if (ExpBack.UsePS.Value) {
                 switch (ExpBack.PolTypePS.Value) {
-                    case E_ControlMode.Potential:
+                    case E_ControlMode.Current:
                         ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
                         ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
                         ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
-                    case E_ControlMode.Current:
+                    case E_ControlMode.Potential:
                         ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
                         ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
                         ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
@@ -282,22 +282,22 @@ namespace FuelCell5 {
             }
             else {
                 switch (ExpBack.PolTypeLD.Value) {
-                    case E_ControlMode.Potential:
+                    case E_ControlMode.Current:
                         ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
                         ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
                         ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
-                    case E_ControlMode.Current:
+                    case E_ControlMode.Potential:
                         ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
                         ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
+                        ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
+                        break;
+                    case E_ControlMode.PotentialIR:
+                        ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
+                        ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
                         ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
                         break;
                     case E_ControlMode.Power:
-                        ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
-                        ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
-                        ExpBack.PolP.Text = _dp.CalcString((int)E_DataType.P, instrInfoOptions.fmtI);
-                        break;
-                    case E_ControlMode.Resistance:
                         ExpBack.PolI.Text = _dp.CalcString((int)E_DataType.I, instrInfoOptions.fmtI);
                         ExpBack.PolE.Text = _dp.CalcString((int)E_DataType.E, instrInfoOptions.fmtF);
                         ExpBack.PolEiR.Text = _dp.CalcString((int)E_DataType.EiR, instrInfoOptions.fmtF);
@@ -308,26 +308,26 @@ namespace FuelCell5 {
                 DPointsDict[d.Key].StrVal =
                     _dp.CalcString(Convert.ToInt32(d.Key), d.Value.DataFormat);
             }
-            if (GUI_DataStatus.AlarmSources != E_AlarmSources.None)
+            if (GUI_DataStatus.AlarmSources != 0)
                 FC5Utils.LogMessage($"Alarm  Sources: {GUI_DataStatus.AlarmSources:G}");
-            if (GUI_DataStatus.AlarmDigitals != E_AlarmDigitals.None)
+            if (GUI_DataStatus.AlarmDigitals != 0)
                 FC5Utils.LogMessage($"Alarm Digitals: {GUI_DataStatus.AlarmDigitals:G}");
-            if (GUI_DataStatus.AlarmActions != E_AlarmActions.None)
+            if (GUI_DataStatus.AlarmActions != 0)
                 FC5Utils.LogMessage($"Alarm  Actions: {GUI_DataStatus.AlarmActions:G}");
             // Each alarm action turns off its own subsystem, and also ends the running experiment
             // when the store asks for that; with several flags set, the end request can be made
             // more than once.
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Fuel)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.GasRemoved)) {
                 FuelStateForce(eFuelOrLoadState.Stop);
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Load)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.LoadRemoved)) {
                 LoadStateForce(eFuelOrLoadState.Stop);
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Press)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.PressureRemoved)) {
                 PressStateForce(eFuelOrLoadState.Stop);
                 // The pressure button is set straight back to Apply instead of waiting for the
                 // stopping handshake below.
@@ -335,7 +335,7 @@ namespace FuelCell5 {
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Temp)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempRemoved)) {
                 // A general temperature alarm unchecks every heater and its F variant before the
                 // temperature state is reset.
                 TempCtrl.IsAnodeTempChecked =
@@ -350,28 +350,28 @@ namespace FuelCell5 {
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempCell)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempRemovedCell)) {
                 TempCtrl.IsCellTempChecked =
                     TempCtrl.IsCellFTempChecked = false;
                 TempCtrlChanged(null);
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempAux)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempRemovedAux)) {
                 TempCtrl.IsAuxTempChecked =
                     TempCtrl.IsAuxFTempChecked = false;
                 TempCtrlChanged(null);
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempAnode)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempRemovedAnode)) {
                 TempCtrl.IsAnodeTempChecked = 
                     TempCtrl.IsAnodeFTempChecked = false;
                 TempCtrlChanged(null);
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempCathode)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempRemovedCathode)) {
                 TempCtrl.IsCathodeTempChecked =
                     TempCtrl.IsCathodeFTempChecked = false;
                 TempCtrlChanged(null);
@@ -380,20 +380,20 @@ namespace FuelCell5 {
             }
             // Not enough anode wetting turns humidification off on both sides, and the changed
             // fuel settings are queued to acquisition.
-            if (GUI_DataStatus.AlarmSources.HasFlag(E_AlarmSources.AnodeWetInsufficient)) {
+            if (GUI_DataStatus.AlarmSources.HasFlag(E_AlarmSources.ShutdownDP)) {
                 ExpFuel.AnodeMisc.IsWet.Value = false;
                 ExpFuel.CathodeMisc.IsWet.Value = false;
                 acquire.QueueToAcquire.Enqueue(new qExpFuel(ExpFuel));
             }
-            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.Daqx889_1_W)) {
+            if (GUI_DataStatus.AlarmActions.HasFlag(E_AlarmActions.TempRemovedOther)) {
                 if (instrInfoOptions.AlarmExperimentAction)
                     StopCommand();
             }
             alarmGenerator.CheckAlarms(GUI_DataStatus, AllAlarms);
             string flowType;
             string fanSpeed;
-            double anodePurge = (double)_dp.DataArray[(int)E_DataType.AnodePurgeLpm];
-            double cathodePurge = (double)_dp.DataArray[(int)E_DataType.CathodePurgeLpm];
+            double anodePurge = (double)_dp.DataArray[(int)E_DataType.FlowAnode];
+            double cathodePurge = (double)_dp.DataArray[(int)E_DataType.FlowCathode];
             flowType = "No Flow";
             fanSpeed = "off";
             if (anodePurge > 0) {
@@ -405,7 +405,7 @@ namespace FuelCell5 {
                     if(instrInfoOptions.EnableAMG) {
                         // The reading holds which gas manifold entry is in use; it is cast
                         // straight to an array index with no bounds check.
-                        var ix = (int)_dp.DataArray[(int)E_DataType.AnodeWhichAMG];
+                        var ix = (int)_dp.DataArray[(int)E_DataType.MultigasAnode];
                         flowType = instrInfoOptions.AnodeAMGArray[ix].Name;
                     }
                     else
@@ -421,7 +421,7 @@ namespace FuelCell5 {
                 fanSpeed = cathodePurge * ExpFuel.CathodeGas.unitsTolpm > 0.1 ? "high" : "low";
                 if (GUI_DataStatus.FuelMode == E_OnOff.On) {
                     if (instrInfoOptions.EnableAMG) {
-                        var ix = (int)_dp.DataArray[(int)E_DataType.CathodeWhichAMG];
+                        var ix = (int)_dp.DataArray[(int)E_DataType.MultigasCathode];
                         flowType = instrInfoOptions.CathodeAMGArray[ix].Name;
                     }
                     else
@@ -445,14 +445,14 @@ namespace FuelCell5 {
                 PressBtnState = eFuelOrLoadState.Stop;
             if (PressBtnState == eFuelOrLoadState.Stopping && GUI_DataStatus.PressMode == E_OnOff.Off)
                 PressBtnState = eFuelOrLoadState.Apply;
-            TempCtrl.CellTempStr = _dp.CalcString((int)E_DataType.CellTemp, instrInfoOptions.fmtAT);
-            TempCtrl.AuxTempStr = _dp.CalcString((int)E_DataType.AuxTemp, instrInfoOptions.fmtAT);
-            TempCtrl.FCellTempStr = _dp.CalcString((int)E_DataType.FCellTemp, instrInfoOptions.fmtAT);
-            TempCtrl.FAuxTempStr = _dp.CalcString((int)E_DataType.FAuxTemp, instrInfoOptions.fmtAT);
-            TempCtrl.AnodeTempStr = _dp.CalcString((int)E_DataType.AnodeTemp, instrInfoOptions.fmtAT);
-            TempCtrl.CathodeTempStr = _dp.CalcString((int)E_DataType.CathodeTemp, instrInfoOptions.fmtAT);
-            TempCtrl.FAnodeTempStr = _dp.CalcString((int)E_DataType.FAnodeTemp, instrInfoOptions.fmtAT);
-            TempCtrl.FCathodeTempStr = _dp.CalcString((int)E_DataType.FCathodeTemp, instrInfoOptions.fmtAT);
+            TempCtrl.CellTempStr = _dp.CalcString((int)E_DataType.TempCell, instrInfoOptions.fmtAT);
+            TempCtrl.AuxTempStr = _dp.CalcString((int)E_DataType.TempAux, instrInfoOptions.fmtAT);
+            TempCtrl.FCellTempStr = _dp.CalcString((int)E_DataType.CtrlTempCellF, instrInfoOptions.fmtAT);
+            TempCtrl.FAuxTempStr = _dp.CalcString((int)E_DataType.CtrlTempAuxF, instrInfoOptions.fmtAT);
+            TempCtrl.AnodeTempStr = _dp.CalcString((int)E_DataType.TempAnode, instrInfoOptions.fmtAT);
+            TempCtrl.CathodeTempStr = _dp.CalcString((int)E_DataType.TempCathode, instrInfoOptions.fmtAT);
+            TempCtrl.FAnodeTempStr = _dp.CalcString((int)E_DataType.CtrlTempAnodeF, instrInfoOptions.fmtAT);
+            TempCtrl.FCathodeTempStr = _dp.CalcString((int)E_DataType.CtrlTempCathodeF, instrInfoOptions.fmtAT);
         }
 
         [RelayCommand]

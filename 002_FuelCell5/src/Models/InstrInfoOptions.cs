@@ -33,8 +33,10 @@ public class InstrInfoOptions
     public string StationName = "FuelCell";
     public bool TestBench;
     public string UnitSN = "";
-    public string SoftwareInfo = "";
-    public string HardwareInfo = "";
+    /// <summary>"name:value" entries joined by '|', as the About dialog and the file headers read them.</summary>
+    public string SoftwareInfo => $"FuelCell5:{Elsavio.FuelCell5.ThisAssembly.Git.SemVer.Major}.{Elsavio.FuelCell5.ThisAssembly.Git.SemVer.Minor}.{Elsavio.FuelCell5.ThisAssembly.Git.SemVer.Patch}"
+        + $"|Server:{OLEVersionMajor}.{OLEVersionMinor}.{OLEVersionBuild}";
+    public string HardwareInfo => $"Serial No:{UnitSN}|ROM:{RomVersion}|880 ROM:{Rom880Version}|885 ROM:{Rom885Version}|885 FRA ROM:{Rom885_880Version}";
 
     /* Window layout and display. */
     public int MainLeft = 0, MainTop = 0, MainWidth = 1200, MainHeight = 800;

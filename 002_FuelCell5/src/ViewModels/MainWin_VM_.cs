@@ -149,7 +149,7 @@ namespace FuelCell5.ViewModels
     public class TermItem
     {
         /// <summary>
-        /// -1 marks a limit as unset, and eGoto.No means crossing it triggers no jump.
+        /// -1 marks a limit as unset, and eGoto.Continue means crossing it triggers no jump.
         /// </summary>
         public double ILimitMin = -1, ILimitMax = -1;
         public eGoto ILimitMinType = eGoto.Continue, ILimitMaxType = eGoto.Continue;
