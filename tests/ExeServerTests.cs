@@ -1,11 +1,14 @@
+using System.Text.Json;
 using ExeServer;
 using LibUsbDotNet.LibUsb;
+using static JalteMex.S890.IMessages;
 
 namespace Tests;
 
 /// <summary>
-/// A session with the COM server, on the USB stand-in for the 890 load. The stand-in's serial is
-/// process-wide, so every test class using it shares this collection and none run in parallel.
+/// Sessions and messages through Server as IServer890 to a load on the USB stand-in, which keeps
+/// the command lines the load writes. The stand-in's serial is process-wide, so every test class
+/// using it shares this collection and none run in parallel.
 /// </summary>
 [Collection("Load890")]
 public class ExeServerTests : IDisposable
@@ -13,22 +16,50 @@ public class ExeServerTests : IDisposable
     const int Serial = 4321;
     readonly string dir = Directory.CreateTempSubdirectory("exeserver").FullName;
     readonly IServer890 server = new Server();
+    UsbDevice dev;
 
     public ExeServerTests() => Environment.SetEnvironmentVariable(UsbDevice.SerialVariable, Serial.ToString());
 
-    public void Dispose() => Directory.Delete(dir, true);
+    public void Dispose()
+    {
+        server.Disconnect(Serial);
+        dev?.Replies.Clear();
+        Directory.Delete(dir, true);
+    }
 
-    string Ini(string stationType)
+    string Ini(string stationType = "890E", string rest = "")
     {
         string fn = Path.Combine(dir, "FuelCell.ini");
-        File.WriteAllText(fn, $"[Program]\nStationType={stationType}\nUnlock={Serial}\n");
+        File.WriteAllText(fn, $"[Program]\nStationType={stationType}\nUnlock={Serial}\n{rest}");
         return fn;
     }
+
+    void Connect(string iniRest = "")
+    {
+        Assert.Equal(Serial, server.Connect(Ini(rest: iniRest)));
+        dev = (UsbDevice)LoadComms.WUH.DevDict[Serial];
+    }
+
+    void Send(params MsgAsyncBase[] msgs)
+    {
+        foreach (var m in msgs)
+            Assert.Equal("Ok", server.UniMsgAsync(Serial, JsonSerializer.Serialize(m)));
+    }
+
+    double[] Get(MsgBase m) => JsonSerializer.Deserialize<double[]>(server.UniMsg(Serial, JsonSerializer.Serialize(m)))!;
+
+    static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++) Thread.Sleep(10);
+        return done();
+    }
+
+    bool Sent(string line) => Until(() => dev.Lines.Contains(line));
 
     [Fact]
     public void Connect_GivesTheSerialOnce_AndDisconnectFreesTheUnit()
     {
-        string ini = Ini("890E");
+        string ini = Ini();
         Assert.Equal(Serial, server.Connect(ini));
         Assert.Equal(0, server.Connect(ini));
         Assert.True(server.Disconnect(Serial));
@@ -41,5 +72,98 @@ public class ExeServerTests : IDisposable
     {
         Assert.Equal(0, server.Connect(Path.Combine(dir, "missing.ini")));
         Assert.Equal(0, server.Connect(Ini("999")));
+    }
+
+    [Fact]
+    public void GasModeAndRampedFlow_ReachThe890AsFuelMinfSf()
+    {
+        Connect("[System]\nEnableAnodeGas=1\n");
+        Send(new MsgSetGasMode { NewMode = 1 }, new MsgSetGasFlowRamp { AnodeRampRate = 60 },
+            new MsgSetGasFlow { AnodeMin = 2, AnodeOffset = 0.5, AnodeSlope = 0.1 });
+        Assert.True(Sent("FUEL 1"));
+        Assert.True(Sent("MINF A 2.000"));
+        Assert.True(Sent("SF A .5000 .1000"));
+        // At 60 a minute the ramp steps about 1 a second.
+        Assert.Contains(dev.Lines, l => l.StartsWith("MINF A 1."));
+        // Disconnect zeroes the flows before it returns.
+        Assert.True(server.Disconnect(Serial));
+        Assert.Equal("SF A 0.000 0.000", dev.Lines.Last(l => l.StartsWith("SF A")));
+    }
+
+    [Fact]
+    public void StatusConfigAndPoints_HaveTheLayoutTheClientReads()
+    {
+        Connect();
+        double[] config = Get(new MsgGetConfig());
+        Assert.Equal(5, config.Length);
+        Assert.Equal(Serial, config[1]);
+
+        Send(new MsgSetLoadMode { NewMode = 1 }, new MsgSetLoadControl { NewMode = 1, NewValue = 0.7 }, new MsgSetGasMode { NewMode = 1 });
+        Assert.True(Until(() => Get(new MsgGetStatus())[5] == 1));
+        double[] status = Get(new MsgGetStatus());
+        Assert.Equal(14, status.Length);
+        Assert.Equal([1, 0.7, 0, 1], status[2..6]);
+
+        // Readings fill the saved points; the status gives the newest index.
+        Assert.True(Until(() => Get(new MsgGetStatus())[12] > 0));
+        double[] point = Get(new MsgGetCellValue { PointNumber = 1 });
+        Assert.Equal(16, point.Length);
+        Assert.True(point[1] > 0);
+    }
+
+    [Fact]
+    public void TemperatureSetting_SendsSett_AndACrossedLimitTakesTheLoadOff()
+    {
+        Connect("[System]\nEnableCellTemp=1\n[RS485]\nCellAddress=1\n");
+        Send(new MsgSetTemperature { Temp1 = 50 }, new MsgSetTemperatureMode { Temp1 = 1 }, new MsgSetLoadMode { NewMode = 1 });
+        Assert.True(Sent("SETT F 0050"));
+        Assert.True(Until(() => Get(new MsgGetStatus())[1] == 1));
+
+        // The stand-in reads 0 degrees, below the new minimum.
+        Send(new MsgSetTemperatureMinLimits { Temp1 = 10 });
+        Assert.True(Until(() => Get(new MsgGetStatus())[1] == 0));
+        var actions = (JalteMex.S890.E_AlarmActions)(int)Get(new MsgGetStatus(){ ClearAlarms = true })[8];
+        Assert.True(actions.HasFlag(JalteMex.S890.E_AlarmActions.LoadRemoved));
+        Assert.True(Until(() => Get(new MsgGetStatus())[8] == 0));
+    }
+
+    [Fact]
+    public void Fra880HfrSetting_SendsItsPointOverRs485()
+    {
+        dev = (UsbDevice)new UsbContext().FindAll(new() { Vid = 0x3EB, Pid = 0x8007 })[0];
+        dev.Replies["SC Z01i"] = "880";
+        Connect();
+        Assert.Equal(880, Get(new MsgGet880Status())[2]);
+        Send(new MsgSetLoadMode { NewMode = 1 }, new MsgSet880HFR { Frequency = 1000, AmplMinI = 1, AmplMaxI = 2, IntegS = 0.01, IntervalS = 0.1 });
+        Assert.True(Sent("SC Z01F 01000 +0\r"));
+        Assert.True(Sent("SC Z01I 10\r"));
+    }
+
+    [Fact]
+    public void BadMessages_GetTheErrorReply_AndDisconnectEndsTheThread()
+    {
+        Connect();
+        int refs = server.GetRefCount();
+        Assert.Equal(0, server.Connect(Path.Combine(dir, "missing.ini")));
+        Assert.Equal(refs, server.GetRefCount());
+
+        Assert.StartsWith("Message not", server.UniMsg(Serial, "{not json"));
+        Assert.StartsWith("Message not", server.UniMsg(Serial, "{\"$type\":\"MsgBase\"}"));
+        Assert.Equal("Ok", server.UniMsgAsync(Serial, "{not json"));
+        Send(new MsgSetLoadMode { NewMode = 1 });
+        Assert.True(Until(() => Get(new MsgGetStatus())[1] == 1));
+
+        Assert.True(server.Disconnect(Serial));
+        int count = dev.Lines.Count;
+        Thread.Sleep(100);
+        Assert.Equal(count, dev.Lines.Count);
+    }
+
+    [Fact]
+    public void ClampPressure_SendsTheChannelThenTheFormattedValue()
+    {
+        Connect("[System]\nEnablePressure=3\n[PressureInfo]\nClampChannel=2\nClampScale=50\n");
+        Send(new MsgSetGasPressureMode { NewMode = 1 }, new MsgSetClampPressure { ContactPressure = 10, FuelPressure = 5 });
+        Assert.True(Sent("MINF 2 1.500"));
     }
 }
