@@ -296,12 +296,9 @@ namespace ExeServer
                     ps?.MsgAsyncQueue.Enqueue(msg);
                     break;
                 // The relay and boost choose what the supply drives: load, power or boost.
-                case MsgSetPSRelay m:
-                    ls.IsPSRelayOn = m.NewMode > 0;
-                    ps?.MsgAsyncQueue.Enqueue(new MsgSetActiveLocal { NewMode = ls.IsPSBoostOn ? E_PSConnectMode.PS_BOOST : ls.IsPSRelayOn ? E_PSConnectMode.PS_POWER : E_PSConnectMode.PS_LOAD });
-                    break;
-                case MsgSetPSBoost m:
-                    ls.IsPSBoostOn = m.UseBoost > 0;
+                case MsgSetPSRelay or MsgSetPSBoost:
+                    if (msg is MsgSetPSRelay relay) ls.IsPSRelayOn = relay.NewMode > 0;
+                    if (msg is MsgSetPSBoost boost) ls.IsPSBoostOn = boost.UseBoost > 0;
                     ps?.MsgAsyncQueue.Enqueue(new MsgSetActiveLocal { NewMode = ls.IsPSBoostOn ? E_PSConnectMode.PS_BOOST : ls.IsPSRelayOn ? E_PSConnectMode.PS_POWER : E_PSConnectMode.PS_LOAD });
                     break;
 

@@ -17,8 +17,6 @@ namespace ExeServer
             lh.ls = new LoadState(lh);
             lh.lc = new LoadConfig(aFcIni, lh);
             lcomms.LogName = lh.lc.LogName;
-            // A potentiostat found by an earlier discovery is kept under its serial number.
-            Pstat885.PstatDict.TryGetValue(lh.lc.PstatSN, out pstat);
             InitDevices();
         }
 
@@ -82,14 +80,16 @@ namespace ExeServer
         }
 
         /// <summary>
-        /// Zeroes the gas flows and stops the power supply's thread (a foreground thread that would
-        /// keep the server running), then lets LoadBase.Disconnect return.
+        /// Zeroes the gas flows, stops the power supply's thread (a foreground thread that would
+        /// keep the server running) and frees the chiller's port for the next Connect, then lets
+        /// LoadBase.Disconnect return.
         /// </summary>
         protected override void DoDisconnect()
         {
             lock (lcomms)
                 lh.lg.DoDisconnect();
             ps?.Disconnect();
+            ChillerComPort?.Close();
             lock (DisconnectLock)
                 IsDisconnected = true;
         }
