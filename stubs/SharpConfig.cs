@@ -28,7 +28,7 @@ public class Configuration
         parser.Configuration.OverrideDuplicateKeys = true;
         parser.Configuration.AllowDuplicateSections = true;
         parser.Configuration.SkipInvalidLines = true;
-        IniData data = new FileIniDataParser(parser).ReadFile(filename);
+        IniData data = new FileIniDataParser(parser).ReadFile(filename, Encoding.UTF8);
 
         var cfg = new Configuration();
         foreach (SectionData sd in data.Sections)
@@ -43,7 +43,6 @@ public class Configuration
     public void SaveToFile(string filename)
     {
         var data = new IniData();
-        data.Configuration.CommentString = PreferredCommentChar.ToString();
         foreach (Section section in _sections)
         {
             data.Sections.AddSection(section.Name);

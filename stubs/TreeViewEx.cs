@@ -5,7 +5,6 @@
 // of System.Windows.Controls.DragNDrop.
 using System.Collections;
 using System.Collections.Specialized;
-using System.Collections.ObjectModel;
 using System.Windows.Controls.DragNDrop;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -53,10 +52,10 @@ namespace System.Windows.Controls
         public TreeViewEx()
         {
             AllowDrop = true;
-            SetCurrentValue(SelectedItemsProperty, new ObservableCollection<object>());
         }
 
-        /// <summary>The data items selected (click; Ctrl+click adds or removes one).</summary>
+        /// <summary>The data items selected (click; Ctrl+click adds or removes one), in a bound
+        /// observable list, whose changes the tree shows.</summary>
         public IList? SelectedItems
         {
             get => (IList?)GetValue(SelectedItemsProperty);
@@ -145,8 +144,6 @@ namespace System.Windows.Controls
                 list.Remove(item);
             else
                 list.Add(item);
-            if (list is not INotifyCollectionChanged)
-                MarkAll(this);
         }
 
         protected override void OnPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
@@ -155,8 +152,6 @@ namespace System.Windows.Controls
             {
                 list.Clear();
                 list.Add(pendingSingle);
-                if (list is not INotifyCollectionChanged)
-                    MarkAll(this);
             }
             dragStart = null;
             pendingSingle = null;
@@ -273,6 +268,8 @@ namespace System.Windows.Controls
             base.OnMouseLeftButtonDown(e);
             if (!handled && ParentTree is TreeViewEx tree)
             {
+                // The items take no focus, so the tree takes it for its key bindings.
+                tree.Focus();
                 tree.SelectFromClick(this, (Keyboard.Modifiers & ModifierKeys.Control) != 0, e.GetPosition(tree));
                 e.Handled = true;
             }
