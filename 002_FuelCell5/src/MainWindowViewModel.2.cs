@@ -525,7 +525,7 @@ namespace FuelCell5
             bool fuelA = o.EnableAnodeFuel != eFuelType.None, fuelC = o.EnableCathodeFuel != eFuelType.None, fra = o.EnableLoadFra || o.EnablePstatFra;
             JalteMex.E_DataFormat flowA = o.AnodeFlowUnits == eFlowUnits.ccpm ? JalteMex.E_DataFormat.fmtFlow_cc : JalteMex.E_DataFormat.fmtFlow_l;
             JalteMex.E_DataFormat flowC = o.CathodeFlowUnits == eFlowUnits.ccpm ? JalteMex.E_DataFormat.fmtFlow_cc : JalteMex.E_DataFormat.fmtFlow_l;
-            foreach (E_DataType dt in Enum.GetValues<E_DataType>().Distinct())
+            foreach (E_DataType dt in Enum.GetValues<E_DataType>())
             {
                 int n = (int)dt;
                 (string grp, string unit, JalteMex.E_DataFormat df, bool enabled) = n switch

@@ -76,9 +76,8 @@ namespace FuelCell5 {
                     SelectedStuff.Clear();
                     SelectedStuff.Add(exp);
                 }
-                // The new item takes the parent of the selected item beside it, which a "B" insert
-                // has moved to ix + 1.
-                exp.parent = parent[flag == "B" ? ix + 1 : ix].parent;
+                // The new item takes the parent of the selected item beside it.
+                exp.parent = selected.parent;
                 return;
             }
             foreach(var p in parent) 
@@ -104,7 +103,7 @@ namespace FuelCell5 {
             if (SelectedStuff.Count > 0) s = SelectedStuff[0];
             ExpItem? ss = null;
             if (s != null)
-                ss = flat.FindFirstCompatableBelow(expType, s);
+                ss = flat.FindExp(expType, s);
             if (ss != null) {
                 // A copy of an existing experiment gets an empty data name and no children, so it
                 // does not duplicate the source's file name or nested items.

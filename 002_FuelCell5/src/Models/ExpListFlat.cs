@@ -130,22 +130,6 @@ public class ExpListFlat
 		return ExpList.IndexOf(item);
 	}
 
-	/// <summary>
-	/// The first step of the given type at or below aItem in list order, or null when there is
-	/// none (or aItem is not in the list).
-	/// </summary>
-	public ExpItem? FindFirstCompatableBelow(eExpType aType, ExpItem aItem)
-	{
-		for (int i = IndexOf(aItem); i >= 0 && i < ExpList.Count; i++)
-		{
-			if (ExpList[i].ExpType == aType)
-			{
-				return ExpList[i];
-			}
-		}
-		return null;
-	}
-
 	public ExpItem? ItemAt(int index)
 	{
 		if (index < 0)
@@ -174,9 +158,9 @@ public class ExpListFlat
 	}
 
 	/// <summary>
-	/// Scans from the end down to the selected index, then forward from 0. The last assignment
-	/// wins, so the result is the first match at or after the selection, or, if there is none, the
-	/// last match before it.
+	/// Scans forward from 0 to the selected index, then from the end down to it. The last
+	/// assignment wins, so the result is the first match at or after the selection, or, if there is
+	/// none, the last match before it.
 	/// </summary>
 	internal ExpItem? FindExp(eExpType expType, ExpItem expSelected)
 	{
@@ -190,14 +174,14 @@ public class ExpListFlat
 			selectedIndex = 0;
 		}
 		ExpItem? found = null;
-		for (int i = ExpList.Count - 1; i >= selectedIndex; i--)
+		for (int i = 0; i < selectedIndex; i++)
 		{
 			if (ExpList[i].ExpType == expType)
 			{
 				found = ExpList[i];
 			}
 		}
-		for (int i = 0; i < selectedIndex; i++)
+		for (int i = ExpList.Count - 1; i >= selectedIndex; i--)
 		{
 			if (ExpList[i].ExpType == expType)
 			{
