@@ -697,7 +697,7 @@ namespace FuelCell5.Models
                         break;
                 }
 
-                // A TempOff alarm action locks temperature control until a new temperature command
+                // A TempRemoved alarm action locks temperature control until a new temperature command
                 // clears it in ProcessModes.
                 if (MathUtils.IsDecimalSet(point.AlarmActions, E_AlarmActions.TempRemoved))
                     runState.TempAlarmLocked = true;
@@ -840,7 +840,7 @@ namespace FuelCell5.Models
                     runState.HfrLive.ZRef2b = rawStatus.HfrPoint[25];
 
                     // Overload flags are set here and cleared further down in the same call, each
-                    // one raising an EHFR alarm with a message box.
+                    // one raising an FRAOverload alarm with a notification.
                     if ((int)rawStatus.HfrPoint[28] == 1)
                         runState.FRAOverloadV1 = true;
                     if ((int)rawStatus.HfrPoint[29] == 1)

@@ -592,10 +592,6 @@ namespace FuelCell5.Models
         Step,
     }
     /// <summary>
-    /// No explicit values are given, so st890e is 0 and st890g is 1. Inserting a member before them
-    /// would renumber both.
-    /// </summary>
-    /// <summary>
     /// The marker a goto jumps to: eGoto.MarkerN is -N.
     /// </summary>
     public enum eMarker
@@ -626,6 +622,10 @@ namespace FuelCell5.Models
         AnodeTemp_SetPt = (int)E_DataType.CtrlTempAnode,
         CathodeTemp_SetPt = (int)E_DataType.CtrlTempCathode,
     }
+    /// <summary>
+    /// No explicit values are given, so st890e is 0 and st890g is 1. Inserting a member before them
+    /// would renumber both.
+    /// </summary>
     public enum eStationType
     {
         st890e,

@@ -172,7 +172,7 @@ public class InstrInfoOptions
     /// </summary>
     public void GetIni()
     {
-        var cell = new TORVAVOConfigIni(IniFuelCell, true);
+        var cell = cellIni = new TORVAVOConfigIni(IniFuelCell, true);
         var aux = new TORVAVOConfigIni(IniFuelAux, true);
         var mixA = new TORVAVOConfigIni(IniReformA, true);
         var mixC = new TORVAVOConfigIni(IniReformC, true);
@@ -239,7 +239,7 @@ public class InstrInfoOptions
         AnodeFlowUnits = (eFlowUnits)a.FuelUnits.Value;
         CathodeFlowUnits = (eFlowUnits)c.FuelUnits.Value;
         AnodeStoichType = (eStoichType)a.FuelStoichType.Value;
-        CathodeStoichType = cell.Read(CathodeStoichType, "GasInfo", "CathodeStoichType");
+        CathodeStoichType = (eStoichType)c.FuelStoichType.Value;
         AnodeStoich = a.FuelStoich.Value;
         CathodeStoich = c.FuelStoich.Value;
         AnodeFraction = a.FuelPureFraction.Value;
@@ -291,8 +291,8 @@ public class InstrInfoOptions
         EnableCathodeAMG = EnableAMG && aux.Read(false, "Aux893", "CathodeUsed");
         for (int i = 0; i < 3; i++)
         {
-            AnodeAMGArray[i + 1] = ToAux893(amg.AnodeABC[i], aux, $"AnodeGas{i + 1}");
-            CathodeAMGArray[i + 1] = ToAux893(amg.CathodeABC[i], aux, $"CathodeGas{i + 1}");
+            AnodeAMGArray[i + 1] = ToAux893(amg.AnodeABC[i]);
+            CathodeAMGArray[i + 1] = ToAux893(amg.CathodeABC[i]);
         }
 
         aux892List.Clear();
@@ -347,10 +347,9 @@ public class InstrInfoOptions
         arr[3] = new MainGasClass { Valve = ch3, Name = "Range 3", Fraction = fraction };
     }
 
-    static Aux893Class ToAux893(Port p, TORVAVOConfig aux, string key) => new()
+    static Aux893Class ToAux893(Port p) => new()
     {
-        Used = p.UsePort.Value, Name = p.GasName.Value, PureFraction = p.Fraction.Value,
-        FlowCorrection = aux.Read(p.Correction.Value, "Aux893", key + "FlowCorrection")
+        Used = p.UsePort.Value, Name = p.GasName.Value, PureFraction = p.Fraction.Value, FlowCorrection = p.Correction.Value
     };
 
     /* The display keys the program keeps for itself in FuelCell.ini. */
@@ -420,11 +419,13 @@ public class InstrInfoOptions
 
     /* -------------------------------------------------- */
 
-    /* The background steps, as SetIni last saved them (the setup file's sections of the same names). */
+    /* The background steps, as SetIni last saved them (the setup file's sections of the same names),
+       from the FuelCell.ini GetIni read. */
+    TORVAVOConfigIni? cellIni;
+
     T LoadBack<T>(T item, string section) where T : ExpItem
     {
-        var cell = new TORVAVOConfigIni(IniFuelCell, true);
-        item.LoadFromConfig(cell, section);
+        item.LoadFromConfig(cellIni ??= new TORVAVOConfigIni(IniFuelCell, true), section);
         return item;
     }
 

@@ -18,9 +18,6 @@ namespace FuelCell5.ViewModels
         /// <summary>The steps of the file as LoadArbList last read them.</summary>
         public List<ArbItem> ArbList { get; private set; } = [];
 
-        /// <summary>The lines of the file as LoadArbList last read them, for the file viewer.</summary>
-        public List<string> ArbLines { get; private set; } = [];
-
         public ExpArbControl_DVM() : base("Arbitrary Control")
         {
             ExpType = eExpType.ArbControl;
@@ -32,21 +29,20 @@ namespace FuelCell5.ViewModels
             ExpType = prev.ExpType;
             SetupName = new ParamS(prev.SetupName);
             ArbList = [.. prev.ArbList];
-            ArbLines = [.. prev.ArbLines];
         }
 
         /// <summary>
-        /// Reads the file into ArbList and ArbLines. Returns false when the file can't be read or
+        /// Reads the file into ArbList. Returns false when the file can't be read or
         /// a line holds a control code that doesn't exist; aUsesImpedance tells whether a step
         /// measures or locks the impedance.
         /// </summary>
         public bool LoadArbList(string aFileName, out bool aUsesImpedance)
         {
             aUsesImpedance = false;
-            List<string> lines;
+            string[] lines;
             try
             {
-                lines = File.ReadAllLines(aFileName).ToList();
+                lines = File.ReadAllLines(aFileName);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
             {
@@ -54,7 +50,6 @@ namespace FuelCell5.ViewModels
             }
             var items = lines.Where(l => l.Trim().Length > 0).Select(l => new ArbItem(l)).ToList();
             ArbList = items;
-            ArbLines = lines;
             aUsesImpedance = items.Any(i => i.Arb == eArb.MeasureZ || i.Arb == eArb.LockZ);
             return !items.Any(i => i.Arb == eArb.Comment && i.Comment.StartsWith("Unknown Control"));
         }

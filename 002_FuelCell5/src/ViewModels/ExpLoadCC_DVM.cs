@@ -213,7 +213,7 @@ namespace FuelCell5.ViewModels
                     bAdd = true;
                 }
                 if (bAdd) aSaveList.Add(element);
-                if (gt != eGoto.Continue) aDataList.Clear(); // on error let data continue to accumulate. It will be cleared on RunStop.
+                if (gt != eGoto.Continue) aDataList.Clear(); // once the step ends, the loop stops after this point.
             }
             // Only the saved points advance the point counter.
             runPointNo += aSaveList.Count;

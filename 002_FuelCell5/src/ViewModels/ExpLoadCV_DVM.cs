@@ -237,7 +237,7 @@ public partial class ExpLoadCV_DVM : ExpItem {
             }
             if (save)
                 aSaveList.Add(iPt);
-            // Any outcome other than NextLine empties the list, so i < Count fails and the loop
+            // Any outcome other than Continue empties the list, so i < Count fails and the loop
             // stops after this point. Points after an end condition are never tested or saved.
             if (b != eGoto.Continue)
                 aDataList.Clear();

@@ -183,7 +183,7 @@ namespace FuelCell5.ViewModels
             RunPstatOn(aStatus, aRunState, false);
             RunPSOn(aStatus, aRunState, true);
 
-            // Background restores the range saved in the run state. Ranges from I25Amps upward are
+            // Background restores the range saved in the run state. Ranges from AutoLow upward are
             // set explicitly, and any other choice keeps the range already in the run state.
             if ((eRangeI)RangeI.Value == eRangeI.BackGround) aRunState.RangeI = aRunState.RangeIBackground;
             if ((int)(eRangeI)RangeI.Value >= (int)eRangeI.AutoLow) aRunState.RangeI = (eRangeI)RangeI.Value;

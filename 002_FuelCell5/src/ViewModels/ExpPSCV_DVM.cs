@@ -227,7 +227,7 @@ namespace FuelCell5.ViewModels
                 aRunState.E = V;
                 aRunState.ControlMode = JalteMex.E_ControlMode.Potential;
             }
-            // The voltage argument is always aRunState.E, even in ECSI mode, where the new
+            // The voltage argument is always aRunState.E, even in PotentialIR mode, where the new
             // setpoint was written to EiR instead.
             aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
 
@@ -275,7 +275,7 @@ namespace FuelCell5.ViewModels
                 if (Save)
                     aSaveList.Add(point);
 
-                // When the result is not NextRep, the remaining buffered points are cleared.
+                // When the result is not Continue, the remaining buffered points are cleared.
                 // Clearing aDataList while it is being iterated makes Count zero, so the loop ends
                 // after the current point.
                 if (result != eGoto.Continue)

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System.Linq;
 
 using JalteMex;
+using Param = JalteMex.Param;
 using FuelCell5.Models;
 
 
@@ -20,53 +21,53 @@ namespace FuelCell5.ViewModels
             ShowIRange = false; // hide the range selection
             ExpType = eExpType.PsScanC;
 
-            JalteMex.Param.ParamLimits<double> lim = InstrInfo.GetInstance.PSRateI;
-            JalteMex.Param.ParamLimits<double> limE = InstrInfo.GetInstance.PSRateE;
+            Param.ParamLimits<double> lim = InstrInfo.GetInstance.PSRateI;
+            Param.ParamLimits<double> limE = InstrInfo.GetInstance.PSRateE;
 
             string[] eTypeStrs = ["Absolute", "vs. Previous", "vs. Initial"];
             Enum[] eTypeMeas = [eCurrentOrPowerPolType.Abs, eCurrentOrPowerPolType.Prev, eCurrentOrPowerPolType.Initial];
 
-            Pol1 = new JalteMex.Param.ParamF(0, "Pol1", "Amps", "Initial Current (Amps)", "Current to be applied",lim);
+            Pol1 = new Param.ParamF(0, "Pol1", "Amps", "Initial Current (Amps)", "Current to be applied",lim);
             // The slice 0..2 offers only "Absolute" and "vs. Previous" for the initial current;
             // "vs. Initial" has no meaning for the point that defines the initial value.
-            Pol1Type = new JalteMex.Param.ParamC(eCurrentOrPowerPolType.Abs, "Pol1 type", "", "", "Selects how the applied current is calculated",
+            Pol1Type = new Param.ParamC(eCurrentOrPowerPolType.Abs, "Pol1 type", "", "", "Selects how the applied current is calculated",
                 eTypeStrs[0..2], eTypeMeas[0..2]);
 
-            Pol2 = new JalteMex.Param.ParamF(0.5, "Pol2", "Amps", "Vertex Current #1 (Amps)", "Current to be applied", lim);
-            Pol2Type = new JalteMex.Param.ParamC(eCurrentOrPowerPolType.Abs,"Pol2 type", "", "","Selects how the applied current is calculated", eTypeStrs, eTypeMeas);
-            Pol2Use = new JalteMex.Param.ParamB(false, "Pol2 Use", "", "Use", "Include this vertex in the scan waveform");
+            Pol2 = new Param.ParamF(0.5, "Pol2", "Amps", "Vertex Current #1 (Amps)", "Current to be applied", lim);
+            Pol2Type = new Param.ParamC(eCurrentOrPowerPolType.Abs,"Pol2 type", "", "","Selects how the applied current is calculated", eTypeStrs, eTypeMeas);
+            Pol2Use = new Param.ParamB(false, "Pol2 Use", "", "Use", "Include this vertex in the scan waveform");
 
-            Pol3 = new JalteMex.Param.ParamF(0, "Pol3", "Amps", "Vertex Current #2 (Amps)", "Current to be applied", lim);
-            Pol3Type = new JalteMex.Param.ParamC(eCurrentOrPowerPolType.Initial, "Pol3 type", "", "", "Selects how the applied current is calculated", eTypeStrs, eTypeMeas);
-            Pol3Use = new JalteMex.Param.ParamB(false, "Pol3 Use", "", "Use", "Include this vertex in the scan waveform");
+            Pol3 = new Param.ParamF(0, "Pol3", "Amps", "Vertex Current #2 (Amps)", "Current to be applied", lim);
+            Pol3Type = new Param.ParamC(eCurrentOrPowerPolType.Initial, "Pol3 type", "", "", "Selects how the applied current is calculated", eTypeStrs, eTypeMeas);
+            Pol3Use = new Param.ParamB(false, "Pol3 Use", "", "Use", "Include this vertex in the scan waveform");
 
-            Pol4 = new JalteMex.Param.ParamF(0, "Pol4", "Amps", "Final Current (Amps)", "Current to be applied", lim);
-            Pol4Type = new JalteMex.Param.ParamC(eCurrentOrPowerPolType.Initial, "Pol4 type", "", "", "Selects how the applied current is calculated", eTypeStrs, eTypeMeas);
+            Pol4 = new Param.ParamF(0, "Pol4", "Amps", "Final Current (Amps)", "Current to be applied", lim);
+            Pol4Type = new Param.ParamC(eCurrentOrPowerPolType.Initial, "Pol4 type", "", "", "Selects how the applied current is calculated", eTypeStrs, eTypeMeas);
 
             // Duration is the time per step, not the whole run. Its unit comes from DurationType,
             // so 60 can mean seconds, minutes or hours.
-            Duration = new JalteMex.Param.ParamF(60, "Duration", "Duration", "Duration", "Time per step", 0.001, ">=", 1000000, "<=");
-            DurationType = new JalteMex.Param.ParamC(eDurationUnits.Seconds, "Duration Type", "", "", "", 
+            Duration = new Param.ParamF(60, "Duration", "Duration", "Duration", "Time per step", 0.001, ">=", 1000000, "<=");
+            DurationType = new Param.ParamC(eDurationUnits.Seconds, "Duration Type", "", "", "", 
                 ["Seconds", "Minutes", "Hours"],                                                    //string[] - names to show up in combo box
                 [eDurationUnits.Seconds, eDurationUnits.Minutes, eDurationUnits.Hours]);            //array of values (must be same type as what the default was)
 
-            ScanType = new JalteMex.Param.ParamC(eScanLinLog.Lin, "Scan Type", "", "Scan Type", "Selects linear or logarithmic step spacing",
+            ScanType = new Param.ParamC(eScanLinLog.Lin, "Scan Type", "", "Scan Type", "Selects linear or logarithmic step spacing",
                 ["Linear", "Logarithmic"], [eScanLinLog.Lin, eScanLinLog.Log]);
-            PolDeltaLinear = new JalteMex.Param.ParamF(0.1, "Pol Delta Linear", "", "Amps/Point", "Current step size", 0.001, ">=", 100, "<=");
-            PolDeltaLog = new JalteMex.Param.ParamI( 5, "Pol Delta Log", "", "Points/Decade", "Selects number of steps per decade of current", 1, ">=", 100, "<=");
-            SlopeDeltaPol = new JalteMex.Param.ParamF(0.005, "Slope Delta Pol", "", "dV (Volts)", "Record point if change is less than dV over a period of dt", 0.001, ">=", 100, "<=");
+            PolDeltaLinear = new Param.ParamF(0.1, "Pol Delta Linear", "", "Amps/Point", "Current step size", 0.001, ">=", 100, "<=");
+            PolDeltaLog = new Param.ParamI( 5, "Pol Delta Log", "", "Points/Decade", "Selects number of steps per decade of current", 1, ">=", 100, "<=");
+            SlopeDeltaPol = new Param.ParamF(0.005, "Slope Delta Pol", "", "dV (Volts)", "Record point if change is less than dV over a period of dt", 0.001, ">=", 100, "<=");
             // The lower limit of 10 s keeps the averaging count computed in RunStart at its cap of
             // 50 whenever dV/dt is used.
-            SlopeDeltaTime = new JalteMex.Param.ParamF(10, "Slope Delta Time", "", "dt (Sec)", "Record point if change is less than dV over a period of dt", 10, ">=", 1000000, "<=");
-            SlopeDeltaUse = new JalteMex.Param.ParamB(false, "Slope Delta Use", "", "Use dV/dt", "Take point if voltage change is slower than specified rate");
+            SlopeDeltaTime = new Param.ParamF(10, "Slope Delta Time", "", "dt (Sec)", "Record point if change is less than dV over a period of dt", 10, ">=", 1000000, "<=");
+            SlopeDeltaUse = new Param.ParamB(false, "Slope Delta Use", "", "Use dV/dt", "Take point if voltage change is slower than specified rate");
 
-            EType = new JalteMex.Param.ParamC(eVoltageEType.Ref, "E type", "", "", "", ["E", "E Comp."], [eVoltageEType.Ref, eVoltageEType.Comp]);
-            TermType = new JalteMex.Param.ParamC(eScanTerm.None, "Terminate Type", "", "Termination Type", "", ["None", "Reverse Scan", "Terminate Scan"], [eScanTerm.None, eScanTerm.Reverse, eScanTerm.Terminate]);
+            EType = new Param.ParamC(eVoltageEType.Ref, "E type", "", "", "", ["E", "E Comp."], [eVoltageEType.Ref, eVoltageEType.Comp]);
+            TermType = new Param.ParamC(eScanTerm.None, "Terminate Type", "", "Termination Type", "", ["None", "Reverse Scan", "Terminate Scan"], [eScanTerm.None, eScanTerm.Reverse, eScanTerm.Terminate]);
             // TermPol is limited like a potential, but RunSave compares it with the measured
             // current channel.
-            TermPol = new JalteMex.Param.ParamF(0.3, "Terminate Pol", "", "when Potential < (Volts)", "", limE);
+            TermPol = new Param.ParamF(0.3, "Terminate Pol", "", "when Potential < (Volts)", "", limE);
             //ranges must be auto
-            RangeI = new JalteMex.Param.ParamC(eRangeI.NoChange, "Current Range", "Range", "I Range", "Select the current range for this experiment",
+            RangeI = new Param.ParamC(eRangeI.NoChange, "Current Range", "Range", "I Range", "Select the current range for this experiment",
                 IIO.LoadRateIAutoComboText(), IIO.LoadRateIAutoComboEnum());
         }
 
@@ -75,74 +76,74 @@ namespace FuelCell5.ViewModels
         {
             IsScanC = prev.IsScanC;
             ShowIRange = false; // hide the range selection
-            Pol1 = new JalteMex.Param.ParamF(prev.Pol1);
-            Pol1Type = new JalteMex.Param.ParamC(prev.Pol1Type);
-            Pol2 = new JalteMex.Param.ParamF(prev.Pol2);
-            Pol2Type = new JalteMex.Param.ParamC(prev.Pol2Type);
-            Pol2Use = new JalteMex.Param.ParamB(prev.Pol2Use);
-            Pol3 = new JalteMex.Param.ParamF(prev.Pol3);
-            Pol3Type = new JalteMex.Param.ParamC(prev.Pol3Type);
-            Pol3Use = new JalteMex.Param.ParamB(prev.Pol3Use);
-            Pol4 = new JalteMex.Param.ParamF(prev.Pol4);
-            Pol4Type = new JalteMex.Param.ParamC(prev.Pol4Type);
-            Duration = new JalteMex.Param.ParamF(prev.Duration);
-            DurationType = new JalteMex.Param.ParamC(prev.DurationType);
-            ScanType = new JalteMex.Param.ParamC(prev.ScanType);
-            PolDeltaLinear = new JalteMex.Param.ParamF(prev.PolDeltaLinear);
-            PolDeltaLog = new JalteMex.Param.ParamI(prev.PolDeltaLog);
-            SlopeDeltaPol = new JalteMex.Param.ParamF(prev.SlopeDeltaPol);
-            SlopeDeltaTime = new JalteMex.Param.ParamF(prev.SlopeDeltaTime);
-            SlopeDeltaUse = new JalteMex.Param.ParamB(prev.SlopeDeltaUse);
-            EType = new JalteMex.Param.ParamC(prev.EType);
-            TermType = new JalteMex.Param.ParamC(prev.TermType);
-            TermPol = new JalteMex.Param.ParamF(prev.TermPol);
-            RangeI = new JalteMex.Param.ParamC(prev.RangeI);
+            Pol1 = new Param.ParamF(prev.Pol1);
+            Pol1Type = new Param.ParamC(prev.Pol1Type);
+            Pol2 = new Param.ParamF(prev.Pol2);
+            Pol2Type = new Param.ParamC(prev.Pol2Type);
+            Pol2Use = new Param.ParamB(prev.Pol2Use);
+            Pol3 = new Param.ParamF(prev.Pol3);
+            Pol3Type = new Param.ParamC(prev.Pol3Type);
+            Pol3Use = new Param.ParamB(prev.Pol3Use);
+            Pol4 = new Param.ParamF(prev.Pol4);
+            Pol4Type = new Param.ParamC(prev.Pol4Type);
+            Duration = new Param.ParamF(prev.Duration);
+            DurationType = new Param.ParamC(prev.DurationType);
+            ScanType = new Param.ParamC(prev.ScanType);
+            PolDeltaLinear = new Param.ParamF(prev.PolDeltaLinear);
+            PolDeltaLog = new Param.ParamI(prev.PolDeltaLog);
+            SlopeDeltaPol = new Param.ParamF(prev.SlopeDeltaPol);
+            SlopeDeltaTime = new Param.ParamF(prev.SlopeDeltaTime);
+            SlopeDeltaUse = new Param.ParamB(prev.SlopeDeltaUse);
+            EType = new Param.ParamC(prev.EType);
+            TermType = new Param.ParamC(prev.TermType);
+            TermPol = new Param.ParamF(prev.TermPol);
+            RangeI = new Param.ParamC(prev.RangeI);
         }
 
         [ObservableProperty]
-        private JalteMex.Param.ParamF? pol1;
+        private Param.ParamF? pol1;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? pol1Type;
+        private Param.ParamC? pol1Type;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? pol2;
+        private Param.ParamF? pol2;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? pol2Type;
+        private Param.ParamC? pol2Type;
         [ObservableProperty]
-        private JalteMex.Param.ParamB? pol2Use;
+        private Param.ParamB? pol2Use;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? pol3;
+        private Param.ParamF? pol3;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? pol3Type;
+        private Param.ParamC? pol3Type;
         [ObservableProperty]
-        private JalteMex.Param.ParamB? pol3Use;
+        private Param.ParamB? pol3Use;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? pol4;
+        private Param.ParamF? pol4;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? pol4Type;
+        private Param.ParamC? pol4Type;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? rangeI;
+        private Param.ParamC? rangeI;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? duration;
+        private Param.ParamF? duration;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? durationType;
+        private Param.ParamC? durationType;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? scanType;
+        private Param.ParamC? scanType;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? polDeltaLinear;
+        private Param.ParamF? polDeltaLinear;
         [ObservableProperty]
-        private JalteMex.Param.ParamI? polDeltaLog;
+        private Param.ParamI? polDeltaLog;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? slopeDeltaPol;
+        private Param.ParamF? slopeDeltaPol;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? slopeDeltaTime;
+        private Param.ParamF? slopeDeltaTime;
         [ObservableProperty]
-        private JalteMex.Param.ParamB? slopeDeltaUse;                                                                  //use slopeDelta to pick when to step
+        private Param.ParamB? slopeDeltaUse;                                                                  //use slopeDelta to pick when to step
         [ObservableProperty]
-        private JalteMex.Param.ParamC? termType;
+        private Param.ParamC? termType;
         [ObservableProperty]
-        private JalteMex.Param.ParamF? termPol;
+        private Param.ParamF? termPol;
         [ObservableProperty]
-        private JalteMex.Param.ParamC? eType;
+        private Param.ParamC? eType;
         [ObservableProperty]
         private bool isScanC;
         [ObservableProperty]

@@ -6,42 +6,43 @@ namespace FuelCell5.ViewModels
     using System.Linq;
     using FuelCell5.Models;
     using JalteMex;
+    using Param = JalteMex.Param;
     using JalteMex.Utils;
     using static JalteMex.Utils.MsgUtils;
 
     public partial class ExpPstatZFreq_DVM : ExpItem
     {
         [ObservableProperty]
-        private JalteMex.Param.ParamC rangeI;
+        private Param.ParamC rangeI;
         [ObservableProperty]
-        private JalteMex.Param.ParamC bandwidth;
+        private Param.ParamC bandwidth;
         [ObservableProperty]
-        private JalteMex.Param.ParamF integSeconds;
+        private Param.ParamF integSeconds;
         [ObservableProperty]
-        private JalteMex.Param.ParamI integCycles;
+        private Param.ParamI integCycles;
         [ObservableProperty]
-        private JalteMex.Param.ParamC amplType;
+        private Param.ParamC amplType;
         [ObservableProperty]
-        private JalteMex.Param.ParamF amplmV;
+        private Param.ParamF amplmV;
         [ObservableProperty]
-        private JalteMex.Param.ParamF amplmA;
+        private Param.ParamF amplmA;
         [ObservableProperty]
-        private JalteMex.Param.ParamC rangeV1, rangeV2;
+        private Param.ParamC rangeV1, rangeV2;
         [ObservableProperty]
-        private JalteMex.Param.ParamC linLogType;
+        private Param.ParamC linLogType;
         [ObservableProperty]
-        private JalteMex.Param.ParamC linearType;
+        private Param.ParamC linearType;
         [ObservableProperty]
-        private JalteMex.Param.ParamF linearInterval;
+        private Param.ParamF linearInterval;
         [ObservableProperty]
-        private JalteMex.Param.ParamC logType;
+        private Param.ParamC logType;
         [ObservableProperty]
-        private JalteMex.Param.ParamF logInterval;
+        private Param.ParamF logInterval;
         [ObservableProperty]
-        private JalteMex.Param.ParamF freqInit, freqFinal;
+        private Param.ParamF freqInit, freqFinal;
         [ObservableProperty]
-        private JalteMex.Param.ParamS freqListText;
-        private JalteMex.Param.ParamI objFreqCnt;
+        private Param.ParamS freqListText;
+        private Param.ParamI objFreqCnt;
         private List<double> lstFrq;
         double ampl;
 
@@ -49,44 +50,44 @@ namespace FuelCell5.ViewModels
         {
             ExpType = eExpType.PstatZFreq;
 
-            DataFileH.DataSaveMultiple = new JalteMex.Param.ParamC(eSaveType.Single, "Save Multiple", "Save", "Save in",
+            DataFileH.DataSaveMultiple = new Param.ParamC(eSaveType.Single, "Save Multiple", "Save", "Save in",
                 "Save each repeat in a seperate file", ["Single File", "Separate Files", "Separate Cycles"],
                 [eSaveType.Single, eSaveType.Separate, eSaveType.Cycle]);
 
-            IntegSeconds = new JalteMex.Param.ParamF(0.5, "Integration Seconds", "", "Integration Time (Seconds)", "", 0, ">", 0, null);
-            IntegCycles = new JalteMex.Param.ParamI(3, "Integration Cycles", "", "Minimum Integration Cycles", "Minimum number of cycles for each measurement ", 0, ">", 0, null);
-            RangeI = new JalteMex.Param.ParamC(ePstatRangeI.High, "Current Range", "Range", "I Range", "Select the current range for this experiment",
+            IntegSeconds = new Param.ParamF(0.5, "Integration Seconds", "", "Integration Time (Seconds)", "", 0, ">", 0, null);
+            IntegCycles = new Param.ParamI(3, "Integration Cycles", "", "Minimum Integration Cycles", "Minimum number of cycles for each measurement ", 0, ">", 0, null);
+            RangeI = new Param.ParamC(ePstatRangeI.High, "Current Range", "Range", "I Range", "Select the current range for this experiment",
                 IIO.PstatRateIComboText(), IIO.PstatRateIComboEnum());
-            Bandwidth = new JalteMex.Param.ParamC(ePstatBandwidth.High, "Bandwidth", "", "", "",
+            Bandwidth = new Param.ParamC(ePstatBandwidth.High, "Bandwidth", "", "", "",
                 ["High", "Low"], [ePstatBandwidth.High, ePstatBandwidth.Low]);
-            AmplType = new JalteMex.Param.ParamC(ePstatZAmplType.AmplmV, "PGMode", "", "", "",
+            AmplType = new Param.ParamC(ePstatZAmplType.AmplmV, "PGMode", "", "", "",
                 ["Pstat - Apply AC voltage", "Gstat - Apply AC current"], [ePstatZAmplType.AmplmV, ePstatZAmplType.AmplmA]);
-            AmplmV = new JalteMex.Param.ParamF(10, "Ampl V", "", "Amplitude (mV)", "", 0.1, ">=",1000, "<=");
-            AmplmA = new JalteMex.Param.ParamF(10, "Ampl A", "", "Amplitude (mA)", "", 0.001, ">=", 1000, "<=");
-            RangeV1 = new JalteMex.Param.ParamC(eFraRange.Auto50mVMinimum, "Range V1", "", "V1 Range", "",
+            AmplmV = new Param.ParamF(10, "Ampl V", "", "Amplitude (mV)", "", 0.1, ">=",1000, "<=");
+            AmplmA = new Param.ParamF(10, "Ampl A", "", "Amplitude (mA)", "", 0.001, ">=", 1000, "<=");
+            RangeV1 = new Param.ParamC(eFraRange.Auto50mVMinimum, "Range V1", "", "V1 Range", "",
                 ["Auto: 50 mV Min", "Auto: 500 mV Min", "Fixed: 50 mV", "Fixed: 500 mV", "Fixed: 5 V"],
                 [eFraRange.Auto50mVMinimum, eFraRange.Auto500mVMinimum, eFraRange.Fixed50mV, eFraRange.Fixed500mV, eFraRange.Fixed5V]);
-            RangeV2 = new JalteMex.Param.ParamC(eFraRange.Auto50mVMinimum, "Range V2", "", "V2 Range", "",
+            RangeV2 = new Param.ParamC(eFraRange.Auto50mVMinimum, "Range V2", "", "V2 Range", "",
                 ["Auto: 50 mV Min", "Auto: 500 mV Min", "Fixed: 50 mV", "Fixed: 500 mV", "Fixed: 5 V"],
                 [eFraRange.Auto50mVMinimum, eFraRange.Auto500mVMinimum, eFraRange.Fixed50mV, eFraRange.Fixed500mV, eFraRange.Fixed5V]);
 
-            LinLogType = new JalteMex.Param.ParamC(eZSweepType.Logarithmic, "LinLog Type", "", "Sweep Type", "",
+            LinLogType = new Param.ParamC(eZSweepType.Logarithmic, "LinLog Type", "", "Sweep Type", "",
                 ["Linear", "Logarithmic", "Freq. List"],
                 [eZSweepType.Linear, eZSweepType.Logarithmic, eZSweepType.List]);
-            LinearType = new JalteMex.Param.ParamC(eZLinearType.HertzPerStep, "Linear Type", "", "", "",
+            LinearType = new Param.ParamC(eZLinearType.HertzPerStep, "Linear Type", "", "", "",
                 ["Hertz Per Step", "Steps Per Sweep"],
                 [eZLinearType.HertzPerStep, eZLinearType.StepsPerSweep]);
-            LinearInterval = new JalteMex.Param.ParamF(1, "Linear Interval", "", "Linear Interval", "", 0.001, ">=", 10000, "<=");
-            LogType = new JalteMex.Param.ParamC(eZLogType.StepsPerDecade, "Log Type", "", "", "",
+            LinearInterval = new Param.ParamF(1, "Linear Interval", "", "Linear Interval", "", 0.001, ">=", 10000, "<=");
+            LogType = new Param.ParamC(eZLogType.StepsPerDecade, "Log Type", "", "", "",
                 ["Steps/Decade", "Steps/Octave", "Steps/Sweep", "Ratio"],
                 [eZLogType.StepsPerDecade, eZLogType.StepsPerOctave, eZLogType.StepsPerSweep, eZLogType.Ratio]);
-            LogInterval = new JalteMex.Param.ParamF(10, "Log Interval", "", "Log Interval", "", 1, ">=", 1000, "<=");
-            FreqInit = new JalteMex.Param.ParamF(1000, "Freq Initial", "", "Initial Frequency (Hz)", "",
+            LogInterval = new Param.ParamF(10, "Log Interval", "", "Log Interval", "", 1, ">=", 1000, "<=");
+            FreqInit = new Param.ParamF(1000, "Freq Initial", "", "Initial Frequency (Hz)", "",
                 Models.InstrInfo.GetInstance.PstatZFreq);
-            FreqFinal = new JalteMex.Param.ParamF(0.1, "Freq Final", "", "Final Frequency (Hz)", "",
+            FreqFinal = new Param.ParamF(0.1, "Freq Final", "", "Final Frequency (Hz)", "",
                 Models.InstrInfo.GetInstance.PstatZFreq);
-            FreqListText = new JalteMex.Param.ParamS("", "Freq List Text", "", "Frequency List Text", "");
-            objFreqCnt = new JalteMex.Param.ParamI(0, "Freq List", "", "Frequency List", "", 0, ">=", 100, "<=");
+            FreqListText = new Param.ParamS("", "Freq List Text", "", "Frequency List Text", "");
+            objFreqCnt = new Param.ParamI(0, "Freq List", "", "Frequency List", "", 0, ">=", 100, "<=");
             lstFrq = new List<double>();
 
             DialogResult = false;
@@ -94,24 +95,24 @@ namespace FuelCell5.ViewModels
 
         public ExpPstatZFreq_DVM(ExpPstatZFreq_DVM prev) : base(prev)
         {
-            IntegSeconds = new JalteMex.Param.ParamF(prev.IntegSeconds);
-            IntegCycles = new JalteMex.Param.ParamI(prev.IntegCycles);
-            RangeI = new JalteMex.Param.ParamC(prev.RangeI);
-            Bandwidth = new JalteMex.Param.ParamC(prev.Bandwidth);
-            AmplType = new JalteMex.Param.ParamC(prev.AmplType);
-            AmplmV = new JalteMex.Param.ParamF(prev.AmplmV);
-            AmplmA = new JalteMex.Param.ParamF(prev.AmplmA);
-            RangeV1 = new JalteMex.Param.ParamC(prev.RangeV1);
-            RangeV2 = new JalteMex.Param.ParamC(prev.RangeV2);
-            LinLogType = new JalteMex.Param.ParamC(prev.LinLogType);
-            LinearType = new JalteMex.Param.ParamC(prev.LinearType);
-            LinearInterval = new JalteMex.Param.ParamF(prev.LinearInterval);
-            LogType = new JalteMex.Param.ParamC(prev.LogType);
-            LogInterval = new JalteMex.Param.ParamF(prev.LogInterval);
-            FreqInit = new JalteMex.Param.ParamF(prev.FreqInit);
-            FreqFinal = new JalteMex.Param.ParamF(prev.FreqFinal);
-            FreqListText = new JalteMex.Param.ParamS(prev.FreqListText);
-            objFreqCnt = new JalteMex.Param.ParamI(prev.objFreqCnt);
+            IntegSeconds = new Param.ParamF(prev.IntegSeconds);
+            IntegCycles = new Param.ParamI(prev.IntegCycles);
+            RangeI = new Param.ParamC(prev.RangeI);
+            Bandwidth = new Param.ParamC(prev.Bandwidth);
+            AmplType = new Param.ParamC(prev.AmplType);
+            AmplmV = new Param.ParamF(prev.AmplmV);
+            AmplmA = new Param.ParamF(prev.AmplmA);
+            RangeV1 = new Param.ParamC(prev.RangeV1);
+            RangeV2 = new Param.ParamC(prev.RangeV2);
+            LinLogType = new Param.ParamC(prev.LinLogType);
+            LinearType = new Param.ParamC(prev.LinearType);
+            LinearInterval = new Param.ParamF(prev.LinearInterval);
+            LogType = new Param.ParamC(prev.LogType);
+            LogInterval = new Param.ParamF(prev.LogInterval);
+            FreqInit = new Param.ParamF(prev.FreqInit);
+            FreqFinal = new Param.ParamF(prev.FreqFinal);
+            FreqListText = new Param.ParamS(prev.FreqListText);
+            objFreqCnt = new Param.ParamI(prev.objFreqCnt);
             lstFrq = new List<double>();
             foreach (double d in prev.lstFrq)
                 lstFrq.Add(d);
