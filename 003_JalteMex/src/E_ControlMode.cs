@@ -4,7 +4,7 @@ namespace JalteMex;
 public enum E_ControlMode
 {
 	/// <summary>
-	/// Kept at -1, outside the 0 to 4 range of the real modes, so unset never reads as Current.
+	/// Kept at -1, outside the 0 to 5 range of the real modes, so unset never reads as Current.
 	/// </summary>
 	None = -1,
 
@@ -31,6 +31,11 @@ public enum E_ControlMode
 	/// <summary>
 	///     Innenwiderstand
 	/// </summary>
-	PotentialIR = 4
+	PotentialIR = 4,
+
+	/// <summary>
+	///     Impedanzmessung: the analyser drives the load during a sweep
+	/// </summary>
+	Impedance = 5
 }
 #pragma warning restore format

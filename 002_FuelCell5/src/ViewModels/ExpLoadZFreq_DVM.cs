@@ -514,9 +514,9 @@ namespace FuelCell5.ViewModels
                     break;
             }
 
-            // Load control is turned off before the sweep mode starts, so the analyser drives the
-            // load during the sweep.
-            aRunState.ControlMode = E_ControlMode.None;
+            // Load control is handed to the analyser before the sweep mode starts, so it drives
+            // the load during the sweep.
+            aRunState.ControlMode = E_ControlMode.Impedance;
             aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.I);
             aRunState.torvavo890.SetMeasRate(0.1, 0.1, 0, 0, false, false, 10);
             aRunState.torvavo890.Set880SweepMode(1);
