@@ -83,6 +83,21 @@ namespace System.Windows.Controls
             MarkContainer(element, item);
         }
 
+        protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
+        {
+            base.OnItemsChanged(e);
+            Unselect(e);
+        }
+
+        /// <summary>Drops the items that left the tree (removed or replaced in their collection)
+        /// from the selection.</summary>
+        internal void Unselect(NotifyCollectionChangedEventArgs e)
+        {
+            if (e.Action is NotifyCollectionChangedAction.Remove or NotifyCollectionChangedAction.Replace)
+                foreach (object item in e.OldItems!)
+                    SelectedItems?.Remove(item);
+        }
+
         private static void OnSelectedItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var tree = (TreeViewEx)d;
@@ -261,8 +276,17 @@ namespace System.Windows.Controls
             ParentTree?.MarkContainer(element, item);
         }
 
+        protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
+        {
+            base.OnItemsChanged(e);
+            ParentTree?.Unselect(e);
+        }
+
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
+            // A double click goes on unhandled to the tree's MouseBinding.
+            if (e.ClickCount == 2)
+                return;
             // Clicks on the expander or on a child item come here handled.
             bool handled = e.Handled;
             base.OnMouseLeftButtonDown(e);

@@ -24,6 +24,19 @@ public class JalteMexTests
     }
 
     [Fact]
+    public void ParamIAndF_EmptyTextKeepsValueAndOutOfRangeTextIsReadAsValidateReadsIt()
+    {
+        var i = new ParamI(3, "S", "s", "L", "", 0, ">=", 100, "<=");
+        var f = new ParamF(3.5, "S", "s", "L", "", 0, ">=", 100, "<=");
+        i.Text = f.Text = "";
+        Assert.Equal((3, 3.5), (i.Value, f.Value));
+        Assert.Equal("Value is required!", i.GetErrors(nameof(ParamI.Text)).Single().ErrorMessage);
+        Assert.Equal("Value is required!", f.GetErrors(nameof(ParamF.Text)).Single().ErrorMessage);
+        i.Text = f.Text = "150,5";
+        Assert.Equal((150, 150.5), (i.Value, f.Value));
+    }
+
+    [Fact]
     public void ParamNumber_ValidateLimitHonoursStrictAndOpenSides()
     {
         var strict = new ParamI(5, "S", "s", "L", "", 0, ">", 9, "<=");

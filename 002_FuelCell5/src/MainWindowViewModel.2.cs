@@ -118,6 +118,7 @@ namespace FuelCell5
             this.ExpAux892Limits = this.instrInfoOptions.GetIniExpAux892Limits();
             this.ExpAuxPLC = this.instrInfoOptions.GetIniExpAuxPLC();
             this.ExpFRA = this.instrInfoOptions.GetIniExpFRA();
+            this.UpdateZViewShares();
             this.ExpPstatLimits = this.instrInfoOptions.GetIniExpPstatLimits();
             this.ExpPSLimits = this.instrInfoOptions.GetIniExpPSLimits();
             // The label follows the boost flag of the power supply limits, and PSLimits_Changed
@@ -125,6 +126,7 @@ namespace FuelCell5
             this.LoadLabel = this.ExpPSLimits.BoostIsOn.Value ? "Load + Voltage Boost" : "Load";
 
             this.alarmGenerator = new AlarmGenerator();
+            this.alarmGenerator.UpdateDictionary();
             this.BaseDataFileName = new BaseDataFile_DVM(this.dialogService);
             this.acquire = this.instrInfo.Acquire;
             this.RecentSetupFileList = new ObservableCollection<string>(this.instrInfoOptions.RecentSetupFiles);
@@ -317,8 +319,14 @@ namespace FuelCell5
                 this.acquire.QueueToAcquire.Enqueue(new qExpFRA(this.ExpFRA));
             }
 
-            // The shares are updated whether the dialog was accepted or cancelled. Each load
-            // measurement flag only counts while EnableLoadFra is set.
+            // The shares are updated whether the dialog was accepted or cancelled.
+            this.UpdateZViewShares();
+        }
+
+        /// <summary>Opens the Z-View blocks of the impedance channels measured; each load
+        /// measurement flag only counts while EnableLoadFra is set.</summary>
+        private void UpdateZViewShares()
+        {
             this.instrInfoOptions.zView.UpdateShares(this.instrInfoOptions.EnableLoadFra && this.instrInfoOptions.Mwvm.ExpFRA.MeasureWhole.Value,
                             this.instrInfoOptions.EnableLoadFra && this.instrInfoOptions.Mwvm.ExpFRA.MeasureRef1.Value,
                             this.instrInfoOptions.EnableLoadFra && this.instrInfoOptions.Mwvm.ExpFRA.MeasureRef2.Value,

@@ -78,6 +78,7 @@ namespace FuelCell5 {
                 }
                 // The new item takes the parent of the selected item beside it.
                 exp.parent = selected.parent;
+                instrInfoOptions.Modified = true;
                 return;
             }
             foreach(var p in parent) 

@@ -149,10 +149,7 @@ namespace JalteMex.Param
                 return "Value is required!";
             try
             {
-                value = (T)Convert.ChangeType(
-                    Convert.ToDouble(strValue.Replace(",", "."), CultureInfo.GetCultureInfo("en-US")),
-                    typeof(T)
-                    );
+                value = Parse(strValue);
             }
             catch
             {
@@ -165,6 +162,12 @@ namespace JalteMex.Param
                 Value = value;
             return res;
         }
+
+        /// <summary>Validate's reading of a number: ',' or '.' as the decimal mark, en-US rules.</summary>
+        protected T Parse(string strValue) => (T)Convert.ChangeType(
+                    Convert.ToDouble(strValue.Replace(",", "."), CultureInfo.GetCultureInfo("en-US")),
+                    typeof(T)
+                    );
     }
 
     public class ParamI : ParamNumber<int>
@@ -219,10 +222,11 @@ namespace JalteMex.Param
                     return ValidationResult.Success;
                 else
                 {
-                    // On a failed check Value still changes. A format error stores int.MinValue,
-                    // while an out-of-limit number is stored as typed so the field keeps showing
-                    // it.
-                    _this.Value = msg == "Incorrect numeric format!" ? int.MinValue : Convert.ToInt32(val);
+                    // On a failed check Value still changes, except for an empty text. A format
+                    // error stores int.MinValue, while an out-of-limit number is stored as Validate
+                    // reads it so the field keeps showing it.
+                    if (msg != "Value is required!")
+                        _this.Value = msg == "Incorrect numeric format!" ? int.MinValue : _this.Parse(val);
                     return new ValidationResult(msg);                    
                 }
             }
@@ -273,8 +277,10 @@ namespace JalteMex.Param
                     return ValidationResult.Success;
                 else
                 {
-                    // A format error stores NaN, while an out-of-limit number is stored as typed.
-                    _this.Value = msg == "Incorrect numeric format!" ? double.NaN : Convert.ToDouble(val);
+                    // An empty text leaves Value; a format error stores NaN, while an out-of-limit
+                    // number is stored as Validate reads it.
+                    if (msg != "Value is required!")
+                        _this.Value = msg == "Incorrect numeric format!" ? double.NaN : _this.Parse(val);
                     return new ValidationResult(msg);
                 }
             }
