@@ -85,6 +85,8 @@ public class ExeServerTests : IDisposable
         Assert.True(Sent("SF A .5000 .1000"));
         // At 60 a minute the ramp steps about 1 a second.
         Assert.Contains(dev.Lines, l => l.StartsWith("MINF A 1."));
+        // The main tank's flow is worked out with the gas on.
+        Assert.True(Until(() => Get(new MsgGetReformAFlow())[6] > 0));
         // Disconnect zeroes the flows before it returns.
         Assert.True(server.Disconnect(Serial));
         Assert.Equal("SF A 0.000 0.000", dev.Lines.Last(l => l.StartsWith("SF A")));
@@ -101,7 +103,7 @@ public class ExeServerTests : IDisposable
         Send(new MsgSetLoadMode { NewMode = 1 }, new MsgSetLoadControl { NewMode = 1, NewValue = 0.7 }, new MsgSetGasMode { NewMode = 1 });
         Assert.True(Until(() => Get(new MsgGetStatus())[5] == 1));
         double[] status = Get(new MsgGetStatus());
-        Assert.Equal(14, status.Length);
+        Assert.Equal(15, status.Length);
         Assert.Equal([1, 0.7, 0, 1], status[2..6]);
 
         // Readings fill the saved points; the status gives the newest index.
@@ -143,8 +145,10 @@ public class ExeServerTests : IDisposable
     public void BadMessages_GetTheErrorReply_AndDisconnectEndsTheThread()
     {
         Connect();
+        // A refused Connect counts too, since the client disconnects after it (sn 0).
         int refs = server.GetRefCount();
         Assert.Equal(0, server.Connect(Path.Combine(dir, "missing.ini")));
+        Assert.False(server.Disconnect(0));
         Assert.Equal(refs, server.GetRefCount());
 
         Assert.StartsWith("Message not", server.UniMsg(Serial, "{not json"));
@@ -157,6 +161,23 @@ public class ExeServerTests : IDisposable
         int count = dev.Lines.Count;
         Thread.Sleep(100);
         Assert.Equal(count, dev.Lines.Count);
+    }
+
+    [Fact]
+    public void Disconnect_ReturnsInTest890UsbMode_WhereNoLoadThreadRuns()
+    {
+        Connect("Test890USB=1\n");
+        Assert.True(Task.Run(() => server.Disconnect(Serial)).Wait(5000));
+    }
+
+    [Fact]
+    public void ImpedanceControlMode_WithTheLoadOn_KeepsTheLoadThreadRunning()
+    {
+        Connect();
+        Send(new MsgSetLoadMode { NewMode = 1 }, new MsgSetLoadControl { NewMode = (int)JalteMex.E_ControlMode.Impedance, NewValue = 0.5 });
+        Assert.True(Until(() => Get(new MsgGetStatus())[2] == 5));
+        int count = dev.Lines.Count;
+        Assert.True(Until(() => dev.Lines.Count > count + 10));
     }
 
     [Fact]

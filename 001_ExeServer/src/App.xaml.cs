@@ -74,7 +74,8 @@ namespace ExeServer
 
         /// <summary>
         /// The LocalServer is disposed as soon as Run returns, whether it returns normally or by an
-        /// exception.
+        /// exception. Run returns on LocalServer.Shutdown, when the last client of a server a client
+        /// started leaves, and the program then ends.
         /// </summary>
         private static void OnDoWork(object? sender, System.ComponentModel.DoWorkEventArgs e) {
             // In-proc COM Local server             
@@ -82,6 +83,7 @@ namespace ExeServer
                 inprocAsynch.RegisterClass<Server>(ContractGuids.ServerClassGuid);
                 inprocAsynch.Run();              //Start COM Local server
                 }
+            Current.Dispatcher.Invoke(() => Current.Shutdown());
             }
 
         protected override void OnStartup(StartupEventArgs e) {           

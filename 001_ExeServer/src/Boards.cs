@@ -1016,12 +1016,12 @@ namespace ExeServer
             {
                 //waits for the thread to exit
                 rslt = LoadsDict.TryRemove(sn, out Load890 l);
-                if (l != null)
+                if (l?.loadThread != null)
                 {
                     bool isDisc = false;
                     // This polls every millisecond, under DisconnectLock, until the worker sets
                     // IsDisconnected. There is no timeout, so the caller blocks for as long as the
-                    // worker keeps running.
+                    // worker keeps running. A load with no worker (Test890USB mode) is not waited for.
                     while (!isDisc)
                     {
                         Thread.Sleep(1);

@@ -162,8 +162,8 @@ namespace ExeServer
         }
 
         /// <summary>
-        /// Checks whether the flow at operating current lastI fits the span of each controller. It
-        /// only clears IsValid and never sets it back to true.
+        /// Works out each tank's flow at operating current lastI and checks whether it fits the span
+        /// of each controller. It only clears IsValid and never sets it back to true.
         /// </summary>
         public void DoMixTest(double lastI)
         {
@@ -215,6 +215,10 @@ namespace ExeServer
             }
             else
                 defaultMixFlow = value;
+
+            // Each tank's flow: the main tank's share and each mix tank's, 0 with the gas off.
+            foreach (var tank in TankList)
+                CalcMeasuredFlow(tank, !_da.ls.IsGasOn ? 0 : tank == mainTank ? defaultMixFlow : (int)tank.GasType is >= 0 and <= 4 ? mixFlow[(int)tank.GasType] : 0);
 
             // With no main tank there is nothing to check, but mix tanks found past their span
             // have already cleared IsValid.

@@ -57,13 +57,13 @@ namespace ExeServer
 		}
 
 		/// <summary>
-		/// Each successful call adds one reference, to be matched by one Disconnect.
+		/// Each call adds one reference, refused or not, to be matched by one Disconnect: the client
+		/// disconnects after a refused Connect too.
 		/// </summary>
 		int IServer890.Connect(string aFcIni)
 		{
 			var n = LoadBase.CreateLoad(aFcIni);
-			if (n != 0)
-				RefCount++;
+			RefCount++;
 			cmsLogCategory($"Running {nameof(Server)}.{nameof(IServer890.Connect)} RefCount:{RefCount}");
 			return n;
 		}

@@ -136,7 +136,8 @@ namespace ExeServer
                         return JsonSerializer.Serialize(new double[] { 0, lh.lc.SN, lh.lc.RomVersion, lh.lg.Anode.EnableMix ? 1 : 0, lh.lg.Cathode.EnableMix ? 1 : 0 });
                     case MsgGetStatus m:
                         double[] status = [0, ls.IsLoadOn ? 1 : 0, (int)ls.ControlMode, ls.ControlValue, ls.ControlLoadE, ls.IsGasOn ? 1 : 0, 0, 0,
-                            (int)lh.la.AlarmType, (uint)lh.la.AlarmCell, (int)lh.la.AlarmDigital, lh.la.RawAlarm, ls.MeasureState.GetFakeQueueIndex(), ls.IsPressureOn ? 1 : 0];
+                            (int)lh.la.AlarmType, (uint)lh.la.AlarmCell, (int)lh.la.AlarmDigital, lh.la.RawAlarm, ls.MeasureState.GetFakeQueueIndex(), ls.IsPressureOn ? 1 : 0,
+                            ps?.ResultPoint().PSOn == true ? 1 : 0];
                         // The client keeps the alarms it has read, so they are cleared before the next
                         // polling round when it asks.
                         if (m.ClearAlarms) ls.ClearAlarms = true;

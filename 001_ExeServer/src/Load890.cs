@@ -80,15 +80,16 @@ namespace ExeServer
         }
 
         /// <summary>
-        /// Zeroes the gas flows, stops the power supply's thread (a foreground thread that would
-        /// keep the server running) and frees the chiller's port for the next Connect, then lets
-        /// LoadBase.Disconnect return.
+        /// Zeroes the gas flows, stops the power supply's and the potentiostat's threads (foreground
+        /// threads that would keep the server running) and frees the chiller's port for the next
+        /// Connect, then lets LoadBase.Disconnect return.
         /// </summary>
         protected override void DoDisconnect()
         {
             lock (lcomms)
                 lh.lg.DoDisconnect();
             ps?.Disconnect();
+            pstat?.MsgAsyncQueue.Enqueue(new MsgTerminate());
             ChillerComPort?.Close();
             lock (DisconnectLock)
                 IsDisconnected = true;

@@ -174,7 +174,7 @@ namespace ExeServer {
         private bool m_IsPstatLocked;
         private bool m_IsPstatLockChanging;
         public readonly ConcurrentQueue<MsgAsyncBase> MsgAsyncQueue = new ConcurrentQueue<MsgAsyncBase>();
-        private readonly Thread m_Thread;
+        private Thread m_Thread;
         private readonly PstatExecutionState m_ExecutionLogic = new PstatExecutionState();
         private readonly double m_Version;
         private readonly int m_SN;
@@ -211,16 +211,6 @@ namespace ExeServer {
                 MainWindowViewModel.LogStatusMessage("Pstat found: " + m_DescriptionG);
             } else
                 throw new Exception($"Pstat not defined: {id} {ver} {sn}");
-            CancellationTokenSource cts = new CancellationTokenSource();
-            CancellationToken ct = cts.Token;
-            // This is a foreground thread, so it keeps the process alive until a terminate message
-            // or cancellation ends its loop. It is created here but only started in Connect, once
-            // Fra and m_Load are set, because the loop uses both.
-            m_Thread = new Thread(() => ThreadExecute(ct)) {
-                Name = m_DescriptionG + " Thread",
-                IsBackground = false,
-                Priority = ThreadPriority.AboveNormal
-            };
         }
         public bool SetZAtten(int aAttenNo) {
             bool aActivityId = aAttenNo == 1;
@@ -1525,9 +1515,9 @@ namespace ExeServer {
         }
         public bool Connect(LoadConfig lc, LoadShared lh) {
             string aCmd = "";
-            // Connect is a one-shot per instance. A second call while available returns false and
-            // does not start the thread again.
-            if (Available) return false;
+            // A second call while the thread runs returns false and does not start it again. Once
+            // a terminate message has ended the thread, Connect starts a new one.
+            if (m_Thread?.IsAlive == true) return false;
             m_Load = lh;
             OutOk(HID_885G.SCAN, "0");
             OutOk(HID_885G.CELL, "0");
@@ -1589,6 +1579,16 @@ namespace ExeServer {
                 fileName, OutIn485, GetScaleIToFRA, GetScaleVToFRA, SetZAtten, SetZMux,
                 GetZamplitudeI, GetZamplitudeV, GetLoadAllowsHFR, GetLoadIsCC);
             DoSaveStatus();
+            CancellationTokenSource cts = new CancellationTokenSource();
+            CancellationToken ct = cts.Token;
+            // This is a foreground thread, so it keeps the process alive until a terminate message
+            // or cancellation ends its loop. It is made here, once Fra and m_Load are set, because
+            // the loop uses both.
+            m_Thread = new Thread(() => ThreadExecute(ct)) {
+                Name = m_DescriptionG + " Thread",
+                IsBackground = false,
+                Priority = ThreadPriority.AboveNormal
+            };
             m_Thread.Start();
             Available = true;
             return true;
