@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using JalteMex;
 using JalteMex.Param;
 using JalteMex.Utils;
 using FuelCell5.Models;
@@ -289,6 +290,31 @@ namespace FuelCell5.ViewModels
             aCfg.Write<double>(MaximumDP.Value, aSection, MaximumDP.NameSave);
             aCfg.Write<bool>(UseIR.Value, aSection, UseIR.NameSave);
             aCfg.Write<bool>(CopyBackground.Value, aSection, CopyBackground.NameSave);
+        }
+
+        /// <summary>
+        /// Sends the cell limits and the cell and aux temperatures with their limits and ramp, and
+        /// moves on without a data file of its own. Shutdown current and power go out as the
+        /// maxima, as in the fixed call at setup; the anode and cathode minima, which no step
+        /// holds, as 0.
+        /// </summary>
+        public override eGoto RunStart(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, List<int> aRpList)
+        {
+            aRunState.torvavo890.SetCellLimits(MinimumE.Value, ShutDownE.Value, MaximumI.Value, MaximumI.Value, MaximumP.Value, MaximumP.Value, CellTempMax.Value);
+            aRunState.TempCellOn = CellTemp.Value;
+            aRunState.TempAuxOn = AuxTemp.Value;
+            aRunState.TempMaxCell = CellTempMax.Value;
+            aRunState.TempMaxAux = AuxTempMax.Value;
+            aRunState.TempMaxDP = MaximumDP.Value;
+            // As in FuelMiscHelper, a latched temperature alarm keeps the values in the run state only.
+            if (!aRunState.TempAlarmLocked)
+            {
+                aRunState.torvavo890.SetTemperature(aRunState.TempCellOn, aRunState.Anode.TempOn, aRunState.Cathode.TempOn, aRunState.TempAuxOn);
+                aRunState.torvavo890.SetTemperatureLimits(aRunState.TempMaxCell, aRunState.Anode.TempMax, aRunState.Cathode.TempMax, aRunState.TempMaxAux);
+                aRunState.torvavo890.SetTemperatureMinLimits(CellTempMin.Value, 0, 0, AuxTempMin.Value);
+                aRunState.torvavo890.SetTemperatureRamp(IIO.EnableCellTempRamp ? CellTempRamp.Value : 0, 0, 0, IIO.EnableAuxTempRamp ? CellTempRamp.Value : 0);
+            }
+            return eGoto.NextStep;
         }
         #endregion
         #endregion

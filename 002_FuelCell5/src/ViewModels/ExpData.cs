@@ -97,6 +97,16 @@ namespace FuelCell5.ViewModels
 
             base.SaveToConfig(aCfg, aSection);
         }
+
+        /// <summary>
+        /// The channels in use become the run's aux 892 list, read into each point and checked
+        /// against their limits in ProcessStatus; the step moves on without a data file of its own.
+        /// </summary>
+        public override eGoto RunStart(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, List<int> aRpList)
+        {
+            aRunState.Active892List = [.. VisibleList];
+            return eGoto.NextStep;
+        }
     }
     #endregion
 
@@ -186,6 +196,17 @@ namespace FuelCell5.ViewModels
             aCfg.Write(CopyBackground.Value, aSection, CopyBackground.NameSave);
 
             base.SaveToConfig(aCfg, aSection);
+        }
+
+        /// <summary>
+        /// Sends each settable channel's setpoint (channels are numbered from 1, as the instrument
+        /// numbers its controls) and moves on without a data file of its own.
+        /// </summary>
+        public override eGoto RunStart(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, List<int> aRpList)
+        {
+            foreach (var item in SetpointList)
+                aRunState.torvavo890.SetAuxControl(item.Index, item.Setpoint.Value);
+            return eGoto.NextStep;
         }
     }
     #endregion

@@ -360,6 +360,18 @@ namespace FuelCell5.ViewModels
         }
 
         /// <summary>
+        /// Sends the HFR point and the impedance inputs to the load's analyser and moves on without
+        /// a data file of its own; with HFR off the interval goes out as 0, which stops it.
+        /// </summary>
+        public override eGoto RunStart(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, List<int> aRpList)
+        {
+            aRunState.torvavo890.Set880HFR(HFRFrequency.Value, HFRAmplPercent.Value, HFRAmplMinI.Value, HFRAmplMaxI.Value, HFRIntegSeconds.Value, IntegCycles.Value,
+                Convert.ToInt32(RangeV1.Value), Convert.ToInt32(RangeV2.Value), UseHFR.Value ? HFRIntervalSeconds.Value : 0);
+            aRunState.torvavo890.Set880Mux(MeasureWhole.Value ? 1 : 0, MeasureRef1.Value ? 1 : 0, MeasureRef2.Value ? 1 : 0);
+            return eGoto.NextStep;
+        }
+
+        /// <summary>
         /// a string that describes this props class
         /// </summary>
         public override string GetDescription

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
+using JalteMex;
 using JalteMex.Param;
 using JalteMex.Utils;
 
@@ -278,6 +279,25 @@ public partial class ExpFuel_DVM : ExpItem {
     CathodeMisc.SaveToConfig(aCfg,aSection);
     CathodePump.SaveToConfig(aCfg,aSection);
     aCfg.Write(CopyBackground.Value,aSection,CopyBackground.NameSave);
+  }
+
+  /// <summary>
+  /// Sends both sides through the helpers and moves on without a data file of its own. The
+  /// multigas helpers go first: they set the correction the gas flows are divided by. Helpers that
+  /// send both sides at once send them right after the cathode's.
+  /// </summary>
+  public override eGoto RunStart(DataStatus aStatus,DataPoint aPoint,ref AcquireRunState aRunState,List<int> aRpList) {
+    AnodeAMG.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    CathodeAMG.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    AnodeGas.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    CathodeGas.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    AnodeMix.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    CathodeMix.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    AnodeMisc.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    CathodeMisc.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    AnodePump.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    CathodePump.RunStart(aStatus,aPoint,ref aRunState,aRpList);
+    return eGoto.NextStep;
   }
 
   /// <summary>

@@ -41,8 +41,8 @@ namespace FuelCell5.ViewModels
 
             FlowUnitsOne = IIO.AnodeFlowUnitsString;
             FlowUnitsBoth = IIO.CathodeFlowUnitsString;
-            // The unit enum is cast to int to get a scale factor. The divisor is its reciprocal
-            // and is used only in file conversion.
+            // The unit enum is cast to int to get a scale factor. The divisor is its reciprocal,
+            // used in file conversion and to send the excess flows in the instrument's units.
             FlowUnitsDivisorAnode = 1d / (int)IIO.AnodeFlowUnits;
             FlowUnitsDivisorCathode = 1d / (int)IIO.CathodeFlowUnits;
 
@@ -438,6 +438,33 @@ namespace FuelCell5.ViewModels
             }
 
             return vOK;
+        }
+
+        /// <summary>
+        /// Sends the gas pressures with their limits and the clamp pressure, and moves on without a
+        /// data file of its own. No step holds a ramp step time, so the ramp goes out per 1 s step.
+        /// The clamp's fuel share is that percentage of the chosen side's pressure, or of the
+        /// higher one.
+        /// </summary>
+        public override eGoto RunStart(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, List<int> aRpList)
+        {
+            aRunState.Anode.Press = AnodePressure.Value;
+            aRunState.Cathode.Press = CathodePressure.Value;
+            aRunState.torvavo890.SetGasPressure(AnodePressure.Value, AnodeExcessFlow.Value * FlowUnitsDivisorAnode, CathodePressure.Value, CathodeExcessFlow.Value * FlowUnitsDivisorCathode,
+                PreSettleTime.Value, PostSettleTime.Value, DifferentialPressureMax.Value, PressureMax.Value,
+                (int)(AnodeIsFixedFlow.Value ? ePressExcessFlowType.Fixed : ePressExcessFlowType.Excess),
+                (int)(CathodeIsFixedFlow.Value ? ePressExcessFlowType.Fixed : ePressExcessFlowType.Excess), PressureRampRate.Value, 1);
+            aRunState.torvavo890.SetGasPressure2(DifferentialPressureMin.Value, PressureMin.Value, 0, 0, 0, 0, 0);
+            double fuelPressure = (ePressClampType)ClampFuelType.Value switch
+            {
+                ePressClampType.Anode => AnodePressure.Value,
+                ePressClampType.Cathode => CathodePressure.Value,
+                _ => Math.Max(AnodePressure.Value, CathodePressure.Value),
+            };
+            aRunState.ClampMin = ClampMin.Value;
+            aRunState.ClampFuel = fuelPressure * ClampFuelPercent.Value / 100;
+            aRunState.torvavo890.SetClampPressure(aRunState.ClampMin, aRunState.ClampFuel, EnableClamp ? 1 : 0);
+            return eGoto.NextStep;
         }
 
         /// <inheritdoc/>

@@ -105,5 +105,91 @@ namespace FuelCell5.ViewModels
         }
 
         public override string GetDescription => base.GetDescription + "; " + string.Join(", ", Segments.Select(s => s.Description));
+
+        /// <summary>
+        /// Queues each segment as its 885 step, then starts the potentiostat. A set segment is a
+        /// static step of no duration and a scan runs from the previous level to its target; a hold
+        /// is a static step at the previous level (0 vs. previous), or at open circuit after an open
+        /// circuit or as the first segment. The step has no data rate of its own, so points come at
+        /// the background's slow rate.
+        /// </summary>
+        public override eGoto RunStart(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, List<int> aRpList)
+        {
+            eGoto res = base.RunStart(aStatus, aPoint, ref aRunState, aRpList);
+            aRunState.torvavo890.Set885Clear();
+            double interval = aRunState.ExpBack.RateSlow.Value;
+            double durationS = 0;
+            var held = eSegmentType.OC;
+            foreach (var seg in Segments)
+            {
+                switch ((eSegmentType)seg.SegmentType.Value)
+                {
+                    case eSegmentType.OC:
+                        aRunState.torvavo890.Set885AddOC(0, interval, 0, 0, 0, 0, 0, 0, 0);
+                        held = eSegmentType.OC;
+                        break;
+                    case eSegmentType.Pstatic:
+                        aRunState.torvavo890.Set885AddPStatic(seg.PolE.Value, (int)(ePstatVoltagePolType)seg.PolEType.Value, 0, interval, 0, 0, 0, 0, 0, 0, 0);
+                        held = eSegmentType.Pstatic;
+                        break;
+                    case eSegmentType.Gstatic:
+                        aRunState.torvavo890.Set885AddGStatic(seg.PolI.Value, (int)(eCurrentOrPowerPolType)seg.PolIType.Value, 0, interval, 0, 0, 0, 0, 0, 0, 0);
+                        held = eSegmentType.Gstatic;
+                        break;
+                    case eSegmentType.PScan:
+                        aRunState.torvavo890.Set885AddPCycle(0, seg.PolE.Value, 0, 0, (int)ePstatVoltagePolType.Prev, (int)(ePstatVoltagePolType)seg.PolEType.Value, 0, 0,
+                            0, 1, (int)ePstatScanType.Linear, seg.ScanRateE.Value, 0, (int)ePstatDataRate.Fixed, interval, 0, 0, 0, 0);
+                        held = eSegmentType.Pstatic;
+                        break;
+                    case eSegmentType.GScan:
+                        aRunState.torvavo890.Set885AddGCycle(0, seg.PolI.Value, 0, 0, (int)eCurrentOrPowerPolType.Prev, (int)(eCurrentOrPowerPolType)seg.PolIType.Value, 0, 0,
+                            0, 1, (int)ePstatScanType.Linear, seg.ScanRateI.Value, 0, (int)ePstatDataRate.Fixed, interval, 0, 0, 0, 0);
+                        held = eSegmentType.Gstatic;
+                        break;
+                    case eSegmentType.Hold:
+                        durationS += seg.HoldTime.Value;
+                        if (held == eSegmentType.Pstatic)
+                            aRunState.torvavo890.Set885AddPStatic(0, (int)ePstatVoltagePolType.Prev, seg.HoldTime.Value, interval, 0, 0, 0, 0, 0, 0, 0);
+                        else if (held == eSegmentType.Gstatic)
+                            aRunState.torvavo890.Set885AddGStatic(0, (int)eCurrentOrPowerPolType.Prev, seg.HoldTime.Value, interval, 0, 0, 0, 0, 0, 0, 0);
+                        else
+                            aRunState.torvavo890.Set885AddOC(seg.HoldTime.Value, interval, 0, 0, 0, 0, 0, 0, 0);
+                        break;
+                }
+            }
+
+            aRunState.I = 0;
+            aRunState.ControlMode = E_ControlMode.None;
+            RunPSOn(aStatus, aRunState, false);
+            RunPstatOn(aStatus, aRunState, true);
+            RunPstatSim(durationS, interval, runStartMS);
+            return res;
+        }
+
+        public override bool RunStop(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState)
+        {
+            RunPstatStopStep(aRunState);
+            return base.RunStop(aStatus, aPoint, ref aRunState);
+        }
+
+        /// <summary>
+        /// Saves every point the potentiostat has buffered while its data is valid, and ends the
+        /// step when the potentiostat reports its list finished.
+        /// </summary>
+        public override eGoto RunSave(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, ref List<DataPoint> aDataList, ref List<DataPoint> aSaveList)
+        {
+            eGoto res = base.RunSave(aStatus, aPoint, ref aRunState, ref aDataList, ref aSaveList);
+            aDataList.Clear();
+            PstatPoint ptPoint;
+            do
+            {
+                ptPoint = new PstatPoint(aRunState);
+                if (RunPstatDataValid && ptPoint.PointsAvialable > 0)
+                    aSaveList.Add(ptPoint.PstatPointToDataPoint(aPoint));
+            } while (ptPoint.PointsAvialable > 0);
+            if (RunPstatFinished) res = eGoto.NextStep;
+            runPointNo += aSaveList.Count;
+            return res;
+        }
     }
 }

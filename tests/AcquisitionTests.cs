@@ -1,0 +1,40 @@
+using FuelCell5.Models;
+using FuelCell5.ViewModels;
+using JalteMex;
+
+namespace Tests;
+
+/// <summary>
+/// Steps run as AcquireClass runs them (a background setting's RunStart, a list through
+/// ExpListFlat) on the run state's LoadCom890, joined to Server on the USB stand-in.
+/// </summary>
+[Collection("Load890")]
+public class AcquisitionTests
+{
+    [Fact]
+    public void FuelSettingWithGasOn_ReachesTheLoadAsMinfSf()
+    {
+        using var ins = new Instrument("[System]\nEnableAnodeGas=1\n");
+        var state = ins.State;
+        state.torvavo890.SetGasMode(1);
+        var fuel = new ExpFuel_DVM();
+        fuel.AnodeGas.ControlType.Value = eGasControlMode.LoadTotalFlow;
+        fuel.AnodeGas.Min.Value = 0.7;
+        fuel.AnodeGas.LoadMin.Value = 0.5;
+        fuel.AnodeGas.LoadMult.Value = 0.1;
+        Assert.Equal(eGoto.NextStep, fuel.RunStart(new DataStatus(), new DataPoint(287), ref state, []));
+        Assert.True(ins.Sent("MINF A .7000"));
+        Assert.True(ins.Sent("SF A .5000 .1000"));
+    }
+
+    [Fact]
+    public void List_CellThenConstantCurrent_MovesPastTheCellStep()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        var cc = new ExpLoadCC_DVM();
+        var list = new ExpListFlat(new List<ExpItem> { new ExpCell_DVM(false), cc });
+        list.RunStart(new DataStatus(), new DataPoint(287), ref state);
+        Assert.Same(cc, list.FlatExp);
+    }
+}
