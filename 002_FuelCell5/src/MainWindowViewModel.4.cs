@@ -557,10 +557,11 @@ public partial class MainWindowViewModel : ObservableObject
 	[RelayCommand]
 	void ChgSelectedTestButton(Object o)
 	{
-		// The parameter must be a boxed int; the viewer window must already have been created by
-		// ViewFcc.
+		// The parameter must be a boxed int. A running arbitrary control step marks its line from
+		// the acquisition thread, so the viewer is reached through its dispatcher; nothing is marked
+		// until ViewFcc has created the viewer.
 		int idx = (int)o;
-		((FccFileViewer_DVM)vwr.Content).SetSelected(idx);
+		vwr?.Dispatcher.BeginInvoke(() => ((FccFileViewer_DVM)vwr.Content).SetSelected(idx));
 	}
 
 	[RelayCommand]

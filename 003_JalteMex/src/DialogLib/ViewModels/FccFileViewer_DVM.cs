@@ -16,12 +16,12 @@ namespace JalteMex.DialogLib.ViewModels
 		private ArbCtrlStep selectedItem;
 
 		/// <summary>
-		/// An empty list is ignored. The index is not range-checked, so it must be below
-		/// Arbs.Count.
+		/// An index past the list (an empty list, or a run of a longer file than the one shown) is
+		/// ignored.
 		/// </summary>
 		public void SetSelected(int index)
 		{
-			if (Arbs.Count == 0)
+			if (index >= Arbs.Count)
 				return;
 			SelectedItem = Arbs[index];
 		}
