@@ -140,6 +140,12 @@ namespace FuelCell5.Models
             return OutOkAsync(msg);
         }
 
+        /// <summary>
+        /// The server's only way to the cell's surface area and stack number, which scale its
+        /// flows; the older automation server had none, so Load890 has no virtual for it.
+        /// </summary>
+        public bool SetCellType(double surfaceArea, int stackNo) => OutOkAsync(new MsgSetCellType { SurfaceArea = surfaceArea, StackNo = stackNo });
+
         public override bool SetPSTATRelay(int newMode)
         {
             var msg = new MsgSetPSTATRelay

@@ -213,6 +213,15 @@ namespace FuelCell5.ViewModels
                 case eArb.ApplyFlow: rs.torvavo890.SetGasMode((int)V(1)); break;
                 case eArb.ApplyLoad: rs.torvavo890.SetLoadMode((int)V(1)); break;
                 case eArb.ApplyPressure: rs.torvavo890.SetGasPressureMode((int)V(1)); break;
+                // The outputs and locks the load carries: the 890's digital bits, an aux PLC
+                // control (number, setpoint), the impedance lock, a humidifier's drain/fill (tank, mode).
+                case eArb.SetDigitalOut: rs.torvavo890.Set890Bits((int)V(1)); break;
+                case eArb.SetAuxPLC: rs.torvavo890.SetAuxControl((int)V(1), V(2)); break;
+                case eArb.LockZ: rs.torvavo890.SetLoadIRLock((int)V(1)); break;
+                case eArb.SetDrainFill: rs.torvavo890.SetDrainFill((int)V(1), (int)V(2)); break;
+                // The forced exception tests: one on this (the acquisition) thread, one on the server's.
+                case eArb.ArbControlForcedAcquireException: throw new Exception(ArbDict.Name(aItem.Arb));
+                case eArb.ArbControlForcedComException: rs.torvavo890.SimulateUnhandledException(); break;
                 case eArb.MeasureZ:
                     // The load impedance sweep (ExpLoadZFreq_DVM) over the line's frequencies, each
                     // given as Freq, AmplMinI, AmplMaxI, AmplPercentI; its RunSave reads the points.

@@ -293,14 +293,15 @@ namespace FuelCell5.ViewModels
         }
 
         /// <summary>
-        /// Sends the cell limits and the cell and aux temperatures with their limits and ramp, and
-        /// moves on without a data file of its own. Shutdown current and power go out as the
-        /// maxima, as in the fixed call at setup; the anode and cathode minima, which no step
+        /// Sends the cell limits, the cell type and the cell and aux temperatures with their limits
+        /// and ramp, and moves on without a data file of its own. Shutdown current and power go out
+        /// as the maxima, as in the fixed call at setup; the anode and cathode minima, which no step
         /// holds, as 0.
         /// </summary>
         public override eGoto RunStart(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState, List<int> aRpList)
         {
             aRunState.torvavo890.SetCellLimits(MinimumE.Value, ShutDownE.Value, MaximumI.Value, MaximumI.Value, MaximumP.Value, MaximumP.Value, CellTempMax.Value);
+            (aRunState.torvavo890 as LoadCom890)?.SetCellType(SurfaceArea.Value, StackNumber.Value);
             aRunState.TempCellOn = CellTemp.Value;
             aRunState.TempAuxOn = AuxTemp.Value;
             aRunState.TempMaxCell = CellTempMax.Value;
