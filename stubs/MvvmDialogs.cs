@@ -78,19 +78,15 @@ namespace MvvmDialogs
         }
 
         public bool? ShowOpenFileDialog(INotifyPropertyChanged ownerViewModel, OpenFileDialogSettings settings)
-        {
-            var dialog = new Microsoft.Win32.OpenFileDialog();
-            settings.ApplyTo(dialog);
-            bool? result = ShowOwned(ownerViewModel, dialog.ShowDialog, dialog.ShowDialog);
-            settings.FileName = dialog.FileName;
-            return result;
-        }
+            => ShowFileDialog(ownerViewModel, new Microsoft.Win32.OpenFileDialog(), settings);
 
         public bool? ShowSaveFileDialog(INotifyPropertyChanged ownerViewModel, SaveFileDialogSettings settings)
+            => ShowFileDialog(ownerViewModel, new Microsoft.Win32.SaveFileDialog(), settings);
+
+        private static bool? ShowFileDialog(INotifyPropertyChanged ownerViewModel, Microsoft.Win32.FileDialog dialog, FrameworkDialogs.FileDialogSettings settings)
         {
-            var dialog = new Microsoft.Win32.SaveFileDialog();
             settings.ApplyTo(dialog);
-            bool? result = ShowOwned(ownerViewModel, dialog.ShowDialog, dialog.ShowDialog);
+            bool? result = ShowOwned(ownerViewModel, dialog);
             settings.FileName = dialog.FileName;
             return result;
         }
@@ -102,16 +98,16 @@ namespace MvvmDialogs
                 Title = settings.Description,
                 InitialDirectory = settings.SelectedPath,
             };
-            bool? result = ShowOwned(ownerViewModel, dialog.ShowDialog, dialog.ShowDialog);
+            bool? result = ShowOwned(ownerViewModel, dialog);
             if (result == true)
                 settings.SelectedPath = dialog.FolderName;
             return result;
         }
 
-        private static bool? ShowOwned(INotifyPropertyChanged ownerViewModel, Func<Window, bool?> showOwned, Func<bool?> show)
+        private static bool? ShowOwned(INotifyPropertyChanged ownerViewModel, Microsoft.Win32.CommonDialog dialog)
         {
             Window? owner = FindOwnerWindow(ownerViewModel);
-            return owner != null ? showOwned(owner) : show();
+            return owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog();
         }
 
         /// <summary>The window whose DataContext or Content is the view model, else the active one.</summary>
