@@ -233,13 +233,8 @@ namespace FuelCell5.ViewModels
                     foreach (ArbItemZ z in aItem.ZList)
                         rs.torvavo890.Set880SweepAdd(z.Freq, z.AmplPercentI, z.AmplMinI, z.AmplMaxI, rs.ExpFRA.IntegSeconds.Value, rs.ExpFRA.IntegCycles.Value,
                             (int)(eFraRange)rs.ExpFRA.RangeV1.Value, (int)(eFraRange)rs.ExpFRA.RangeV2.Value);
-                    rs.ControlMode = E_ControlMode.Impedance;
-                    rs.torvavo890.SetLoadControl((int)rs.ControlMode, rs.I);
-                    rs.torvavo890.SetMeasRate(0.1, 0.1, 0, 0, false, false, 10);
-                    rs.torvavo890.Set880SweepMode(1);
-                    rs.FraLive.Clear();
-                    IIO.LoadFraDataList.Clear();
                     runZ = new ExpLoadZFreq_DVM();
+                    runZ.RunSweepStart(rs);
                     return true;
                 // A Term line sets a limit; crossing it ends the step with the line's goto (value 2,
                 // next step when left out), as TermHelper's limits do.

@@ -514,6 +514,13 @@ namespace FuelCell5.ViewModels
                     break;
             }
 
+            RunSweepStart(aRunState);
+            return base.RunStart(aStatus, aPoint, ref aRunState, aRpList);
+        }
+
+        /// <summary>Starts the sweep over the frequencies added to the analyser's table.</summary>
+        internal void RunSweepStart(AcquireRunState aRunState)
+        {
             // Load control is handed to the analyser before the sweep mode starts, so it drives
             // the load during the sweep.
             aRunState.ControlMode = E_ControlMode.Impedance;
@@ -525,7 +532,6 @@ namespace FuelCell5.ViewModels
             // starts again at 1.
             aRunState.FraLive.Clear();
             IIO.LoadFraDataList.Clear();
-            return base.RunStart(aStatus, aPoint, ref aRunState, aRpList);
         }
 
         public override bool RunStop(DataStatus aStatus, DataPoint aPoint, ref AcquireRunState aRunState)
