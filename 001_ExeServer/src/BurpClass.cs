@@ -131,9 +131,9 @@ namespace ExeServer
                     tonC = 0; sfo = true;
                     burptonC_set += burpCtime;
 
-                    // Unlike the anode, the cathode's interval is also zeroed when gas goes off.
+                    // As with the anode, the cathode's interval is zeroed after the final burp.
                     // Cathode burping then stays stopped until SetGasBurp is called again.
-                    if (!suldsh.ls.IsGasOn || burpCfinish)
+                    if (burpCfinish)
                     {
                         burpCfinish = false;
                         burpCtime = 0;
