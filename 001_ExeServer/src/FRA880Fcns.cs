@@ -146,6 +146,9 @@ public partial class FRA880
 			catch (Exception ex)
 			{
 				MainWindowViewModel.LogErrorMessage(OwnerName + " FRA Cal File Error " + ex.Message);
+				Cal881.CalDownloadCount = 0;
+				Cal881.CalDate = _calDate;
+				Cal881.CalCount = UTILS.ParseOrDef(Send(0, "CTC"), 0);
 			}
 		}
 
