@@ -311,7 +311,7 @@ namespace ExeServer
                 {
                     //add calibrate I points
                     double[] xPoint = s.Split(',').Select(double.Parse).ToArray();
-                    CalibrateIPoints.Add( new CalibrateIClass( xPoint[0], xPoint[2]));
+                    CalibrateIPoints.Add( new CalibrateIClass( xPoint[0], xPoint[1]));
                 }
                 catch (Exception xe)
                 {
@@ -474,7 +474,7 @@ namespace ExeServer
                 PLCControllerClass xTH = TMPArray[i];
 
                 xTH.Model = (E_PLCModel)cfg.Read(32, "TempFollow", "Model" + (i + 1).ToString());
-                xTH.AlarmMinEnable = (cfg.Read(0, "TempFollow", "AlarmMode" + (i + 1).ToString()) == 1);
+                xTH.AlarmsShutOffTemp = (cfg.Read(1, "TempFollow", "AlarmMode" + (i + 1).ToString()) == 1);
                 // These three keys are applied even when the slot's address string below is empty
                 // or does not parse.
                 xTH.SetPointOffValue = cfg.Read((double)0, "TempFollow", "SetPointOff" + (i + 1).ToString());
