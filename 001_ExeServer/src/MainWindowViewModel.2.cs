@@ -210,6 +210,8 @@ namespace ExeServer
                         statusPoint.I = measureI;
                         statusPoint.E = measureE;
                         statusPoint.ConnectMode = requestConnectMode;
+                        statusPoint.ConnectState = Connected ? E_PSConnectState.OK : E_PSConnectState.NO_PORT;
+                        statusPoint.ControlMode = requestControlMode;
                         statusPoint.controlValue = requestSetPoint;
                         statusPoint.PSOn = requestOn;
                         statusPoint.AlarmSources = alarmSources;
@@ -328,11 +330,11 @@ namespace ExeServer
                 // exception, so it surfaces on the application thread instead of ending this
                 // thread silently.
                 var threadId = Environment.CurrentManagedThreadId;
-                System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Send, new DispatcherOperationCallback(
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Send, new DispatcherOperationCallback(
                 (object arg) =>
                 {
                     throw new Exception($"Exception forwarded from PSXG worker thread {threadId}.", ex);
-                }), null); //for some reason Invoke requires a param for the delegate.
+                }), null); //for some reason BeginInvoke requires a param for the delegate.
             }
 
             if (ct.IsCancellationRequested)
