@@ -56,7 +56,7 @@ namespace ExeServer
             if (msg.NewMode > 1) return;
             if (EnablePressure != E_PressureType.RalritecABP) return;
             // ChangePressure is set only when the on/off state actually flips.
-            ChangePressure = (ldsh.ls.IsPressureOn != (msg.NewMode == 1));
+            if (ldsh.ls.IsPressureOn != (msg.NewMode == 1)) ChangePressure = true;
             ldsh.ls.IsPressureOn = (msg.NewMode == 1);
         }
 
@@ -144,13 +144,13 @@ namespace ExeServer
                             if (clampout > 5) clampout = 5;
                             ldsh.lcomms.OutOk($"MINF {ldsh.lc.PressureClampReform} {ldsh.lg.FloatToStrShort(clampout)}");
                         }
-                        // Excess flow from an earlier rise is cleared before ramping down. Only
-                        // Cathode.ChangeFlow is raised here, so the anode change waits for some
-                        // other flow update.
+                        // Excess flow from an earlier rise is cleared before ramping down, and
+                        // the flow change is raised on both sides.
                         if (PexccA != 0 || PexccC != 0)
                         {
                             ldsh.lg.Anode.SetExcessType = E_ExcessFlowType.None;
                             ldsh.lg.Cathode.SetExcessType = E_ExcessFlowType.None;
+                            ldsh.lg.Anode.ChangeFlow = true;
                             ldsh.lg.Cathode.ChangeFlow = true;
                         }
 
@@ -163,7 +163,7 @@ namespace ExeServer
                         // ignored.
                         if (sw.ElapsedMilliseconds < SetTime) break;
 
-                        if (RampRate == 0)
+                        if (RampRate == 0 || RampStepTime <= 0)
                         {
                             dA = dAsw;
                             dC = dCsw;
@@ -180,7 +180,7 @@ namespace ExeServer
 
                             // SetTime advances in whole steps until it lies in the future, so late
                             // calls skip steps rather than bunching them. A RampStepTime of zero
-                            // would never advance it and would loop forever.
+                            // goes straight to the target above instead.
                             while (sw.ElapsedMilliseconds >= SetTime)
                             {
                                 SetTime += (long)(RampStepTime * 1000);
