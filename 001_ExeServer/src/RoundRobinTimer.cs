@@ -14,6 +14,7 @@ namespace ExeServer
       RecycleIntervalMS = aRecycleIntervalMS;
       ChannelIntervalMS = aChannelIntervalMS;
       Channels = aChannels;
+      MillisecondsRecycleReady = RecycleIntervalMS;
       PerformTimer.Start();
       }
 
@@ -31,7 +32,7 @@ namespace ExeServer
       if( ChannelIndex >= Channels.Count && l_milliseconds >= MillisecondsRecycleReady )
         {
         ChannelIndex = 0;
-        MillisecondsChannelReady = MillisecondsRecycleReady;
+        MillisecondsChannelReady = System.Math.Max( MillisecondsChannelReady, l_milliseconds );
         MillisecondsRecycleReady += RecycleIntervalMS;
         // If polling fell behind by more than one interval, the schedule restarts from now instead
         // of firing a burst of passes to catch up.
