@@ -297,8 +297,8 @@ public partial class MainWindowViewModel : ObservableObject
 		for (int k = Graphs.Count - 1; k >= 0; k--)
 			Graphs[k].Close();
 
-		// Windows made here get no GraphClosing handler, so closing them does not remove them from
-		// Graphs or free a graph number.
+		// Windows made here get the GraphClosing handler, so closing them removes them from Graphs
+		// and stops their data updates.
 		GraphVsTime_DVM graph = new GraphVsTime_DVM(DPoints, instrInfo.historyBuffer, dialogService, instrInfoOptions.GraphBufferSize,
 			E_DataType.Count);
 		graph.TimeUnitsChanged(TimeUnits);
@@ -311,6 +311,7 @@ public partial class MainWindowViewModel : ObservableObject
 			Height = instrInfoOptions.GraphHeight,
 			Content = graph
 		};
+		w.Closing += GraphClosing;
 		w.Show();
 		Graphs.Add(w);
 	}
