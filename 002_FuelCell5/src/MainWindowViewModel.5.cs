@@ -56,7 +56,7 @@ public partial class MainWindowViewModel : ObservableObject
             foreach (var node in nodes)
             {
                 var newNode = ExpUtils.CreateExp(node);
-                if (newNode is not null)
+                if (newNode is not null && !IsInSubtree(node, dropToExpItem))
                 {
                     // The copy is inserted before the source is removed, so the index still counts
                     // the source if it sits in the same list above the drop point.
@@ -65,6 +65,17 @@ public partial class MainWindowViewModel : ObservableObject
                     RemoveChildNodeFrom(Experiments, node);
                 }
             }
+    }
+    private static bool IsInSubtree(ExpItem root, ExpItem? item)
+    {
+        if (item is null)
+            return false;
+        if (root == item)
+            return true;
+        foreach (var child in root.expItems)
+            if (IsInSubtree(child, item))
+                return true;
+        return false;
     }
     private void RemoveChildNodeFrom(ObservableCollection<ExpItem> chld, ExpItem target)
     {
