@@ -43,9 +43,10 @@ public partial class MainWindowViewModel : ObservableObject
         DPoints.Clear();
         CalibrationParametersModel? model = setup.current.First().GetObject<CalibrationParametersModel>();
         PowerUnits = model is null ? "" : model.fcPowerUnits;
+        if (model is null) return;
         SettingsViewModel settings = IView.GetObject<SettingsViewModel>();
-        // This line dereferences model without a null check, even though the previous line allows
-        // for a null model.
+        // A missing model has already ended the method above, so model is not null
+        // here.
         settings.GeneralData.SampleTime = model.cctClock;
         settings.GeneralData.SaveData = model.cctSave > 0;
         settings.GeneralData.Verbose = model.cctVerbose > 0;
@@ -442,6 +443,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         // The close is cancelled whenever the window model reports it cannot close; otherwise the
         // method polls every 500 ms until Excel is open to be closed or closing completes.
+        e.Cancel = true;
         while (vmf == null || !vmf.CloseComplete)
         {
             if (!vmf?.CanClose ?? true)
@@ -465,6 +467,7 @@ public partial class MainWindowViewModel : ObservableObject
                 }
                 catch { }
                 e.Cancel = false;
+                Environment.Exit(0);
                 return;
             }
             await Task.Delay(500);
