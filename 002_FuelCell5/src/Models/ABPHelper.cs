@@ -143,19 +143,21 @@ namespace FuelCell5.Models {
 				// then 1 for kPa or 6.8948 for PSI. A nonzero value read from the file is never
 				// written back.
 				if (v_iniSys_an_scaleC == 0) {
+					double an_scaleC;
 					if ((ePressureUnits)BPUnits.Value == ePressureUnits.kPa)
-						v_iniSys_an_scaleC = 1;
-					else v_iniSys_an_scaleC = 6.8948;
-					aIni.Write(v_iniSys_an_scaleC, "PressureInfo", "AnodePressureScaleInput");
+						an_scaleC = 1;
+					else an_scaleC = 6.8948;
+					aIni.Write(an_scaleC, "PressureInfo", "AnodePressureScaleInput");
 				}
 				aIni.Write(altIniSys_iCtrl_ca_offsetC, "PressureInfo", "Cathode420");
 				aIni.Write(BPCathodeScale.Value, "PressureInfo", "CathodePressureScale");
 				aIni.Write(BPCathodeOffset.Value, "PressureInfo", "CathodePressureOffset");
 				if (v_iniSys_ca_scaleC == 0) {
+					double ca_scaleC;
 					if ((ePressureUnits)BPUnits.Value == ePressureUnits.kPa)
-						v_iniSys_ca_scaleC = 1;
-					else v_iniSys_ca_scaleC = 6.8948;
-					aIni.Write(v_iniSys_ca_scaleC, "PressureInfo", "CathodePressureScaleInput");
+						ca_scaleC = 1;
+					else ca_scaleC = 6.8948;
+					aIni.Write(ca_scaleC, "PressureInfo", "CathodePressureScaleInput");
 				}
 			}
 		}
