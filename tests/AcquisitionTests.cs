@@ -37,4 +37,17 @@ public class AcquisitionTests
         list.RunStart(new DataStatus(), new DataPoint(287), ref state);
         Assert.Same(cc, list.FlatExp);
     }
+
+    [Fact]
+    public void DataFile_NextCycle_WritesTheLinesStillBuffered()
+    {
+        _ = Instrument.Info;
+        var file = new DataFile();
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        file.SetFile(Path.Combine(dir, "d.txt"), false, eSaveType.Cycle, 0, [], "");
+        file.AddPoints([new DataPoint(287)]);
+        file.AddPoints([new DataPoint(287)]);
+        file.SetCycle(true);
+        Assert.Equal(2, File.ReadLines(Path.Combine(dir, "d_Cycle001.txt")).Count(l => l == "0"));
+    }
 }

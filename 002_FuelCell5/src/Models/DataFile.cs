@@ -133,6 +133,7 @@ namespace FuelCell5.Models
         {
             if (useCycle)
             {
+                saveToFile();
                 fCycle++;
                 fCycleValue = true;
                 fHeader.Clear();
