@@ -372,7 +372,7 @@ namespace FuelCell5.Models
         FollowRef1 = 2,
         FollowRef3 = 3,
         FollowRef2 = 4,
-        FollowRef4 = 4,
+        FollowRef4 = 5,
     }
     /// <summary>
     /// Each value is the number of these units in one litre per minute, so 1 lpm equals 1000 ccpm.
