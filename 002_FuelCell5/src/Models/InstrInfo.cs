@@ -124,8 +124,8 @@ public sealed class InstrInfo
 
     bool DirectoryHasWritePermissions(string directoryPath)
     {
-        // Returns true as soon as any Allow rule is found for any account; the rule's rights are
-        // not inspected. Any exception while reading the ACL counts as no permission.
+        // Returns true as soon as any Allow rule granting write data rights is found for any
+        // account. Any exception while reading the ACL counts as no permission.
         bool hasWritePermissions = false;
 
         try
@@ -136,7 +136,7 @@ public sealed class InstrInfo
 
             foreach (FileSystemAccessRule rule in accessRules)
             {
-                if ((int)rule.AccessControlType == (int)AccessControlType.Allow)
+                if ((int)rule.AccessControlType == (int)AccessControlType.Allow && (rule.FileSystemRights & FileSystemRights.WriteData) != 0)
                 {
                     hasWritePermissions = true;
                     break;
