@@ -198,18 +198,18 @@ namespace FuelCell5.Models
                     // what requests alarm clearing. The flag stays set until someone writes
                     // ClearAlarms back to false.
                     this._clearAlarms = true;
-                    // The lock covers only handing back the reference; the caller then reads the
-                    // shared object outside the lock while the setter may be copying new values
-                    // into it.
-                    return this._status;
+                    // A copy is taken under the lock, so the caller never reads the shared object
+                    // while the setter is copying new values into it.
+                    DataStatus copy = new DataStatus();
+                    copy.CopyFrom(this._status);
+                    return copy;
                 }
             }
             set
             {
                 lock (SyncRootSimpleLock)
                 {
-                    // The setter copies into the existing instance instead of replacing it, so
-                    // references handed out earlier keep seeing later updates.
+                    // The setter copies into the existing instance instead of replacing it.
                     this._status.CopyFrom(value);
                 }
             }
@@ -252,9 +252,10 @@ namespace FuelCell5.Models
             {
                 lock (_getPointLockObj)
                 {
-                    // The reference is returned under the lock, but callers use it afterwards
-                    // without the lock.
-                    return this._point;
+                    // A copy is taken under the lock, so callers never see a half-copied point.
+                    DataPoint copy = new DataPoint(287);
+                    copy.CopyFrom(this._point);
+                    return copy;
                 }
             }
             set
