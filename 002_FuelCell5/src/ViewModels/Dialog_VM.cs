@@ -173,9 +173,8 @@ namespace FuelCell5.ViewModels
             bool? success = dialogSvc.ShowFolderBrowserDialog(this, settings);
             if (success == true)
             {
-                // The chosen folder is taken only while both Name and Path are non-empty;
-                // otherwise the pick is discarded.
-                if (this.Name != "" && this.Path != "") Path = settings.SelectedPath;
+                // The chosen folder becomes the base path.
+                Path = settings.SelectedPath;
             }
         }
 
