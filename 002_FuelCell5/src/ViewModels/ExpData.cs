@@ -46,9 +46,7 @@ namespace FuelCell5.ViewModels
             foreach (var item in prev.LimitsList)
                 LimitsList.Add(new Aux892Class(item));
 
-            VisibleList = [];
-            foreach (var item in prev.VisibleList)
-                VisibleList.Add( new Aux892Class(item));
+            VisibleList = new(LimitsList.Where(x => x.Use != eAux892Use.Unused).ToList());
 
             Enabled = prev.Enabled;
             IsCopyToBkgndVisible = isvis;
