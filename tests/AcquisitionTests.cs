@@ -39,6 +39,17 @@ public class AcquisitionTests
     }
 
     [Fact]
+    public void ConstantPower_VsPrevious_AddsToThePreviousPower()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        (state.P, state.I) = (5, 1);
+        var cp = new ExpLoadCP_DVM { Pol = { Value = 2 }, PolType = { Value = eCurrentOrPowerPolType.Prev } };
+        cp.RunStart(new DataStatus(), new DataPoint(287), ref state, []);
+        Assert.True(Instrument.Until(() => state.torvavo890.GetStatus(false) is [_, _, 2, 7.0, ..]));
+    }
+
+    [Fact]
     public void DataFile_NextCycle_WritesTheLinesStillBuffered()
     {
         _ = Instrument.Info;

@@ -230,7 +230,7 @@ namespace FuelCell5.ViewModels
 			switch ((eCurrentOrPowerPolType)PolType.Value)
 			{
 				case eCurrentOrPowerPolType.Abs: break;
-				case eCurrentOrPowerPolType.Prev: pol += aRunState.I; break;
+				case eCurrentOrPowerPolType.Prev: pol += aRunState.P; break;
 			}
 			aRunState.P = pol;
 			// The control mode must be stored before SetLoadControl, which sends both the mode and
