@@ -50,6 +50,16 @@ public class AcquisitionTests
     }
 
     [Fact]
+    public void LoadImpedance_FallingLinearSweepInSteps_Ends()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        (state.ExpFRA, Instrument.Info.InstrInfoOptions.EnableLoadFra) = (new ExpFRA_DVM(), true);
+        var z = new ExpLoadZFreq_DVM { SweepType = { Value = eZSweepType.Linear }, LinearType = { Value = eZLinearType.StepsPerSweep }, LinearInterval = { Value = 3 } };
+        Assert.True(Task.Run(() => z.RunStart(new DataStatus(), new DataPoint(287), ref state, [])).Wait(5000));
+    }
+
+    [Fact]
     public void DataFile_NextCycle_WritesTheLinesStillBuffered()
     {
         _ = Instrument.Info;

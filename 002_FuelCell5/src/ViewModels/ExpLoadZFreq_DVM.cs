@@ -377,9 +377,9 @@ namespace FuelCell5.ViewModels
                             break;
 
                         case eZLinearType.StepsPerSweep:
-                            // Signed span over the number of steps: 1 to 10 Hz in 3 steps gives 3
+                            // Span over the number of steps: 1 to 10 Hz in 3 steps gives 3
                             // Hz per step.
-                            df = (FreqFinal.Value - FreqInit.Value) / LinearInterval.Value;
+                            df = Math.Abs(FreqFinal.Value - FreqInit.Value) / LinearInterval.Value;
                             break;
                     }
 
@@ -405,7 +405,7 @@ namespace FuelCell5.ViewModels
                         // an extra point. Example: 1 to 10 Hz at 3 Hz gives 1, 4, 7, 10, and 10 >
                         // 9.97 ends it.
                         var freqStart = FreqFinal.Value - df / 1.0E02;
-                        if (FreqFinal.Value > FreqInit.Value)
+                        if (FreqFinal.Value >= FreqInit.Value)
                         {
                             if (f1 > freqStart)
                                 break;
@@ -477,18 +477,18 @@ namespace FuelCell5.ViewModels
                         // side the sweep comes from, so a point already at the end stops the loop.
                         var freqStart = FreqFinal.Value * (999.0 + 1.0 / steps) / 1000.0;
 
-                        if (FreqFinal.Value > FreqInit.Value)
+                        if (FreqFinal.Value >= FreqInit.Value)
                         {
-                            if (f1 > freqStart)
+                            if (f1 >= freqStart)
                                 break;
                         }
                         else
                         {
-                            if (f1 < freqStart)
+                            if (f1 <= freqStart)
                                 break;
                         }
 
-                        f1 *= steps;
+                        f1 = steps == 1 ? FreqFinal.Value : f1 * steps;
                         if (FreqFinal.Value > FreqInit.Value)
                         {
                             if (f1 > FreqFinal.Value) f1 = FreqFinal.Value;
