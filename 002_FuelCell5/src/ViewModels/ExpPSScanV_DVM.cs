@@ -327,7 +327,7 @@ namespace FuelCell5.ViewModels
                 case eVoltagePolType.Prev:
                 // For Pol1, Prev and Initial both mean an offset from the potential at run start.
                 case eVoltagePolType.Initial: endPol = e + Pol1.Value; break;
-                case eVoltagePolType.OC: endPol = aRunState.OCP; break;
+                case eVoltagePolType.OC: endPol = aRunState.OCP + Pol1.Value; break;
             }
 
             double prevPol = endPol;
@@ -343,7 +343,7 @@ namespace FuelCell5.ViewModels
                     case eVoltagePolType.Ref: endPol = Pol2.Value; break;
                     case eVoltagePolType.Prev: endPol = e + Pol2.Value; break;
                     case eVoltagePolType.Initial: endPol = prevPol + Pol2.Value; break;
-                    case eVoltagePolType.OC: endPol = aRunState.OCP; break;
+                    case eVoltagePolType.OC: endPol = aRunState.OCP + Pol2.Value; break;
                 }
 
                 e = endPol;
@@ -362,7 +362,7 @@ namespace FuelCell5.ViewModels
                     case eVoltagePolType.Ref: endPol = Pol3.Value; break;
                     case eVoltagePolType.Prev: endPol = e + Pol3.Value; break;
                     case eVoltagePolType.Initial: endPol = prevPol + Pol3.Value; break;
-                    case eVoltagePolType.OC: endPol = aRunState.OCP; break;
+                    case eVoltagePolType.OC: endPol = aRunState.OCP + Pol3.Value; break;
                 }
 
                 e = endPol;
@@ -379,7 +379,7 @@ namespace FuelCell5.ViewModels
                 case eVoltagePolType.Ref: endPol = Pol4.Value; break;
                 case eVoltagePolType.Prev: endPol = e + Pol4.Value; break;
                 case eVoltagePolType.Initial: endPol = prevPol + Pol4.Value; break;
-                case eVoltagePolType.OC: endPol = aRunState.OCP; break;
+                case eVoltagePolType.OC: endPol = aRunState.OCP + Pol4.Value; break;
             }
             double stepPol = PolDeltaLinear.Value;
             if (endPol < startPol) stepPol = -stepPol;
