@@ -114,9 +114,10 @@ namespace FuelCell5.ViewModels
             if (BalancePressure.Value) CathodePressure.Value = AnodePressure.Value;
 
             EnableSetpointMin = (!isvis || IIO.SetpointPressureEditMin);
-            // Not copied from prev. It takes the same reference from the machine state on every
-            // copy, even when EnableSetpointMin is true.
-            SetpointPressureMin = IIO.Mwvm.ExpPress.SetpointPressureMin; // Always update from the machine state
+            // Not copied from prev. It takes the value from the machine state on every copy, as a
+            // private copy when a visible step may edit it. A hidden copy keeps the machine's
+            // object, which Press_Changed restores on cancel.
+            SetpointPressureMin = isvis && EnableSetpointMin ? new ParamF(IIO.Mwvm.ExpPress.SetpointPressureMin) : IIO.Mwvm.ExpPress.SetpointPressureMin; // Always update from the machine state
 
             PressureMin = new ParamF(prev.PressureMin);
             PressureMax = new ParamF(prev.PressureMax);
