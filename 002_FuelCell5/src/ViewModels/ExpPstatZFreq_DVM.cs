@@ -397,9 +397,9 @@ namespace FuelCell5.ViewModels
                     // points.
                     if (d2 > Math.Abs(FreqFinal.Value - FreqInit.Value))
                         d2 = Math.Abs(FreqFinal.Value - FreqInit.Value);
-                    // Equal initial and final frequencies give a zero span. A step of 1 lets the
-                    // loop advance, and the next point is then clamped back onto the final
-                    // frequency, so the sweep ends after two identical points.
+                    // Equal initial and final frequencies give a zero span, and a step of 1 keeps
+                    // the step non-zero. The first point is then the final frequency, so the sweep
+                    // ends after that single point.
                     if (d2 == 0) d2 = 1; // Avoid infinate loop
                     // A falling sweep uses a negative step, so the same add walks downward.
                     if (FreqFinal.Value < FreqInit.Value)
@@ -410,6 +410,7 @@ namespace FuelCell5.ViewModels
                             Convert.ToInt32(AmplType.Value), ampl,
                             IntegSeconds.Value, IntegCycles.Value,
                             Convert.ToInt32(RangeV1.Value), Convert.ToInt32(RangeV2.Value));
+                        if (d == FreqFinal.Value) break; // The final frequency has been added
                         // The linear stop threshold is the final frequency minus one hundredth of
                         // a step. A point that is rounding error short of the end still counts as
                         // the last point. Because d2 is negative on a downward sweep, the
@@ -460,11 +461,10 @@ namespace FuelCell5.ViewModels
                             d2 = LogInterval.Value;
                             break;
                     }
-                    // A ratio below 1 would move the wrong way and never reach the end, so it is
-                    // raised to 1. A ratio of exactly 1 still ends, because the threshold formula
-                    // makes d3 equal the final frequency.
-                    if (d2 < 1)
-                        d2 = 1; // Avoid infinate loop
+                    // A ratio of 1 or below would never reach the end, so it is replaced by the
+                    // whole span ratio and the sweep steps straight to the final frequency.
+                    if (d2 <= 1)
+                        d2 = Math.Max(FreqFinal.Value / FreqInit.Value, FreqInit.Value / FreqFinal.Value); // Avoid infinate loop
                     // A falling sweep uses the reciprocal ratio, so the same multiply walks
                     // downward.
                     if (FreqFinal.Value < FreqInit.Value)
@@ -475,6 +475,7 @@ namespace FuelCell5.ViewModels
                             Convert.ToInt32(AmplType.Value), ampl,
                             IntegSeconds.Value, IntegCycles.Value,
                             Convert.ToInt32(RangeV1.Value), Convert.ToInt32(RangeV2.Value));
+                        if (d == FreqFinal.Value) break; // The final frequency has been added
                         // The stop threshold sits just short of the final frequency, at
                         // Final*(999+1/ratio)/1000, so floating-point drift on the last multiply
                         // cannot add an extra point beyond the end. Example: with ratio 10 upward
