@@ -103,9 +103,9 @@ namespace FuelCell5.ViewModels
 
       InstrInfoOptions aOpt = InstrInfo.GetOptions;
       string ss = "";
-      // This checks the anode flag on both sides, so a cathode helper shows its gas only when the
-      // anode switch is enabled.
-      if (aOpt.EnableAnodeAMG) ss = "; AMG: " + Channel.SItem.Val;
+      // Each side checks its own gas switch flag, so a helper shows its gas only when that side's
+      // switch is enabled.
+      if (activeSide == eSideAC.A ? aOpt.EnableAnodeAMG : aOpt.EnableCathodeAMG) ss = "; AMG: " + Channel.SItem.Val;
       return ss;
     }
 
