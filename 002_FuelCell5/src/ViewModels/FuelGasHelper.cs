@@ -402,7 +402,7 @@ namespace FuelCell5.ViewModels
             for (int i = 0; i < 6; i++)
             {
                 purityMnGs -= impurityPPM[i];
-                sumFrac += options.AnodeReformArray[i].Fraction * impurityPPM[i];
+                sumFrac += (GasSide == eSideAC.A ? options.AnodeReformArray[i].Fraction : options.CathodeReformArray[i].Fraction) * impurityPPM[i];
             }
             // Whatever is left after the impurities is main gas at its own purity.
             sumFrac += purityMnGs * pureFrac;
