@@ -15,7 +15,7 @@ namespace JalteMex
         private string? action;
 
         /// <summary>
-        /// Stores the three texts as given and also writes a Warning entry to the Windows event
+        /// Stores the three texts as given and also tries to write a Warning entry to the Windows event
         /// log, so building an Alarm has a side effect beyond the list shown.
         /// </summary>
         public Alarm(string t, string r, string a)
@@ -24,8 +24,15 @@ namespace JalteMex
             reason = r;
             action = a;
 
-            System.Diagnostics.EventLog.WriteEntry(System.Diagnostics.Process.GetCurrentProcess().ProcessName ?? "",
-                     "Alarm: " + r + " Action: " + a, System.Diagnostics.EventLogEntryType.Warning);
+            try
+            {
+                System.Diagnostics.EventLog.WriteEntry(System.Diagnostics.Process.GetCurrentProcess().ProcessName ?? "",
+                         "Alarm: " + r + " Action: " + a, System.Diagnostics.EventLogEntryType.Warning);
+            }
+            catch (Exception)
+            {
+                // The event log entry is optional; the alarm is still built without it.
+            }
 
         }
     }
