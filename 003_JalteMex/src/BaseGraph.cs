@@ -199,6 +199,7 @@ namespace JalteMex
 
                     using var ms = new MemoryStream();
                     ms.Write(bytes, 0, bytes.Length);
+                    ms.Position = 0;
 
                     BitmapImage bmp = new();
                     bmp.BeginInit();
