@@ -392,24 +392,25 @@ namespace JalteMex.DialogLib.ViewModels
                 Enum xe = XList.SItem.Id;
                 Enum ye = YList.SItem.Id;
 
-                if (xe == p.DataType || ye == p.DataType)
+                bool selected = xe == p.DataType || ye == p.DataType;
+                if (selected)
                 {
                     // Both selections go back to the "Select" placeholder before the item is
                     // removed, so neither list is left with a removed item selected.
                     XList.SItem = XList.Items[0];
                     YList.SItem = YList.Items[0];
+                }
 
-                    // First() expects the point's item to be in both lists. This holds only if it
-                    // was added earlier through PointChanged or the constructor.
-                    XList.Items.Remove(XList.Items.Where(i => i.Id == p.DataType).First());
-                    YList.Items.Remove(YList.Items.Where(i => i.Id == p.DataType).First());
+                // First() expects the point's item to be in both lists. This holds only if it
+                // was added earlier through PointChanged or the constructor.
+                XList.Items.Remove(XList.Items.Where(i => i.Id == p.DataType).First());
+                YList.Items.Remove(YList.Items.Where(i => i.Id == p.DataType).First());
 
-                    if (SinglePlot != null)
-                    {
-                        SinglePlot.Plot.Clear();
-                        SinglePlot.Plot.YLabel("");
-                        SinglePlot.Plot.XLabel("");
-                    }
+                if (selected && SinglePlot != null)
+                {
+                    SinglePlot.Plot.Clear();
+                    SinglePlot.Plot.YLabel("");
+                    SinglePlot.Plot.XLabel("");
                 }
             }
         }
