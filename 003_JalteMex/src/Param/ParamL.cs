@@ -78,6 +78,8 @@ namespace JalteMex.Param
 					// Sets the backing field directly so the selection follows Value without
 					// calling back into the SItem setter.
 					_sItem = Items[indx];
+					OnPropertyChanged(nameof(SItem));
+					OnPropertyChanged(nameof(Text));
 				}
 			}
 		}
