@@ -384,7 +384,7 @@ namespace FuelCell5.ViewModels
                     break;
             }
             // Relative vertices are based on the measured E, or on EiR when compensated control is
-            // chosen. OC always takes aRunState.OCP, and its vertex value is not added.
+            // chosen. OC adds its vertex value to aRunState.OCP, as the estimate does.
             double endV = aRunState.E, refSeg; //default to reference electrode
             if ((eVoltageEType)EType.Value == eVoltageEType.Comp) endV = aRunState.EiR; //iR folowing
             refSeg = 0.0;
@@ -400,7 +400,7 @@ namespace FuelCell5.ViewModels
                     refSeg = endV + Pol1.Value;
                     break;
                 case eVoltagePolType.OC:
-                    refSeg = aRunState.OCP;
+                    refSeg = aRunState.OCP + Pol1.Value;
                     break;
             }
             // refSeg holds the initial potential. Every "vs. Initial" vertex below is offset from
@@ -423,7 +423,7 @@ namespace FuelCell5.ViewModels
                         endV = refSeg + Pol2.Value;
                         break;
                     case eVoltagePolType.OC:
-                        endV = aRunState.OCP;
+                        endV = aRunState.OCP + Pol2.Value;
                         break;
                 }
                 nextV = endV;
@@ -448,7 +448,7 @@ namespace FuelCell5.ViewModels
                         endV = refSeg + Pol3.Value;
                         break;
                     case eVoltagePolType.OC:
-                        endV = aRunState.OCP;
+                        endV = aRunState.OCP + Pol3.Value;
                         break;
                 }
                 nextV = endV;
@@ -471,7 +471,7 @@ namespace FuelCell5.ViewModels
                     endV = refSeg + Pol4.Value;
                     break;
                 case eVoltagePolType.OC:
-                    endV = aRunState.OCP;
+                    endV = aRunState.OCP + Pol4.Value;
                     break;
             }
             double stepV = PolDeltaLinear.Value;
