@@ -37,4 +37,38 @@ public class AcquisitionTests
         list.RunStart(new DataStatus(), new DataPoint(287), ref state);
         Assert.Same(cc, list.FlatExp);
     }
+
+    [Fact]
+    public void ConstantPower_VsPrevious_AddsToThePreviousPower()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        (state.P, state.I) = (5, 1);
+        var cp = new ExpLoadCP_DVM { Pol = { Value = 2 }, PolType = { Value = eCurrentOrPowerPolType.Prev } };
+        cp.RunStart(new DataStatus(), new DataPoint(287), ref state, []);
+        Assert.True(Instrument.Until(() => state.torvavo890.GetStatus(false) is [_, _, 2, 7.0, ..]));
+    }
+
+    [Fact]
+    public void LoadImpedance_FallingLinearSweepInSteps_Ends()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        (state.ExpFRA, Instrument.Info.InstrInfoOptions.EnableLoadFra) = (new ExpFRA_DVM(), true);
+        var z = new ExpLoadZFreq_DVM { SweepType = { Value = eZSweepType.Linear }, LinearType = { Value = eZLinearType.StepsPerSweep }, LinearInterval = { Value = 3 } };
+        Assert.True(Task.Run(() => z.RunStart(new DataStatus(), new DataPoint(287), ref state, [])).Wait(5000));
+    }
+
+    [Fact]
+    public void DataFile_NextCycle_WritesTheLinesStillBuffered()
+    {
+        _ = Instrument.Info;
+        var file = new DataFile();
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        file.SetFile(Path.Combine(dir, "d.txt"), false, eSaveType.Cycle, 0, [], "");
+        file.AddPoints([new DataPoint(287)]);
+        file.AddPoints([new DataPoint(287)]);
+        file.SetCycle(true);
+        Assert.Equal(2, File.ReadLines(Path.Combine(dir, "d_Cycle001.txt")).Count(l => l == "0"));
+    }
 }
