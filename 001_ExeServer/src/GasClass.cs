@@ -6,7 +6,7 @@ namespace ExeServer
 {
     public class GasClass
     {
-        private readonly LoadShared ParameterTokenSymLanguageVendor;
+        private readonly LoadShared ldsh;
         public FlowClass Anode;
         public FlowClass Cathode;
         public PressureClass Pressure;
@@ -14,11 +14,11 @@ namespace ExeServer
 
         public GasClass(LoadShared lh)
         {
-            ParameterTokenSymLanguageVendor = lh;
-            Pressure = new PressureClass(ParameterTokenSymLanguageVendor);
-            Anode = new FlowClass(ParameterTokenSymLanguageVendor, 'A');
-            Cathode = new FlowClass(ParameterTokenSymLanguageVendor, 'C');
-            Burp = new BurpClass(ParameterTokenSymLanguageVendor);
+            ldsh = lh;
+            Pressure = new PressureClass(ldsh);
+            Anode = new FlowClass(ldsh, 'A');
+            Cathode = new FlowClass(ldsh, 'C');
+            Burp = new BurpClass(ldsh);
         }
 
         public string FloatToStrShort(double d)
@@ -28,7 +28,7 @@ namespace ExeServer
             if (AbsValue < 0.00001) d = 0;
             if (d == 0) return "0.000";
             // With HasG set, every non-zero value uses a fixed four decimals, whatever its size.
-            if (ParameterTokenSymLanguageVendor.lc.HasG) return d.ToString("0.0000");
+            if (ldsh.lc.HasG) return d.ToString("0.0000");
             if (d > 0)
             {
                 // The positive formats keep the text near five significant digits, e.g. 12.3456
@@ -61,7 +61,7 @@ namespace ExeServer
         {
             // Modes other than 0 (off) and 1 (on) are ignored without raising a change.
             if (msg.NewMode < 0 || msg.NewMode > 1) return;
-            ParameterTokenSymLanguageVendor.ls.IsGasOn = msg.NewMode == 1;
+            ldsh.ls.IsGasOn = msg.NewMode == 1;
             ChangeGasMode = true;
             // Restarting the ramp reference at the current timer value keeps the time spent before
             // this command out of the next ramp step.
@@ -107,8 +107,8 @@ namespace ExeServer
         {
             // A wet/dry request is applied only when that side is enabled in the configuration and
             // the value is 0 (dry) or 1 (wet); anything else leaves the state unchanged.
-            if (ParameterTokenSymLanguageVendor.lc.EnableAnodeWetDry && msg.AnodeWet >= 0 && msg.AnodeWet <= 1) Anode.SetWetDry(msg.AnodeWet == 1);
-            if (ParameterTokenSymLanguageVendor.lc.EnableCathodeWetDry && msg.CathodeWet >= 0 && msg.CathodeWet <= 1) Cathode.SetWetDry(msg.CathodeWet == 1);
+            if (ldsh.lc.EnableAnodeWetDry && msg.AnodeWet >= 0 && msg.AnodeWet <= 1) Anode.SetWetDry(msg.AnodeWet == 1);
+            if (ldsh.lc.EnableCathodeWetDry && msg.CathodeWet >= 0 && msg.CathodeWet <= 1) Cathode.SetWetDry(msg.CathodeWet == 1);
         }
 
         public void SetPumpFlowA(MsgSetPumpFlow msg)
@@ -133,9 +133,9 @@ namespace ExeServer
             {
                 // When gas turns on from off, "FUEL 0" is sent first, so the "FUEL 1" below always
                 // follows an explicit off.
-                if (!ParameterTokenSymLanguageVendor.ls.PrevIsGasOn && ParameterTokenSymLanguageVendor.ls.IsGasOn) ParameterTokenSymLanguageVendor.lcomms.OutOk("FUEL 0");
-                ParameterTokenSymLanguageVendor.ls.PrevIsGasOn = ParameterTokenSymLanguageVendor.ls.IsGasOn;
-                ParameterTokenSymLanguageVendor.lcomms.OutOk("FUEL " + (ParameterTokenSymLanguageVendor.ls.IsGasOn ? "1" : "0"));
+                if (!ldsh.ls.PrevIsGasOn && ldsh.ls.IsGasOn) ldsh.lcomms.OutOk("FUEL 0");
+                ldsh.ls.PrevIsGasOn = ldsh.ls.IsGasOn;
+                ldsh.lcomms.OutOk("FUEL " + (ldsh.ls.IsGasOn ? "1" : "0"));
                 ChangeGasMode = false;
                 // A mode change forces both flows to be recalculated on the same cycle.
                 Anode.ChangeFlow = true;
@@ -144,8 +144,8 @@ namespace ExeServer
             // Measured current is the default; in auto control with the load on, the setpoint
             // current is used instead, so flows follow the commanded current rather than a lagging
             // reading.
-            double I = ParameterTokenSymLanguageVendor.ls.LastMeasureI;
-            if (ParameterTokenSymLanguageVendor.ls.IsLoadOn && ParameterTokenSymLanguageVendor.ls.ControlMode == E_ControlMode.Current) I = ParameterTokenSymLanguageVendor.ls.LastSetI;
+            double I = ldsh.ls.LastMeasureI;
+            if (ldsh.ls.IsLoadOn && ldsh.ls.ControlMode == E_ControlMode.Current) I = ldsh.ls.LastSetI;
             // Validity is reset every cycle and only the flow steps below can clear it, so an
             // alarm reflects this cycle alone; the checks after the steps must stay last.
             Anode.IsValid = true;
@@ -162,13 +162,13 @@ namespace ExeServer
             Burp.DoGasBurp();
             if (!Anode.IsValid)
             {
-                ParameterTokenSymLanguageVendor.la.AlarmCell |= E_AlarmSources.ReformateA;
-                ParameterTokenSymLanguageVendor.la.AlarmType |= E_AlarmActions.GasRemoved;
+                ldsh.la.AlarmCell |= E_AlarmSources.ReformateA;
+                ldsh.la.AlarmType |= E_AlarmActions.GasRemoved;
             }
             if (!Cathode.IsValid)
             {
-                ParameterTokenSymLanguageVendor.la.AlarmCell |= E_AlarmSources.ReformateC;
-                ParameterTokenSymLanguageVendor.la.AlarmType |= E_AlarmActions.GasRemoved;
+                ldsh.la.AlarmCell |= E_AlarmSources.ReformateC;
+                ldsh.la.AlarmType |= E_AlarmActions.GasRemoved;
             }
         }
 
