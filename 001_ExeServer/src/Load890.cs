@@ -7,7 +7,7 @@ namespace ExeServer
     /// <summary>
     /// One connected 890 load. It reads its configuration from the client's ini file, and its
     /// thread takes the messages LoadBase.UniMsgAsync queues until MsgTerminate ends it. The
-    /// handling of each message and the polling of the devices are in Load890.2.cs.
+    /// handling of each message and the polling of the devices are in Load890.Messages.cs.
     /// </summary>
     public partial class Load890 : LoadBase
     {
@@ -95,7 +95,7 @@ namespace ExeServer
                 IsDisconnected = true;
         }
 
-        // Implemented in Load890.2.cs: the devices the load starts, each queued setting, and one
+        // Implemented in Load890.Messages.cs: the devices the load starts, each queued setting, and one
         // round of the load's polling.
         partial void InitDevices();
         partial void HandleAsyncMsg(MsgAsyncBase msg);
