@@ -52,7 +52,7 @@ namespace FuelCell5.Models
         // Start up
         public AcquireRunState runState = new();
         private DataStatus point = new();
-        private DataPoint cachePoint = new(287);
+        private DataPoint cachePoint = new((int)E_DataType.Count);
 
         // Transfer
         public DataStatusTransferClass StatusTransfer = new();
@@ -878,7 +878,7 @@ namespace FuelCell5.Models
         /// </summary>
         private DataPoint ConvertDoubleArrayToPoint(RawStatus rawStatus, double[] vPoint)
         {
-            var sendPoint = new DataPoint(287);
+            var sendPoint = new DataPoint((int)E_DataType.Count);
             double[] dA = sendPoint.DataArray;
 
             dA[0] = vPoint[1];
@@ -1327,7 +1327,7 @@ namespace FuelCell5.Models
 
             // A copy goes to the buffer so that later changes to cachePoint do not alter the point
             // queued for saving.
-            var bufferPoint = new DataPoint(287);
+            var bufferPoint = new DataPoint((int)E_DataType.Count);
             bufferPoint.CopyFrom(cachePoint);
             pointBuffer.Add(bufferPoint);
         }

@@ -117,7 +117,7 @@ public sealed class InstrInfo
         Acquire = new();
         // The buffer size comes from the options, so InstrInfoOptions must be created before this
         // line.
-        historyBuffer = new(InstrInfoOptions.HistoryBufferSize, 287);
+        historyBuffer = new(InstrInfoOptions.HistoryBufferSize, (int)E_DataType.Count);
     }
 
     /* -------------------------------------------------- */

@@ -240,10 +240,10 @@ namespace FuelCell5.Models
         private static readonly object _getPointLockObj = new object();
 
         /// <summary>
-        /// The point object is created once with 287 and kept; the setter only copies values into
-        /// it.
+        /// The point object is created once with E_DataType.Count values and kept; the setter only
+        /// copies values into it.
         /// </summary>
-        private readonly DataPoint _point = new DataPoint(287);
+        private readonly DataPoint _point = new DataPoint((int)E_DataType.Count);
 
         // Properties
         public DataPoint Point
@@ -253,9 +253,7 @@ namespace FuelCell5.Models
                 lock (_getPointLockObj)
                 {
                     // A copy is taken under the lock, so callers never see a half-copied point.
-                    DataPoint copy = new DataPoint(287);
-                    copy.CopyFrom(this._point);
-                    return copy;
+                    return new DataPoint(this._point);
                 }
             }
             set
