@@ -142,23 +142,13 @@ namespace FuelCell5.Models {
 				// The input factor is written only while it is 0, meaning unset. The default is
 				// then 1 for kPa or 6.8948 for PSI. A nonzero value read from the file is never
 				// written back.
-				if (v_iniSys_an_scaleC == 0) {
-					double an_scaleC;
-					if ((ePressureUnits)BPUnits.Value == ePressureUnits.kPa)
-						an_scaleC = 1;
-					else an_scaleC = 6.8948;
-					aIni.Write(an_scaleC, "PressureInfo", "AnodePressureScaleInput");
-				}
+				if (v_iniSys_an_scaleC == 0)
+					aIni.Write((ePressureUnits)BPUnits.Value == ePressureUnits.kPa ? 1 : 6.8948, "PressureInfo", "AnodePressureScaleInput");
 				aIni.Write(altIniSys_iCtrl_ca_offsetC, "PressureInfo", "Cathode420");
 				aIni.Write(BPCathodeScale.Value, "PressureInfo", "CathodePressureScale");
 				aIni.Write(BPCathodeOffset.Value, "PressureInfo", "CathodePressureOffset");
-				if (v_iniSys_ca_scaleC == 0) {
-					double ca_scaleC;
-					if ((ePressureUnits)BPUnits.Value == ePressureUnits.kPa)
-						ca_scaleC = 1;
-					else ca_scaleC = 6.8948;
-					aIni.Write(ca_scaleC, "PressureInfo", "CathodePressureScaleInput");
-				}
+				if (v_iniSys_ca_scaleC == 0)
+					aIni.Write((ePressureUnits)BPUnits.Value == ePressureUnits.kPa ? 1 : 6.8948, "PressureInfo", "CathodePressureScaleInput");
 			}
 		}
 	}

@@ -136,7 +136,7 @@ public sealed class InstrInfo
 
             foreach (FileSystemAccessRule rule in accessRules)
             {
-                if ((int)rule.AccessControlType == (int)AccessControlType.Allow && (rule.FileSystemRights & FileSystemRights.WriteData) != 0)
+                if (rule.AccessControlType == AccessControlType.Allow && (rule.FileSystemRights & FileSystemRights.WriteData) != 0)
                 {
                     hasWritePermissions = true;
                     break;
