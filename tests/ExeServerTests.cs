@@ -176,6 +176,8 @@ public class ExeServerTests : IDisposable
         Connect();
         Send(new MsgSetLoadMode { NewMode = 1 }, new MsgSetLoadControl { NewMode = (int)JalteMex.E_ControlMode.Impedance, NewValue = 0.5 });
         Assert.True(Until(() => Get(new MsgGetStatus())[2] == 5));
+        // An external alarm set to reduce the load finds no impedance set point to reduce.
+        Send(new MsgSetAlarm { AlarmSource = 1, AlarmType = (int)E_AlarmIniActions.ReduceL });
         int count = dev.Lines.Count;
         Assert.True(Until(() => dev.Lines.Count > count + 10));
     }

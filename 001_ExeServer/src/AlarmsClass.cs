@@ -258,8 +258,8 @@ namespace ExeServer
         /// <summary>
         /// Moves the control value one step toward lower load. Current and power drop 5%, for
         /// example 10.0 becomes 9.5. Voltage modes rise by 0.01 per cell, for example 20 cells add
-        /// 0.2, capped at RateMaxE. LoadE drops 0.01, floored at 0. Nothing happens if the load is
-        /// off, the potentiostat is locked or the PS relay is on.
+        /// 0.2, capped at RateMaxE. LoadE drops 0.01, floored at 0. Nothing happens in impedance
+        /// mode, or if the load is off, the potentiostat is locked or the PS relay is on.
         /// </summary>
         void ReduceControlA(E_AlarmDigitals AAlarmDigital, E_AlarmSources AAlarmCell)
         {
@@ -285,9 +285,9 @@ namespace ExeServer
                         if (l.ls.ControlValue < 0.0) l.ls.ControlValue = 0.0;
 
                         break;
+                    case E_ControlMode.Impedance:
+                        return;
                     default:
-                        // Impedance and any other mode throw here, so callers must not reach this
-                        // in such modes.
                         throw new Exception("unexpected control mode");
                 }
                 l.ls.ChangeControlValue = true;
