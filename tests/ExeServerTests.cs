@@ -183,6 +183,22 @@ public class ExeServerTests : IDisposable
     }
 
     [Fact]
+    public void SavedPoints_AChangeSavesOnlyFromTheFastMark_AndACurrentChangeSavesAlone()
+    {
+        int Saves(bool useDeltaE, params (long TimeMS, double E, double I)[] points)
+        {
+            var state = new MeasureState(null!);
+            state.SetRate(1, 0.1, 0.1, 0.1, useDeltaE, !useDeltaE);
+            foreach (var (t, e, i) in points) state.SavePoint(new DataPoint { TimeMS = t, E = e, I = i });
+            return state.GetFakeQueueIndex();
+        }
+        // Slow saves at 0 and 1010 (the check reads the previous point's time); the fast mark is
+        // then 1100, so the change at 1020 waits.
+        Assert.Equal(2, Saves(true, (0, 0, 0), (1000, 0, 0), (1010, 0, 0), (1020, 1, 0)));
+        Assert.Equal(2, Saves(false, (0, 0, 0), (200, 0, 0), (300, 0, 1)));
+    }
+
+    [Fact]
     public void ClampPressure_SendsTheChannelThenTheFormattedValue()
     {
         Connect("[System]\nEnablePressure=3\n[PressureInfo]\nClampChannel=2\nClampScale=50\n");

@@ -359,7 +359,8 @@ namespace ExeServer
             }
         }
         /// <summary>
-        /// Saves on the slow schedule when the time reaches NextSlowTimeMS; each save moves the
+        /// Saves on the slow schedule when the time reaches NextSlowTimeMS, and on a change of E
+        /// or I by more than its delta once the time reaches NextFastTimeMS; each save moves the
         /// fast and slow marks on by MinIntervalMS and MaxIntervalMS. Example: slow 1000, min 100,
         /// max 1000 gives fast 1100 and slow 2000.
         /// </summary>
@@ -372,17 +373,17 @@ namespace ExeServer
                 NextFastTimeMS = NextSlowTimeMS + MinIntervalMS;
                 NextSlowTimeMS = NextSlowTimeMS + MaxIntervalMS;
             }
-            else if (PrevMainPoint.TimeMS >= MinIntervalMS && UseDeltaE && Math.Abs(dp.E - PrevMainPoint.E) > DeltaE)
+            else if (PrevMainPoint.TimeMS >= NextFastTimeMS && UseDeltaE && Math.Abs(dp.E - PrevMainPoint.E) > DeltaE)
             {
                 save = true;
                 NextSlowTimeMS = NextFastTimeMS + MaxIntervalMS;
                 NextFastTimeMS = NextFastTimeMS + MinIntervalMS;
-                if (UseDeltaI && Math.Abs(dp.I - PrevMainPoint.I) > DeltaI)
-                {
-                    save = true;
-                    NextSlowTimeMS = NextFastTimeMS + MaxIntervalMS;
-                    NextFastTimeMS = NextFastTimeMS + MinIntervalMS;
-                }
+            }
+            else if (PrevMainPoint.TimeMS >= NextFastTimeMS && UseDeltaI && Math.Abs(dp.I - PrevMainPoint.I) > DeltaI)
+            {
+                save = true;
+                NextSlowTimeMS = NextFastTimeMS + MaxIntervalMS;
+                NextFastTimeMS = NextFastTimeMS + MinIntervalMS;
             }
             lock (this)
             {
