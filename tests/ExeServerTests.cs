@@ -183,6 +183,15 @@ public class ExeServerTests : IDisposable
     }
 
     [Fact]
+    public void PumpOnItsOwnValve_WithTheGasOff_TakesItsSlope_AndTheMainChannelKeepsItsOwn()
+    {
+        Connect("[System]\nEnableAnodeGas=1\nEnableAnodePump=1\n[ScaleInfo]\nScalePumpAnodeChannel=2\n");
+        Send(new MsgSetPumpFlow { PumpMin = 1, PumpOffset = 2, PumpSlope = 3 });
+        Assert.True(Sent("SF 2 2.000 3.000"));
+        Assert.Equal("SF A 0.000 0.000", dev.Lines.Last(l => l.StartsWith("SF A")));
+    }
+
+    [Fact]
     public void SavedPoints_AChangeSavesOnlyFromTheFastMark_AndACurrentChangeSavesAlone()
     {
         int Saves(bool useDeltaE, params (long TimeMS, double E, double I)[] points)

@@ -642,9 +642,7 @@ namespace ExeServer
                 {
                     pump_min = PumpSetMin;
                     pump_offset = PumpSetOffset;
-                    // With gas off, ret_slope takes the raw pump slope here. If the pump is on
-                    // valve 0, pump_slope replaces it below.
-                    ret_slope = PumpSetSlope;
+                    pump_slope = PumpSetSlope;
                     if (EnablePurgePump != E_EnablePurge.None)
                     {
                         if (EnablePurgePump == E_EnablePurge.PurgeAtCurrentControlRate)
