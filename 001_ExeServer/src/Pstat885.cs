@@ -1613,7 +1613,7 @@ namespace ExeServer {
                     int Key = 0;
                     Pstat885 pstat;
                     if (ProductName.Contains("HS")) {
-                        var hidStream = device.Open();
+                        using var hidStream = device.Open();
 
                         byte[] outBuffer = new byte[device.GetMaxOutputReportLength()];
                         byte[] inBuffer = new byte[device.GetMaxInputReportLength()];
@@ -1669,6 +1669,8 @@ namespace ExeServer {
             } catch (Exception ex) {
                 MainWindowViewModel.LogErrorMessage($"{LogName}Pstat OutIn failed to write/read: {ex.Message}");
                 return "";
+            } finally {
+                stream.Dispose();
             }
 
             var ret = Encoding.ASCII.GetString(inBuffer).Trim(new[] { '\0', '\r' });
