@@ -50,6 +50,30 @@ public class AcquisitionTests
     }
 
     [Fact]
+    public void ConstantCurrent_DeltaRate_SavesAChangeAfterAMaximumIntervalSave()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        var cc = new ExpLoadCC_DVM { Daq = { RateTypeFixed = { Value = false }, RateTypeDelta = { Value = true } } };
+        cc.RunStart(new DataStatus(), new DataPoint(287), ref state, []);
+        var (status, saved) = (new DataStatus(), new List<DataPoint>());
+        // Saved at the 10 s maximum, then on the change after the 1 s minimum.
+        foreach (var (ms, e) in new[] { (10_000L, 1.0), (12_000L, 1.5) })
+        {
+            var points = Points(ms, e);
+            cc.RunSave(status, points[0], ref state, ref points, ref saved);
+        }
+        Assert.Equal(2, saved.Count);
+    }
+
+    static List<DataPoint> Points(long ms, double e)
+    {
+        var p = new DataPoint(287) { TimeMS = ms };
+        p.DataArray[(int)E_DataType.E] = e;
+        return [p];
+    }
+
+    [Fact]
     public void LoadImpedance_FallingLinearSweepInSteps_Ends()
     {
         using var ins = new Instrument();

@@ -229,10 +229,10 @@ public partial class DAQHelper : ObservableValidator
                 saveDataPoint = true;
                 while (dataTime >= mEventTimeSlow)
                 {
-                    mEventTimeSlow += (long)(RateSlow!.Value * 1000); // do not check too frequently
-                    // The fast deadline is reset to RateFast after the new slow deadline, which
-                    // pushes change checks past the next forced save.
+                    // The fast deadline is RateFast after the slow deadline just passed, so change
+                    // checks start again before the next forced save.
                     mEventTimeFast = mEventTimeSlow + (long)(RateFast!.Value * 1000);
+                    mEventTimeSlow += (long)(RateSlow!.Value * 1000); // do not check too frequently
                 }
 
                 // The saved value becomes the reference for the next change test.
