@@ -50,6 +50,16 @@ public class AcquisitionTests
     }
 
     [Fact]
+    public void ConstantVoltage_Compensated_SendsItsSetPoint()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        var cv = new ExpLoadCV_DVM { Pol = { Value = 0.6 }, EType = { Value = eVoltageEType.Comp } };
+        cv.RunStart(new DataStatus(), new DataPoint(287), ref state, []);
+        Assert.True(Instrument.Until(() => state.torvavo890.GetStatus(false) is [_, _, 4, 0.6, ..]));
+    }
+
+    [Fact]
     public void ConstantCurrent_DeltaRate_SavesAChangeAfterAMaximumIntervalSave()
     {
         using var ins = new Instrument();

@@ -198,9 +198,8 @@ public partial class ExpLoadCV_DVM : ExpItem {
             aRunState.E = pol;
             aRunState.ControlMode = E_ControlMode.Potential;
         }
-        // The setpoint passed here is always aRunState.E, even in compensated mode where only EiR
-        // was updated above.
-        aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+        // The setpoint passed here is the one just stored, EiR in compensated mode and E otherwise.
+        aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, pol);
 
         // The Daq and Term timers both start from runStartMS, so both must use the same start time
         // as the duration check in RunSave.
