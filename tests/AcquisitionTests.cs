@@ -76,6 +76,18 @@ public class AcquisitionTests
         Assert.Equal(2, saved.Count);
     }
 
+    [Fact]
+    public void SupplyConstantVoltage_Compensated_SendsItsSetPoint_AndNoChangeKeepsTheRange()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        state.RangeI = eRangeI.FixedMed;
+        var cv = new ExpPSCV_DVM { Pol = { Value = 0.6 }, EType = { Value = eVoltageEType.Comp } };
+        cv.RunStart(new DataStatus(), new DataPoint(287), ref state, []);
+        Assert.Equal(eRangeI.FixedMed, state.RangeI);
+        Assert.True(Instrument.Until(() => state.torvavo890.GetStatus(false) is [_, _, 4, 0.6, ..]));
+    }
+
     static List<DataPoint> Points(long ms, double e)
     {
         var p = new DataPoint(287) { TimeMS = ms };

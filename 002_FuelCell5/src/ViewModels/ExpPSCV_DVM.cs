@@ -173,14 +173,12 @@ namespace FuelCell5.ViewModels
             RunPstatOn(aStatus, aRunState, false);
             RunPSOn(aStatus, aRunState, true);
 
-            // BackGround is replaced by the background range saved in the run state. The next
-            // check then overwrites RangeI with the BackGround value itself, because BackGround
-            // also satisfies >=, so the saved background range does not survive.
+            // BackGround is replaced by the background range saved in the run state.
             if ((eRangeI)RangeI.Value == eRangeI.BackGround)
                 aRunState.RangeI = aRunState.RangeIBackground;
-            // Only values at or above BackGround change the range. Lower values, such as NoChange,
+            // Only values at or above AutoLow change the range. Lower values, such as NoChange,
             // keep the range from the previous step.
-            if ((eRangeI)RangeI.Value >= eRangeI.BackGround)
+            if ((eRangeI)RangeI.Value >= eRangeI.AutoLow)
                 aRunState.RangeI = (eRangeI)RangeI.Value;
             aRunState.torvavo890.Set890eCurrentRange((int)aRunState.RangeI, (int)aRunState.RangeI, (int)aRunState.RangeI);
 
@@ -227,9 +225,8 @@ namespace FuelCell5.ViewModels
                 aRunState.E = V;
                 aRunState.ControlMode = JalteMex.E_ControlMode.Potential;
             }
-            // The voltage argument is always aRunState.E, even in PotentialIR mode, where the new
-            // setpoint was written to EiR instead.
-            aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, aRunState.E);
+            // The voltage argument is the setpoint just stored, EiR in PotentialIR mode.
+            aRunState.torvavo890.SetLoadControl((int)aRunState.ControlMode, V);
 
             Daq.RunInit(runStartMS, aRunState);
             Term.RunTermInit(runStartMS);
