@@ -88,6 +88,24 @@ public class AcquisitionTests
         Assert.True(Instrument.Until(() => state.torvavo890.GetStatus(false) is [_, _, 4, 0.6, ..]));
     }
 
+    [Fact]
+    public void SupplyCurrentScan_JudgesSettlingAndTheTerminateThresholdOnThePotential()
+    {
+        using var ins = new Instrument();
+        var state = ins.State;
+        var scan = new ExpPSScanC_DVM { Pol4 = { Value = 10 }, SlopeDeltaUse = { Value = true }, TermType = { Value = eScanTerm.Terminate } };
+        scan.RunStart(new DataStatus(), new DataPoint(287), ref state, []);
+        var (status, saved) = (new DataStatus(), new List<DataPoint>());
+        // The potential rose from 0 to 1 V over dt, while the controlled current stayed at 0.
+        var points = Points(10_000, 1);
+        Assert.Equal(eGoto.Continue, scan.RunSave(status, points[0], ref state, ref points, ref saved));
+        Assert.Empty(saved);
+        // Settled at 1 V, above the 0.3 V threshold: the point is taken and the scan goes on.
+        points = Points(20_000, 1);
+        Assert.Equal(eGoto.Continue, scan.RunSave(status, points[0], ref state, ref points, ref saved));
+        Assert.Single(saved);
+    }
+
     static List<DataPoint> Points(long ms, double e)
     {
         var p = new DataPoint(287) { TimeMS = ms };

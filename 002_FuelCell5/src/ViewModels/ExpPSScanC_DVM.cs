@@ -63,8 +63,7 @@ namespace FuelCell5.ViewModels
 
             EType = new Param.ParamC(eVoltageEType.Ref, "E type", "", "", "", ["E", "E Comp."], [eVoltageEType.Ref, eVoltageEType.Comp]);
             TermType = new Param.ParamC(eScanTerm.None, "Terminate Type", "", "Termination Type", "", ["None", "Reverse Scan", "Terminate Scan"], [eScanTerm.None, eScanTerm.Reverse, eScanTerm.Terminate]);
-            // TermPol is limited like a potential, but RunSave compares it with the measured
-            // current channel.
+            // TermPol is a potential, compared in RunSave with the measured potential.
             TermPol = new Param.ParamF(0.3, "Terminate Pol", "", "when Potential < (Volts)", "", limE);
             //ranges must be auto
             RangeI = new Param.ParamC(eRangeI.NoChange, "Current Range", "Range", "I Range", "Select the current range for this experiment",
@@ -562,7 +561,7 @@ namespace FuelCell5.ViewModels
                     // Every new point is added to the running sum, but only the last point's time
                     // is used for the check.
                     vSaveTimeMS = vPoint.TimeMS - runStartMS;
-                    vPrevSlope += vPoint.DataArray[(int)E_DataType.I];
+                    vPrevSlope += vPoint.DataArray[(int)E_DataType.E];
                     vPrevSlopeCount++;
                 }
 
@@ -643,7 +642,7 @@ namespace FuelCell5.ViewModels
                 {
                     // Reverse only forces a move to the next segment. If this is the last one, the
                     // step ends below.
-                    if (aDataList[^1].DataArray[(int)E_DataType.I] < termPol!.Value)
+                    if (aDataList[^1].DataArray[(int)E_DataType.E] < termPol!.Value)
                     {
                         vChangeStep = true;
                     }
@@ -651,7 +650,7 @@ namespace FuelCell5.ViewModels
 
                 if ((eScanTerm)termType.Value == eScanTerm.Terminate)
                 {
-                    if (aDataList[^1].DataArray[(int)E_DataType.I] < termPol!.Value)
+                    if (aDataList[^1].DataArray[(int)E_DataType.E] < termPol!.Value)
                     {
                         vChangeStep = true;
                         // Clearing the list drops the count to 0, so the check below ends the step
