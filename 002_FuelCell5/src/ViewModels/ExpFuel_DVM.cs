@@ -103,8 +103,9 @@ public partial class ExpFuel_DVM : ExpItem {
 
   /// <summary>
   /// Only the first failing item in the if/else chain is reported, one warning box per call. The
-  /// mix checks below always run after it, so one call can show up to three boxes. Focus flags are
-  /// cleared first so that only the field failing now gets flagged.
+  /// mix checks below always run after it, so one call can show up to four boxes with the
+  /// high-temperature warning. Focus flags are cleared first so that only the field failing now
+  /// gets flagged.
   /// </summary>
   public override bool ExtraValidation(object o=null) {
     var io=InstrInfo.GetOptions;
@@ -141,14 +142,14 @@ public partial class ExpFuel_DVM : ExpItem {
       CathodeMisc.BurpDurationNeedsFocus=true;
       good=false;
     } else {
-      // This high-temperature box is only a warning and leaves good unchanged. Because it sits in
-      // the same chain, the inert-gas stoich checks are skipped whenever it is shown.
+      // This high-temperature box is only a warning and leaves good unchanged; the inert-gas
+      // stoich checks still follow it.
       if(io.EnablePressure
           && ((AnodeMisc.EnableTemp && AnodeMisc.Temp.Value>95) || (CathodeMisc.EnableTemp && CathodeMisc.Temp.Value>95))) {
         MsgUtils.WarnBox("Pressurized Operation with Humidifiers >95 C can result in flash steam generation.\n\nCheck all pressure settings for compatibility with high temperature operation.","High Temperature Operation");
       }
-      // otherwise check for inert gas with stoich
-      else if((eGasControlMode)AnodeGas.ControlType.Value!=eGasControlMode.FixedFlow && AnodeGas.errGasStoich) {
+      // then check for inert gas with stoich
+      if((eGasControlMode)AnodeGas.ControlType.Value!=eGasControlMode.FixedFlow && AnodeGas.errGasStoich) {
         MsgUtils.WarnBox("Anode Stoich Control cannot be used with an Inert Gas. Use the Fixed Flow method.","Anode Gas");
         good=false;
       } else if( (eGasControlMode)CathodeGas.ControlType.Value!=eGasControlMode.FixedFlow && CathodeGas.errGasStoich) {
