@@ -420,7 +420,7 @@ public partial class ExpItem : ObservableValidator, IModalDialogViewModel
                     Thread.Sleep(100);
                     count += 1;
                     double[]? S = null;
-                    if (aRunState.torvavo890Available) aRunState.torvavo890.Get885Status();
+                    if (aRunState.torvavo890Available) S = aRunState.torvavo890.Get885Status();
                     bool b;
                     if (S == null) b = true;
                     else b = (S[4] == 0);
