@@ -206,8 +206,8 @@ namespace FuelCell5
             TempModesClass m = new TempModesClass();
 
             // The button value is the current state, and a press flips it. Starting copies each
-            // enable flag from the setup into its checkbox, but still sends ON for all eight
-            // modes. Stopping clears every checkbox and sends OFF for all.
+            // enable flag from the setup into its checkbox and sends each mode as its checkbox
+            // shows it. Stopping clears every checkbox and sends OFF for all.
             if (TempCtrlBtnState == 0)
             {
                 // We want to Start control
@@ -224,9 +224,14 @@ namespace FuelCell5
                 TempCtrl.IsAuxTempChecked = TempCtrl.EnableAuxTemp;
                 TempCtrl.IsAuxFTempChecked = TempCtrl.EnableFAuxTemp;
 
-                m.FAnodeMode = m.AnodeMode = m.FCathodeMode = m.CathodeMode = E_OnOff.On;
-                m.FCellMode  = m.CellMode  = E_OnOff.On;
-                m.FAuxMode   = m.AuxMode   = E_OnOff.On;
+                m.AnodeMode = TempCtrl.IsAnodeTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m.FAnodeMode = TempCtrl.IsAnodeFTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m.CathodeMode = TempCtrl.IsCathodeTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m.FCathodeMode = TempCtrl.IsCathodeFTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m.CellMode = TempCtrl.IsCellTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m.FCellMode = TempCtrl.IsCellFTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m.AuxMode = TempCtrl.IsAuxTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m.FAuxMode = TempCtrl.IsAuxFTempChecked ? E_OnOff.On : E_OnOff.Off;
             }
             else
             {
