@@ -373,13 +373,8 @@ namespace ExeServer
                 NextFastTimeMS = NextSlowTimeMS + MinIntervalMS;
                 NextSlowTimeMS = NextSlowTimeMS + MaxIntervalMS;
             }
-            else if (PrevMainPoint.TimeMS >= NextFastTimeMS && UseDeltaE && Math.Abs(dp.E - PrevMainPoint.E) > DeltaE)
-            {
-                save = true;
-                NextSlowTimeMS = NextFastTimeMS + MaxIntervalMS;
-                NextFastTimeMS = NextFastTimeMS + MinIntervalMS;
-            }
-            else if (PrevMainPoint.TimeMS >= NextFastTimeMS && UseDeltaI && Math.Abs(dp.I - PrevMainPoint.I) > DeltaI)
+            else if (PrevMainPoint.TimeMS >= NextFastTimeMS && ((UseDeltaE && Math.Abs(dp.E - PrevMainPoint.E) > DeltaE)
+                || (UseDeltaI && Math.Abs(dp.I - PrevMainPoint.I) > DeltaI)))
             {
                 save = true;
                 NextSlowTimeMS = NextFastTimeMS + MaxIntervalMS;
