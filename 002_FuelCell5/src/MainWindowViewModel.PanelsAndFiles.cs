@@ -224,14 +224,7 @@ namespace FuelCell5
                 TempCtrl.IsAuxTempChecked = TempCtrl.EnableAuxTemp;
                 TempCtrl.IsAuxFTempChecked = TempCtrl.EnableFAuxTemp;
 
-                m.AnodeMode = TempCtrl.IsAnodeTempChecked ? E_OnOff.On : E_OnOff.Off;
-                m.FAnodeMode = TempCtrl.IsAnodeFTempChecked ? E_OnOff.On : E_OnOff.Off;
-                m.CathodeMode = TempCtrl.IsCathodeTempChecked ? E_OnOff.On : E_OnOff.Off;
-                m.FCathodeMode = TempCtrl.IsCathodeFTempChecked ? E_OnOff.On : E_OnOff.Off;
-                m.CellMode = TempCtrl.IsCellTempChecked ? E_OnOff.On : E_OnOff.Off;
-                m.FCellMode = TempCtrl.IsCellFTempChecked ? E_OnOff.On : E_OnOff.Off;
-                m.AuxMode = TempCtrl.IsAuxTempChecked ? E_OnOff.On : E_OnOff.Off;
-                m.FAuxMode = TempCtrl.IsAuxFTempChecked ? E_OnOff.On : E_OnOff.Off;
+                m = CheckedTempModes();
             }
             else
             {
@@ -263,10 +256,9 @@ namespace FuelCell5
                 ((BaseGraph)w.Content).TimeUnitsChanged(TimeUnits);
         }
 
-        [RelayCommand]
-        private void TempCtrlChanged(object o)
-        {
-            TempModesClass m = new TempModesClass
+        /// <summary>The eight temperature modes as their checkboxes show them.</summary>
+        private TempModesClass CheckedTempModes() =>
+            new TempModesClass
             {
                 AnodeMode = TempCtrl.IsAnodeTempChecked ? E_OnOff.On : E_OnOff.Off,
                 FAnodeMode = TempCtrl.IsAnodeFTempChecked ? E_OnOff.On : E_OnOff.Off,
@@ -277,6 +269,11 @@ namespace FuelCell5
                 AuxMode = TempCtrl.IsAuxTempChecked ? E_OnOff.On : E_OnOff.Off,
                 FAuxMode = TempCtrl.IsAuxFTempChecked ? E_OnOff.On : E_OnOff.Off
             };
+
+        [RelayCommand]
+        private void TempCtrlChanged(object o)
+        {
+            TempModesClass m = CheckedTempModes();
 
             // The button counts as on when at least one of the eight modes is on, so unchecking
             // the last box also turns the button off.
