@@ -192,6 +192,20 @@ public class ExeServerTests : IDisposable
     }
 
     [Fact]
+    public void StackOfTwo_CountsOnceInTheSlopes_AndAThirdMixRangeTakesTheSecondsOverflow()
+    {
+        File.WriteAllText(Path.Combine(dir, "FuelMixA.ini"), "[Program]\nReformerType=1\n[TankGas1]\nComponentConc=1000\n" +
+            "FlowScale=5\nValveNo=2\nFlowScale2=10\nValveNo2=3\nFlowScale3=20\nValveNo3=4\n");
+        Connect("[System]\nEnableAnodeGas=1\n");
+        Send(new MsgSetCellType { SurfaceArea = 1, StackNo = 2 }, new MsgSetReformAMode { NewMode = 1 }, new MsgSetReformAFlow { Gas1 = 500 },
+            new MsgSetGasMode { NewMode = 1 }, new MsgSetGasFlow { AnodeMin = 40, AnodeOffset = 0.5, AnodeSlope = 0.1 });
+        // Half the flow each: 20 on the mix tank's scales 1, 2 and 4 fills 5 V, then 5 V, then 1.25 V.
+        Assert.True(Sent("MINF 4 1.250"));
+        Assert.True(Sent("SF 2 .5000 .1000"));
+        Assert.True(Sent("SF A .5000 .1000"));
+    }
+
+    [Fact]
     public void SavedPoints_AChangeSavesOnlyFromTheFastMark_AndACurrentChangeSavesAlone()
     {
         int Saves(bool useDeltaE, params (long TimeMS, double E, double I)[] points)

@@ -410,11 +410,9 @@ namespace ExeServer
                             if (MixIsOn)
                             {
                                 mix[gasTank.Valve] = tret_critical * gasTank.Fraction;
-                                // The tret_ values are already multiplied by the stack count, so
-                                // this applies the stack count a second time. Keep it in step with
-                                // the purge branch below, which does the same.
-                                offset[gasTank.Valve] = tret_offset * _da.ls.CellStackNo * gasTank.Fraction;
-                                slope[gasTank.Valve] = tret_slope * _da.ls.CellStackNo * gasTank.Fraction;
+                                // The tret_ values already carry the stack count.
+                                offset[gasTank.Valve] = tret_offset * gasTank.Fraction;
+                                slope[gasTank.Valve] = tret_slope * gasTank.Fraction;
                             }
                             else
                             {
@@ -452,8 +450,8 @@ namespace ExeServer
                                 if (offset[gasTank.Valve2] < -5.0) offset[gasTank.Valve2] = -5.0;
                                 if (offset[gasTank.Valve] > 5.0) offset[gasTank.Valve] = 5.0;
                             }
-                            // Valve3 overflows from Valve2 in the same way and uses Scale over
-                            // Scale3 for both slope and flow.
+                            // Valve3 overflows from Valve2 in the same way. Its slope uses Scale
+                            // over Scale3 and its flow, in Valve2 volts, Scale2 over Scale3.
                             if (gasTank.Valve3 > 0)
                             {
                                 validvalve[gasTank.Valve3] = true;
@@ -461,7 +459,7 @@ namespace ExeServer
                                 slope[gasTank.Valve3] = slope[gasTank.Valve] * mixcal;
                                 if (mix[gasTank.Valve2] > 5.0)
                                 {
-                                    mix[gasTank.Valve3] = (mix[gasTank.Valve2] - 5.0) * mixcal;
+                                    mix[gasTank.Valve3] = (mix[gasTank.Valve2] - 5.0) * (gasTank.Scale3 > 0 ? gasTank.Scale2 / gasTank.Scale3 : 1.0);
                                     mix[gasTank.Valve2] = 5.0;
                                 }
                                 else
@@ -521,9 +519,7 @@ namespace ExeServer
                         {
                             ret_critical *= mainTank.Fraction;
                             ret_offset *= mainTank.Fraction;
-                            // The main-tank slope is multiplied by the stack count once more, on
-                            // top of what tret_slope already carries.
-                            ret_slope *= _da.ls.CellStackNo * mainTank.Fraction;
+                            ret_slope *= mainTank.Fraction;
                         }
                     }
                     else
@@ -558,8 +554,8 @@ namespace ExeServer
                             if (MixIsOn)
                             {
                                 mix[gasTank.Valve] = tret_critical * gasTank.Fraction;
-                                offset[gasTank.Valve] = tret_offset * _da.ls.CellStackNo * gasTank.Fraction;
-                                slope[gasTank.Valve] = tret_slope * _da.ls.CellStackNo * gasTank.Fraction;
+                                offset[gasTank.Valve] = tret_offset * gasTank.Fraction;
+                                slope[gasTank.Valve] = tret_slope * gasTank.Fraction;
                             }
                             else
                             {
@@ -599,8 +595,8 @@ namespace ExeServer
                             ret_slope2 = ret_slope * mainTank.Scale / mainTank.Scale3;
                             if (ret_critical1 > 5.0)
                             {
-                                // The third range overflows using Scale2 over Scale3, not Scale
-                                // over Scale3 as the mix tanks use.
+                                // The third range overflows using Scale2 over Scale3, as the mix
+                                // tanks do.
                                 ret_critical2 = (ret_critical1 - 5.0) * mainTank.Scale2 / mainTank.Scale3;
                                 ret_critical1 = 5.0;
                             }
