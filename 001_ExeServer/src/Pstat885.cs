@@ -534,7 +534,7 @@ namespace ExeServer {
                         }
                         if (want.UseMaxI != have.UseMaxI) {
                             have.UseMaxI = want.UseMaxI;
-                            OutOk((HID_885G)'j', $"I {(have.UseMaxI ? 1 : 0)}");
+                            OutOk((HID_885G)'j', $"A {(have.UseMaxI ? 1 : 0)}");
                         }
                         if (want.UseMinI != have.UseMinI) {
                             have.UseMinI = want.UseMinI;
@@ -546,7 +546,7 @@ namespace ExeServer {
                         }
                         if (want.UseMinE != have.UseMinE) {
                             have.UseMinE = want.UseMinE;
-                            OutOk((HID_885G)'j', $"V {(have.UseMinE ? 1 : 0)}");
+                            OutOk((HID_885G)'j', $"E {(have.UseMinE ? 1 : 0)}");
                         }
                     }
                     m_ExecutionLogic.Point.AlarmSources = 0;
@@ -792,7 +792,7 @@ namespace ExeServer {
                             } else if (MathUtils.RoundAway(pc.Rate1) <= 1) {
                                 dt = 0.001;
                                 n = MathUtils.RoundAway(stepTime / dt);
-                                if (stepTime * dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
+                                if (n * dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
                                 n = Math.Min(n, 10000);
                                 dt = stepTime / n;
                                 stp = n - 1;
@@ -801,7 +801,7 @@ namespace ExeServer {
                             } else {
                                 dt = 0.001;
                                 n = MathUtils.RoundAway(stepTime / pc.Rate1 / dt);
-                                if (stepTime / pc.Rate1 / dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
+                                if (n * dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
                                 n = Math.Min(n, 10000);
                                 dt = stepTime / pc.Rate1 / n;
                                 stp = n - 1;
@@ -896,7 +896,7 @@ namespace ExeServer {
                             } else if (MathUtils.RoundAway(gc.Rate1) <= 1) {
                                 dt = 0.001;
                                 n = MathUtils.RoundAway(stepTime / dt);
-                                if (stepTime * dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
+                                if (n * dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
                                 n = Math.Min(n, 10000);
                                 dt = stepTime / n;
                                 stp = n - 1;
@@ -905,7 +905,7 @@ namespace ExeServer {
                             } else {
                                 dt = 0.001;
                                 n = MathUtils.RoundAway(stepTime / gc.Rate1 / dt);
-                                if (stepTime / gc.Rate1 / dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
+                                if (n * dt < kMinStepTime) n = MathUtils.RoundAway(kMinStepTime / dt);
                                 n = Math.Min(n, 10000);
                                 dt = stepTime / gc.Rate1 / n;
                                 stp = n - 1;
@@ -946,7 +946,7 @@ namespace ExeServer {
                     if (v.AlarmOverload) {
                         m_ExecutionLogic.Point.OverloadState = true;
                         DoSaveData();
-                        OutOk(HID_885G.ALMCLR, "V");
+                        OutOk(HID_885G.RSTOVR_HSType);
                     }
                     m_ExecutionLogic.Point.OverloadState = v.AlarmOverload;
                     if (v.AlarmMinE) {
@@ -1150,8 +1150,8 @@ namespace ExeServer {
                             m_ExecutionLogic.Point.AlarmSources |= E_AlarmSources.PSTATMaxE;
                             DoSaveData();
                         }
-                        m_ExecutionLogic.Point.AlarmSources = 0;
                     }
+                    m_ExecutionLogic.Point.AlarmSources = 0;
                 }
                 // LastE and LastI follow the measured quantity of each step type, so a later
                 // relative level starts from where the cell actually is.
