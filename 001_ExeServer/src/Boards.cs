@@ -470,7 +470,7 @@ namespace ExeServer
             setpt = (int)(plc.SetPoint * Math.Pow(10, plc.Decimal));
             // On this path the sign is carried by a trailing character: '0' for zero or positive,
             // 'F' for negative.
-            setpointStr = setpt >= 0 ? $"{setpt:D4}0" : $"{setpt:D4}F";
+            setpointStr = setpt >= 0 ? $"{setpt:D4}0" : $"{Math.Abs(setpt):D4}F";
             txt = $"PRT {PLCControllerClass.SetTChar[plc.Address]} 0219{setpointStr}";
             instr = lcomms.OutIn(txt);
             if (!instr.Contains("OK"))
@@ -578,10 +578,11 @@ namespace ExeServer
                 }
                 else
                 {
-                    // Readings above 37000 are taken as 16-bit two's complement negatives. For
-                    // example, 0xFF38 = 65336 becomes -200, and dividing by ten gives -20.
+                    // Readings above 37000 are taken as 16-bit two's complement negatives, in
+                    // hundredths as the setpoint is sent. For example, 0xFF38 = 65336 becomes
+                    // -200, and dividing by a hundred gives -2.
                     if (tmphex > 37000) tmphex = tmphex - 65536;
-                    temp1 = tmphex / 10;
+                    temp1 = tmphex / 100.0;
                 }
             }
             else
@@ -631,7 +632,7 @@ namespace ExeServer
                 // The limits use the same signed hex encoding as the T1 reading. DoSetHuber240TMP
                 // later clamps to these values.
                 if (tmphex > 37000) tmphex = tmphex - 65536;
-                lh.lc.ChillerSetpointMin = tmphex / 10;
+                lh.lc.ChillerSetpointMin = tmphex / 100.0;
             }
             else
             {
@@ -649,7 +650,7 @@ namespace ExeServer
                     return false;
                 }
                 if (tmphex > 37000) tmphex = tmphex - 65536;
-                lh.lc.ChillerSetpointMax = tmphex / 10;
+                lh.lc.ChillerSetpointMax = tmphex / 100.0;
             }
             else
             {
