@@ -654,8 +654,9 @@ namespace FuelCell5
             bool onlySelectedRows = false;
             bool eitherCase       = false;
 
-            // With no row selected, or only one, the replace is limited to the selected rows. With
-            // two or more, the flag is left false.
+            // With no row selected, or only one, the flag is set and the replace covers every row,
+            // unless the dialog's HighlightedOnly option keeps it to the selected rows. With two or
+            // more, the flag is left false and the replace keeps to the selected rows.
             if (SelectedStuff.Count <= 1)
                 onlySelectedRows = true;
 
@@ -664,9 +665,9 @@ namespace FuelCell5
             bool? ret = dialogService.ShowDialog(this, vm);
             if (ret ?? false)
             {
-                // The dialog's HighlightedOnly option, inverted, is passed as the case flag.
-                eitherCase = !vm.HighlightedOnly;
-                int noCounted = ExpUtils.ReplaceFileNameSelected(Experiments, SelectedStuff, vm.OldText.Value, vm.NewText.Value, onlySelectedRows, eitherCase);
+                // Every instance in a name is replaced.
+                eitherCase = true;
+                int noCounted = ExpUtils.ReplaceFileNameSelected(Experiments, SelectedStuff, vm.OldText.Value, vm.NewText.Value, onlySelectedRows && !vm.HighlightedOnly, eitherCase);
                 // The grid view is refreshed only when a name changed, because editing items in
                 // place does not update the view on its own.
                 if (noCounted > 0)
