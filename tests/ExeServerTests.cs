@@ -225,7 +225,8 @@ public class ExeServerTests : IDisposable
     public void ClampPressure_SendsTheChannelThenTheFormattedValue()
     {
         Connect("[System]\nEnablePressure=3\n[PressureInfo]\nClampChannel=2\nClampScale=50\n");
-        Send(new MsgSetGasPressureMode { NewMode = 1 }, new MsgSetClampPressure { ContactPressure = 10, FuelPressure = 5 });
+        // The pressures go first: the load thread may act on the mode before a later message reaches it.
+        Send(new MsgSetClampPressure { ContactPressure = 10, FuelPressure = 5 }, new MsgSetGasPressureMode { NewMode = 1 });
         Assert.True(Sent("MINF 2 1.500"));
     }
 }
