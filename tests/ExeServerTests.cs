@@ -1,5 +1,6 @@
 using System.Text.Json;
 using ExeServer;
+using HarmonyLib;
 using LibUsbDotNet.LibUsb;
 using static JalteMex.S890.IMessages;
 
@@ -219,6 +220,40 @@ public class ExeServerTests : IDisposable
         // then 1100, so the change at 1020 waits.
         Assert.Equal(2, Saves(true, (0, 0, 0), (1000, 0, 0), (1010, 0, 0), (1020, 1, 0)));
         Assert.Equal(2, Saves(false, (0, 0, 0), (200, 0, 0), (300, 0, 1)));
+    }
+
+    // The chiller's serial port patched, in memory: lines written are kept and replies taken in turn.
+    static readonly List<string> chillerSent = [];
+    static readonly Queue<string> chillerReplies = new();
+
+    static ExeServerTests()
+    {
+        var harmony = new Harmony("tests.chiller");
+        harmony.Patch(AccessTools.Method(typeof(LoadBase), nameof(LoadBase.OutputAC200)), new HarmonyMethod(typeof(ExeServerTests), nameof(ChillerOut)));
+        harmony.Patch(AccessTools.Method(typeof(LoadBase), nameof(LoadBase.InputAC200)), new HarmonyMethod(typeof(ExeServerTests), nameof(ChillerIn)));
+    }
+
+    static bool ChillerOut(string str) { chillerSent.Add(str); return false; }
+
+    static bool ChillerIn(ref string str, ref int __result)
+    {
+        str = chillerReplies.Dequeue();
+        __result = str.Length;
+        return false;
+    }
+
+    [Fact]
+    public void Huber240_ReadsItsTemperatureAndLimitsInHundredths_AsItsSetPointIsWritten()
+    {
+        Connect();
+        LoadBase load = LoadBase.LoadsDict[Serial];
+        LoadConfig lc = ((LoadShared)AccessTools.Field(typeof(LoadBase), "lh").GetValue(load)!).lc;
+        foreach (string reply in new[] { "{M30F830", "{M311F40", "{M010F0A", "{M0012F2" }) chillerReplies.Enqueue(reply);
+        Assert.True(load.DoGetHuber240Limits());
+        Assert.Equal((-20.0, 80.0), (lc.ChillerSetpointMin, lc.ChillerSetpointMax));
+        // At 38.5 the chiller goes up by twice the cell's 5 below its set point.
+        Assert.True(load.DoSetHuber240TMP(new PLCControllerClass { SetPointIsOn = true, SetPointOnValue = 50, Value = 45 }));
+        Assert.Equal("{M0012F2", chillerSent.Last());
     }
 
     [Fact]
